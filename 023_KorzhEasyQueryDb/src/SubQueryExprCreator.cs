@@ -1,0 +1,10 @@
+namespace Korzh.EasyQuery.Db
+{
+    class SubQueryExprCreator : IExpressionCreator
+    {
+        public EqExpression Create(DataModel model)
+        {
+            return new SubQueryExpr(model);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.ObjectModel;
+
+namespace Korzh.EasyQuery.SilverlightControls
+{
+    /// <summary>
+    /// Observable so bound views update when rows are added or removed.
+    /// </summary>
+    [System.ComponentModel.DesignTimeVisible(false)]
+    public class XRowList : ObservableCollection<XRow> { }
+}

@@ -1,0 +1,8 @@
+namespace Korzh.EasyQuery.WpfControls
+{
+    public interface ICreator
+    {
+        XElement Create();
+        string TagName { get; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Korzh.EasyQuery.WpfControls
+{
+    public enum XSortOrder { None, Ascending, Descending }    
+}
