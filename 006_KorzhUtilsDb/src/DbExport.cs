@@ -202,7 +202,7 @@ namespace Korzh.Utils.Db
 
             _columnFormats.Clear();
 
-            writer.WriteLine("<!DOCTYPE HTML PUBLIC ''-//W3C//DTD HTML 4.0 Transitional//EN''>");
+            writer.WriteLine("<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.0 Transitional//EN\">");
             writer.WriteLine("<html>");
             writer.WriteLine("<head>");
             writer.WriteLine("<meta http-equiv=Content-Type content=\"text/html;charset=utf-8\">");

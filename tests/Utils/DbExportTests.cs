@@ -1,0 +1,63 @@
+using System;
+using System.Data;
+using System.IO;
+using Korzh.Utils.Db;
+using Xunit;
+
+namespace BackEnd.Tests.Utils
+{
+    public class DbExportTests
+    {
+        // Date and DateTime columns: each column's format is fixed by its first value, so the
+        // midnight value in "Paid" keeps the time part.
+        static DataTable MakeTable()
+        {
+            var t = new DataTable("Orders");
+            t.Columns.Add("Name", typeof(string));
+            t.Columns.Add("Qty", typeof(int));
+            t.Columns.Add("Price", typeof(decimal));
+            t.Columns.Add("Day", typeof(DateTime));
+            t.Columns.Add("Paid", typeof(DateTime));
+            t.Rows.Add("Smith; Ann", 3, 12.5m, new DateTime(2020, 1, 2), new DateTime(2020, 1, 2, 10, 30, 0));
+            t.Rows.Add("Bob", DBNull.Value, 7m, new DateTime(2021, 3, 4), new DateTime(2021, 3, 4));
+            return t;
+        }
+
+        [Fact]
+        public void CsvHasHeaderQuotingAndDateFormats()
+        {
+            var f = new CsvFormats { Separator = ";", DateFormat = "yyyy-MM-dd", TimeFormat = "HH:mm" };
+            var csv = DbExport.ExportToCsv(MakeTable(), f).ToString();
+            Assert.Equal(string.Join(Environment.NewLine,
+                "Name;Qty;Price;Day;Paid",
+                $"\"Smith; Ann\";3;{12.5m};2020-01-02;2020-01-02 10:30",
+                "Bob;;7;2021-03-04;2021-03-04 00:00", ""), csv);
+        }
+
+        [Fact]
+        public void ExcelHtmlHasHeaderRowAndOneRowPerDataRow()
+        {
+            var f = new HtmlFormats { DateFormat = "dd.MM.yyyy", TimeFormat = "HH:mm", FontSize = 9, HeaderBgColor = "#ccc" };
+            var html = DbExport.ExportToExcelHtml(MakeTable(), f).ToString();
+            Assert.StartsWith("<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.0 Transitional//EN\">", html);
+            Assert.Contains("font-size: 9.0pt;", html);
+            Assert.Contains("background-color: #ccc;", html);
+            var td = "<td class=\"kdbe-str\">";
+            Assert.EndsWith(string.Join(Environment.NewLine,
+                "<thead>", "<tr>", "<th>Name</th>", "<th>Qty</th>", "<th>Price</th>", "<th>Day</th>", "<th>Paid</th>", "</tr>", "</thead>",
+                "<tbody>",
+                "<tr>", td + "Smith; Ann</td>", "<td>3</td>", $"<td>{12.5m}</td>", "<td>02.01.2020</td>", "<td>02.01.2020 10:30</td>", "</tr>",
+                "<tr>", td + "Bob</td>", "<td></td>", "<td>7</td>", "<td>04.03.2021</td>", "<td>04.03.2021 00:00</td>", "</tr>",
+                "</tbody>", "</table>", "</body>", "</html>", ""), html);
+        }
+
+        [Fact]
+        public void DataSetWithoutTablesExportsNothing()
+        {
+            var w = new StringWriter();
+            Assert.False(DbExport.ExportToCsv(new DataSet(), w, new CsvFormats()));
+            Assert.False(DbExport.ExportToExcelHtml(new DataSet(), w, new HtmlFormats()));
+            Assert.Equal("", w.ToString());
+        }
+    }
+}
