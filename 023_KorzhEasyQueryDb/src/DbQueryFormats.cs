@@ -60,7 +60,7 @@ namespace Korzh.EasyQuery.Db
 
         //----------- queryformats ---------------------
 
-        private FormatType _formatType = DbQueryFormats.FormatType.MsSqlServer;
+        private FormatType _formatType = FormatType.MsSqlServer;
 
         /// <summary>
         /// The base values are set first and the SQL Server preset is applied on top, so a new
@@ -73,7 +73,7 @@ namespace Korzh.EasyQuery.Db
             // Column alias given to the row-count expression; it is set here and not by any
             // preset.
             RecordCountAlias       = "T0TA1R3C";
-            SetDefaultFormats(DbQueryFormats.FormatType.MsSqlServer);
+            SetDefaultFormats(FormatType.MsSqlServer);
         }
 
         /// <summary>

@@ -32,7 +32,10 @@ namespace Korzh.EasyQuery.Db
         /// <summary>
         /// MySql
         /// </summary>
-        MySql
+        MySql,
+        // Other spellings used by some callers.
+        AccessJet = MsAccess,
+        MsSql = MsSqlServer
     }
 
 }

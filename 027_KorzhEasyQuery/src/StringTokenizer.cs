@@ -3,7 +3,7 @@ using System.Text;
 
 namespace Korzh.EasyQuery{
 	public class StringTokenizer {
-		public enum TokenType {Space, Separator, Identifier, CString, PascalString, AIdent};
+		public enum TokenType {Space, Separator, Identifier, CString, PascalString, AIdent, DQIdent, SqIdent, Special, Break};
 		
 		string spaces = " \t";
 		string separators = "()[]{}<>.,;:=@+-*/\"'\\";

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 
-namespace Korzh.EasyQuery.Silverlight.Db {
+namespace Korzh.EasyQuery.Db {
 
     /// <summary>
     /// Entity backed by database tables; attribute lookups also search sub-entities, and

@@ -1,8 +1,7 @@
 using System;
-using System.Windows;
 using System.Xml;
 
-namespace Korzh.EasyQuery.Silverlight.Db
+namespace Korzh.EasyQuery.Db
 {
     public class DbOperator : Operator
     {

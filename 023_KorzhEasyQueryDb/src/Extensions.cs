@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
-namespace Korzh.EasyQuery.Silverlight.Db
+namespace Korzh.EasyQuery.Db
 {
     public static class Extensions
 	{

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Windows;
 
-namespace Korzh.EasyQuery.Silverlight.Db
+namespace Korzh.EasyQuery.Db
 {
     public class DbGateList : Collection<DbGate>
     {
