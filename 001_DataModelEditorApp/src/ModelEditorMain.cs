@@ -10,6 +10,7 @@ using Korzh.EasyQuery.ModelEditor;
 using Korzh.EasyQuery.Db;
 
 using Newtonsoft.Json;
+using Path = System.IO.Path;
 
 namespace DataModelEditorApp
 {
@@ -24,7 +25,7 @@ namespace DataModelEditorApp
 
             // Per-user settings under roaming application data. The folder is only created on
             // save, so a first run starts with an empty dictionary.
-            var configFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "KorzhDataModelEditor\\settings.ini");
+            var configFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "KorzhDataModelEditor", "settings.ini");
             
             IDictionary<string, string> configInfo = new Dictionary<string, string>();
             LoadConfigFile(configFilePath, configInfo);
@@ -45,7 +46,7 @@ namespace DataModelEditorApp
             LoadDbGateAssembly(connectionDlgsAssemblyPath);
             
             //we now look for external gates    
-	        LoadDbGates(Path.Combine(appExeFolder, @"dbgates\"));
+	        LoadDbGates(Path.Combine(appExeFolder, "dbgates"));
             //now lets load external connection dialogs
 
             string assemblyPath = FindConnectionDlgsAssembly(appExeFolder);
@@ -55,7 +56,7 @@ namespace DataModelEditorApp
                 LoadConnectionDlgsAssembly(assemblyPath);
             }
 
-            LoadConnectionDlgs(Path.Combine(appExeFolder, @"connectiondlgs\"));
+            LoadConnectionDlgs(Path.Combine(appExeFolder, "connectiondlgs"));
 
             ModelEditorForm editorForm = new ModelEditorForm();
             editorForm.JsonConverter = new DMEJsonConvertor();
@@ -115,8 +116,7 @@ namespace DataModelEditorApp
             string[] files = Directory.GetFiles(path, "*.dll");
             foreach (string s in files)
             {
-                int i = s.LastIndexOf("\\");
-                String fileName = s.Substring(i + 1);
+                String fileName = Path.GetFileName(s);
                 if (fileName.StartsWith("Korzh.EasyQuery.DataGates"))
                 {
                     string dlgDir = s;
@@ -130,8 +130,7 @@ namespace DataModelEditorApp
             string[] files = Directory.GetFiles(path, "*.dll");
             foreach (string s in files)
             {
-                int i = s.LastIndexOf("\\");
-                String fileName = s.Substring(i + 1);
+                String fileName = Path.GetFileName(s);
                 if (fileName.StartsWith("Korzh.EasyQuery.ConnectionDialogs")) 
                 {
                     string dlgDir = s;

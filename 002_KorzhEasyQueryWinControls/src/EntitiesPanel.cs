@@ -343,12 +343,12 @@ namespace Korzh.EasyQuery.WinControls {
         
         protected void CheckDataModel() {
             if (Model == null)
-                throw new QueryColumnsPanel.Error("Data Model is not specified");
+                throw new Error("Data Model is not specified");
         }
 
         protected void CheckQuery() {
             if (query == null)
-                throw new QueryColumnsPanel.Error(texts.Get("errQuery"));
+                throw new Error(texts.Get("errQuery"));
         }
 
         private void FillEntityTree(bool keepSelection = false) {

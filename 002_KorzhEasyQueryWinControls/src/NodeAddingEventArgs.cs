@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 
 namespace Korzh.EasyQuery.WinControls
 {
@@ -8,4 +9,19 @@ namespace Korzh.EasyQuery.WinControls
     /// </summary>
     /// <seealso cref="Condition.Nodes"/>
     public delegate void NodeAddingEventHandler(object sender, NodeAddingEventArgs e);
+
+    /// <summary>
+    /// Provides data for the EntitiesPanel.NodeAdding event: the tree node about to be added; set Cancel to leave it out.
+    /// </summary>
+    public class NodeAddingEventArgs : EventArgs
+    {
+        public NodeAddingEventArgs(TreeNode node)
+        {
+            Node = node;
+        }
+
+        public TreeNode Node { get; private set; }
+
+        public bool Cancel { get; set; }
+    }
 }

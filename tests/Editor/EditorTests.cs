@@ -1,0 +1,137 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Microsoft.CSharp;
+using Xunit;
+
+namespace BackEnd.Tests.Editor
+{
+    /// <summary>
+    /// Lays out a copy of the editor's build output in a scratch folder, with the test's driver plug-in compiled into
+    /// connectiondlgs/, and gives it an X display (a private Xvfb when DISPLAY is not set).
+    /// </summary>
+    public class EditorLayout : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "eq-editor-" + Guid.NewGuid().ToString("N"));
+        public readonly string Display = Environment.GetEnvironmentVariable("DISPLAY");
+        private readonly Process xvfb;
+
+        public EditorLayout()
+        {
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+            string config = Path.GetFileName(Path.GetDirectoryName(baseDir));
+            string editorOut = Path.GetFullPath(Path.Combine(baseDir, "../../../../001_DataModelEditorApp/bin", config, "net48"));
+            Copy(editorOut, Folder);
+            string dlgs = Directory.CreateDirectory(Path.Combine(Folder, "connectiondlgs")).FullName;
+            CompilerParameters options = new CompilerParameters(new[] { "System.dll", "System.Core.dll", "System.Data.dll", "System.Windows.Forms.dll",
+                Path.Combine(Folder, "Korzh.EasyQuery.dll"), Path.Combine(Folder, "Korzh.EasyQuery.Db.dll"),
+                Path.Combine(Folder, "Korzh.EasyQuery.WinControls.dll"), Path.Combine(Folder, "DataModelEditorApp.exe") },
+                Path.Combine(dlgs, "EditorTestDriver.dll"));
+            CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(options, File.ReadAllText(Path.Combine(baseDir, "data/Editor/EditorDriver.cs.txt")));
+            Assert.False(built.Errors.HasErrors, string.Join("\n", built.Errors.Cast<CompilerError>()));
+            if (string.IsNullOrEmpty(Display))
+            {
+                xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+                Display = ":" + xvfb.StandardOutput.ReadLine().Trim();
+            }
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from))
+                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        /// <summary>Runs the editor with the arguments and the driver's scenario; returns the lines the driver wrote.</summary>
+        public List<string> Run(string home, string scenario, IDictionary<string, string> env, params string[] args)
+        {
+            string output = Path.Combine(home, "driver-" + scenario + ".log");
+            ProcessStartInfo info = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(Folder, "DataModelEditorApp.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+            info.EnvironmentVariables["DISPLAY"] = Display;
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+            info.EnvironmentVariables["EDT_SCENARIO"] = scenario;
+            info.EnvironmentVariables["EDT_OUT"] = output;
+            foreach (var pair in env)
+                info.EnvironmentVariables[pair.Key] = pair.Value;
+            using (Process editor = Process.Start(info))
+            {
+                string errors = editor.StandardError.ReadToEndAsync().Result;
+                if (!editor.WaitForExit(60000))
+                    editor.Kill();
+                Assert.True(editor.HasExited && editor.ExitCode == 0, "editor failed: " + errors + (File.Exists(output) ? File.ReadAllText(output) : ""));
+            }
+            return File.ReadAllLines(output).ToList();
+        }
+
+        public void Dispose()
+        {
+            if (xvfb != null)
+            {
+                xvfb.Kill();
+                xvfb.WaitForExit();
+            }
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    public class EditorTests : IClassFixture<EditorLayout>
+    {
+        private readonly EditorLayout layout;
+        private readonly string home = Path.Combine(Path.GetTempPath(), "eq-editor-home-" + Guid.NewGuid().ToString("N"));
+        private readonly string modelFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data/Editor/shop.xml");
+
+        public EditorTests(EditorLayout layout)
+        {
+            this.layout = layout;
+            Directory.CreateDirectory(home);
+        }
+
+        private List<string> Run(string scenario, IDictionary<string, string> env, params string[] args)
+        {
+            return layout.Run(home, scenario, env ?? new Dictionary<string, string>(), args);
+        }
+
+        [Fact]
+        public void ModelFileArgumentShowsItsEntities()
+        {
+            List<string> seen = Run("open", null, modelFile);
+            Assert.Equal("title Data Model Editor - shop.xml", seen[0]);
+            Assert.Equal("tree Customers(Customer ID;Company name);Orders(Order ID;Customer ID;Order date)", seen[1]);
+        }
+
+        [Fact]
+        public void MissingModelFileShowsMessageAndOpensEmpty()
+        {
+            string missing = Path.Combine(home, "nothing.xml");
+            List<string> seen = Run("missing", null, missing);
+            Assert.StartsWith("message Can't load the model from " + missing, seen[0]);
+            Assert.Equal("tree ", seen[1]);
+        }
+
+        [Fact]
+        public void PanelFilterNarrowsTreeAndCheckingEntityChecksAttributes()
+        {
+            List<string> seen = Run("panel", new Dictionary<string, string> { { "EDT_FILTER", "date" } }, modelFile);
+            Assert.Equal("filtered Orders(Order date)", seen[0]);
+            Assert.Equal("checked Customers:Customer ID,Company name", seen[1]);
+        }
+
+        [Fact]
+        public void WorkFolderIsRememberedForTheNextRun()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(home, "models")).FullName;
+            Run("settings", new Dictionary<string, string> { { "EDT_RUN", "1" } }, "-workdir:" + folder);
+            Assert.Contains("WorkFolder=" + folder, File.ReadAllLines(Path.Combine(home, ".config/KorzhDataModelEditor/settings.ini")));
+            List<string> seen = Run("settings", new Dictionary<string, string> { { "EDT_RUN", "2" } });
+            Assert.Equal("initialdir " + folder, seen[0]);
+        }
+    }
+}
