@@ -6,8 +6,8 @@ using System.Xml;
 namespace Korzh.EasyQuery
 {
     /// <summary>
-    /// An attribute of an entity: a column or a calculated expression that a query can show,
-    /// filter and sort by.
+    /// An attribute of an entity: a column (Data) or a calculated expression (Virtual) that a
+    /// query can show, filter and sort by.
     /// </summary>
     public class EntityAttr
     {
@@ -22,6 +22,7 @@ namespace Korzh.EasyQuery
 
         public string Description { get; set; } = "";
 
+        /// <summary>The column name, or the expression of a virtual attribute.</summary>
         public string Expr
         {
             get { return expr; }
@@ -36,7 +37,10 @@ namespace Korzh.EasyQuery
 
         public long Size { get; set; }
 
-        public EntAttrKind Kind { get { return kind; } }
+        public EntAttrKind Kind
+        {
+            get { return kind; }
+        }
 
         public bool UseInConditions { get; set; } = true;
 
@@ -48,6 +52,7 @@ namespace Korzh.EasyQuery
 
         public ValueEditor DefaultEditor { get; set; }
 
+        /// <summary>The operators a condition on this attribute can use.</summary>
         public OperatorList Operations { get; } = new OperatorList();
 
         public EntityAttr LookupAttr { get; set; }
@@ -60,29 +65,152 @@ namespace Korzh.EasyQuery
             get { return Entity != null ? Entity.Model : null; }
         }
 
-        public void FillOperatorsWithDefaults(DataModel model) { throw new NotImplementedException(); }
+        /// <summary>Sets Operations to the model's operators that fit the attribute's data type.</summary>
+        public void FillOperatorsWithDefaults(DataModel model)
+        {
+            Operations.Clear();
+            foreach (Operator op in model.Operators)
+                if (op.AppliesTo.Count == 0 || op.AppliesTo.Contains(DataType))
+                    Operations.Add(op);
+        }
 
-        public virtual bool HasParams() { throw new NotImplementedException(); }
+        /// <summary>True when the attribute needs query parameters (the base attribute never does).</summary>
+        public virtual bool HasParams()
+        {
+            return false;
+        }
 
+        /// <summary>Called when the attribute gets into a model's entity tree.</summary>
         public virtual void OnModelAssignment() { }
 
+        /// <summary>Called when the expression of a virtual attribute changes.</summary>
         protected virtual void ProcessVirtualExpr() { }
 
-        protected virtual string GetDataAttrFullExpr() { throw new NotImplementedException(); }
+        /// <summary>A text telling what the attribute stands for (for display and debugging).</summary>
+        protected virtual string GetDataAttrFullExpr()
+        {
+            return string.Format("{0} ({1})", Caption, ID);
+        }
 
-        public virtual void CopyFrom(EntityAttr attr) { throw new NotImplementedException(); }
+        public virtual void CopyFrom(EntityAttr attr)
+        {
+            ID = attr.ID;
+            Caption = attr.Caption;
+            Description = attr.Description;
+            kind = attr.kind;
+            expr = attr.expr;
+            DataType = attr.DataType;
+            Size = attr.Size;
+            UseInConditions = attr.UseInConditions;
+            UseInResult = attr.UseInResult;
+            UseInSorting = attr.UseInSorting;
+            DefaultEditor = attr.DefaultEditor;
+            LookupAttr = attr.LookupAttr;
+            Operations.Clear();
+            foreach (Operator op in attr.Operations)
+                Operations.Add(op);
+        }
 
-        public virtual void SaveToDictionary(IDictionary<string, object> dict) { throw new NotImplementedException(); }
+        public virtual void SaveToDictionary(IDictionary<string, object> dict)
+        {
+            dict.Add("id", ID);
+            dict.Add("caption", Caption);
+            dict.Add("desc", Description);
+            dict.Add("kind", Kind.ToString());
+            dict.Add("dataType", DataType.ToString());
+            dict.Add("size", Size);
+            dict.Add("uic", UseInConditions);
+            dict.Add("uir", UseInResult);
+            dict.Add("uis", UseInSorting);
+            if (DefaultEditor != null)
+                dict.Add("editor", DefaultEditor.ID);
+            List<object> ops = new List<object>();
+            foreach (Operator op in Operations)
+                ops.Add(op.ID);
+            dict.Add("operations", ops);
+        }
 
-        public void LoadFromXmlReader(XmlReader reader) { throw new NotImplementedException(); }
+        #region XML
+        /// <summary>Reads one attribute element: each XML attribute through LoadAttribute, then the child nodes.</summary>
+        public void LoadFromXmlReader(XmlReader reader)
+        {
+            while (reader.MoveToNextAttribute())
+                LoadAttribute(reader.Name, reader.Value);
+            reader.MoveToElement();
+            LoadNodes(reader);
+        }
 
-        protected virtual void LoadAttribute(string name, string value) { throw new NotImplementedException(); }
+        protected virtual void LoadAttribute(string name, string value)
+        {
+            if (Utils.TextEq(name, "id"))
+                ID = value;
+            else if (Utils.TextEq(name, "kind"))
+            {
+                kind = (EntAttrKind)Enum.Parse(typeof(EntAttrKind), value, true);
+                if (kind == EntAttrKind.Virtual) ProcessVirtualExpr();
+            }
+            else if (Utils.TextEq(name, "caption"))
+                Caption = value;
+            else if (Utils.TextEq(name, "desc"))
+                Description = value;
+            else if (Utils.TextEq(name, "expr"))
+                Expr = value;
+            else if (Utils.TextEq(name, "type"))
+                DataType = (DataType)Enum.Parse(typeof(DataType), value, true);
+            else if (Utils.TextEq(name, "size"))
+                Size = long.Parse(value);
+            else if (Utils.TextEq(name, "uic"))
+                UseInConditions = bool.Parse(value);
+            else if (Utils.TextEq(name, "uir"))
+                UseInResult = bool.Parse(value);
+            else if (Utils.TextEq(name, "uis"))
+                UseInSorting = bool.Parse(value);
+            else if (Utils.TextEq(name, "editor"))
+                DefaultEditor = Model.Editors.FindByID(value);
+            else if (Utils.TextEq(name, "ops"))
+            {
+                Operations.Clear();
+                Operations.AddByIDs(Model, value);
+            }
+        }
 
-        protected virtual void LoadNodes(XmlReader reader) { throw new NotImplementedException(); }
+        /// <summary>The base attribute has no child nodes: reads up to its end tag.</summary>
+        protected virtual void LoadNodes(XmlReader reader)
+        {
+            Utils.ReadChildren(reader, delegate { });
+        }
 
-        protected virtual void SaveXmlAttributes(XmlWriter writer) { throw new NotImplementedException(); }
+        public void SaveToXmlWriter(XmlWriter writer)
+        {
+            writer.WriteStartElement("Attribute");
+            SaveXmlAttributes(writer);
+            writer.WriteEndElement();
+        }
+
+        protected virtual void SaveXmlAttributes(XmlWriter writer)
+        {
+            writer.WriteAttributeString("id", ID);
+            writer.WriteAttributeString("kind", Kind.ToString());
+            writer.WriteAttributeString("caption", Caption);
+            if (!string.IsNullOrEmpty(Description))
+                writer.WriteAttributeString("desc", Description);
+            writer.WriteAttributeString("expr", Expr);
+            writer.WriteAttributeString("type", DataType.ToString());
+            writer.WriteAttributeString("size", Size.ToString());
+            writer.WriteAttributeString("uic", UseInConditions.ToString());
+            writer.WriteAttributeString("uir", UseInResult.ToString());
+            writer.WriteAttributeString("uis", UseInSorting.ToString());
+            if (DefaultEditor != null)
+                writer.WriteAttributeString("editor", DefaultEditor.ID);
+            List<string> ids = new List<string>();
+            foreach (Operator op in Operations)
+                ids.Add(op.ID);
+            writer.WriteAttributeString("ops", string.Join(",", ids));
+        }
+        #endregion
     }
 
+    /// <summary>The attributes of an entity; adding one ties it to the entity and its model.</summary>
     public class EntityAttrList : Collection<EntityAttr>
     {
         private Entity owner;

@@ -108,25 +108,25 @@ namespace Korzh.EasyQuery{
 				tokenStart = position;
 				if(IsCQuote(source[position])){
 					result = RunCString();
-					_tokenType = TokenType.CString;
-                    _lastBreak = TokenType.Separator;
+					_tokenType = TokenType.DQIdent;
+                    _lastBreak = GetBreakAfterIdent();
 				}
 				else if(IsPascalQuote(source[position])) {
 					result = RunPascalString();
 					_tokenType = TokenType.PascalString;
-                    _lastBreak = TokenType.Separator;
+                    _lastBreak = TokenType.Break;
 				}
                 else if (IsAQuote1(source[position]) && ProcessAIdents)
                 {
                     result = RunAString();
-                    _tokenType = TokenType.AIdent;
-                    _lastBreak = TokenType.Separator;
+                    _tokenType = TokenType.SqIdent;
+                    _lastBreak = GetBreakAfterIdent();
                 }
 				else if(IsSeparator(source[position])){
 					position++;
-					_tokenType = TokenType.Separator;
+					_tokenType = TokenType.Special;
 					result = source.ToString(tokenStart, position - tokenStart);
-					_lastBreak = TokenType.Separator;
+					_lastBreak = TokenType.Break;
 				}else{
 					// Stops at a double quote but not at a single quote unless it is a separator,
 					// so a custom separator list can leave apostrophes inside identifiers.
@@ -136,14 +136,20 @@ namespace Korzh.EasyQuery{
 					  && !IsCQuote(source[position]))
 						position++;
 					result = source.ToString(tokenStart, position - tokenStart);
-					_tokenType = TokenType.Identifier;
-					if(position < source.Length)
-						_lastBreak = IsSpace(source[position])? TokenType.Space : TokenType.Separator;
-					else _lastBreak = TokenType.Space;
+					_tokenType = TokenType.AIdent;
+					_lastBreak = GetBreakAfterIdent();
 				}
           }
           return result;
 		}
+        /// <summary>
+        /// An identifier right before "." goes on into a dotted name (Separator); any other is
+        /// ended by a break (space, delimiter or the end of the text).
+        /// </summary>
+        TokenType GetBreakAfterIdent() {
+            return position < source.Length && source[position] == '.' ? TokenType.Separator : TokenType.Break;
+        }
+
         /// <summary>
         /// Returns the last processed token with all possible spaces 
         /// </summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Xml;
 
 namespace Korzh.EasyQuery
@@ -42,17 +43,65 @@ namespace Korzh.EasyQuery
 
         /// <summary>
         /// Returns the text of the element the reader is on and leaves the reader on its end tag
-        /// (or on the element itself when it is empty).
+        /// (or on the element itself when it is empty), so that the caller's reading loop goes on
+        /// with the next sibling.
         /// </summary>
         public static string GetElementContentAsString(XmlReader reader)
         {
-            throw new NotImplementedException();
+            StringBuilder sb = new StringBuilder();
+            if (reader.IsEmptyElement) return "";
+            int depth = reader.Depth;
+            while (reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth))
+            {
+                if (reader.NodeType == XmlNodeType.Text || reader.NodeType == XmlNodeType.CDATA
+                    || reader.NodeType == XmlNodeType.Whitespace || reader.NodeType == XmlNodeType.SignificantWhitespace)
+                    sb.Append(reader.Value);
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Calls read once for each child element of the element the reader is on, with the reader
+        /// on the child's start tag. A child that read leaves unread is skipped; the reader ends on
+        /// the element's end tag (or stays on it when it is empty).
+        /// </summary>
+        internal static void ReadChildren(XmlReader reader, Action read)
+        {
+            if (reader.IsEmptyElement) return;
+            int depth = reader.Depth;
+            reader.Read();
+            while (!reader.EOF && !(reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth))
+            {
+                if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1)
+                {
+                    read();
+                    if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement && reader.Depth == depth + 1)
+                    {
+                        reader.Skip();
+                        continue;
+                    }
+                }
+                reader.Read();
+            }
         }
 
         /// <summary>Maps a CLR type to the model's data type.</summary>
         public static DataType GetDataTypeBySystemType(Type type)
         {
-            throw new NotImplementedException();
+            if (type == null) return DataType.Unknown;
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            if (type == typeof(string) || type == typeof(char) || type == typeof(Guid)) return DataType.String;
+            if (type == typeof(bool)) return DataType.Boolean;
+            if (type == typeof(byte) || type == typeof(sbyte)) return DataType.Byte;
+            if (type == typeof(short) || type == typeof(ushort)) return DataType.Word;
+            if (type == typeof(int) || type == typeof(uint)) return DataType.Int32;
+            if (type == typeof(long) || type == typeof(ulong)) return DataType.Int64;
+            if (type == typeof(float) || type == typeof(double)) return DataType.Float;
+            if (type == typeof(decimal)) return DataType.Currency;
+            if (type == typeof(DateTime) || type == typeof(DateTimeOffset)) return DataType.DateTime;
+            if (type == typeof(TimeSpan)) return DataType.Time;
+            if (type == typeof(byte[])) return DataType.Binary;
+            return DataType.Unknown;
         }
     }
 }

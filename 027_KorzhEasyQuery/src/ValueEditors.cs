@@ -1,16 +1,78 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Xml;
 
 namespace Korzh.EasyQuery
 {
     /// <summary>
-    /// How the value of a condition is entered: the base of the value editors.
+    /// How the value of a condition is entered. An editor is stored as one XML element whose
+    /// name is its type name (e.g. SQLLIST) and whose attributes are its settings.
     /// </summary>
     public abstract class ValueEditor
     {
         public string ID { get; set; } = "";
 
-        public virtual string XmlDefinition { get { throw new NotImplementedException(); } }
+        /// <summary>The type name: the element name of the editor's XML.</summary>
+        public abstract string TypeName { get; }
+
+        /// <summary>Creates an editor from its type name.</summary>
+        public static ValueEditor Create(string typeName)
+        {
+            if (Utils.TextEq(typeName, SqlListValueEditor.STypeName))
+                return new SqlListValueEditor();
+            if (Utils.TextEq(typeName, CustomListValueEditor.STypeName))
+                return new CustomListValueEditor();
+            throw new DataModel.Error("Unknown value editor: " + typeName);
+        }
+
+        /// <summary>The editor as XML text (a UI picks its input control by the element name).</summary>
+        public virtual string XmlDefinition
+        {
+            get
+            {
+                StringWriter sw = new StringWriter();
+                using (XmlWriter writer = XmlWriter.Create(sw, new XmlWriterSettings() { OmitXmlDeclaration = true }))
+                    SaveToXmlWriter(writer);
+                return sw.ToString();
+            }
+        }
+
+        public void SaveToXmlWriter(XmlWriter writer)
+        {
+            writer.WriteStartElement(TypeName);
+            writer.WriteAttributeString("id", ID);
+            SaveAttributes(writer);
+            writer.WriteEndElement();
+        }
+
+        protected virtual void SaveAttributes(XmlWriter writer) { }
+
+        public void LoadFromXmlReader(XmlReader reader)
+        {
+            while (reader.MoveToNextAttribute())
+            {
+                if (Utils.TextEq(reader.Name, "id"))
+                    ID = reader.Value;
+                else
+                    LoadAttribute(reader.Name, reader.Value);
+            }
+            reader.MoveToElement();
+        }
+
+        protected virtual void LoadAttribute(string name, string value) { }
+
+        public IDictionary<string, object> SaveToDictionary()
+        {
+            Dictionary<string, object> dict = new Dictionary<string, object>();
+            dict.Add("id", ID);
+            dict.Add("tag", TypeName);
+            SaveToDictionaryCore(dict);
+            return dict;
+        }
+
+        protected virtual void SaveToDictionaryCore(IDictionary<string, object> dict) { }
     }
 
     public class ValueEditorList : Collection<ValueEditor>
@@ -26,12 +88,37 @@ namespace Korzh.EasyQuery
     /// <summary>A list of values read with an SQL statement.</summary>
     public class SqlListValueEditor : ValueEditor
     {
+        public const string STypeName = "SQLLIST";
+
+        public override string TypeName
+        {
+            get { return STypeName; }
+        }
+
         public string SQL { get; set; } = "";
+
+        protected override void SaveAttributes(XmlWriter writer)
+        {
+            writer.WriteAttributeString("sql", SQL);
+        }
+
+        protected override void LoadAttribute(string name, string value)
+        {
+            if (Utils.TextEq(name, "sql"))
+                SQL = value;
+        }
+
+        protected override void SaveToDictionaryCore(IDictionary<string, object> dict)
+        {
+            dict.Add("sql", SQL);
+        }
     }
 
-    /// <summary>A list of values the application supplies by name.</summary>
+    /// <summary>A list of values the application supplies by name; Mode tells how it is shown (e.g. MENU).</summary>
     public class CustomListValueEditor : ValueEditor
     {
+        public const string STypeName = "CUSTOMLIST";
+
         public CustomListValueEditor() { }
 
         public CustomListValueEditor(string listName, string mode)
@@ -40,8 +127,33 @@ namespace Korzh.EasyQuery
             Mode = mode;
         }
 
+        public override string TypeName
+        {
+            get { return STypeName; }
+        }
+
         public string ListName { get; set; } = "";
 
         public string Mode { get; set; } = "";
+
+        protected override void SaveAttributes(XmlWriter writer)
+        {
+            writer.WriteAttributeString("listName", ListName);
+            writer.WriteAttributeString("mode", Mode);
+        }
+
+        protected override void LoadAttribute(string name, string value)
+        {
+            if (Utils.TextEq(name, "listName"))
+                ListName = value;
+            else if (Utils.TextEq(name, "mode"))
+                Mode = value;
+        }
+
+        protected override void SaveToDictionaryCore(IDictionary<string, object> dict)
+        {
+            dict.Add("listName", ListName);
+            dict.Add("mode", Mode);
+        }
     }
 }
