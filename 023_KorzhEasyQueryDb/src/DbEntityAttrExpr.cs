@@ -16,13 +16,24 @@ namespace Korzh.EasyQuery.Db
 
         public new DbEntityAttr Attribute { get { return (DbEntityAttr)base.Attribute; } }
 
-        public virtual string GetSqlExpr(DbQueryFormats formats, SqlExtras extras) { throw new NotImplementedException(); }
+        public virtual string GetSqlExpr(DbQueryFormats formats, SqlExtras extras)
+        {
+            if (Attribute == null)
+                throw new Query.Error("The expression has no attribute");
+            return Attribute.GetSqlExpr(formats);
+        }
 
-        public virtual void GetUsedTables(TableList tables) { throw new NotImplementedException(); }
+        /// <summary>Adds the tables the attribute is taken from.</summary>
+        public virtual void GetUsedTables(TableList tables)
+        {
+            if (Attribute != null)
+                tables.AddRange(Attribute.Tables);
+        }
     }
 
     /// <summary>
-    /// An attribute of the outer query used inside a sub-query.
+    /// An attribute of the outer query used inside a sub-query: its SQL uses the table aliases of
+    /// the outer level, and it adds no table to the sub-query's FROM.
     /// </summary>
     public class ParentEntityAttrExpr : DbEntityAttrExpr
     {
@@ -31,5 +42,19 @@ namespace Korzh.EasyQuery.Db
         public ParentEntityAttrExpr(DataModel model) : base(model) { }
 
         public ParentEntityAttrExpr(DataModel model, EntityAttr attr) : base(model, attr) { }
+
+        public override string TypeName { get { return STypeName; } }
+
+        public override bool IsParentExpr { get { return true; } }
+
+        public override string GetSqlExpr(DbQueryFormats formats, SqlExtras extras)
+        {
+            DbQueryFormats parentFormats = new DbQueryFormats();
+            parentFormats.CopyFrom(formats);
+            parentFormats.SubQueryLevel = Math.Max(formats.SubQueryLevel - 1, 0);
+            return base.GetSqlExpr(parentFormats, extras);
+        }
+
+        public override void GetUsedTables(TableList tables) { }
     }
 }

@@ -11,53 +11,270 @@ namespace Korzh.EasyQuery
         protected string alias = "";
         protected SortDirection sorting;
         protected bool distinct;
-        protected bool needAliasRegeneration;
+        protected bool needAliasRegeneration = true;
 
-        public Column(string caption, SortDirection sorting) { throw new NotImplementedException(); }
+        private EqExpression expr;
+        private string caption;
+        private DataModel model;
+        internal ColumnList parent;
 
-        public EqExpression Expr { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public Column(string caption, SortDirection sorting)
+        {
+            this.caption = caption ?? "";
+            this.sorting = sorting;
+        }
 
-        public string Caption { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public EqExpression Expr
+        {
+            get { return expr; }
+            set
+            {
+                if (expr == value)
+                    return;
+                if (expr != null)
+                    expr.ContentChange -= ExprChangeHandler;
+                expr = value;
+                if (expr != null)
+                    expr.ContentChange += ExprChangeHandler;
+                if (string.IsNullOrEmpty(caption))
+                    RegenerateCaption();
+                needAliasRegeneration = true;
+                OnColumnChanged(1);
+            }
+        }
 
-        public string Alias { get { throw new NotImplementedException(); } }
+        public string Caption
+        {
+            get { return caption; }
+            set
+            {
+                if (caption != value) {
+                    caption = value ?? "";
+                    needAliasRegeneration = true;
+                    OnColumnChanged(2);
+                }
+            }
+        }
 
-        public int Index { get { throw new NotImplementedException(); } }
+        public string Alias { get { return alias; } }
 
-        public bool IsAggregate { get { throw new NotImplementedException(); } }
+        /// <summary>The position of the column in its list (-1 when it is in none).</summary>
+        public int Index { get { return parent != null ? parent.IndexOf(this) : -1; } }
 
-        public bool IsJustSorting { get { throw new NotImplementedException(); } }
+        public bool IsAggregate { get { return expr != null && expr.IsAggregate; } }
 
-        public DataModel Model { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        /// <summary>True for a column that is only used in ORDER BY (it is in the query's JustSortedColumns).</summary>
+        public bool IsJustSorting { get { return ParentQuery != null && parent == ParentQuery.JustSortedColumns; } }
 
-        public ColumnList Parent { get { throw new NotImplementedException(); } }
+        public DataModel Model
+        {
+            get { return model; }
+            set { model = value; }
+        }
 
-        public Query ParentQuery { get { throw new NotImplementedException(); } }
+        public ColumnList Parent { get { return parent; } }
 
-        public virtual SortDirection Sorting { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public Query ParentQuery { get { return parent != null ? parent.Query : null; } }
 
-        public virtual EntityAttr BaseAttr { get { throw new NotImplementedException(); } }
+        /// <summary>Changing the direction adds the column to (or removes it from) the query's SortedColumns.</summary>
+        public virtual SortDirection Sorting
+        {
+            get { return sorting; }
+            set
+            {
+                if (value == sorting)
+                    return;
+                SortDirection old = sorting;
+                sorting = value;
+                Query query = ParentQuery;
+                if (query != null) {
+                    if (old == SortDirection.None)
+                        query.SortedColumns.Add(this);
+                    else if (value == SortDirection.None) {
+                        query.SortedColumns.Remove(this);
+                        query.JustSortedColumns.Remove(this);
+                    }
+                }
+                OnColumnChanged(3);
+            }
+        }
 
-        protected virtual void RecreateExpression(string typeName) { throw new NotImplementedException(); }
+        internal void SetSortingSilent(SortDirection value)
+        {
+            sorting = value;
+        }
 
-        protected void CheckDataModel() { throw new NotImplementedException(); }
+        internal bool Distinct
+        {
+            get { return distinct; }
+            set { distinct = value; }
+        }
 
-        protected void ExprChangeHandler(object sender, EventArgs e) { throw new NotImplementedException(); }
+        /// <summary>The attribute the column shows: the attribute itself or the argument of an aggregate.</summary>
+        public virtual EntityAttr BaseAttr
+        {
+            get
+            {
+                EqExpression e = expr;
+                if (e is AggrFuncExpr)
+                    e = ((AggrFuncExpr)e).Argument;
+                return e is EntityAttrExpr ? ((EntityAttrExpr)e).Attribute : null;
+            }
+        }
 
-        protected void OnColumnChanged(int changeKind) { throw new NotImplementedException(); }
+        /// <summary>Replaces the expression by one of another type that takes over the old one's content.</summary>
+        protected virtual void RecreateExpression(string typeName)
+        {
+            CheckDataModel();
+            EqExpression oldExpr = expr;
+            EqExpression newExpr = EqExpression.Create(typeName, Model);
+            newExpr.AssignExpr(oldExpr);
+            Expr = newExpr;
+            RegenerateCaption();
+        }
 
-        protected void RegenerateCaption() { throw new NotImplementedException(); }
+        protected void CheckDataModel()
+        {
+            if (Model == null)
+                throw new Query.Error("The column has no data model");
+        }
+
+        protected void ExprChangeHandler(object sender, EventArgs e)
+        {
+            needAliasRegeneration = true;
+            OnColumnChanged(1);
+        }
+
+        /// <summary>Tells the query that the column changed: 1 - expression, 2 - caption, 3 - sorting.</summary>
+        protected void OnColumnChanged(int changeKind)
+        {
+            Query query = ParentQuery;
+            if (query != null)
+                query.OnColumnChanged(this, changeKind);
+        }
+
+        /// <summary>Makes the caption from the expression: the attribute's caption, or "Sum of Price" for an aggregate.</summary>
+        protected void RegenerateCaption()
+        {
+            caption = GetExprCaption(expr);
+            needAliasRegeneration = true;
+        }
+
+        private static string GetExprCaption(EqExpression e)
+        {
+            AggrFuncExpr aggr = e as AggrFuncExpr;
+            if (aggr != null) {
+                string func = aggr.Function != null ? aggr.Function.Caption : "Count";
+                return aggr.Argument != null ? func + " of " + GetExprCaption(aggr.Argument) : func;
+            }
+            return e != null ? e.Text : "";
+        }
     }
 
     public class ColumnList : Collection<Column>
     {
-        public Column FindByAlias(string alias) { throw new NotImplementedException(); }
+        private int updateCount;
+        private bool changed;
 
-        public void BeginUpdate() { throw new NotImplementedException(); }
+        public ColumnList() { }
 
-        public void EndUpdate() { throw new NotImplementedException(); }
+        public ColumnList(Query query)
+        {
+            Query = query;
+        }
+
+        public Query Query { get; private set; }
+
+        /// <summary>The columns of a sorted list keep the list they belong to.</summary>
+        protected virtual bool OwnsColumns { get { return true; } }
+
+        protected override void InsertItem(int index, Column item)
+        {
+            base.InsertItem(index, item);
+            if (OwnsColumns) {
+                item.parent = this;
+                if (item.Model == null && Query != null)
+                    item.Model = Query.Model;
+                if (Query != null && item.Sorting != SortDirection.None && !Query.SortedColumns.Contains(item))
+                    Query.SortedColumns.Add(item);
+            }
+            Changed();
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            Column item = this[index];
+            base.RemoveItem(index);
+            if (OwnsColumns && item.parent == this) {
+                item.parent = null;
+                if (Query != null)
+                    Query.SortedColumns.Remove(item);
+            }
+            Changed();
+        }
+
+        protected override void ClearItems()
+        {
+            while (Count > 0)
+                RemoveItem(Count - 1);
+        }
+
+        public Column FindByAlias(string alias)
+        {
+            foreach (Column column in this)
+                if (Utils.TextEq(column.Alias, alias))
+                    return column;
+            return null;
+        }
+
+        public Column FindByBaseAttrID(string attrId)
+        {
+            foreach (Column column in this)
+                if (column.BaseAttr != null && column.BaseAttr.ID == attrId)
+                    return column;
+            return null;
+        }
+
+        /// <summary>Holds back the change notifications until the matching EndUpdate.</summary>
+        public void BeginUpdate()
+        {
+            updateCount++;
+        }
+
+        public void EndUpdate()
+        {
+            if (updateCount > 0 && --updateCount == 0 && changed)
+                Changed();
+        }
+
+        private void Changed()
+        {
+            changed = updateCount > 0;
+            if (!changed && Query != null)
+                Query.OnColumnListChanged(this);
+        }
     }
 
+    /// <summary>The columns of a query in the order of ORDER BY.</summary>
     public class SortedColumnList : ColumnList
     {
+        public SortedColumnList() { }
+
+        public SortedColumnList(Query query) : base(query) { }
+
+        protected override bool OwnsColumns { get { return false; } }
+
+        public void Move(int oldIndex, int newIndex)
+        {
+            Column column = this[oldIndex];
+            BeginUpdate();
+            try {
+                RemoveAt(oldIndex);
+                Insert(newIndex, column);
+            }
+            finally {
+                EndUpdate();
+            }
+        }
     }
 }
