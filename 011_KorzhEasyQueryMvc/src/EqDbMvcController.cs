@@ -231,15 +231,15 @@ namespace Korzh.EasyQuery.Mvc
             }
 
 
-            var table = (Dictionary<string, object>)resultDict["table"];
-            var captions = (List<string>)table["captions"];
+            var captions = (List<JsObj>)resultDict["cols"];
             if (captions.Count != 2) {
                 return ErrorResult("Invalid query result set");
             }
-            var rows = (List<List<string>>)table["rows"];
+            var rows = (List<JsObj>)resultDict["rows"];
 
             List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
-            foreach (List<string> row in rows) {
+            foreach (JsObj rowObj in rows) {
+                List<string> row = ((List<JsObj>)rowObj["c"]).ConvertAll(cell => cell["v"].ToString());
                 Dictionary<string, object> rowDict = new Dictionary<string, object>();
                 rowDict["id"] = row[0];
                 rowDict["text"] = row[1];

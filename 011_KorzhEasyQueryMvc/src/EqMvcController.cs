@@ -73,9 +73,9 @@ namespace Korzh.EasyQuery.Mvc
             return new EmptyResult();
         }
 
-        protected override JsonResult Json(object data, string contentType, System.Text.Encoding contentEncoding)
+        protected override JsonResult Json(object data, string contentType, System.Text.Encoding contentEncoding, JsonRequestBehavior behavior)
         {
-            JsonResult jr = base.Json(data, contentType, contentEncoding);
+            JsonResult jr = base.Json(data, contentType, contentEncoding, behavior);
             jr.MaxJsonLength = int.MaxValue;
             return jr;
         }

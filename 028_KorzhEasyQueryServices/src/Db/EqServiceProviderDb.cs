@@ -1048,19 +1048,17 @@ namespace Korzh.EasyQuery.Services.Db
         public List<Dictionary<string, object>> ExecuteSql(string sql, IDictionary<string, object> optionsDict)
         {
             var ds = GetDictionaryBySql(sql, optionsDict);
-            // Reads a "table" key with "captions" and "rows", but DataSetToDictionary produces
-            // "cols" and "rows".
-            var table = (Dictionary<string, object>)ds["table"];
 
-            var captions = (List<string>)table["captions"];
+            var captions = (List<JsObj>)ds["cols"];
             var n = captions.Count;
             if (n < 1) return null;
 
-            var rows = (List<List<string>>)table["rows"];
+            var rows = (List<JsObj>)ds["rows"];
 
             var result = new List<Dictionary<string, object>>();
-            foreach (var row in rows)
+            foreach (var rowObj in rows)
             {
+                var row = ((List<JsObj>)rowObj["c"]).ConvertAll(cell => cell["v"].ToString());
                 var item = new Dictionary<string, object>();
                 item["id"] = row[0];
                 if (n > 1)

@@ -1,0 +1,1 @@
+<%@ Application Inherits="EqExample.MvcApplication" Language="C#" %>
