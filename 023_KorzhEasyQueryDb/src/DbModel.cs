@@ -1429,6 +1429,12 @@ namespace Korzh.EasyQuery.Db {
                 throw new DataModel.Error("Can't find DbGate class for this type of connection: " + connection.GetType().ToString());
             }
         }
+        /// <summary>
+        /// Loads the model by connection with the default fill options (FillModelOptions.Default).
+        /// </summary>
+        public void LoadFromConnection(DbConnection connection) {
+            LoadFromConnection(connection, FillModelOptions.Default);
+        }
         private DbGate FindDbGateByConnection(DbConnection connection) {
             DbGate dbGate = null;
             Type dbConnType = connection.GetType();

@@ -6,7 +6,7 @@ namespace Korzh.EasyQuery
     /// <summary>
     /// A result column of a query.
     /// </summary>
-    public class Column
+    public partial class Column
     {
         protected string alias = "";
         protected SortDirection sorting;

@@ -12,7 +12,7 @@ namespace Korzh.EasyQuery
     /// tables, links and connection parameters.
     /// </summary>
     [Serializable]
-    public class DataModel : ISerializable
+    public partial class DataModel : ISerializable
     {
         /// <summary>Error raised while loading or checking a model.</summary>
         public class Error : Exception

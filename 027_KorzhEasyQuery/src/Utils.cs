@@ -6,7 +6,7 @@ namespace Korzh.EasyQuery
     /// <summary>
     /// Small helpers shared by the model, the queries and the builders.
     /// </summary>
-    public static class Utils
+    public static partial class Utils
     {
         /// <summary>Case-insensitive comparison of two strings (null equals null).</summary>
         public static bool TextEq(string s1, string s2)

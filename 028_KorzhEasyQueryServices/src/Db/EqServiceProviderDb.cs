@@ -10,6 +10,7 @@ using System.Linq.Expressions;
 
 using Korzh.EasyQuery.Db;
 using System.Reflection;
+using Path = System.IO.Path;
 
 namespace Korzh.EasyQuery.Services.Db
 {
