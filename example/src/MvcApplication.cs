@@ -21,7 +21,8 @@ namespace EqExample
             "INSERT INTO Customers VALUES (1, 'Alfreds', 'Berlin'), (2, 'Bottom-Dollar', 'London'), (3, 'Chop-suey', 'Bern');" +
             "INSERT INTO Orders VALUES (1, 1, '2024-01-15', 100.5), (2, 1, '2024-02-20', 50), (3, 2, '2024-03-05', 75.25), (4, 3, '2024-03-28', 20);";
 
-        static string DataPath => HostingEnvironment.MapPath("~/App_Data");
+        /// <summary>The folder of the model file, the saved queries and the database: the site's App_Data.</summary>
+        public static string DataPath { get; set; }
 
         static string ConnectionString => "Data Source=" + Path.Combine(DataPath, "demo.db");
 
@@ -31,13 +32,20 @@ namespace EqExample
             RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}",
                 new { controller = "EasyQuery", action = "GetModel", id = UrlParameter.Optional });
 
-            if (!File.Exists(Path.Combine(DataPath, "demo.db"))) {
-                using (var connection = new SQLiteConnection(ConnectionString)) {
-                    connection.Open();
-                    using (var command = connection.CreateCommand()) {
-                        command.CommandText = DemoSql;
-                        command.ExecuteNonQuery();
-                    }
+            DataPath = HostingEnvironment.MapPath("~/App_Data");
+            CreateDatabase();
+        }
+
+        /// <summary>Creates the sample database in DataPath when it is missing.</summary>
+        public static void CreateDatabase()
+        {
+            if (File.Exists(Path.Combine(DataPath, "demo.db")))
+                return;
+            using (var connection = new SQLiteConnection(ConnectionString)) {
+                connection.Open();
+                using (var command = connection.CreateCommand()) {
+                    command.CommandText = DemoSql;
+                    command.ExecuteNonQuery();
                 }
             }
         }

@@ -1,0 +1,33 @@
+using System.Linq;
+using Korzh.EasyQuery.Mvc;
+using Xunit;
+
+namespace BackEnd.Tests.Web
+{
+    public class MvcHelpersTests
+    {
+        [Fact]
+        public void PageNavigatorRendersThePageLinksOfAPagedList()
+        {
+            var page = Enumerable.Range(1, 45).AsQueryable().ToPagedList(3, 20);
+
+            Assert.Equal(Enumerable.Range(41, 5), page);
+            Assert.Equal(45, page.TotalRecords);
+            Assert.Equal("<nav data-pageCount=\"3\" data-pageIndex=\"3\" id=\"PageNavigator\"></nav>",
+                ((System.Web.Mvc.HtmlHelper)null).PageNavigator(page).ToString());
+        }
+
+        [Fact]
+        public void ToListViewOptionsReadsPageAndSortFromJson()
+        {
+            var options = "{\"page\": 2, \"sortby\": \"Name\"}".ToListViewOptions();
+            Assert.Equal(2, options.PageIndex);
+            Assert.Equal("Name", options.SortBy);
+
+            // Missing keys keep the defaults: the first page, no sorting.
+            options = "{}".ToListViewOptions();
+            Assert.Equal(1, options.PageIndex);
+            Assert.Equal("", options.SortBy);
+        }
+    }
+}
