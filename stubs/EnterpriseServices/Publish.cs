@@ -4,6 +4,7 @@
 // instead of the system GAC.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 
 namespace System.EnterpriseServices.Internal
@@ -16,8 +17,10 @@ namespace System.EnterpriseServices.Internal
     }
 
     // gacutil removes by assembly name, so the name is read from the file (written without blanks, as gacutil wants it)
+    // (Mono's FileNotFoundException for a missing file has an empty message, so the path is named here)
     public void GacRemove(string AssemblyPath)
     {
+      if (!File.Exists(AssemblyPath)) throw new FileNotFoundException("Cannot find the file " + AssemblyPath, AssemblyPath);
       RunGacutil("-u", AssemblyName.GetAssemblyName(AssemblyPath).FullName.Replace(", ", ","));
     }
 
