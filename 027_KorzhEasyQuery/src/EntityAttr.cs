@@ -116,8 +116,8 @@ namespace Korzh.EasyQuery
             dict.Add("id", ID);
             dict.Add("caption", Caption);
             dict.Add("desc", Description);
-            dict.Add("kind", Kind.ToString());
-            dict.Add("dataType", DataType.ToString());
+            dict.Add("kind", Utils.EnumName(Kind));
+            dict.Add("dataType", Utils.EnumName(DataType));
             dict.Add("size", Size);
             dict.Add("uic", UseInConditions);
             dict.Add("uir", UseInResult);
@@ -190,12 +190,12 @@ namespace Korzh.EasyQuery
         protected virtual void SaveXmlAttributes(XmlWriter writer)
         {
             writer.WriteAttributeString("id", ID);
-            writer.WriteAttributeString("kind", Kind.ToString());
+            writer.WriteAttributeString("kind", Utils.EnumName(Kind));
             writer.WriteAttributeString("caption", Caption);
             if (!string.IsNullOrEmpty(Description))
                 writer.WriteAttributeString("desc", Description);
             writer.WriteAttributeString("expr", Expr);
-            writer.WriteAttributeString("type", DataType.ToString());
+            writer.WriteAttributeString("type", Utils.EnumName(DataType));
             writer.WriteAttributeString("size", Size.ToString());
             writer.WriteAttributeString("uic", UseInConditions.ToString());
             writer.WriteAttributeString("uir", UseInResult.ToString());

@@ -109,8 +109,8 @@ namespace Korzh.EasyQuery
             foreach (Operand operand in Operands)
             {
                 writer.WriteStartElement("Operand");
-                writer.WriteAttributeString("kind", operand.Kind.ToString());
-                writer.WriteAttributeString("type", operand.DataType.ToString());
+                writer.WriteAttributeString("kind", Utils.EnumName(operand.Kind));
+                writer.WriteAttributeString("type", Utils.EnumName(operand.DataType));
                 if (!string.IsNullOrEmpty(operand.DefaultText))
                     writer.WriteAttributeString("text", operand.DefaultText);
                 writer.WriteEndElement();
@@ -127,7 +127,7 @@ namespace Korzh.EasyQuery
             writer.WriteAttributeString("group", Group);
             writer.WriteAttributeString("ci", CaseInsensitive.ToString());
             if (AppliesTo.Count > 0)
-                writer.WriteAttributeString("types", string.Join(",", AppliesTo));
+                writer.WriteAttributeString("types", string.Join(",", AppliesTo.ConvertAll(t => Utils.EnumName(t))));
         }
         #endregion
 
@@ -140,7 +140,7 @@ namespace Korzh.EasyQuery
             dict.Add("group", Group);
             List<object> operands = new List<object>();
             foreach (Operand operand in Operands)
-                operands.Add(new Dictionary<string, object>() { { "kind", operand.Kind.ToString() }, { "dataType", operand.DataType.ToString() }, { "defText", operand.DefaultText } });
+                operands.Add(new Dictionary<string, object>() { { "kind", Utils.EnumName(operand.Kind) }, { "dataType", Utils.EnumName(operand.DataType) }, { "defText", operand.DefaultText } });
             dict.Add("operands", operands);
             return dict;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using System.Xml;
 
@@ -84,6 +85,18 @@ namespace Korzh.EasyQuery
                 }
                 reader.Read();
             }
+        }
+
+        /// <summary>
+        /// The first declared name of an enum value. The model's enums have other spellings of
+        /// some values, and ToString may give any of them; files and dictionaries get this one.
+        /// </summary>
+        internal static string EnumName(Enum value)
+        {
+            foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static))
+                if (field.GetValue(null).Equals(value))
+                    return field.Name;
+            return value.ToString();
         }
 
         /// <summary>Maps a CLR type to the model's data type.</summary>

@@ -17,6 +17,12 @@ namespace BackEnd.Tests.Core
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "core", name);
         }
 
+        // Compared as numbers: some data types have several names.
+        static int[] N(IEnumerable<DataType> types)
+        {
+            return types.Select(t => (int)t).ToArray();
+        }
+
         static DbModel Load(string name)
         {
             var model = new DbModel();
@@ -52,7 +58,7 @@ namespace BackEnd.Tests.Core
                 var inList = (DbOperator)copy.Operators.FindByID("InList");
                 Assert.Equal(DataKind.List, inList.Operands[0].Kind);
                 Assert.Equal("Customers", inList.Tables[0].Alias);
-                Assert.Equal(new[] { DataType.String, DataType.Memo }, copy.Operators.FindByID("StartsWith").AppliesTo);
+                Assert.Equal(N(new[] { DataType.String, DataType.Memo }), N(copy.Operators.FindByID("StartsWith").AppliesTo));
                 Assert.Equal(new[] { "COUNT", "SUM" }, copy.AggrFunctions.Select(f => f.ID));
                 var link = copy.Links.Cast<TableLink>().Single();
                 Assert.Equal(new object[] { "Customers", "Orders", TableLink.LinkType.Left, "Id", "CustomerId" },
@@ -115,8 +121,8 @@ namespace BackEnd.Tests.Core
             model.FillByDataTable(MakeTable(), true);
             var entity = model.EntityRoot.SubEntities.Single();
             Assert.Equal("Products", entity.Name);
-            Assert.Equal(new[] { DataType.String, DataType.Int32, DataType.Currency, DataType.DateTime, DataType.Binary },
-                entity.Attributes.Select(a => a.DataType));
+            Assert.Equal(N(new[] { DataType.String, DataType.Int32, DataType.Currency, DataType.DateTime, DataType.Binary }),
+                N(entity.Attributes.Select(a => a.DataType)));
             Assert.Equal(new long[] { 50, -1, -1, -1, -1 }, entity.Attributes.Select(a => a.Size));
             Assert.Equal("Products", ((DbTable)((DbEntityAttr)entity.Attributes[1]).Tables[0]).Name);
             Assert.Equal("Products.Qty", entity.Attributes[1].ID);
@@ -167,7 +173,7 @@ namespace BackEnd.Tests.Core
             Assert.Equal(new[] { "Customer", "Order" }, model.EntityRoot.SubEntities.Select(e => e.Name));
             var order = model.EntityRoot.SubEntities[1];
             Assert.Equal(new[] { "Id", "CustomerId", "OrderDate" }, order.Attributes.Select(a => a.Caption));
-            Assert.Equal(new[] { DataType.Int32, DataType.Int32, DataType.DateTime }, order.Attributes.Select(a => a.DataType));
+            Assert.Equal(N(new[] { DataType.Int32, DataType.Int32, DataType.DateTime }), N(order.Attributes.Select(a => a.DataType)));
             Assert.Equal("Name", model.EntityRoot.SubEntities[0].Attributes[1].Expr);
             var link = model.Links.Cast<TableLink>().Single();
             Assert.Equal(new[] { "dbo.Customers", "dbo.Orders", "Id", "CustomerId" },
