@@ -1,0 +1,90 @@
+using System.Data.SQLite;
+using System.IO;
+using Path = System.IO.Path;
+using Korzh.EasyQuery;
+using Korzh.EasyQuery.Db;
+using Korzh.EasyQuery.DbGates;
+using Korzh.EasyQuery.OracleDBGate;
+using Korzh.EasyQuery.SqlCEDBGate;
+
+namespace BackEnd.Tests.Gates
+{
+    /// <summary>The gates on a SQLite file: SQLite itself, and Oracle, ODP.NET and SQL CE through their stand-ins.</summary>
+    public abstract class FileGateTests : GateTests
+    {
+        /// <summary>Column types of customer_id, name, total and order_date in the engine's own names.</summary>
+        protected abstract string[] Ddl { get; }
+
+        protected abstract DbGate NewGate();
+
+        protected virtual string ConnectionString(string file)
+        {
+            return "Data Source=" + file;
+        }
+
+        protected override DbGate CreateGate()
+        {
+            string file = Path.Combine(Folder, "test.db");
+            using (var conn = new SQLiteConnection("Data Source=" + file))
+            {
+                conn.Open();
+                string[] t = Ddl;
+                string sql = $@"CREATE TABLE customers (customer_id {t[0]} PRIMARY KEY, name {t[1]});
+                    CREATE TABLE orders (order_id {t[0]} PRIMARY KEY, customer_id {t[0]} REFERENCES customers (customer_id), total {t[2]}, order_date {t[3]});
+                    CREATE VIEW big_orders AS SELECT order_id, total FROM orders WHERE total > 100;
+                    INSERT INTO customers VALUES (1, 'Ann'); INSERT INTO customers VALUES (2, 'Bob');
+                    INSERT INTO orders VALUES (10, 1, 150.5, '2020-01-02'); INSERT INTO orders VALUES (11, 2, 20, '2020-02-03');";
+                new SQLiteCommand(sql, conn).ExecuteNonQuery();
+            }
+            DbGate gate = Track(NewGate());
+            gate.ConnectionString = ConnectionString(file);
+            return gate;
+        }
+
+        protected override DbGate CreateBrokenGate()
+        {
+            DbGate gate = Track(NewGate());
+            gate.ConnectionString = ConnectionString(Path.Combine(Folder, "missing.db"));
+            return gate;
+        }
+
+        protected override string ProviderError { get { return "unable to open database file"; } }
+    }
+
+    public class SQLiteGateTests : FileGateTests
+    {
+        protected override string[] Ddl { get { return new[] { "int", "varchar(50)", "decimal(10,2)", "date" }; } }
+        protected override DataType[] Types { get { return new[] { DataType.Int, DataType.Money, DataType.Date, DataType.String }; } }
+        protected override DbGate NewGate() { return new SQLiteGate(); }
+        protected override string ConnectionString(string file) { return "Data Source=" + file + ";FailIfMissing=True"; }
+        // System.Data.SQLite gives views only in its "Views" collection, and the gate reads no foreign keys:
+        // the link comes from AutoLinking.
+        protected override bool ListsViews { get { return false; } }
+        protected override bool ListsLinks { get { return false; } }
+    }
+
+    public class OracleGateTests : FileGateTests
+    {
+        protected override string[] Ddl { get { return new[] { "NUMBER(10)", "VARCHAR2(50)", "NUMBER(10,2)", "DATE" }; } }
+        protected override DataType[] Types { get { return new[] { DataType.Number, DataType.Number, DataType.Date, DataType.String }; } }
+        protected override DbGate NewGate() { return new OracleGate(); }
+        protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
+    }
+
+    public class OdpNetDbGateTests : FileGateTests
+    {
+        protected override string[] Ddl { get { return new[] { "NUMBER(10)", "VARCHAR2(50)", "NUMBER(10,2)", "DATE" }; } }
+        protected override DataType[] Types { get { return new[] { DataType.Decimal, DataType.Decimal, DataType.Date, DataType.String }; } }
+        protected override DbGate NewGate() { return new OdpNetDbGate(); }
+        protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
+    }
+
+    public class SqlCeGateTests : FileGateTests
+    {
+        protected override string[] Ddl { get { return new[] { "int", "nvarchar(50)", "money", "datetime" }; } }
+        protected override DataType[] Types { get { return new[] { DataType.Integer, DataType.Currency, DataType.DateTime, DataType.String }; } }
+        protected override DbGate NewGate() { return new SqlCeGate(); }
+        // SQL CE has no views.
+        protected override bool ListsViews { get { return false; } }
+    }
+}
