@@ -204,8 +204,8 @@ namespace Korzh.EasyQuery.MySqlDataGate
             {
                 fieldInfo = new DbFieldInfo();
 
-                fieldInfo.Name = (String)schemaRow["COLUMN_NAME"];
-                obj = schemaRow["CHARACTER_MAXIMUM_LENGTH"];
+                fieldInfo.Name = (String)schemaRow["ColumnName"];
+                obj = schemaRow["ColumnSize"];
                 if (obj != null)
                 {
                     lfld = obj.ToString();
@@ -213,7 +213,7 @@ namespace Korzh.EasyQuery.MySqlDataGate
                     if (fieldInfo.Size > 65535) fieldInfo.Size = 0;
                 }
 
-                obj = schemaRow["DATA_TYPE"];
+                obj = rdr.GetDataTypeName(schemaTable.Rows.IndexOf(schemaRow)).ToLower();
                 if (obj != null)
                 {
                     lfld = obj.ToString();

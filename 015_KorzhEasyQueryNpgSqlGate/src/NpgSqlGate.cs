@@ -109,8 +109,7 @@ namespace Korzh.EasyQuery.NpgSqlGate
             {
                 string schema = (string)row["TABLE_SCHEMA"];
                 string name = (string)row["TABLE_NAME"];
-                // The middle argument is always an empty string.
-                tables.Add(new DbTableInfo(schema, "", name));
+                tables.Add(new DbTableInfo((string)row["TABLE_CATALOG"], schema, name));
             }
 
             // Views are added to the same list after tables, so callers get both kinds without a
@@ -120,7 +119,7 @@ namespace Korzh.EasyQuery.NpgSqlGate
             {
                 string schema = (string)row["TABLE_SCHEMA"];
                 string name = (string)row["TABLE_NAME"];
-                tables.Add(new DbTableInfo(schema, "", name));
+                tables.Add(new DbTableInfo((string)row["TABLE_CATALOG"], schema, name));
             }
         }
 
@@ -130,11 +129,10 @@ namespace Korzh.EasyQuery.NpgSqlGate
             
             CheckConnection();
 
-            // Here the schema goes in slot 0 and the database in slot 1, the reverse of the order
-            // used for tables.
+            // The database goes in slot 0 and the schema in slot 1, as for tables.
             string[] restrictions = new string[4];
-            if (schemaName != null && !schemaName.Equals("")) restrictions[0] = schemaName;
-            if (dbName != null && !dbName.Equals("")) restrictions[1] = dbName;
+            if (dbName != null && !dbName.Equals("")) restrictions[0] = dbName;
+            if (schemaName != null && !schemaName.Equals("")) restrictions[1] = schemaName;
             // The table name is always passed as a restriction, even when it is null or empty.
             restrictions[2] = tableName;
 
@@ -180,16 +178,16 @@ namespace Korzh.EasyQuery.NpgSqlGate
             foreach (DataRow row in table.Rows)
             {
                 DbFieldInfo info = new DbFieldInfo();
-                info.Name = (string)row["COLUMN_NAME"];
+                info.Name = (string)row["ColumnName"];
                 object item;
-                item = row["CHARACTER_MAXIMUM_LENGTH"];
+                item = row["ColumnSize"];
                 if (item != null)
                 {
                     String v = item.ToString();
                     if (!v.Equals("")) info.Size = int.Parse(v);
                     if (info.Size > 65535) info.Size = 0;
                 }
-                item = row["DATA_TYPE"];
+                item = row["DataTypeName"];
                 if (item != null)
                 {
                     String v = item.ToString();

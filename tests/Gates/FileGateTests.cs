@@ -68,6 +68,7 @@ namespace BackEnd.Tests.Gates
         protected override string[] Ddl { get { return new[] { "NUMBER(10)", "VARCHAR2(50)", "NUMBER(10,2)", "DATE" }; } }
         protected override DataType[] Types { get { return new[] { DataType.Number, DataType.Number, DataType.Date, DataType.String }; } }
         protected override DbGate NewGate() { return new OracleGate(); }
+        protected override bool DescribesQueries { get { return false; } }
         protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
     }
 
@@ -76,6 +77,7 @@ namespace BackEnd.Tests.Gates
         protected override string[] Ddl { get { return new[] { "NUMBER(10)", "VARCHAR2(50)", "NUMBER(10,2)", "DATE" }; } }
         protected override DataType[] Types { get { return new[] { DataType.Decimal, DataType.Decimal, DataType.Date, DataType.String }; } }
         protected override DbGate NewGate() { return new OdpNetDbGate(); }
+        protected override bool DescribesQueries { get { return false; } }
         protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
     }
 

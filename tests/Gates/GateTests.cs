@@ -44,6 +44,8 @@ namespace BackEnd.Tests.Gates
 
         protected virtual bool ListsLinks { get { return true; } }
 
+        protected virtual bool DescribesQueries { get { return true; } }
+
         protected DbGate Track(DbGate gate)
         {
             gates.Add(gate);
@@ -87,6 +89,9 @@ namespace BackEnd.Tests.Gates
             var links = gate.GetLinks(gate.Connection.Database, "").Cast<DbLinkInfo>()
                 .Select(l => LinkText(l.Table1Name, l.Field1Name, l.Table2Name, l.Field2Name).ToLowerInvariant()).ToList();
             Assert.Equal(ListsLinks ? new[] { "customers.customer_id=orders.customer_id" } : new string[0], links);
+
+            var described = gate.GetFieldsBySQL("SELECT o.total, c.name FROM orders o JOIN customers c ON c.customer_id = o.customer_id").Cast<DbFieldInfo>();
+            Assert.Equal(DescribesQueries ? new[] { "total", "name" } : new string[0], described.Select(f => f.Name.ToLowerInvariant()));
         }
 
         [Fact]

@@ -1,0 +1,112 @@
+using System;
+using System.Data.Common;
+using Korzh.EasyQuery;
+using Korzh.EasyQuery.Db;
+using Korzh.EasyQuery.MySqlDataGate;
+using Korzh.EasyQuery.NpgSqlGate;
+using MySql.Data.MySqlClient;
+using Npgsql;
+
+namespace BackEnd.Tests.Gates
+{
+    /// <summary>
+    /// The gates on a database server: MariaDB and PostgreSQL, started by .ci/servers.sh, found through
+    /// EQ_MYSQL_* and EQ_PG_* (HOST, PORT, USER, PASSWORD, DATABASE) with local defaults.
+    /// </summary>
+    public abstract class ServerGateTests : GateTests
+    {
+        protected static string Setting(string prefix, string name, string localDefault)
+        {
+            return Environment.GetEnvironmentVariable(prefix + name) ?? localDefault;
+        }
+
+        protected abstract DbConnection NewConnection(string password);
+
+        protected abstract string Ddl { get; }
+
+        protected abstract DbGate NewGate();
+
+        protected abstract string Password { get; }
+
+        DbGate GateFor(string password)
+        {
+            DbGate gate = Track(NewGate());
+            using (DbConnection conn = NewConnection(password))
+                gate.ConnectionString = conn.ConnectionString;
+            return gate;
+        }
+
+        protected override DbGate CreateGate()
+        {
+            using (DbConnection conn = NewConnection(Password))
+            {
+                conn.Open();
+                DbCommand cmd = conn.CreateCommand();
+                cmd.CommandText = "DROP VIEW IF EXISTS big_orders; DROP TABLE IF EXISTS orders; DROP TABLE IF EXISTS customers; " + Ddl +
+                    @"CREATE VIEW big_orders AS SELECT order_id, total FROM orders WHERE total > 100;
+                    INSERT INTO customers VALUES (1, 'Ann'), (2, 'Bob');
+                    INSERT INTO orders VALUES (10, 1, 150.5, '2020-01-02'), (11, 2, 20, '2020-02-03');";
+                cmd.ExecuteNonQuery();
+            }
+            return GateFor(Password);
+        }
+
+        protected override DbGate CreateBrokenGate()
+        {
+            return GateFor(Password + "-wrong");
+        }
+    }
+
+    public class MySqlGateTests : ServerGateTests
+    {
+        const string P = "EQ_MYSQL_";
+        protected override string Password { get { return Setting(P, "PASSWORD", "eqtest-pw"); } }
+        protected override DbConnection NewConnection(string password)
+        {
+            return new MySqlConnection(new MySqlConnectionStringBuilder
+            {
+                Server = Setting(P, "HOST", "localhost"), Port = uint.Parse(Setting(P, "PORT", "3306")), UserID = Setting(P, "USER", "eqtest"),
+                Password = password, Database = Setting(P, "DATABASE", "eqtest"), SslMode = MySqlSslMode.Disabled, AllowUserVariables = true
+            }.ConnectionString);
+        }
+        protected override string Ddl
+        {
+            get
+            {
+                return @"CREATE TABLE customers (customer_id INT PRIMARY KEY, name VARCHAR(50)) ENGINE=InnoDB;
+                    CREATE TABLE orders (order_id INT PRIMARY KEY, customer_id INT, total DECIMAL(10,2), order_date DATE,
+                    FOREIGN KEY (customer_id) REFERENCES customers (customer_id)) ENGINE=InnoDB;";
+            }
+        }
+        protected override DataType[] Types { get { return new[] { DataType.ftInteger, DataType.ftFloat, DataType.ftDate, DataType.ftString }; } }
+        protected override DbGate NewGate() { return new MySqlGate(); }
+        protected override string ProviderError { get { return "Access denied for user"; } }
+    }
+
+    public class NpgSqlGateTests : ServerGateTests
+    {
+        const string P = "EQ_PG_";
+        protected override string Password { get { return Setting(P, "PASSWORD", "eqtest-pw"); } }
+        protected override DbConnection NewConnection(string password)
+        {
+            return new NpgsqlConnection(new NpgsqlConnectionStringBuilder
+            {
+                Host = Setting(P, "HOST", "localhost"), Port = int.Parse(Setting(P, "PORT", "5432")), Username = Setting(P, "USER", "eqtest"),
+                Password = password, Database = Setting(P, "DATABASE", "eqtest"), Pooling = false
+            }.ConnectionString);
+        }
+        // The gate maps type names as MySQL spells them; of PostgreSQL's, bigint, numeric, date and text match.
+        protected override string Ddl
+        {
+            get
+            {
+                return @"CREATE TABLE customers (customer_id bigint PRIMARY KEY, name text);
+                    CREATE TABLE orders (order_id bigint PRIMARY KEY, customer_id bigint REFERENCES customers (customer_id), total numeric(10,2), order_date date);";
+            }
+        }
+        protected override DataType[] Types { get { return new[] { DataType.Int64, DataType.Float, DataType.Date, DataType.String }; } }
+        protected override long NameSize { get { return 0; } }
+        protected override DbGate NewGate() { return new NpgSqlGate(); }
+        protected override string ProviderError { get { return "password authentication failed"; } }
+    }
+}
