@@ -1,8 +1,9 @@
 # Database servers for the gate tests: MariaDB and PostgreSQL 15 on 127.0.0.1, each with its own data
 # folder under one temporary folder, a test database and a user with a password.
 # Source it (`. .ci/servers.sh`): it starts both, exports the EQ_MYSQL_* and EQ_PG_* variables the tests
-# read, and stops both by PID when the sourcing shell exits (trap on EXIT). Installs mariadb-server when
-# absent (as root). PostgreSQL runs as the user postgres when started by root.
+# read, and stops both by PID when the sourcing shell exits (its own trap on EXIT, unless the shell has one
+# already: then call servers_stop from it, as .ci/run does). Installs mariadb-server when absent (as root).
+# PostgreSQL runs as the user postgres when started by root.
 
 EQ_DB_NAME=eqtest EQ_DB_USER=eqtest EQ_DB_PASSWORD=eqtest-pw
 export EQ_MYSQL_HOST=127.0.0.1 EQ_MYSQL_PORT=${EQ_MYSQL_PORT:-33061} EQ_MYSQL_USER=$EQ_DB_USER EQ_MYSQL_PASSWORD=$EQ_DB_PASSWORD EQ_MYSQL_DATABASE=$EQ_DB_NAME
@@ -10,12 +11,12 @@ export EQ_PG_HOST=127.0.0.1 EQ_PG_PORT=${EQ_PG_PORT:-54321} EQ_PG_USER=$EQ_DB_US
 PG_BIN=/usr/lib/postgresql/15/bin
 
 servers_stop() {
-    [ -n "$EQ_MYSQL_PID" ] && kill "$EQ_MYSQL_PID" 2>/dev/null
-    [ -n "$EQ_PG_PID" ] && kill -INT "$EQ_PG_PID" 2>/dev/null
-    for pid in $EQ_MYSQL_PID $EQ_PG_PID; do
+    [ -n "${EQ_MYSQL_PID:-}" ] && kill "$EQ_MYSQL_PID" 2>/dev/null
+    [ -n "${EQ_PG_PID:-}" ] && kill -INT "$EQ_PG_PID" 2>/dev/null
+    for pid in ${EQ_MYSQL_PID:-} ${EQ_PG_PID:-}; do
         for i in $(seq 60); do kill -0 "$pid" 2>/dev/null || break; sleep 0.5; done
     done
-    [ -n "$EQ_SERVERS_DIR" ] && rm -rf "$EQ_SERVERS_DIR"
+    [ -n "${EQ_SERVERS_DIR:-}" ] && rm -rf "$EQ_SERVERS_DIR"
     EQ_MYSQL_PID= EQ_PG_PID= EQ_SERVERS_DIR=
 }
 
@@ -30,7 +31,7 @@ servers_start() {
         apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends mariadb-server >/dev/null || return 1
     fi
     EQ_SERVERS_DIR=$(mktemp -d /tmp/eq-servers.XXXXXX) && chmod 755 "$EQ_SERVERS_DIR" || return 1
-    trap servers_stop EXIT
+    [ -n "$(trap -p EXIT)" ] || trap servers_stop EXIT
 
     local my=$EQ_SERVERS_DIR/mysql
     mariadb-install-db --no-defaults --datadir="$my" --user="$(id -un)" --auth-root-authentication-method=socket >"$EQ_SERVERS_DIR/mysql-install.log" 2>&1 || { cat "$EQ_SERVERS_DIR/mysql-install.log" >&2; return 1; }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 
 namespace Korzh.EasyQuery.Db
 {
@@ -21,10 +24,33 @@ namespace Korzh.EasyQuery.Db
         {
         }
 
-        /// <summary>The registered gate types.</summary>
+        /// <summary>
+        /// The registered gate types. Nothing calls the gates' static Register methods, so the gate types of
+        /// the loaded assemblies count as registered, after the gate assemblies beside the application
+        /// (Korzh.EasyQuery.*Gate*.dll, there and in dbgates/) are loaded.
+        /// </summary>
         public static IEnumerable<Type> DbGateTypes
         {
-            get { return dbGateTypes; }
+            get
+            {
+                string appFolder = AppDomain.CurrentDomain.BaseDirectory;
+                foreach (string folder in new[] { appFolder, System.IO.Path.Combine(appFolder, "dbgates") })
+                    if (Directory.Exists(folder))
+                        foreach (string file in Directory.GetFiles(folder, "Korzh.EasyQuery.*Gate*.dll"))
+                            try { Assembly.LoadFrom(file); } catch (Exception) { }
+                string dbAssembly = typeof(DbGate).Assembly.GetName().Name;
+                foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    if (!assembly.GetReferencedAssemblies().Any(name => name.Name == dbAssembly))
+                        continue;
+                    Type[] types;
+                    try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
+                    foreach (Type type in types)
+                        if (type != null && !type.IsAbstract && type.IsSubclassOf(typeof(DbGate)))
+                            Register(type);
+                }
+                return dbGateTypes;
+            }
         }
 
         /// <summary>Registers a gate type (once).</summary>

@@ -15,7 +15,7 @@ namespace BackEnd.Tests.Gates
     /// creates: customers (customer_id, name) and orders (order_id, customer_id, total, order_date) linked by
     /// orders.customer_id, and the view big_orders where the engine has views.
     /// </summary>
-    public abstract class GateTests : IDisposable
+    public abstract partial class GateTests : IDisposable
     {
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "eq-gates-" + Guid.NewGuid().ToString("N"));
         readonly List<DbGate> gates = new List<DbGate>();
@@ -92,32 +92,6 @@ namespace BackEnd.Tests.Gates
 
             var described = gate.GetFieldsBySQL("SELECT o.total, c.name FROM orders o JOIN customers c ON c.customer_id = o.customer_id").Cast<DbFieldInfo>();
             Assert.Equal(DescribesQueries ? new[] { "total", "name" } : new string[0], described.Select(f => f.Name.ToLowerInvariant()));
-        }
-
-        [Fact]
-        public void FillsModelThatSavesAndLoads()
-        {
-            DbGate gate = CreateGate();
-            var model = new DbModel();
-            var tableNames = gate.GetTables(gate.Connection.Database, "").Cast<DbTableInfo>().Select(t => t.Name)
-                .Where(n => n.ToLowerInvariant() != "big_orders").ToList();
-            model.FillByDbGate(gate, tableNames, FillModelOptions.Default);
-            model.AutoLinking(gate);
-
-            string file = Path.Combine(Folder, "model.xml");
-            model.SaveToFile(file);
-            var loaded = new DbModel();
-            loaded.LoadFromFile(file);
-            foreach (DbModel m in new[] { model, loaded })
-            {
-                Assert.Equal(new[] { "customers", "orders" }, m.EntityRoot.SubEntities.Cast<Entity>().Select(e => e.Name.ToLowerInvariant()).OrderBy(n => n));
-                Entity entity = m.EntityRoot.SubEntities.Cast<Entity>().First(e => e.Name.ToLowerInvariant() == "orders");
-                Assert.Equal(Types.Take(3), entity.Attributes.Cast<EntityAttr>().Skip(1).Select(a => a.DataType));
-                TableLink link = Assert.Single(m.Links.Cast<TableLink>());
-                TableLink.Condition cond = Assert.Single(link.Conditions.Cast<TableLink.Condition>());
-                Assert.Equal("customers.customer_id=orders.customer_id",
-                    LinkText(((DbTable)link.Table1).Name, cond.Expr1, ((DbTable)link.Table2).Name, cond.Expr2).ToLowerInvariant());
-            }
         }
 
         [Fact]
