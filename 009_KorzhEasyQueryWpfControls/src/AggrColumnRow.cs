@@ -104,7 +104,7 @@ namespace Korzh.EasyQuery.WpfControls
             }
         }
 
-        public static bool TypeIsInList(DataType type, DataType[] list)
+        public static bool TypeIsInList(DataType type, params DataType[] list)
         {
             foreach (DataType t in list)
             {

@@ -11,7 +11,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using Korzh.EasyQuery.Linq;
 using Korzh.Utils;
 using Korzh.EasyQuery.WpfControls;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Xml.XPath;
 
 using Korzh.EasyQuery.Shared;
-using Korzh.EasyQuery.Linq;
 
 namespace Korzh.EasyQuery.WpfControls
 {

@@ -12,7 +12,6 @@ using System.Xml;
 using System.Xml.XPath;
 
 using Korzh.EasyQuery.Shared;
-using Korzh.EasyQuery.Linq;
 
 namespace Korzh.EasyQuery.WpfControls
 {

@@ -5,7 +5,6 @@ using System;
 using System.Xml.XPath;
 
 using Korzh.EasyQuery.Shared;
-using Korzh.EasyQuery.Linq;
 
 namespace Korzh.EasyQuery.WpfControls
 {
