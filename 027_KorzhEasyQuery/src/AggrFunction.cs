@@ -22,6 +22,26 @@ namespace Korzh.EasyQuery
         public string Caption { get; set; } = "";
 
         public string SqlExpr { get; set; } = "";
+
+        /// <summary>The kinds of types the function takes, by its ID as DbColumn chooses them: SUM and AVG numbers,
+        /// MIN and MAX numbers and times, COUNT and any other function every type.</summary>
+        public AggrAppliedTypes AppliedToTypes
+        {
+            get
+            {
+                if (ID == "SUM" || ID == "AVG")
+                    return AggrAppliedTypes.NumberType;
+                if (ID == "MIN" || ID == "MAX")
+                    return AggrAppliedTypes.NumberType | AggrAppliedTypes.TimeType;
+                return AggrAppliedTypes.AnyType;
+            }
+        }
+    }
+
+    [Flags]
+    public enum AggrAppliedTypes
+    {
+        NumberType = 1, TimeType = 2, AnyType = 4
     }
 
     public class AggrFunctionList : Collection<AggrFunction>

@@ -235,6 +235,17 @@ namespace Korzh.EasyQuery
             return null;
         }
 
+        /// <summary>Moves a column to another place; a place outside the list (the first moved up, the last down) changes nothing.</summary>
+        public void Move(int oldIndex, int newIndex)
+        {
+            if (oldIndex < 0 || oldIndex >= Count || newIndex < 0 || newIndex >= Count || oldIndex == newIndex)
+                return;
+            Column column = Items[oldIndex];
+            Items.RemoveAt(oldIndex);
+            Items.Insert(newIndex, column);
+            Changed();
+        }
+
         /// <summary>Holds back the change notifications until the matching EndUpdate.</summary>
         public void BeginUpdate()
         {

@@ -155,6 +155,66 @@ namespace Korzh.EasyQuery
                 q.OnConditionsChanged(this);
         }
 
+        /// <summary>Moves the condition one place up (or down) in its group; the first (last) one stays.</summary>
+        public void MoveUp()
+        {
+            MoveBy(-1);
+        }
+
+        public void MoveDown()
+        {
+            MoveBy(1);
+        }
+
+        private void MoveBy(int delta)
+        {
+            Predicate owner = parent;
+            int index = owner != null ? owner.Conditions.IndexOf(this) + delta : -1;
+            if (index < 0 || index >= owner.Conditions.Count)
+                return;
+            owner.BeginUpdate();
+            owner.Conditions.Remove(this);
+            owner.Conditions.Insert(index, this);
+            owner.EndUpdate();
+        }
+
+        /// <summary>Moves the condition out of its group into the group's parent, right after the group.</summary>
+        public void MoveToHigherLevel()
+        {
+            Predicate group = parent;
+            if (group == null || group.Parent == null)
+                return;
+            Predicate target = group.Parent;
+            target.BeginUpdate();
+            group.Conditions.Remove(this);
+            target.Conditions.Insert(target.Conditions.IndexOf(group) + 1, this);
+            target.EndUpdate();
+        }
+
+        /// <summary>Puts a copy of the condition right after it in its group.</summary>
+        public void Duplicate()
+        {
+            if (parent == null)
+                return;
+            Condition copy = Create(TypeName, Model);
+            copy.LoadFromDictionary(SaveToDictionary());
+            parent.Conditions.Insert(parent.Conditions.IndexOf(this) + 1, copy);
+        }
+
+        /// <summary>Replaces the condition in its group by a new group (linked opposite to the old one) that holds it.</summary>
+        public void ConvertToPredicate()
+        {
+            Predicate owner = parent;
+            if (owner == null)
+                return;
+            Predicate group = Query.CreatePredicate();
+            group.SetLinkingOppositeToParent(owner);
+            owner.BeginUpdate();
+            owner.Conditions[owner.Conditions.IndexOf(this)] = group;
+            group.Conditions.Add(this);
+            owner.EndUpdate();
+        }
+
         public virtual void SaveToXmlWriter(XmlWriter writer)
         {
             writer.WriteStartElement("Condition");

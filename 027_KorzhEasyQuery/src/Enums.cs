@@ -14,6 +14,7 @@ namespace Korzh.EasyQuery
         Text = String, Int32 = Int, Int64 = Integer, WideString = String, SString = String,
         Bool = Boolean, Blob = Binary, Image = Binary, Long = Integer, Money = Currency, Decimal = Currency,
         Number = Float, SmallInt = Word, None = Unknown,
+        Smallint = Word, Numeric = Currency,
         ftUnknown = Unknown, ftString = String, ftWideString = String, ftMemo = Memo, ftWideMemo = Memo,
         ftClob = Memo, ftBlob = Binary, ftByte = Byte, ftWord = Word, ftExtInt = Int, ftInteger = Int,
         ftLargeInt = Integer, ftLargeint = Integer, ftFloat = Float, ftDouble = Float, ftCurrency = Currency,

@@ -133,6 +133,13 @@ namespace Korzh.EasyQuery
             SetContentSilent(source.Value, source.Text);
         }
 
+        /// <summary>Sets value and text, then raises ContentChange once.</summary>
+        public void SetContent(string value, string text)
+        {
+            SetContentSilent(value, text);
+            OnContentChange(EventArgs.Empty);
+        }
+
         /// <summary>Sets value and text without raising ContentChange.</summary>
         public virtual void SetContentSilent(string value, string text)
         {

@@ -78,6 +78,31 @@ namespace Korzh.EasyQuery
             }
         }
 
+        /// <summary>Adds a new group with the given linking at the end of this one.</summary>
+        public Predicate AddPredicate(LinkType linking)
+        {
+            Predicate group = Query.CreatePredicate();
+            group.linking = linking;
+            conditions.Add(group);
+            return group;
+        }
+
+        /// <summary>Links the group by "any" under a group of "all" kind (all, not all), and by "all" otherwise.</summary>
+        public void SetLinkingOppositeToParent(Predicate parent)
+        {
+            Linking = parent.Linking == LinkType.And || parent.Linking == LinkType.AndNot ? LinkType.Or : LinkType.And;
+        }
+
+        /// <summary>Adds a condition on the attribute with the operator at the end of the group.</summary>
+        public SimpleCondition AddSimpleCondition(EntityAttr attr, Operator op)
+        {
+            SimpleCondition cond = Query.CreateSimpleCondition();
+            cond.BaseExpr = Query.CreateEntityAttrExpr(Model, attr);
+            cond.Operator = op;
+            conditions.Add(cond);
+            return cond;
+        }
+
         /// <summary>Holds back change notifications until the matching EndUpdate.</summary>
         public void BeginUpdate()
         {

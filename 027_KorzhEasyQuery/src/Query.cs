@@ -96,9 +96,9 @@ namespace Korzh.EasyQuery
         /// <summary>When true, the options are always saved and loaded with the query.</summary>
         public bool StoreOptions { get; set; }
 
-        public event EventHandler ConditionsChanged;
-        public event EventHandler ColumnsChanged;
-        public event EventHandler SortOrderChanged;
+        public event ConditionsChangedEventHandler ConditionsChanged;
+        public event ColumnsChangedEventHandler ColumnsChanged;
+        public event SortOrderChangedEventHandler SortOrderChanged;
         public event EventHandler ModelChanged;
 
         internal void OnConditionsChanged(Condition condition)
@@ -115,16 +115,18 @@ namespace Korzh.EasyQuery
 
         internal void OnColumnChanged(Column column, int changeKind)
         {
-            EventHandler handler = changeKind == 3 ? SortOrderChanged : ColumnsChanged;
-            if (handler != null)
-                handler(column, EventArgs.Empty);
+            if (changeKind == 3)
+                SortOrderChanged?.Invoke(column, EventArgs.Empty);
+            else
+                ColumnsChanged?.Invoke(column, EventArgs.Empty);
         }
 
         internal void OnColumnListChanged(ColumnList list)
         {
-            EventHandler handler = list == sortedColumns ? SortOrderChanged : ColumnsChanged;
-            if (handler != null)
-                handler(list, EventArgs.Empty);
+            if (list == sortedColumns)
+                SortOrderChanged?.Invoke(list, EventArgs.Empty);
+            else
+                ColumnsChanged?.Invoke(list, EventArgs.Empty);
         }
 
         public void CheckDataModel()
