@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -68,7 +69,7 @@ namespace BackEnd.Tests.Editor
                     editor.Kill();
                 Assert.True(editor.HasExited && editor.ExitCode == 0, "editor failed: " + errors + (File.Exists(output) ? File.ReadAllText(output) : ""));
             }
-            return File.ReadAllLines(output).ToList();
+            return File.Exists(output) ? File.ReadAllLines(output).ToList() : new List<string>();
         }
 
         public void Dispose()
@@ -92,6 +93,20 @@ namespace BackEnd.Tests.Editor
         {
             this.layout = layout;
             Directory.CreateDirectory(home);
+        }
+
+        /// <summary>An SQLite file with Customers, Orders (linked by CustomerID) and Products; the env the wizard scenarios read.</summary>
+        private Dictionary<string, string> Database()
+        {
+            string file = Path.Combine(home, "shop.db");
+            using (var conn = new SQLiteConnection("Data Source=" + file))
+            {
+                conn.Open();
+                new SQLiteCommand(@"CREATE TABLE Customers (CustomerID int PRIMARY KEY, CompanyName varchar(40));
+                    CREATE TABLE Orders (OrderID int PRIMARY KEY, CustomerID int REFERENCES Customers (CustomerID), OrderDate date);
+                    CREATE TABLE Products (ProductID int PRIMARY KEY, ProductName varchar(40));", conn).ExecuteNonQuery();
+            }
+            return new Dictionary<string, string> { { "EDT_GATE", "SQLite" }, { "EDT_DB", "Data Source=" + file } };
         }
 
         private List<string> Run(string scenario, IDictionary<string, string> env, params string[] args)
@@ -122,6 +137,41 @@ namespace BackEnd.Tests.Editor
             List<string> seen = Run("panel", new Dictionary<string, string> { { "EDT_FILTER", "date" } }, modelFile);
             Assert.Equal("filtered Orders(Order date)", seen[0]);
             Assert.Equal("checked Customers:Customer ID,Company name", seen[1]);
+        }
+
+        [Fact]
+        public void NewModelWizardFillsModelThatSaveAsWritesAndOpenLoads()
+        {
+            Dictionary<string, string> env = Database();
+            string saved = Path.Combine(home, "new.xml");
+            env["EDT_TABLES"] = "Customers,Orders";
+            env["EDT_SAVE"] = saved;
+            List<string> seen = Run("wizard", env, "-new");
+            Assert.Equal(new[] {
+                "tables Customers,Orders,Products",
+                "filled Data Model Editor | Customers(CustomerID;CompanyName);Orders(OrderID;CustomerID;OrderDate)",
+                "filled links Customers-Orders",
+                "filled gate Korzh.EasyQuery.DbGates.SQLiteGate | " + env["EDT_DB"],
+                "opened Data Model Editor - new.xml | Customers(CustomerID;CompanyName);Orders(OrderID;CustomerID;OrderDate)",
+                "opened links Customers-Orders",
+                "opened gate Korzh.EasyQuery.DbGates.SQLiteGate | " + env["EDT_DB"] }, seen);
+        }
+
+        [Fact]
+        public void GatesInDbgatesAreRegisteredAndConnectionDialogIsAttachedAndUsed()
+        {
+            Dictionary<string, string> env = Database();
+            env["EDT_DLG_GATE"] = "SQLite";
+            List<string> seen = Run("plugins", env);
+            Assert.Equal("gates Oracle Client (obsolete),Sql Server CE,MySQL,NpgSql (PostgreSQL),Oracle (ODP.NET),SQLite", seen[0]);
+            Assert.Equal(new[] { "attached SQLite", "rundialog SQLite", "tables Customers,Orders,Products" }, seen.Skip(1).Take(3));
+        }
+
+        [Fact]
+        public void LoginPromptPassesUserAndPasswordToGate()
+        {
+            List<string> seen = Run("login", Database(), "-new");
+            Assert.Equal(new[] { "tables Customers,Orders,Products", "login editor/secret" }, seen);
         }
 
         [Fact]
