@@ -210,24 +210,13 @@ namespace Korzh.EasyQuery
         #region load
         public void LoadFromFile(string fileName)
         {
-            LoadFromFile(fileName, RWOptions.All);
-        }
-
-        public void LoadFromFile(string fileName, RWOptions options)
-        {
             using (XmlReader reader = XmlReader.Create(fileName))
-                LoadFromXmlReader(reader, options);
+                LoadFromXmlReader(reader, RWOptions.All);
         }
 
         public void LoadFromString(string xml)
         {
             using (XmlReader reader = XmlReader.Create(new StringReader(xml)))
-                LoadFromXmlReader(reader, RWOptions.All);
-        }
-
-        public void LoadFromStream(Stream stream)
-        {
-            using (XmlReader reader = XmlReader.Create(stream))
                 LoadFromXmlReader(reader, RWOptions.All);
         }
 
@@ -310,14 +299,9 @@ namespace Korzh.EasyQuery
         #region save
         public void SaveToFile(string fileName)
         {
-            SaveToFile(fileName, RWOptions.All);
-        }
-
-        public void SaveToFile(string fileName, RWOptions options)
-        {
             XmlWriterSettings settings = new XmlWriterSettings() { Indent = true };
             using (XmlWriter writer = XmlWriter.Create(fileName, settings))
-                SaveToXmlWriter(writer, options);
+                SaveToXmlWriter(writer, RWOptions.All);
         }
 
         public string SaveToString()
@@ -326,12 +310,6 @@ namespace Korzh.EasyQuery
             using (XmlWriter writer = XmlWriter.Create(sb))
                 SaveToXmlWriter(writer, RWOptions.All);
             return sb.ToString();
-        }
-
-        public void SaveToStream(Stream stream)
-        {
-            using (XmlWriter writer = XmlWriter.Create(stream))
-                SaveToXmlWriter(writer, RWOptions.All);
         }
 
         public void SaveToXmlWriter(XmlWriter writer, RWOptions options)
