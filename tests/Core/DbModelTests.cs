@@ -103,6 +103,14 @@ namespace BackEnd.Tests.Core
             Assert.Equal(2, ((List<object>)dict["aggrFunctions"]).Count);
         }
 
+        [Fact]
+        public void ExcludeFieldsFromExprFindsQuotedAndPlainFields()
+        {
+            // Runs through StringTokenizer's token kinds: plain, [bracketed] and "quoted" identifiers, "." and operators.
+            var fields = Load("model.xml").ExcludeFieldsFromExpr("IsNull([Customers].Name, Customers.City) + \"Orders\".Amount * Price");
+            Assert.Equal(new[] { "[Customers].Name", "Customers.City", "\"Orders\".Amount" }, fields);
+        }
+
         static DataTable MakeTable()
         {
             var table = new DataTable("Products");
