@@ -1,0 +1,387 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Web.Script.Serialization;
+using Korzh.EasyQuery;
+using Korzh.EasyQuery.Db;
+using Xunit;
+using Path = System.IO.Path;
+
+namespace BackEnd.Tests.Query
+{
+    /// <summary>
+    /// Queries on the model of data/query/shop.xml, run on a SQLite file with the same tables.
+    /// </summary>
+    public class QueryTests : IDisposable
+    {
+        private readonly DbModel model = new DbModel();
+        private readonly string dbFile = Path.Combine(Path.GetTempPath(), "eq-query-" + Guid.NewGuid().ToString("N") + ".db");
+        private readonly SQLiteConnection connection;
+
+        public QueryTests()
+        {
+            model.LoadFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "query", "shop.xml"));
+            connection = new SQLiteConnection("Data Source=" + dbFile);
+            connection.Open();
+            Exec("CREATE TABLE Customers (Id INTEGER, Name TEXT, City TEXT);" +
+                 "CREATE TABLE Orders (Id INTEGER, CustomerId INTEGER, Amount REAL, OrderDate TEXT);" +
+                 "CREATE TABLE Notes (Id INTEGER, Text TEXT);" +
+                 "INSERT INTO Customers VALUES (1, 'Alice', 'Berlin'), (2, 'Bob', 'Paris'), (3, 'Anna', 'Berlin'), (4, 'Carl', 'Rome');" +
+                 "INSERT INTO Orders VALUES (1, 1, 100, '2024-01-10'), (2, 1, 250, '2024-03-05'), (3, 2, 80, '2024-02-01')," +
+                 " (4, 3, 40, '2024-04-01'), (5, 4, 300, '2024-05-01');" +
+                 "INSERT INTO Notes VALUES (1, 'call back');");
+        }
+
+        public void Dispose()
+        {
+            connection.Dispose();
+            SQLiteConnection.ClearAllPools();
+            File.Delete(dbFile);
+        }
+
+        private void Exec(string sql)
+        {
+            using (var cmd = new SQLiteCommand(sql, connection))
+                cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>Runs the SQL and gives each row as its values joined by "|".</summary>
+        private List<string> Rows(string sql, QueryParamList queryParams = null)
+        {
+            var rows = new List<string>();
+            using (var cmd = new SQLiteCommand(sql, connection)) {
+                foreach (QueryParam p in queryParams ?? new QueryParamList())
+                    cmd.Parameters.AddWithValue("@" + p.ID, p.ValueAsObject);
+                using (var reader = cmd.ExecuteReader())
+                    while (reader.Read())
+                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
+            }
+            return rows;
+        }
+
+        private DbQuery NewQuery()
+        {
+            return new DbQuery { Model = model };
+        }
+
+        private EntityAttr Attr(string id)
+        {
+            return model.EntityRoot.FindAttribute(EntityAttrProp.ID, id);
+        }
+
+        private DbColumn AddColumn(DbQuery query, string attrId, string caption, SortDirection sorting = SortDirection.None, string aggr = null)
+        {
+            var column = (DbColumn)query.CreateColumn();
+            EqExpression expr = query.CreateEntityAttrExpr(model, Attr(attrId));
+            column.Expr = aggr == null ? expr : query.CreateAggrFuncExpr(model, aggr, expr);
+            column.Caption = caption;
+            query.Columns.Add(column);
+            column.Sorting = sorting;
+            return column;
+        }
+
+        private SimpleCondition AddCondition(DbQuery query, Predicate predicate, string attrId, string operatorId, params string[] values)
+        {
+            SimpleCondition cond = query.CreateSimpleCondition();
+            cond.BaseExpr = query.CreateEntityAttrExpr(model, Attr(attrId));
+            cond.Operator = model.Operators.FindByID(operatorId);
+            for (int i = 0; i < values.Length; i++)
+                cond.Expressions[i + 1].Value = values[i];
+            predicate.Conditions.Add(cond);
+            return cond;
+        }
+
+        private Predicate AddPredicate(DbQuery query, Predicate parent, Condition.LinkType linking)
+        {
+            Predicate predicate = query.CreatePredicate();
+            predicate.Linking = linking;
+            parent.Conditions.Add(predicate);
+            return predicate;
+        }
+
+        /// <summary>Columns (plain and aggregate, captions, sorting) and conditions of every kind the file keeps.</summary>
+        private DbQuery FullQuery()
+        {
+            DbQuery query = NewQuery();
+            query.QueryName = "Big customers";
+            AddColumn(query, "Customers.Name", "Customer");
+            AddColumn(query, "Orders.Amount", "Sum of orders", SortDirection.Ascending, "SUM");
+            query.Columns[0].Sorting = SortDirection.Descending;
+            AddCondition(query, query.Root, "Customers.City", "Equal", "Berlin");
+            AddCondition(query, query.Root, "Customers.Name", "InList", "Alice;Anna").IsParameterized = true;
+            foreach (Condition.LinkType linking in new[] { Condition.LinkType.And, Condition.LinkType.Or, Condition.LinkType.AndNot, Condition.LinkType.OrNot }) {
+                Predicate group = AddPredicate(query, query.Root, linking);
+                AddCondition(query, group, "Orders.Amount", "GreaterThan", "50");
+                AddCondition(query, group, "Customers.Name", "StartsWith", "A");
+            }
+            DbQuery subQuery = (DbQuery)query.CreateSubQuery();
+            AddColumn(subQuery, "Orders.CustomerId", "Customer");
+            AddCondition(subQuery, subQuery.Root, "Orders.Amount", "GreaterThan", "200");
+            AddCondition(query, query.Root, "Customers.Id", "InSubQuery", subQuery.SaveToString());
+            return query;
+        }
+
+        [Fact]
+        public void QueryFileRoundTrip()
+        {
+            DbQuery query = FullQuery();
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+            try {
+                query.SaveToFile(file);
+                DbQuery loaded = NewQuery();
+                loaded.LoadFromFile(file);
+                Assert.Equal(query.SaveToString(), loaded.SaveToString());
+                Assert.Equal(new[] { "Sum of orders", "Customer" }, loaded.SortedColumns.Select(c => c.Caption));
+                Assert.Equal("SUM", ((DbAggrFuncExpr)loaded.Columns[1].Expr).Function.ID);
+                Assert.Equal(Condition.LinkType.OrNot, ((Predicate)loaded.Root.Conditions[5]).Linking);
+                Assert.IsType<SubQueryExpr>(((SimpleCondition)loaded.Root.Conditions[6]).Expressions[1]);
+
+                DbQuery fromString = NewQuery();
+                fromString.LoadFromString(query.SaveToString());
+                Assert.Equal(query.SaveToString(), fromString.SaveToString());
+            }
+            finally {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void QueryDictionaryRoundTrip()
+        {
+            DbQuery query = FullQuery();
+            DbQuery loaded = NewQuery();
+            loaded.LoadFromDictionary(query.SaveToDictionary());
+            Assert.Equal(query.SaveToString(), loaded.SaveToString());
+
+            // What JavaScriptSerializer gives for the same JSON: Dictionary<string, object>, ArrayList, int, bool.
+            var serializer = new JavaScriptSerializer();
+            var fromJson = serializer.Deserialize<IDictionary<string, object>>(serializer.Serialize(query.SaveToDictionary()));
+            DbQuery loadedJson = NewQuery();
+            loadedJson.LoadFromDictionary(fromJson);
+            Assert.Equal(query.SaveToString(), loadedJson.SaveToString());
+        }
+
+        [Fact]
+        public void SqlSelectsJoinedRowsWithLiteralValues()
+        {
+            DbQuery query = NewQuery();
+            AddColumn(query, "Customers.Name", "Name");
+            AddColumn(query, "Orders.Amount", "Amount", SortDirection.Descending);
+            AddCondition(query, query.Root, "Customers.City", "Equal", "Berlin");
+            var builder = new SqlQueryBuilder(query);
+            Assert.True(builder.BuildSQL());
+            // MsSQL syntax lists the tables and puts the link's condition into WHERE.
+            Assert.Contains("Customers.Id  = Orders.CustomerId", builder.Result.SQL);
+            Assert.Equal(new[] { "Alice|250", "Alice|100", "Anna|40" }, Rows(builder.Result.SQL));
+
+            query.Formats.SqlSyntax = SqlSyntax.SQL2;
+            builder.BuildSQL();
+            string sql = builder.Result.SQL;
+            Assert.Contains("INNER JOIN Orders AS Orders ON ( Customers.Id  = Orders.CustomerId  )", sql);
+            Assert.Contains("Customers.City = 'Berlin'", sql);
+            Assert.Equal(new[] { "Alice|250", "Alice|100", "Anna|40" }, Rows(sql));
+        }
+
+        [Fact]
+        public void ParamSqlPassesValuesAsParameters()
+        {
+            DbQuery query = NewQuery();
+            AddColumn(query, "Customers.Name", "Name", SortDirection.Ascending);
+            AddColumn(query, "Orders.Amount", "Amount", SortDirection.Ascending);
+            AddCondition(query, query.Root, "Orders.Amount", "GreaterThan", "90");
+            AddCondition(query, query.Root, "Customers.Name", "InList", "Alice,Carl");
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildParamSQL();
+            string sql = builder.Result.SQL;
+            Assert.Contains("Orders.Amount > @p1", sql);
+            Assert.Contains("IN (@p2,@p3)", sql);
+            Assert.Equal(new[] { "90", "Alice", "Carl" }, query.Params.Select(p => p.Value));
+            Assert.Equal(new[] { "Alice|100", "Alice|250", "Carl|300" }, Rows(sql, query.Params));
+
+            // A plain build afterwards writes literals and drops the generated parameters.
+            builder.BuildSQL();
+            Assert.Contains("Orders.Amount > 90", builder.Result.SQL);
+            Assert.Empty(query.Params);
+        }
+
+        [Fact]
+        public void AggregatesGiveGroupByAndHaving()
+        {
+            DbQuery query = NewQuery();
+            AddColumn(query, "Customers.Name", "Name", SortDirection.Ascending);
+            AddColumn(query, "Orders.Amount", "Total", SortDirection.None, "SUM");
+            AddCondition(query, query.Root, "Orders.Total", "GreaterThan", "150");
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildSQL();
+            Assert.Equal("Customers.Name", builder.Result.GroupClause);
+            Assert.Contains("SUM(Orders.Amount) > 150", builder.Result.HavingClause);
+            Assert.Equal(new[] { "Alice|350", "Carl|300" }, Rows(builder.Result.SQL));
+        }
+
+        [Fact]
+        public void DistinctAndOrderBy()
+        {
+            DbQuery query = NewQuery();
+            query.Options.SelectDistinct = true;
+            AddColumn(query, "Customers.City", "City", SortDirection.Descending);
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildSQL();
+            Assert.StartsWith("SELECT DISTINCT ", builder.Result.SQL);
+            Assert.Equal(new[] { "Rome", "Paris", "Berlin" }, Rows(builder.Result.SQL));
+        }
+
+        [Fact]
+        public void NestedPredicatesFollowTheirLinking()
+        {
+            DbQuery query = NewQuery();
+            AddColumn(query, "Customers.Name", "Name", SortDirection.Ascending);
+            query.Root.Linking = Condition.LinkType.Or;
+            Predicate none = AddPredicate(query, query.Root, Condition.LinkType.OrNot);
+            AddCondition(query, none, "Customers.City", "Equal", "Berlin");
+            AddCondition(query, none, "Customers.City", "Equal", "Rome");
+            Predicate notAll = AddPredicate(query, query.Root, Condition.LinkType.AndNot);
+            AddCondition(query, notAll, "Customers.Name", "StartsWith", "A");
+            AddCondition(query, notAll, "Customers.Name", "NotEqual", "Alice");
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildSQL();
+            Assert.Contains("NOT (", builder.Result.WhereClause);
+            // Not in Berlin or Rome (Bob), or not (starts with A and is not Alice) (all but Anna).
+            Assert.Equal(new[] { "Alice", "Bob", "Carl" }, Rows(builder.Result.SQL));
+        }
+
+        [Fact]
+        public void SubQueryConditionUsesNextLevelAliases()
+        {
+            DbQuery query = FullQuery();
+            query.Root.Conditions.RemoveAt(0);
+            while (query.Root.Conditions.Count > 1)
+                query.Root.Conditions.RemoveAt(0);
+            query.Columns.RemoveAt(1);
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildSQL();
+            Assert.Contains("IN (SELECT OrdersSQ1.CustomerId", builder.Result.SQL);
+            Assert.Equal(new[] { "Carl", "Alice" }, Rows(builder.Result.SQL));
+        }
+
+        [Fact]
+        public void OtherDialectTextWithPaging()
+        {
+            DbQuery query = NewQuery();
+            query.Formats.FormatType = FormatType.MySql;
+            query.Formats.SupportPaging = true;
+            AddColumn(query, "Customers.Name", "Customer Name", SortDirection.Ascending);
+            AddCondition(query, query.Root, "Orders.OrderDate", "GreaterThan", "2024-02-01");
+            var builder = new SqlQueryBuilder(query);
+            builder.Result.Portion.Offset = 1;
+            builder.Result.Portion.Limit = 2;
+            builder.BuildSQL();
+            string sql = builder.Result.SQL;
+            Assert.Contains("Orders.OrderDate > '2024-02-01'", sql);
+            Assert.Contains("Customers.Name AS \"Customer Name\"", sql);
+            Assert.Contains("ORDER BY  Customers.Name LIMIT 2 OFFSET 1", sql);
+            Assert.Equal(new[] { "Anna", "Carl" }, Rows(sql));
+        }
+
+        [Fact]
+        public void CondSqlGenReplacesOneCondition()
+        {
+            DbQuery query = NewQuery();
+            AddColumn(query, "Customers.Name", "Name", SortDirection.Ascending);
+            SimpleCondition city = AddCondition(query, query.Root, "Customers.City", "Equal", "Berlin");
+            AddCondition(query, query.Root, "Customers.Name", "StartsWith", "A");
+            query.CondSqlGen += (sender, e) => {
+                if (e.Condition == city)
+                    e.SQL = "Customers.City <> 'Berlin'";
+            };
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildSQL();
+            Assert.Contains("Customers.City <> 'Berlin'", builder.Result.SQL);
+            Assert.DoesNotContain("= 'Berlin'", builder.Result.SQL);
+            Assert.Empty(Rows(builder.Result.SQL));
+        }
+
+        [Fact]
+        public void EmptyQueryCannotBeBuilt()
+        {
+            DbQuery query = NewQuery();
+            var builder = new SqlQueryBuilder(query);
+            Assert.False(builder.CanBuild);
+            var error = Assert.Throws<Korzh.EasyQuery.Query.Error>(() => builder.BuildSQL());
+            Assert.Equal(model.Texts.Get("MsgNotInfoToBuild"), error.Message);
+
+            AddCondition(query, query.Root, "Customers.City", "Equal", "Berlin").Enabled = false;
+            Assert.False(builder.CanBuild);
+            query.Root.Conditions[0].Enabled = true;
+            Assert.True(builder.CanBuild);
+        }
+
+        [Fact]
+        public void UnlinkedTablesGivePathError()
+        {
+            DbQuery query = NewQuery();
+            AddColumn(query, "Customers.Name", "Name");
+            AddColumn(query, "Notes.Text", "Note");
+            var error = Assert.Throws<DataModel.Error>(() => new SqlQueryBuilder(query).BuildSQL());
+            Assert.Equal(string.Format(model.Texts.Get("errPathBetweenTables"), model.Tables.FindByAlias("Customers").FullName, model.Tables.FindByAlias("Notes").FullName), error.Message);
+
+            query.NoPathResolution = NoPathResolution.UseCrossJoin;
+            query.Formats.SqlSyntax = SqlSyntax.SQL2;
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildSQL();
+            Assert.Contains("CROSS JOIN Notes AS Notes", builder.Result.SQL);
+            Assert.Equal(4, Rows(builder.Result.SQL).Count);
+        }
+
+        [Fact]
+        public void FilterExpressionSelectsDataViewRows()
+        {
+            DbQuery query = NewQuery();
+            query.Formats.FormatType = FormatType.MsAccess;
+            Predicate any = AddPredicate(query, query.Root, Condition.LinkType.Or);
+            AddCondition(query, any, "Customers.City", "Equal", "Paris");
+            AddCondition(query, any, "Customers.Name", "StartsWith", "A");
+            AddCondition(query, query.Root, "Customers.Id", "NotEqual", "3");
+            var builder = new FilterExpressionBuilder(query);
+            Assert.True(builder.BuildFilter());
+
+            var table = new DataTable();
+            table.Columns.Add("Id", typeof(int));
+            table.Columns.Add("Name", typeof(string));
+            table.Columns.Add("City", typeof(string));
+            foreach (var row in new object[][] { new object[] { 1, "Alice", "Berlin" }, new object[] { 2, "Bob", "Paris" }, new object[] { 3, "Anna", "Berlin" }, new object[] { 4, "Carl", "Rome" } })
+                table.Rows.Add(row);
+            var view = new DataView(table) { RowFilter = builder.Result.FilterExpr, Sort = "Id" };
+            Assert.Equal(new[] { "Alice", "Bob" }, view.Cast<DataRowView>().Select(r => (string)r["Name"]));
+        }
+        [Fact]
+        public void EntitySqlFromEdmxModel()
+        {
+            var edmx = new DbModel();
+            edmx.LoadFromEdmx(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "core", "shop.edmx"));
+            Func<string, string, EntityAttr> attr = (entity, caption) => edmx.EntityRoot.FindSubEntity(entity).FindAttribute(EntityAttrProp.Caption, caption);
+            var query = new DbQuery { Model = edmx };
+            var column = (DbColumn)query.CreateColumn();
+            column.Expr = query.CreateEntityAttrExpr(edmx, attr("Customer", "Name"));
+            column.Caption = "Name";
+            query.Columns.Add(column);
+            column.Sorting = SortDirection.Ascending;
+            SimpleCondition cond = query.CreateSimpleCondition();
+            cond.BaseExpr = query.CreateEntityAttrExpr(edmx, attr("Order", "Id"));
+            cond.Operator = edmx.Operators.FindByID("InList");
+            cond.Expressions[1].Value = "1;2";
+            query.Root.Conditions.Add(cond);
+
+            var builder = new EntitySqlQueryBuilder(query);
+            Assert.True(builder.BuildSQL());
+            string sql = builder.Result.SQL;
+            Assert.Contains("AS [Name]", sql);
+            Assert.Contains("FROM (ShopEntities.Customers AS Customer", sql);
+            Assert.Contains("INNER JOIN ShopEntities.Orders AS Order ON (Customer.Id  = Order.CustomerId ))", sql);
+            // Entity SQL writes a list as a set: "IN {...}".
+            Assert.Contains("[Order].Id in {1,2}", sql);
+        }
+    }
+}
