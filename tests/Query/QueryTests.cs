@@ -357,6 +357,20 @@ namespace BackEnd.Tests.Query
             Assert.Equal(new[] { "Alice", "Bob" }, view.Cast<DataRowView>().Select(r => (string)r["Name"]));
         }
         [Fact]
+        public void LoadingChecksTheNamesInTheFile()
+        {
+            DbQuery query = NewQuery();
+            AddCondition(query, query.Root, "Customers.City", "Equal", "Berlin");
+            string xml = query.SaveToString();
+            query.LoadFromString(xml.Replace("\"Equal\"", "\"NoSuchOperator\""));
+            Assert.Equal("NullOperator", ((SimpleCondition)query.Root.Conditions[0]).Operator.ID);
+            Assert.Equal("Unknown expression type: NOPE",
+                Assert.Throws<Korzh.EasyQuery.Query.Error>(() => query.LoadFromString(xml.Replace("\"ENTATTR\"", "\"NOPE\""))).Message);
+            Assert.Equal("Can't find attribute: Customers.Nope",
+                Assert.Throws<Korzh.EasyQuery.Query.Error>(() => query.LoadFromString(xml.Replace("Customers.City", "Customers.Nope"))).Message);
+        }
+
+        [Fact]
         public void EntitySqlFromEdmxModel()
         {
             var edmx = new DbModel();
