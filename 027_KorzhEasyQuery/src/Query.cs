@@ -59,7 +59,6 @@ namespace Korzh.EasyQuery
 
         public string ID { get; set; } = "";
         public string QueryName { get; set; } = "";
-        public string Description { get; set; } = "";
 
         /// <summary>Setting another model clears the query.</summary>
         public DataModel Model
@@ -96,9 +95,9 @@ namespace Korzh.EasyQuery
         /// <summary>When true, the options are always saved and loaded with the query.</summary>
         public bool StoreOptions { get; set; }
 
-        public event EventHandler ConditionsChanged;
-        public event EventHandler ColumnsChanged;
-        public event EventHandler SortOrderChanged;
+        public event ConditionsChangedEventHandler ConditionsChanged;
+        public event ColumnsChangedEventHandler ColumnsChanged;
+        public event SortOrderChangedEventHandler SortOrderChanged;
         public event EventHandler ModelChanged;
 
         internal void OnConditionsChanged(Condition condition)
@@ -115,16 +114,18 @@ namespace Korzh.EasyQuery
 
         internal void OnColumnChanged(Column column, int changeKind)
         {
-            EventHandler handler = changeKind == 3 ? SortOrderChanged : ColumnsChanged;
-            if (handler != null)
-                handler(column, EventArgs.Empty);
+            if (changeKind == 3 && SortOrderChanged != null)
+                SortOrderChanged(column, EventArgs.Empty);
+            else if (changeKind != 3 && ColumnsChanged != null)
+                ColumnsChanged(column, EventArgs.Empty);
         }
 
         internal void OnColumnListChanged(ColumnList list)
         {
-            EventHandler handler = list == sortedColumns ? SortOrderChanged : ColumnsChanged;
-            if (handler != null)
-                handler(list, EventArgs.Empty);
+            if (list == sortedColumns && SortOrderChanged != null)
+                SortOrderChanged(list, EventArgs.Empty);
+            else if (list != sortedColumns && ColumnsChanged != null)
+                ColumnsChanged(list, EventArgs.Empty);
         }
 
         public void CheckDataModel()
@@ -328,8 +329,6 @@ namespace Korzh.EasyQuery
             writer.WriteStartElement("query");
             writer.WriteAttributeString("id", ID);
             writer.WriteAttributeString("name", QueryName);
-            if (!string.IsNullOrEmpty(Description))
-                writer.WriteElementString("Description", Description);
             SaveColumns(writer, "Columns", columns);
             if (justSortedColumns.Count > 0)
                 SaveColumns(writer, "JustSortedColumns", justSortedColumns);
@@ -362,7 +361,6 @@ namespace Korzh.EasyQuery
             reader.MoveToContent();
             ID = reader.GetAttribute("id") ?? "";
             QueryName = reader.GetAttribute("name") ?? "";
-            Description = "";
             var sortIndexes = new Dictionary<Column, int>();
             if (!reader.IsEmptyElement) {
                 int depth = reader.Depth;
@@ -420,8 +418,6 @@ namespace Korzh.EasyQuery
         {
             if (Utils.TextEq(reader.Name, "Conditions"))
                 root.LoadFromXmlReader(reader);
-            else if (Utils.TextEq(reader.Name, "Description") && !reader.IsEmptyElement)
-                Description = Utils.GetElementContentAsString(reader);
         }
 
         /// <summary>Writes what follows the columns and conditions (options, formats...).</summary>
@@ -444,7 +440,6 @@ namespace Korzh.EasyQuery
             CoreClear();
             ID = DictUtils.GetString(dict, "id", "");
             QueryName = DictUtils.GetString(dict, "name", "");
-            Description = DictUtils.GetString(dict, "description", "");
             var sortIndexes = new Dictionary<Column, int>();
             LoadColumns(DictUtils.GetList(dict, "columns"), columns, sortIndexes);
             LoadColumns(DictUtils.GetList(dict, "justSortedColumns"), justSortedColumns, sortIndexes);
@@ -478,7 +473,6 @@ namespace Korzh.EasyQuery
             var dict = new Dictionary<string, object>();
             dict["id"] = ID;
             dict["name"] = QueryName;
-            dict["description"] = Description;
             dict["columns"] = SaveColumns(columns);
             dict["justSortedColumns"] = SaveColumns(justSortedColumns);
             dict["root"] = root.SaveToDictionary();
@@ -520,6 +514,12 @@ namespace Korzh.EasyQuery
                 LoadFromString(xml);
         }
     }
+
+    public delegate void ConditionsChangedEventHandler(object sender, EventArgs e);
+
+    public delegate void ColumnsChangedEventHandler(object sender, EventArgs e);
+
+    public delegate void SortOrderChangedEventHandler(object sender, EventArgs e);
 
     /// <summary>Reads values of dictionaries that came from SaveToDictionary or from JSON.</summary>
     internal static class DictUtils
