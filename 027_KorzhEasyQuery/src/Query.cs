@@ -114,18 +114,18 @@ namespace Korzh.EasyQuery
 
         internal void OnColumnChanged(Column column, int changeKind)
         {
-            if (changeKind == 3 && SortOrderChanged != null)
-                SortOrderChanged(column, EventArgs.Empty);
-            else if (changeKind != 3 && ColumnsChanged != null)
-                ColumnsChanged(column, EventArgs.Empty);
+            if (changeKind == 3)
+                SortOrderChanged?.Invoke(column, EventArgs.Empty);
+            else
+                ColumnsChanged?.Invoke(column, EventArgs.Empty);
         }
 
         internal void OnColumnListChanged(ColumnList list)
         {
-            if (list == sortedColumns && SortOrderChanged != null)
-                SortOrderChanged(list, EventArgs.Empty);
-            else if (list != sortedColumns && ColumnsChanged != null)
-                ColumnsChanged(list, EventArgs.Empty);
+            if (list == sortedColumns)
+                SortOrderChanged?.Invoke(list, EventArgs.Empty);
+            else
+                ColumnsChanged?.Invoke(list, EventArgs.Empty);
         }
 
         public void CheckDataModel()
@@ -514,12 +514,6 @@ namespace Korzh.EasyQuery
                 LoadFromString(xml);
         }
     }
-
-    public delegate void ConditionsChangedEventHandler(object sender, EventArgs e);
-
-    public delegate void ColumnsChangedEventHandler(object sender, EventArgs e);
-
-    public delegate void SortOrderChangedEventHandler(object sender, EventArgs e);
 
     /// <summary>Reads values of dictionaries that came from SaveToDictionary or from JSON.</summary>
     internal static class DictUtils
