@@ -4,8 +4,8 @@
 // call. Every call goes to System.Data.SQLite on the SQLite file that "Data Source" names. At Open the
 // data dictionary the gates read (SYS.ALL_OBJECTS, USER_OBJECTS, ALL_TAB_COLUMNS, ALL_CONSTRAINTS,
 // ALL_CONS_COLUMNS, USER_CONS_COLUMNS) is built in an attached schema SYS from the file's own catalogue;
-// the file's tables and views belong to the connection's "User Id" in upper case, and the dictionary's
-// own views to SYS.
+// the file's tables and views belong to the connection's "User Id" in upper case (and are reachable under
+// that name too), and the dictionary's own views to SYS.
 using System;
 using System.Data;
 using System.Data.Common;
@@ -117,6 +117,9 @@ namespace System.Data.OracleClient
                 }
             }
             Execute("INSERT INTO SYS.USER_CONS_COLUMNS SELECT * FROM SYS.ALL_CONS_COLUMNS WHERE OWNER = ?", owner);
+            // As in Oracle, the owner's objects are also reachable under the owner's name.
+            if (owner != "" && owner != "SYS")
+                Execute("ATTACH DATABASE ? AS \"" + owner.Replace("\"", "\"\"") + "\"", DataSource);
         }
     }
 

@@ -1,11 +1,14 @@
+using System.Data.Odbc;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using Path = System.IO.Path;
 using Korzh.EasyQuery;
 using Korzh.EasyQuery.Db;
 using Korzh.EasyQuery.DbGates;
 using Korzh.EasyQuery.OracleDBGate;
 using Korzh.EasyQuery.SqlCEDBGate;
+using Xunit;
 
 namespace BackEnd.Tests.Gates
 {
@@ -61,6 +64,21 @@ namespace BackEnd.Tests.Gates
         // the link comes from AutoLinking.
         protected override bool ListsViews { get { return false; } }
         protected override bool ListsLinks { get { return false; } }
+
+        [Fact]
+        public void LoadFromConnectionFindsTheGateOfTheConnection()
+        {
+            CreateGate();
+            using (var conn = new SQLiteConnection("Data Source=" + Path.Combine(Folder, "test.db")))
+            {
+                conn.Open();
+                var model = new DbModel();
+                model.LoadFromConnection(conn, FillModelOptions.Default);
+                Assert.Equal(new[] { "customers", "orders" }, model.EntityRoot.SubEntities.Cast<Entity>().Select(e => e.Name).OrderBy(n => n));
+            }
+            var error = Assert.Throws<DataModel.Error>(() => new DbModel().LoadFromConnection(new OdbcConnection(), FillModelOptions.Default));
+            Assert.Contains("Can't find DbGate class", error.Message);
+        }
     }
 
     public class OracleGateTests : FileGateTests
@@ -68,6 +86,7 @@ namespace BackEnd.Tests.Gates
         protected override string[] Ddl { get { return new[] { "NUMBER(10)", "VARCHAR2(50)", "NUMBER(10,2)", "DATE" }; } }
         protected override DataType[] Types { get { return new[] { DataType.Number, DataType.Number, DataType.Date, DataType.String }; } }
         protected override DbGate NewGate() { return new OracleGate(); }
+        protected override FormatType Format { get { return FormatType.Oracle; } }
         protected override bool DescribesQueries { get { return false; } }
         protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
     }
@@ -77,6 +96,7 @@ namespace BackEnd.Tests.Gates
         protected override string[] Ddl { get { return new[] { "NUMBER(10)", "VARCHAR2(50)", "NUMBER(10,2)", "DATE" }; } }
         protected override DataType[] Types { get { return new[] { DataType.Decimal, DataType.Decimal, DataType.Date, DataType.String }; } }
         protected override DbGate NewGate() { return new OdpNetDbGate(); }
+        protected override FormatType Format { get { return FormatType.Oracle; } }
         protected override bool DescribesQueries { get { return false; } }
         protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
     }

@@ -80,6 +80,7 @@ namespace BackEnd.Tests.Gates
         }
         protected override DataType[] Types { get { return new[] { DataType.ftInteger, DataType.ftFloat, DataType.ftDate, DataType.ftString }; } }
         protected override DbGate NewGate() { return new MySqlGate(); }
+        protected override FormatType Format { get { return FormatType.MySql; } }
         protected override string ProviderError { get { return "Access denied for user"; } }
     }
 
@@ -107,6 +108,8 @@ namespace BackEnd.Tests.Gates
         protected override DataType[] Types { get { return new[] { DataType.Int64, DataType.Float, DataType.Date, DataType.String }; } }
         protected override long NameSize { get { return 0; } }
         protected override DbGate NewGate() { return new NpgSqlGate(); }
+        // PostgreSQL quotes names as Oracle does.
+        protected override FormatType Format { get { return FormatType.Oracle; } }
         protected override string ProviderError { get { return "password authentication failed"; } }
     }
 }
