@@ -274,18 +274,5 @@ namespace Korzh.EasyQuery
         public SortedColumnList(Query query) : base(query) { }
 
         protected override bool OwnsColumns { get { return false; } }
-
-        public void Move(int oldIndex, int newIndex)
-        {
-            Column column = this[oldIndex];
-            BeginUpdate();
-            try {
-                RemoveAt(oldIndex);
-                Insert(newIndex, column);
-            }
-            finally {
-                EndUpdate();
-            }
-        }
     }
 }
