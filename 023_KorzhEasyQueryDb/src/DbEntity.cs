@@ -309,6 +309,9 @@ namespace Korzh.EasyQuery.Db {
             if (formats.SqlSyntax == SqlSyntax.TSQL) {
                 return ID;
             }
+            // Entity SQL names the conceptual property ("Customer.Name"), not the store column.
+            if (formats.SqlSyntax == SqlSyntax.EntitySql && !string.IsNullOrEmpty(ObjInfo.PropertyName))
+                return ObjInfo.PropertyName;
             if (Kind == EntAttrKind.Data) {
                 string result = Expr;
 

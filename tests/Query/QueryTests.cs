@@ -391,11 +391,13 @@ namespace BackEnd.Tests.Query
             var builder = new EntitySqlQueryBuilder(query);
             Assert.True(builder.BuildSQL());
             string sql = builder.Result.SQL;
-            Assert.Contains("AS [Name]", sql);
+            // Properties by their conceptual names (Name is the CompanyName column).
+            Assert.StartsWith("SELECT Customer.Name AS [Name]", sql);
+            Assert.Contains("ORDER BY  Customer.Name", sql);
             Assert.Contains("FROM (ShopEntities.Customers AS Customer", sql);
             Assert.Contains("INNER JOIN ShopEntities.Orders AS Order ON (Customer.Id  = Order.CustomerId ))", sql);
             // Entity SQL writes a list as a set: "IN {...}".
-            Assert.Contains("[Order].Id in {1,2}", sql);
+            Assert.Contains("Order.Id in {1,2}", sql);
         }
     }
 }
