@@ -44,8 +44,6 @@ namespace Korzh.EasyQuery
         private readonly QueryOptions options;
         private readonly TextResourceList texts = new TextResourceList();
 
-        public Query() : this(null) { }
-
         /// <summary>Makes a query; parentQuery is the query a sub-query belongs to (or null).</summary>
         public Query(Query parentQuery)
         {

@@ -94,7 +94,7 @@ namespace Korzh.EasyQuery
         }
 
         /// <summary>The next free ID for a generated parameter.</summary>
-        public string GenerateParamId()
+        internal string GenerateParamId()
         {
             string id;
             do
