@@ -48,10 +48,10 @@ namespace BackEnd.Tests.Web
             }
         }
 
-        /// <summary>Copies the example site (its App_Data too) into Folder.</summary>
-        public static void CopySite(string target)
+        /// <summary>Copies the example site (or one folder of it, such as App_Data) into target, without the sources and the database.</summary>
+        public static void CopySite(string target, string folder = "")
         {
-            foreach (var file in Directory.GetFiles(ExampleFolder, "*", SearchOption.AllDirectories)) {
+            foreach (var file in Directory.GetFiles(Path.Combine(ExampleFolder, folder), "*", SearchOption.AllDirectories)) {
                 var relative = file.Substring(ExampleFolder.Length + 1);
                 if (relative.StartsWith("obj") || relative.StartsWith("src") || relative.EndsWith("demo.db")) continue;
                 var copy = Path.Combine(target, relative);

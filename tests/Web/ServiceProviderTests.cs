@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using EqExample;
+using Korzh.EasyQuery.Services;
+using Korzh.EasyQuery.Services.Db;
+using Xunit;
+
+namespace BackEnd.Tests.Web
+{
+    /// <summary>EqServiceProviderDb called directly, set up as the example site sets it up, on a copy of its App_Data.</summary>
+    public class ServiceProviderTests : IDisposable
+    {
+        readonly string _folder = Path.Combine(Path.GetTempPath(), "eq-provider-" + Guid.NewGuid().ToString("N"));
+        readonly Dictionary<string, object> _session = new Dictionary<string, object>();
+        readonly EqServiceProviderDb _provider;
+
+        public ServiceProviderTests()
+        {
+            ExampleSite.CopySite(_folder, "App_Data");
+            MvcApplication.DataPath = Path.Combine(_folder, "App_Data");
+            MvcApplication.CreateDatabase();
+            _provider = MvcApplication.CreateProvider(key => _session.TryGetValue(key, out var value) ? value : null, (key, value) => _session[key] = value);
+        }
+
+        public void Dispose()
+        {
+            _provider.Connection.Dispose();
+            Directory.Delete(_folder, true);
+        }
+
+        [Fact]
+        public void QueriesAreSavedListedSyncedAndRemovedInAppData()
+        {
+            var query = _provider.GetQuery(MvcApplication.ModelId, "Orders");
+            Assert.Equal(2, query.Columns.Count);
+            query.ID = "copy";
+            query.QueryName = "Copy of orders";
+
+            Assert.True(_provider.SaveQuery(query));
+            Assert.True(File.Exists(Path.Combine(MvcApplication.DataPath, "Queries", "copy.xml")));
+            Assert.Contains(_provider.GetQueryList(MvcApplication.ModelId), item => item.id == "copy" && item.name == "Copy of orders");
+
+            _provider.StoreQueryInSession = true;
+            _provider.SyncQuery(query);
+            Assert.Same(query, _provider.GetQueryFromSession());
+
+            Assert.True(_provider.RemoveQuery("copy"));
+            Assert.DoesNotContain(_provider.GetQueryList(MvcApplication.ModelId), item => item.id == "copy");
+        }
+
+        [Fact]
+        public void GetDataSetBySqlWithPagingReturnsOnePageAndSetsTheTotal()
+        {
+            _provider.Paging.Enabled = true;
+            _provider.Paging.PageSize = 2;
+            _provider.Paging.PageIndex = 2;
+
+            var table = _provider.GetDataSetBySql("SELECT Id, Name FROM Customers ORDER BY Id").Tables[0];
+
+            Assert.Equal(new[] { "Chop-suey" }, table.Rows.Cast<DataRow>().Select(row => (string)row["Name"]));
+            Assert.Equal(3, _provider.Paging.TotalRecords);
+            Assert.Equal(2, _provider.Paging.PageCount);
+        }
+
+        class Customer
+        {
+            public string Name { get; set; }
+            public string City { get; set; }
+        }
+
+        [Fact]
+        public void GetListGivesTheItemsOfAListEditorAndOfALookup()
+        {
+            var cities = _provider.GetList(new ListRequestOptions { modelId = MvcApplication.ModelId, editorId = "Cities" });
+            Assert.Equal(new[] { "Berlin", "Bern", "London" }, cities.Select(item => item.text));
+
+            var customers = new[] { new Customer { Name = "A", City = "Paris" }, new Customer { Name = "B", City = "Lyon" }, new Customer { Name = "C", City = "Paris" } };
+            var lookup = _provider.GetList(new ListRequestOptions { modelId = MvcApplication.ModelId, listName = "LOOKUP:Customers.City" }, customers.AsQueryable());
+            Assert.Equal(new[] { "Lyon", "Paris" }, lookup.Select(item => item.id));
+        }
+    }
+}
