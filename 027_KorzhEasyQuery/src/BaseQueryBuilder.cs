@@ -39,6 +39,12 @@ namespace Korzh.EasyQuery
 
         public virtual object ResultObject { get { return null; } }
 
+        /// <summary>The built statement (the service provider reads a builder's result this way), or the type name before a build.</summary>
+        public override string ToString()
+        {
+            return ResultObject != null ? ResultObject.ToString() : base.ToString();
+        }
+
         /// <summary>The text a parameter is referred to by in the generated statement.</summary>
         public virtual string GetParamExpr(string id)
         {

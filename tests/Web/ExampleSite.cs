@@ -70,14 +70,13 @@ namespace BackEnd.Tests.Web
             serve.WaitForExit();
             foreach (var name in new[] { "fastcgi.pid", "nginx.pid" })
                 _pids.Add(int.Parse(File.ReadAllText(Path.Combine(Folder, "eq-example-" + _port, name)).Trim()));
-            // The first request starts the application (and compiles Global.asax): wait until the site answers.
+            // Wait until nginx listens and FastCGI answers it (502 before); the first request also starts the application.
             for (var i = 0; ; i++) {
                 try {
-                    _client.GetAsync(Url("EqService.asmx")).Result.Dispose();
-                    break;
-                } catch (AggregateException) when (i < 60) {
-                    Thread.Sleep(1000);
-                }
+                    using (var response = _client.GetAsync(Url("EqService.asmx")).Result)
+                        if (response.StatusCode != HttpStatusCode.BadGateway || i == 60) break;
+                } catch (AggregateException) when (i < 60) { }
+                Thread.Sleep(500);
             }
         }
 

@@ -35,7 +35,7 @@ namespace BackEnd.Tests.Web
         public void ControllerGetModelReturnsTheModelAsJson()
         {
             var model = Json.Deserialize<Dictionary<string, object>>(Ok("EasyQuery/GetModel", ("modelName", "Demo")));
-            var entities = (IEnumerable)((Dictionary<string, object>)model["entroot"])["ents"];
+            var entities = (IEnumerable)((Dictionary<string, object>)model["entityRoot"])["subEntities"];
             Assert.Equal(new[] { "Customers", "Orders" }, Names(entities, "name").OrderBy(n => n));
         }
 
@@ -80,7 +80,7 @@ namespace BackEnd.Tests.Web
         {
             const string ws = "EqService.asmx/";
             var model = Json.Deserialize<Dictionary<string, object>>(Ok(ws + "GetModel", ("modelName", "Demo")));
-            Assert.Equal(2, ((IEnumerable)((Dictionary<string, object>)model["entroot"])["ents"]).Cast<object>().Count());
+            Assert.Equal(2, ((IEnumerable)((Dictionary<string, object>)model["entityRoot"])["subEntities"]).Cast<object>().Count());
 
             var queryJson = OrdersJson(ws);
             var statement = (string)Json.Deserialize<Dictionary<string, object>>(Ok(ws + "BuildQuery", ("queryJson", queryJson), ("optionsJson", "{}")))["statement"];
