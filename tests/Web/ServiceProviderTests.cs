@@ -80,6 +80,9 @@ namespace BackEnd.Tests.Web
             var customers = new[] { new Customer { Name = "A", City = "Paris" }, new Customer { Name = "B", City = "Lyon" }, new Customer { Name = "C", City = "Paris" } };
             var lookup = _provider.GetList(new ListRequestOptions { modelId = MvcApplication.ModelId, listName = "LOOKUP:Customers.City" }, customers.AsQueryable());
             Assert.Equal(new[] { "Lyon", "Paris" }, lookup.Select(item => item.id));
+
+            var pairs = _provider.ExecuteSql("SELECT Id, Name FROM Customers ORDER BY Id", null);
+            Assert.Equal(new[] { "1:Alfreds", "2:Bottom-Dollar", "3:Chop-suey" }, pairs.Select(pair => pair["id"] + ":" + pair["text"]));
         }
     }
 }

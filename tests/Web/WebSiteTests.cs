@@ -76,6 +76,15 @@ namespace BackEnd.Tests.Web
         }
 
         [Fact]
+        public void ControllerReturnsResultsLargerThanTheSerializerDefault()
+        {
+            // 100 000 items make about 4 MB of JSON, over the 2 MB that JsonResult allows unless MaxJsonLength is raised.
+            var body = Ok("EasyQuery/GetList", ("listName", "SQL"),
+                ("sql", "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 100000) SELECT i, 'item number ' || i FROM n"));
+            Assert.EndsWith("{\"id\":\"100000\",\"text\":\"item number 100000\"}]", body);
+        }
+
+        [Fact]
         public void WebServiceAnswersTheSameCalls()
         {
             const string ws = "EqService.asmx/";
