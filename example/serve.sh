@@ -7,7 +7,7 @@ set -e
 detach=; [ "$1" = --detach ] && { detach=1; shift; }
 here=$(cd "$(dirname "$0")" && pwd)
 site=$(cd "${1:-$here}" && pwd); port=${2:-8080}
-[ "$site" = "$here" ] && dotnet build "$here/EqExample.csproj" -nologo -v q | grep -E "error|Warn|Elapsed" || true
+[ "$site" = "$here" ] && dotnet build "$here/EqExample.csproj" -nologo -v q | grep -E " error " || true
 run=${TMPDIR:-/tmp}/eq-example-$port; mkdir -p "$run/tmp"
 cat > "$run/nginx.conf" <<EOF
 daemon off; master_process off; pid $run/nginx.pid.run; error_log $run/nginx.log;
