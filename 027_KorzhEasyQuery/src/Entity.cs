@@ -89,6 +89,18 @@ namespace Korzh.EasyQuery
             return null;
         }
 
+        /// <summary>The first attribute of the entity, else the first one of its sub-entities (depth first); null when there is none.</summary>
+        public EntityAttr GetFirstLeaf()
+        {
+            if (Attributes.Count > 0) return Attributes[0];
+            foreach (Entity sub in SubEntities)
+            {
+                EntityAttr leaf = sub.GetFirstLeaf();
+                if (leaf != null) return leaf;
+            }
+            return null;
+        }
+
         #region XML
         /// <summary>Reads one entity element: its attributes, then its child nodes through LoadNodes.</summary>
         public void LoadFromXmlReader(XmlReader reader)

@@ -57,6 +57,22 @@ namespace Korzh.EasyQuery
 
         public EntityAttr LookupAttr { get; set; }
 
+        /// <summary>The editor of a condition's value; operandIndex counts the condition's expressions (1 is the
+        /// operator's first operand). A sub-query operand gets the sub-query editor, the others the attribute's own
+        /// editor, else a date editor for dates and a text editor for the rest.</summary>
+        public virtual ValueEditor GetValueEditor(Operator op, int operandIndex)
+        {
+            Operand operand = op != null && operandIndex >= 1 && operandIndex <= op.Operands.Count ? op.Operands[operandIndex - 1] : null;
+            if (operand != null && operand.Kind == DataKind.SubQuery)
+                return new SubQueryValueEditor();
+            if (DefaultEditor != null)
+                return DefaultEditor;
+            DataType type = operand != null && operand.DataType != DataType.Unknown ? operand.DataType : DataType;
+            if (type == DataType.Date || type == DataType.DateTime)
+                return new DateValueEditor();
+            return new TextValueEditor();
+        }
+
         /// <summary>The entity that holds the attribute.</summary>
         public Entity Entity { get; internal set; }
 

@@ -24,6 +24,8 @@ namespace Korzh.EasyQuery
                 return new SqlListValueEditor();
             if (Utils.TextEq(typeName, CustomListValueEditor.STypeName))
                 return new CustomListValueEditor();
+            if (Utils.TextEq(typeName, CustomValueEditor.STypeName))
+                return new CustomValueEditor();
             throw new DataModel.Error("Unknown value editor: " + typeName);
         }
 
@@ -155,5 +157,33 @@ namespace Korzh.EasyQuery
             dict.Add("listName", ListName);
             dict.Add("mode", Mode);
         }
+    }
+
+    /// <summary>A value the application supplies when the user asks for one (the WPF controls raise ValueRequest).</summary>
+    public class CustomValueEditor : ValueEditor
+    {
+        public const string STypeName = "CUSTOM";
+
+        public override string TypeName { get { return STypeName; } }
+    }
+
+    // The editors a value gets by default (EntityAttr.GetValueEditor); a UI picks its input by the type name.
+
+    /// <summary>A text box.</summary>
+    public class TextValueEditor : ValueEditor
+    {
+        public override string TypeName { get { return "EDIT"; } }
+    }
+
+    /// <summary>A date picker.</summary>
+    public class DateValueEditor : ValueEditor
+    {
+        public override string TypeName { get { return "DateTime"; } }
+    }
+
+    /// <summary>A sub-query editor.</summary>
+    public class SubQueryValueEditor : ValueEditor
+    {
+        public override string TypeName { get { return "SubQuery"; } }
     }
 }
