@@ -59,7 +59,6 @@ namespace Korzh.EasyQuery
 
         public string ID { get; set; } = "";
         public string QueryName { get; set; } = "";
-        public string Description { get; set; } = "";
 
         /// <summary>Setting another model clears the query.</summary>
         public DataModel Model
@@ -330,8 +329,6 @@ namespace Korzh.EasyQuery
             writer.WriteStartElement("query");
             writer.WriteAttributeString("id", ID);
             writer.WriteAttributeString("name", QueryName);
-            if (!string.IsNullOrEmpty(Description))
-                writer.WriteElementString("Description", Description);
             SaveColumns(writer, "Columns", columns);
             if (justSortedColumns.Count > 0)
                 SaveColumns(writer, "JustSortedColumns", justSortedColumns);
@@ -364,7 +361,6 @@ namespace Korzh.EasyQuery
             reader.MoveToContent();
             ID = reader.GetAttribute("id") ?? "";
             QueryName = reader.GetAttribute("name") ?? "";
-            Description = "";
             var sortIndexes = new Dictionary<Column, int>();
             if (!reader.IsEmptyElement) {
                 int depth = reader.Depth;
@@ -422,8 +418,6 @@ namespace Korzh.EasyQuery
         {
             if (Utils.TextEq(reader.Name, "Conditions"))
                 root.LoadFromXmlReader(reader);
-            else if (Utils.TextEq(reader.Name, "Description") && !reader.IsEmptyElement)
-                Description = Utils.GetElementContentAsString(reader);
         }
 
         /// <summary>Writes what follows the columns and conditions (options, formats...).</summary>
@@ -446,7 +440,6 @@ namespace Korzh.EasyQuery
             CoreClear();
             ID = DictUtils.GetString(dict, "id", "");
             QueryName = DictUtils.GetString(dict, "name", "");
-            Description = DictUtils.GetString(dict, "description", "");
             var sortIndexes = new Dictionary<Column, int>();
             LoadColumns(DictUtils.GetList(dict, "columns"), columns, sortIndexes);
             LoadColumns(DictUtils.GetList(dict, "justSortedColumns"), justSortedColumns, sortIndexes);
@@ -480,7 +473,6 @@ namespace Korzh.EasyQuery
             var dict = new Dictionary<string, object>();
             dict["id"] = ID;
             dict["name"] = QueryName;
-            dict["description"] = Description;
             dict["columns"] = SaveColumns(columns);
             dict["justSortedColumns"] = SaveColumns(justSortedColumns);
             dict["root"] = root.SaveToDictionary();
