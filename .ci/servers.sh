@@ -1,9 +1,9 @@
 # Database servers for the gate tests: MariaDB and PostgreSQL 15 on 127.0.0.1, each with its own data
 # folder under one temporary folder, a test database and a user with a password.
 # Source it (`. .ci/servers.sh`): it starts both (on 33061 and 54321, or the next free ports), exports the
-# EQ_MYSQL_* and EQ_PG_* variables the tests read, and stops both by PID when the sourcing shell exits (its own trap on EXIT, unless the shell has one
-# already: then call servers_stop from it, as .ci/run does). Installs mariadb-server when absent (as root).
-# PostgreSQL runs as the user postgres when started by root.
+# EQ_MYSQL_* and EQ_PG_* variables the tests read, and stops both by PID when the sourcing shell exits (its
+# own trap on EXIT, unless the shell has one already: then call servers_stop from it, as .ci/run does).
+# Installs mariadb-server when absent (as root). PostgreSQL runs as the user postgres when started by root.
 
 EQ_DB_NAME=eqtest EQ_DB_USER=eqtest EQ_DB_PASSWORD=eqtest-pw
 export EQ_MYSQL_HOST=127.0.0.1 EQ_MYSQL_PORT=${EQ_MYSQL_PORT:-33061} EQ_MYSQL_USER=$EQ_DB_USER EQ_MYSQL_PASSWORD=$EQ_DB_PASSWORD EQ_MYSQL_DATABASE=$EQ_DB_NAME
