@@ -26,7 +26,7 @@ namespace Korzh.EasyQuery.EF
 	
     public class DbContextLoader
     {
-        private DbModel model = null;
+        private Db.DbModel model = null;
         
         private Type contextType;
         private DbContextOptions dbContextOptions;
@@ -55,7 +55,7 @@ namespace Korzh.EasyQuery.EF
             model.LoadFromContext(contextType);
         }
 
-        public DbContextLoader(DbModel model)  {
+        public DbContextLoader(Db.DbModel model)  {
             this.model = model;
         }
 
@@ -233,7 +233,7 @@ namespace Korzh.EasyQuery.EF
                     TableLink link = new TableLink();
                     link.Table1 = t1;
                     link.Table2 = t2;
-                    link.LnkType = TableLink.LinkType.ltLeft;
+                    link.LnkType = TableLink.LinkType.Left;
 
                     ForeignKeyAttribute fkAttr = Attribute.GetCustomAttribute(propertyInfo, typeof(ForeignKeyAttribute)) as ForeignKeyAttribute;
                     if (fkAttr != null) {
@@ -243,7 +243,7 @@ namespace Korzh.EasyQuery.EF
                         if(fkCount == 1 && tk2Count == 1) {
                             // Simple join foreign key
                             var condition = new TableLink.Condition(link);
-                            condition.CondType = LinkCondType.conComplex;
+                            condition.CondType = LinkCondType.FieldField;
 
                             string expr1 = keys[0];
                             if (expr1 == null)
@@ -263,7 +263,7 @@ namespace Korzh.EasyQuery.EF
                         else {
                             for (int i = 0; i < tk2Count; i++) {
                                 var condition = new TableLink.Condition(link);
-                                condition.CondType = LinkCondType.conComplex;
+                                condition.CondType = LinkCondType.FieldField;
 
                                 var tk2Key = compositeKeyForTable[t2][i];
                                 condition.Expr1 = keys[i];
@@ -280,7 +280,7 @@ namespace Korzh.EasyQuery.EF
                         if (tk1Count == 1 && tk2Count == 1)
                         {
                             var condition = new TableLink.Condition(link);
-                            condition.CondType = LinkCondType.conComplex;
+                            condition.CondType = LinkCondType.FieldField;
 
                             string expr1 = GetForeignKey(propertyInfo);
                             if (expr1 == null)
@@ -301,7 +301,7 @@ namespace Korzh.EasyQuery.EF
                             for (int i = 0; i < tk2Count; i++)
                             {
                                 var condition = new TableLink.Condition(link);
-                                condition.CondType = LinkCondType.conComplex;
+                                condition.CondType = LinkCondType.FieldField;
 
                                 var tk2Key = compositeKeyForTable[t2][i];
                                 condition.Expr1 = string.Format("{0}_{1}", propertyInfo.PropertyType.Name, tk2Key.PropertyName);
@@ -363,10 +363,10 @@ namespace Korzh.EasyQuery.EF
                                 var link = new TableLink();
                                 link.Table1 = table1;
                                 link.Table2 = table2;
-                                link.LnkType = TableLink.LinkType.ltLeft;
+                                link.LnkType = TableLink.LinkType.Left;
 
                                 var condition = new TableLink.Condition(link);
-                                condition.CondType = LinkCondType.conComplex;
+                                condition.CondType = LinkCondType.FieldField;
 
                                 condition.Info["property1"] = propertyInfo.Name;
                                 condition.Info["property2"] = primaryKeyPropertyForType[pair.Key];

@@ -20,7 +20,7 @@ namespace Korzh.EasyQuery
         /// <summary>How the conditions of a predicate are joined.</summary>
         public enum LinkType
         {
-            And, Or, AndNot, OrNot,
+            And, Or, AndNot, OrNot, All = And, Any = Or, NotAll = AndNot, None = OrNot,
             Not = AndNot, NotOr = OrNot, ltAND = And, ltOR = Or, ltNOTAND = AndNot, ltNOTOR = OrNot
         }
 

@@ -85,7 +85,7 @@ namespace Korzh.EasyQuery
 
         public virtual void Clear() { throw new NotImplementedException(); }
 
-        protected void AddDefaultOperators() { throw new NotImplementedException(); }
+        public void AddDefaultOperators() { throw new NotImplementedException(); }
 
         protected void AddUpdateOperator(string id, string caption, string expr, string displayFormat, DataKind kind, string group)
         {

@@ -10,15 +10,6 @@ namespace Korzh.EasyQuery
         /// <summary>True once the model has been loaded from a context type (LoadFromContext); 028 then runs queries through LINQ.</summary>
         public bool IsLoadedFromContext { get; protected set; }
 
-        /// <summary>
-        /// Loads the entities and attributes from the DbSet/IDbSet/ObjectSet properties of a context type.
-        /// Written with the EF/LINQ issue (with LinqQueryBuilder); until then it throws.
-        /// </summary>
-        public void LoadFromContext(Type contextType)
-        {
-            throw new NotImplementedException("DataModel.LoadFromContext comes with the EF/LINQ issue");
-        }
-
         /// <summary>The name of the context's collection (DbSet property) that holds objects of the given type, as the entities' ObjInfo keeps it.</summary>
         public string GetCollectionName(Type type)
         {

@@ -3,7 +3,6 @@ namespace Korzh.EasyQuery
     using System;
     using System.Collections;
     using System.Collections.Generic;
-    using Korzh.EasyQuery.DataModel;
     using System.Linq;
     using System.Linq.Expressions;
     using System.Reflection;
@@ -224,9 +223,9 @@ namespace Korzh.EasyQuery
         public object ResultObject => _result;
 
         /// <summary>
-        /// The order of the steps matters. Where runs on the source type first. Skip and Take then
-        /// apply to filtered rows before grouping or projection. Sorting comes after projection, so
-        /// it uses property names of the result type.
+        /// The order of the steps matters. Where runs on the source type first. Sorting comes after
+        /// grouping or projection, so it uses property names of the result type. Skip and Take come
+        /// after sorting, so a page is cut from sorted rows (EF refuses Skip on unsorted input).
         /// </summary>
         public IQueryable Build(object context)
         {
@@ -274,11 +273,6 @@ namespace Korzh.EasyQuery
                 result = result.Provider.CreateQuery(Expression.Call(typeof(Queryable), "Where", new Type[] { whereType }, result.Expression, lambda));
             }
 
-            // Zero or negative values leave paging out. Skip is applied before Take, so rows are
-            // skipped first and then the page is taken.
-            if (Skip > 0) { result = AddSkipStatement(result); }
-            if (Take > 0) { result = AddTakeStatement(result); }
-
             if (NeedGroupBy)
             {
                 result = AddGroupByStatement(result);
@@ -296,6 +290,11 @@ namespace Korzh.EasyQuery
             {
                 result = AddOrderByStatement(result, column);
             }
+
+            // Zero or negative values leave paging out. Skip is applied before Take, so rows are
+            // skipped first and then the page is taken.
+            if (Skip > 0) { result = AddSkipStatement(result); }
+            if (Take > 0) { result = AddTakeStatement(result); }
 
             // Distinct runs last, on whatever type the projection produced.
             if(query.Options.SelectDistinct)
@@ -400,6 +399,10 @@ namespace Korzh.EasyQuery
         /// </summary>
         private Expression GetExpForAttr(EntityAttr attr, Expression param)
         {
+            // After the joins of BuildIEnumerable the parameter is a merged type: the attribute's
+            // property is read under its name there ("Order_Amount").
+            var pi = attr.ObjInfo.PropInfo;
+            if (pi != null && propertyChain.ContainsKey(CreateKey(pi))) { return Expression.Property(param, GetLastPropertyName(pi)); }
             var type = attr.ObjInfo.BaseType;
             // Stack enumeration yields the types from the root side first, which is the order the
             // navigation properties must be applied in.
@@ -943,15 +946,15 @@ namespace Korzh.EasyQuery
                 // A value that fails to parse becomes the type's default, such as 0 or false, and
                 // the condition is built anyway.
                 int ival; int.TryParse(val, out ival); eval = ival;               
-            } else if (valType == typeof(byte) || valType == typeof(ushort) || valType == typeof(ulong))
+            } else if (valType == typeof(long) || valType == typeof(short) || valType == typeof(byte) || valType == typeof(ushort) || valType == typeof(ulong))
             {
-                // byte, ushort and ulong values are parsed into a long and then converted to the
-                // result type.
+                // long, short, byte, ushort and ulong values are parsed into a long and then converted
+                // to the result type.
                 long lval; long.TryParse(val, out lval); eval = lval;
             }
-            else if (valType == typeof(Decimal) || valType == typeof(Double))
+            else if (valType == typeof(Decimal) || valType == typeof(Double) || valType == typeof(float))
             {
-                // Double values are parsed as decimal.
+                // Double and float values are parsed as decimal.
                 decimal dval; decimal.TryParse(val, out dval); eval = dval;
             }
             else if (valType == typeof(bool))
@@ -1008,12 +1011,12 @@ namespace Korzh.EasyQuery
                 var ivals = vals.Select(v => { int.TryParse(v, out ival); return ival; });
                 return Expression.Constant(ivals.ToList());
             }
-            else if (valType == typeof(byte) || valType == typeof(ushort) || valType == typeof(ulong))
+            else if (valType == typeof(long) || valType == typeof(short) || valType == typeof(byte) || valType == typeof(ushort) || valType == typeof(ulong))
             {
                 long ival;
                 return Expression.Constant(vals.Select(v => { long.TryParse(v, out ival); return ival; }).ToList());
             }
-            else if (valType == typeof(Decimal) || valType == typeof(Double))
+            else if (valType == typeof(Decimal) || valType == typeof(Double) || valType == typeof(float))
             {
                 decimal dval;
                 return Expression.Constant(vals.Select(v => { decimal.TryParse(v, out dval); return dval; }).ToList());
@@ -1175,6 +1178,7 @@ namespace Korzh.EasyQuery
                     // Comparing with a null constant requires a left type that can hold null.
                     return Expression.Equal(left, Expression.Constant(null));
                 case "IsNotNull":
+                case "NotNull":
                     return Expression.NotEqual(left, Expression.Constant(null));
                 case "IsTrue":
                     return Expression.Equal(left, Expression.Constant(true));
@@ -1282,13 +1286,13 @@ namespace Korzh.EasyQuery
                 collection = Expression.Call(typeof(Enumerable), "Where", new Type[] { this.whereType }, collection, lambda);
             }
 
-            // Here sorting happens before grouping or projection, using the attribute's own
-            // property name on the where type.
+            // Here sorting happens before grouping or projection, using the attribute's property
+            // name on the where type (its name in the latest merged type, as the group-by path does).
             foreach (var column in query.SortedColumns)
             {
                 if (column.BaseAttr != null)
                 {
-                    collection = AddOrderByStatement(collection, column.BaseAttr.ObjInfo.PropertyName, column.Sorting);
+                    collection = AddOrderByStatement(collection, GetLastPropertyName(column.BaseAttr.ObjInfo.PropInfo), column.Sorting);
                 }
             }
 
@@ -1409,11 +1413,12 @@ namespace Korzh.EasyQuery
             
             var selectMembers = new List<MemberBinding>();
             // Copies only those properties of the result type whose names also exist on the select
-            // type.
+            // type: a merged type's "Order_Amount" as it is, an entity type's own "Amount" as
+            // "Order_Amount" (with no join the names would never match and every row came out empty).
             foreach (var property in ResultType.GetProperties().Mapped())
             {
                 var propName = property.Name; 
-                var rprop = selectType.GetProperty(propName);
+                var rprop = selectType.GetProperty(propName) ?? selectType.GetProperty(CreatePropertyName(property));
                 if (rprop != null)
                 {
                     var expression = Expression.Property(parameter, property.Name);
