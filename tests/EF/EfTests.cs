@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using System.Data.Common;
+using System.Data.Entity;
+using System.Data.Entity.Infrastructure;
+using System.Data.SqlClient;
+using System.Linq;
+using Korzh.EasyQuery;
+using Korzh.EasyQuery.Db;
+using Korzh.EasyQuery.EF;
+using Xunit;
+using DbModel = Korzh.EasyQuery.Db.DbModel;
+
+namespace BackEnd.Tests.EF
+{
+    [ComplexType]
+    public class Address
+    {
+        public string Street { get; set; }
+        public string City { get; set; }
+    }
+
+    public class Customer
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public Address Address { get; set; }
+        [NotMapped]
+        public string Display { get { return Name + " (" + Id + ")"; } set { } }
+    }
+
+    public class Order
+    {
+        public int Id { get; set; }
+        public int CustomerId { get; set; }
+        public Customer Customer { get; set; }
+        public decimal Amount { get; set; }
+        public long Qty { get; set; }
+        public string Note { get; set; }
+    }
+
+    /// <summary>
+    /// Code-first context: on SQL Server (never reached: the manifest token is fixed, notes §4) for the model, and on
+    /// Effort's in-memory EF6 provider (registered in the test App.config, pure managed: x64 and Arm) for the queries.
+    /// </summary>
+    public class ShopContext : DbContext
+    {
+        static ShopContext() { Database.SetInitializer<ShopContext>(null); }
+        public ShopContext(string connectionString) : base(connectionString) { }
+        public ShopContext(DbConnection connection) : base(connection, true) { }
+        public DbSet<Customer> Customers { get; set; }
+        public DbSet<Order> Orders { get; set; }
+    }
+
+    public class ShopConfiguration : DbConfiguration
+    {
+        public ShopConfiguration() { SetManifestTokenResolver(new FixedTokenResolver()); }
+
+        private class FixedTokenResolver : IManifestTokenResolver
+        {
+            private readonly DefaultManifestTokenResolver defaultResolver = new DefaultManifestTokenResolver();
+            public string ResolveManifestToken(DbConnection connection)
+            {
+                return connection is SqlConnection ? "2008" : defaultResolver.ResolveManifestToken(connection);
+            }
+        }
+    }
+
+    /// <summary>In-memory collections of the same entity types, for BuildIEnumerable.</summary>
+    public class ShopLists
+    {
+        public List<Customer> Customers { get; set; }
+        public List<Order> Orders { get; set; }
+    }
+
+    public class EfTests
+    {
+        private readonly DbModel model = new DbModel();
+
+        private static ShopLists Lists()
+        {
+            var ann = new Customer { Id = 1, Name = "Ann", Address = new Address { City = "Berlin" } };
+            var bob = new Customer { Id = 2, Name = "Bob", Address = new Address { City = "Paris" } };
+            var cid = new Customer { Id = 3, Name = "Cid", Address = new Address { City = "Rome" } };
+            return new ShopLists {
+                Customers = new List<Customer> { ann, bob, cid },
+                Orders = new List<Order> {
+                    new Order { Id = 1, CustomerId = 1, Customer = ann, Amount = 10.5m, Qty = 2, Note = "x" },
+                    new Order { Id = 2, CustomerId = 1, Customer = ann, Amount = 20m, Qty = 3 },
+                    new Order { Id = 3, CustomerId = 2, Customer = bob, Amount = 7m, Qty = 1 },
+                    new Order { Id = 4, CustomerId = 3, Customer = cid, Amount = 3m, Qty = 5, Note = "y" } }
+            };
+        }
+
+        /// <summary>The context on Effort, holding the rows of Lists().</summary>
+        private static ShopContext EffortContext()
+        {
+            var ctx = new ShopContext(Effort.DbConnectionFactory.CreateTransient());
+            var lists = Lists();
+            ctx.Customers.AddRange(lists.Customers);
+            ctx.Orders.AddRange(lists.Orders);
+            ctx.SaveChanges();
+            return ctx;
+        }
+
+        private Query NewQuery()
+        {
+            model.LoadFromContext(typeof(ShopContext));
+            return new Korzh.EasyQuery.Db.DbQuery { Model = model };
+        }
+
+        private EntityAttr Attr(string id)
+        {
+            return model.EntityRoot.FindAttribute(EntityAttrProp.ID, id);
+        }
+
+        private static void AddColumn(Query query, string attrId, SortDirection sorting = SortDirection.None, string aggr = null)
+        {
+            var column = query.CreateColumn();
+            EqExpression expr = query.CreateEntityAttrExpr(query.Model, query.Model.EntityRoot.FindAttribute(EntityAttrProp.ID, attrId));
+            column.Expr = aggr == null ? expr : query.CreateAggrFuncExpr(query.Model, aggr, expr);
+            query.Columns.Add(column);
+            column.Sorting = sorting;
+        }
+
+        private static void AddCondition(Query query, string attrId, string operatorId, params string[] values)
+        {
+            SimpleCondition cond = query.CreateSimpleCondition();
+            cond.BaseExpr = query.CreateEntityAttrExpr(query.Model, query.Model.EntityRoot.FindAttribute(EntityAttrProp.ID, attrId));
+            cond.Operator = query.Model.Operators.FindByID(operatorId);
+            for (int i = 0; i < values.Length; i++)
+                cond.Expressions[i + 1].Value = values[i];
+            query.Root.Conditions.Add(cond);
+        }
+
+        /// <summary>Each result object as its property values joined by "|", in property order.</summary>
+        private static List<string> Rows(System.Collections.IEnumerable result)
+        {
+            var rows = new List<string>();
+            foreach (object row in result)
+                rows.Add(string.Join("|", row.GetType().GetProperties().Select(p => Convert.ToString(p.GetValue(row, null), System.Globalization.CultureInfo.InvariantCulture))));
+            return rows;
+        }
+
+        [Fact]
+        public void ModelFromDbContextWithoutDatabase()
+        {
+            using (var ctx = new ShopContext("Data Source=localhost;Initial Catalog=Shop;Integrated Security=True"))
+                model.LoadFromDBContext(ctx);
+
+            Assert.Equal(new[] { "Customer", "Order" }, model.EntityRoot.SubEntities.Select(e => e.Name).OrderBy(n => n));
+            var customer = model.EntityRoot.SubEntities.First(e => e.Name == "Customer");
+            Assert.Equal(new[] { "Customer.Id", "Customer.Name" }, customer.Attributes.Select(a => a.ID).OrderBy(n => n));
+            Assert.Equal("Customer.Address.City", customer.SubEntities.Single().Attributes.First(a => a.Caption == "City").ID);
+            Assert.Equal(typeof(Customer), Attr("Customer.Address.City").ObjInfo.BaseType);
+            Assert.Equal(DataType.Int64, Attr("Order.Qty").DataType);
+            Assert.Equal(new[] { "Customers", "Orders" }, model.Tables.Cast<DbTable>().Select(t => t.Name).OrderBy(n => n));
+            Assert.Contains(model.Links.Cast<TableLink>(), l => l.Conditions.Cast<TableLink.Condition>().Any(c => c.Expr2 == "CustomerId"));
+            Assert.Equal("Customer", model.NavPropNames[typeof(Order)][typeof(Customer)]);
+
+            var byReflection = new DbModel();
+#pragma warning disable 618
+            byReflection.LoadFromDBContext(typeof(ShopContext));
+#pragma warning restore 618
+            Assert.Equal(new[] { "Customer", "Order" }, byReflection.EntityRoot.SubEntities.Select(e => e.Name).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void LinqOverContext()
+        {
+            var query = NewQuery();
+            AddColumn(query, "Customer.Name", SortDirection.Descending);
+            AddColumn(query, "Order.Amount", SortDirection.None, "SUM");
+            AddCondition(query, "Order.Qty", "GreaterThan", "1");
+            AddCondition(query, "Order.Note", "NotNull");
+            using (var ctx = EffortContext()) {
+                // EF refuses Skip before OrderBy: the page is cut from the sorted groups (Cid, Ann)
+                var builder = new LinqQueryBuilder(query) { Skip = 1, Take = 1 };
+                Assert.Equal(new[] { "Ann|10.5" }, Rows(builder.Build(ctx)));
+                builder = new LinqQueryBuilder(query);
+                Assert.Equal(new[] { "Cid|3", "Ann|10.5" }, Rows(builder.Build(ctx)));
+            }
+        }
+
+        [Fact]
+        public void FilterExpression()
+        {
+            var query = NewQuery();
+            AddCondition(query, "Order.Qty", "LessOrEqual", "2");
+            var where = new LinqQueryBuilder(query).Build<Order>().WhereExpression.Compile();
+            Assert.Equal(new[] { 1, 3 }, Lists().Orders.Where(where).Select(o => o.Id));
+        }
+
+        [Fact]
+        public void InMemoryJoinedCollections()
+        {
+            var query = NewQuery();
+            AddColumn(query, "Order.Amount", SortDirection.Ascending);
+            AddColumn(query, "Customer.Name");
+            AddCondition(query, "Order.Amount", "GreaterThan", "5");
+            Assert.Equal(new[] { "7|Bob", "10.5|Ann", "20|Ann" }, Rows(new LinqQueryBuilder(query).BuildIEnumerable(Lists())));
+
+            var single = NewQuery();
+            AddColumn(single, "Customer.Name", SortDirection.Descending);
+            Assert.Equal(new[] { "Cid", "Bob", "Ann" }, Rows(new LinqQueryBuilder(single).BuildIEnumerable(Lists())));
+        }
+
+        [Fact]
+        public void ContextWithoutPropertyForEntityType()
+        {
+            var query = NewQuery();
+            AddColumn(query, "Order.Amount");
+            var error = Assert.Throws<LinqQueryBuilderError>(() => new LinqQueryBuilder(query).Build(new { Customers = Lists().Customers.AsQueryable() }));
+            Assert.Equal("No context property for type 'Order'", error.Message);
+        }
+    }
+}
