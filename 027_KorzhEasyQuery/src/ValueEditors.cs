@@ -46,10 +46,14 @@ namespace Korzh.EasyQuery
             writer.WriteStartElement(TypeName);
             writer.WriteAttributeString("id", ID);
             SaveAttributes(writer);
+            SaveContent(writer);
             writer.WriteEndElement();
         }
 
         protected virtual void SaveAttributes(XmlWriter writer) { }
+
+        /// <summary>Writes the editor's child elements (after its attributes).</summary>
+        protected virtual void SaveContent(XmlWriter writer) { }
 
         public void LoadFromXmlReader(XmlReader reader)
         {
@@ -61,9 +65,13 @@ namespace Korzh.EasyQuery
                     LoadAttribute(reader.Name, reader.Value);
             }
             reader.MoveToElement();
+            LoadContent(reader);
         }
 
         protected virtual void LoadAttribute(string name, string value) { }
+
+        /// <summary>Reads the editor's child elements, with the reader on the editor's start tag.</summary>
+        protected virtual void LoadContent(XmlReader reader) { }
 
         public IDictionary<string, object> SaveToDictionary()
         {
@@ -99,15 +107,18 @@ namespace Korzh.EasyQuery
 
         public string SQL { get; set; } = "";
 
-        protected override void SaveAttributes(XmlWriter writer)
+        // The statement is a child element <SQL>, where the list elements of the WPF controls read it.
+        protected override void SaveContent(XmlWriter writer)
         {
-            writer.WriteAttributeString("sql", SQL);
+            writer.WriteElementString("SQL", SQL);
         }
 
-        protected override void LoadAttribute(string name, string value)
+        protected override void LoadContent(XmlReader reader)
         {
-            if (Utils.TextEq(name, "sql"))
-                SQL = value;
+            Utils.ReadChildren(reader, delegate {
+                if (Utils.TextEq(reader.Name, "SQL"))
+                    SQL = Utils.GetElementContentAsString(reader);
+            });
         }
 
         protected override void SaveToDictionaryCore(IDictionary<string, object> dict)
