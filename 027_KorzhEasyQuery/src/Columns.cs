@@ -235,6 +235,17 @@ namespace Korzh.EasyQuery
             return null;
         }
 
+        /// <summary>Moves a column to another place; a place outside the list (the first moved up, the last down) changes nothing.</summary>
+        public void Move(int oldIndex, int newIndex)
+        {
+            if (oldIndex < 0 || oldIndex >= Count || newIndex < 0 || newIndex >= Count || oldIndex == newIndex)
+                return;
+            Column column = Items[oldIndex];
+            Items.RemoveAt(oldIndex);
+            Items.Insert(newIndex, column);
+            Changed();
+        }
+
         /// <summary>Holds back the change notifications until the matching EndUpdate.</summary>
         public void BeginUpdate()
         {
@@ -263,18 +274,5 @@ namespace Korzh.EasyQuery
         public SortedColumnList(Query query) : base(query) { }
 
         protected override bool OwnsColumns { get { return false; } }
-
-        public void Move(int oldIndex, int newIndex)
-        {
-            Column column = this[oldIndex];
-            BeginUpdate();
-            try {
-                RemoveAt(oldIndex);
-                Insert(newIndex, column);
-            }
-            finally {
-                EndUpdate();
-            }
-        }
     }
 }

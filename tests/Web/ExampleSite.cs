@@ -48,10 +48,10 @@ namespace BackEnd.Tests.Web
             }
         }
 
-        /// <summary>Copies the example site (its App_Data too) into Folder.</summary>
-        public static void CopySite(string target)
+        /// <summary>Copies the example site (or one folder of it, such as App_Data) into target, without the sources and the database.</summary>
+        public static void CopySite(string target, string folder = "")
         {
-            foreach (var file in Directory.GetFiles(ExampleFolder, "*", SearchOption.AllDirectories)) {
+            foreach (var file in Directory.GetFiles(Path.Combine(ExampleFolder, folder), "*", SearchOption.AllDirectories)) {
                 var relative = file.Substring(ExampleFolder.Length + 1);
                 if (relative.StartsWith("obj") || relative.StartsWith("src") || relative.EndsWith("demo.db")) continue;
                 var copy = Path.Combine(target, relative);
@@ -70,14 +70,13 @@ namespace BackEnd.Tests.Web
             serve.WaitForExit();
             foreach (var name in new[] { "fastcgi.pid", "nginx.pid" })
                 _pids.Add(int.Parse(File.ReadAllText(Path.Combine(Folder, "eq-example-" + _port, name)).Trim()));
-            // The first request starts the application (and compiles Global.asax): wait until the site answers.
+            // Wait until nginx listens and FastCGI answers it (502 before); the first request also starts the application.
             for (var i = 0; ; i++) {
                 try {
-                    _client.GetAsync(Url("EqService.asmx")).Result.Dispose();
-                    break;
-                } catch (AggregateException) when (i < 60) {
-                    Thread.Sleep(1000);
-                }
+                    using (var response = _client.GetAsync(Url("EqService.asmx")).Result)
+                        if (response.StatusCode != HttpStatusCode.BadGateway || i == 60) break;
+                } catch (AggregateException) when (i < 60) { }
+                Thread.Sleep(500);
             }
         }
 
