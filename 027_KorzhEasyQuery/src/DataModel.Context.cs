@@ -136,6 +136,12 @@ namespace Korzh.EasyQuery
                         entity.Attributes.Add(attr);
                         attr.FillOperatorsWithDefaults(this);
                     }
+                    else if (attr.DataType == DataType.Unknown)
+                    {
+                        // a type the EDMX reader does not name (e.g. Int64) is taken from the property
+                        attr.DataType = Utils.GetDataTypeBySystemType(prop.PropertyType);
+                        attr.FillOperatorsWithDefaults(this);
+                    }
                     attr.Caption = Utils.GetPropertyDisplayName(prop);
                     attr.ObjInfo.ObjType = prop.PropertyType;
                     attr.ObjInfo.BaseType = baseType;

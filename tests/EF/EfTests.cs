@@ -46,7 +46,12 @@ namespace BackEnd.Tests.EF
     /// </summary>
     public class ShopContext : DbContext
     {
-        static ShopContext() { Database.SetInitializer<ShopContext>(null); }
+        static ShopContext()
+        {
+            // Effort hooks into EF's configuration, which it can do only before EF is first used
+            Effort.Provider.EffortProviderConfiguration.RegisterProvider();
+            Database.SetInitializer<ShopContext>(null);
+        }
         public ShopContext(string connectionString) : base(connectionString) { }
         public ShopContext(DbConnection connection) : base(connection, true) { }
         public DbSet<Customer> Customers { get; set; }
@@ -97,6 +102,7 @@ namespace BackEnd.Tests.EF
         private static ShopContext EffortContext()
         {
             var ctx = new ShopContext(Effort.DbConnectionFactory.CreateTransient());
+            ctx.Database.CreateIfNotExists();
             var lists = Lists();
             ctx.Customers.AddRange(lists.Customers);
             ctx.Orders.AddRange(lists.Orders);
@@ -104,7 +110,7 @@ namespace BackEnd.Tests.EF
             return ctx;
         }
 
-        private Query NewQuery()
+        private Korzh.EasyQuery.Query NewQuery()
         {
             model.LoadFromContext(typeof(ShopContext));
             return new Korzh.EasyQuery.Db.DbQuery { Model = model };
@@ -115,7 +121,7 @@ namespace BackEnd.Tests.EF
             return model.EntityRoot.FindAttribute(EntityAttrProp.ID, id);
         }
 
-        private static void AddColumn(Query query, string attrId, SortDirection sorting = SortDirection.None, string aggr = null)
+        private static void AddColumn(Korzh.EasyQuery.Query query, string attrId, SortDirection sorting = SortDirection.None, string aggr = null)
         {
             var column = query.CreateColumn();
             EqExpression expr = query.CreateEntityAttrExpr(query.Model, query.Model.EntityRoot.FindAttribute(EntityAttrProp.ID, attrId));
@@ -124,7 +130,7 @@ namespace BackEnd.Tests.EF
             column.Sorting = sorting;
         }
 
-        private static void AddCondition(Query query, string attrId, string operatorId, params string[] values)
+        private static void AddCondition(Korzh.EasyQuery.Query query, string attrId, string operatorId, params string[] values)
         {
             SimpleCondition cond = query.CreateSimpleCondition();
             cond.BaseExpr = query.CreateEntityAttrExpr(query.Model, query.Model.EntityRoot.FindAttribute(EntityAttrProp.ID, attrId));
