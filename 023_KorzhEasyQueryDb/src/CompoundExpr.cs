@@ -47,12 +47,7 @@ namespace Korzh.EasyQuery.Db
         public override void LoadFromXmlReader(XmlReader reader)
         {
             expressions.Clear();
-            if (reader.IsEmptyElement)
-                return;
-            int depth = reader.Depth;
-            while (reader.Read() && reader.Depth > depth)
-                if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1)
-                    expressions.Add(Load(reader, model));
+            Utils.ReadChildren(reader, delegate { expressions.Add(Load(reader, model)); });
         }
 
         protected override void SaveToDictionaryCore(IDictionary<string, object> dict)

@@ -239,12 +239,7 @@ namespace Korzh.EasyQuery
             while (reader.MoveToNextAttribute())
                 LoadAttribute(reader.Name, reader.Value);
             reader.MoveToElement();
-            if (reader.IsEmptyElement)
-                return;
-            int depth = reader.Depth;
-            while (reader.Read() && reader.Depth > depth)
-                if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1)
-                    LoadNode(reader);
+            Utils.ReadChildren(reader, delegate { LoadNode(reader); });
         }
 
         protected virtual void LoadAttribute(string name, string value)

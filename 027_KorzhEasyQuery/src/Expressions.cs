@@ -442,12 +442,10 @@ namespace Korzh.EasyQuery
             SetContentSilent(reader.GetAttribute("funcId"), "");
             distinct = Utils.TextEq(reader.GetAttribute("distinct"), "True");
             argument = null;
-            if (!reader.IsEmptyElement) {
-                int depth = reader.Depth;
-                while (reader.Read() && reader.Depth > depth)
-                    if (reader.NodeType == XmlNodeType.Element && Utils.TextEq(reader.Name, "arg"))
-                        argument = Load(reader, model);
-            }
+            Utils.ReadChildren(reader, delegate {
+                if (Utils.TextEq(reader.Name, "arg"))
+                    argument = Load(reader, model);
+            });
         }
 
         protected override void SaveToDictionaryCore(IDictionary<string, object> dict)

@@ -360,44 +360,31 @@ namespace Korzh.EasyQuery
             ID = reader.GetAttribute("id") ?? "";
             QueryName = reader.GetAttribute("name") ?? "";
             var sortIndexes = new Dictionary<Column, int>();
-            if (!reader.IsEmptyElement) {
-                int depth = reader.Depth;
-                while (reader.Read() && reader.Depth > depth) {
-                    if (reader.NodeType != XmlNodeType.Element || reader.Depth != depth + 1)
-                        continue;
-                    if (Utils.TextEq(reader.Name, "Columns"))
-                        LoadColumns(reader, columns, sortIndexes);
-                    else if (Utils.TextEq(reader.Name, "JustSortedColumns"))
-                        LoadColumns(reader, justSortedColumns, sortIndexes);
-                    else
-                        LoadNode(reader, rwOptions);
-                }
-            }
+            Utils.ReadChildren(reader, delegate {
+                if (Utils.TextEq(reader.Name, "Columns"))
+                    LoadColumns(reader, columns, sortIndexes);
+                else if (Utils.TextEq(reader.Name, "JustSortedColumns"))
+                    LoadColumns(reader, justSortedColumns, sortIndexes);
+                else
+                    LoadNode(reader, rwOptions);
+            });
             RestoreSortOrder(sortIndexes);
             OnQueryChanged();
         }
 
         private void LoadColumns(XmlReader reader, ColumnList list, Dictionary<Column, int> sortIndexes)
         {
-            if (reader.IsEmptyElement)
-                return;
-            int depth = reader.Depth;
-            while (reader.Read() && reader.Depth > depth) {
-                if (reader.NodeType != XmlNodeType.Element || !Utils.TextEq(reader.Name, "Column"))
-                    continue;
+            Utils.ReadChildren(reader, delegate {
+                if (!Utils.TextEq(reader.Name, "Column"))
+                    return;
                 Column column = CreateColumn();
                 column.Caption = reader.GetAttribute("caption") ?? "";
                 column.SetSortingSilent((SortDirection)Enum.Parse(typeof(SortDirection), reader.GetAttribute("sorting") ?? "None", true));
                 column.Distinct = Utils.TextEq(reader.GetAttribute("distinct"), "True");
                 sortIndexes[column] = int.Parse(reader.GetAttribute("sortIndex") ?? "-1");
-                if (!reader.IsEmptyElement) {
-                    int colDepth = reader.Depth;
-                    while (reader.Read() && reader.Depth > colDepth)
-                        if (reader.NodeType == XmlNodeType.Element && reader.Depth == colDepth + 1)
-                            column.Expr = EqExpression.Load(reader, model);
-                }
+                Utils.ReadChildren(reader, delegate { column.Expr = EqExpression.Load(reader, model); });
                 list.Add(column);
-            }
+            });
         }
 
         /// <summary>Puts the sorted columns into SortedColumns in their saved order.</summary>

@@ -66,15 +66,7 @@ namespace Korzh.EasyQuery
         /// <summary>Reads the element the reader is on and leaves the reader on its end tag.</summary>
         public void LoadFromXmlReader(XmlReader reader)
         {
-            if (reader.IsEmptyElement)
-                return;
-            int depth = reader.Depth;
-            while (reader.Read() && reader.Depth > depth) {
-                if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1) {
-                    string name = reader.Name;
-                    LoadNode(name, reader.IsEmptyElement ? "" : Utils.GetElementContentAsString(reader));
-                }
-            }
+            Utils.ReadChildren(reader, delegate { LoadNode(reader.Name, Utils.GetElementContentAsString(reader)); });
         }
 
         public void SaveToXmlWriter(XmlWriter writer, string tagName)

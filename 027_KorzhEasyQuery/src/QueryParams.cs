@@ -59,18 +59,15 @@ namespace Korzh.EasyQuery
         /// <summary>Reads a "Params" element: one "Param" element per parameter.</summary>
         public void LoadFromXmlReader(XmlReader reader)
         {
-            if (reader.IsEmptyElement)
-                return;
-            int depth = reader.Depth;
-            while (reader.Read() && reader.Depth > depth) {
-                if (reader.NodeType == XmlNodeType.Element && Utils.TextEq(reader.Name, "Param")) {
+            Utils.ReadChildren(reader, delegate {
+                if (Utils.TextEq(reader.Name, "Param")) {
                     Add(new QueryParam {
                         ID = reader.GetAttribute("id") ?? "",
                         DataType = (DataType)Enum.Parse(typeof(DataType), reader.GetAttribute("type") ?? "String", true),
                         Value = reader.GetAttribute("value")
                     });
                 }
-            }
+            });
         }
 
         public void SaveToXmlWriter(XmlWriter writer)

@@ -118,12 +118,7 @@ namespace Korzh.EasyQuery
                 oper = FindOperator(reader.GetAttribute("id"));
             else if (Utils.TextEq(reader.Name, "Expressions")) {
                 expressions.Clear();
-                if (reader.IsEmptyElement)
-                    return;
-                int depth = reader.Depth;
-                while (reader.Read() && reader.Depth > depth)
-                    if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1)
-                        expressions.Add(EqExpression.Load(reader, Model));
+                Utils.ReadChildren(reader, delegate { expressions.Add(EqExpression.Load(reader, Model)); });
             }
         }
 

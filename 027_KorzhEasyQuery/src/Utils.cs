@@ -67,7 +67,7 @@ namespace Korzh.EasyQuery
         /// on the child's start tag. A child that read leaves unread is skipped; the reader ends on
         /// the element's end tag (or stays on it when it is empty).
         /// </summary>
-        internal static void ReadChildren(XmlReader reader, Action read)
+        public static void ReadChildren(XmlReader reader, Action read)
         {
             if (reader.IsEmptyElement) return;
             int depth = reader.Depth;
