@@ -16,7 +16,7 @@ namespace Korzh.EasyQuery.Db
 
         public new DbEntityAttr Attribute { get { return (DbEntityAttr)base.Attribute; } }
 
-        public virtual string GetSqlExpr(DbQueryFormats formats, SqlExtras extras)
+        public string GetSqlExpr(DbQueryFormats formats, SqlExtras extras)
         {
             if (Attribute == null)
                 throw new Query.Error("The expression has no attribute");
@@ -24,7 +24,7 @@ namespace Korzh.EasyQuery.Db
         }
 
         /// <summary>Adds the tables the attribute is taken from.</summary>
-        public virtual void GetUsedTables(TableList tables)
+        public void GetUsedTables(TableList tables)
         {
             if (Attribute != null)
                 tables.AddRange(Attribute.Tables);
@@ -33,9 +33,10 @@ namespace Korzh.EasyQuery.Db
 
     /// <summary>
     /// An attribute of the outer query used inside a sub-query: its SQL uses the table aliases of
-    /// the outer level, and it adds no table to the sub-query's FROM.
+    /// the outer level, and it adds no table to the sub-query's FROM (it is no DbEntityAttrExpr, whose
+    /// tables a condition adds).
     /// </summary>
-    public class ParentEntityAttrExpr : DbEntityAttrExpr
+    public class ParentEntityAttrExpr : EntityAttrExpr, ISqlExpression, IDbCondition
     {
         public static new string STypeName = "PARENTENTATTR";
 
@@ -47,14 +48,16 @@ namespace Korzh.EasyQuery.Db
 
         public override bool IsParentExpr { get { return true; } }
 
-        public override string GetSqlExpr(DbQueryFormats formats, SqlExtras extras)
+        public string GetSqlExpr(DbQueryFormats formats, SqlExtras extras)
         {
+            if (Attribute == null)
+                throw new Query.Error("The expression has no attribute");
             DbQueryFormats parentFormats = new DbQueryFormats();
             parentFormats.CopyFrom(formats);
             parentFormats.SubQueryLevel = Math.Max(formats.SubQueryLevel - 1, 0);
-            return base.GetSqlExpr(parentFormats, extras);
+            return ((DbEntityAttr)Attribute).GetSqlExpr(parentFormats);
         }
 
-        public override void GetUsedTables(TableList tables) { }
+        public void GetUsedTables(TableList tables) { }
     }
 }

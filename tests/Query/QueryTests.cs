@@ -120,6 +120,8 @@ namespace BackEnd.Tests.Query
             DbQuery subQuery = (DbQuery)query.CreateSubQuery();
             AddColumn(subQuery, "Orders.CustomerId", "Customer");
             AddCondition(subQuery, subQuery.Root, "Orders.Amount", "GreaterThan", "200");
+            // Correlated: the outer query's customer.
+            AddCondition(subQuery, subQuery.Root, "Orders.CustomerId", "Equal").Expressions[1] = subQuery.CreateParentEntityAttrExpr(model, Attr("Customers.Id"));
             AddCondition(query, query.Root, "Customers.Id", "InSubQuery", subQuery.SaveToString());
             return query;
         }
@@ -263,6 +265,9 @@ namespace BackEnd.Tests.Query
             var builder = new SqlQueryBuilder(query);
             builder.BuildSQL();
             Assert.Contains("IN (SELECT OrdersSQ1.CustomerId", builder.Result.SQL);
+            // The outer query's attribute keeps the outer alias and adds no table to the sub-query.
+            Assert.Contains("OrdersSQ1.CustomerId = Customers.Id", builder.Result.SQL);
+            Assert.DoesNotContain("CustomersSQ1", builder.Result.SQL);
             Assert.Equal(new[] { "Carl", "Alice" }, Rows(builder.Result.SQL));
         }
 
