@@ -20,7 +20,7 @@ namespace Korzh.EasyQuery
         /// <summary>How the conditions of a predicate are joined.</summary>
         public enum LinkType
         {
-            And, Or, AndNot, OrNot,
+            And, Or, AndNot, OrNot, All = And, Any = Or, NotAll = AndNot, None = OrNot,
             Not = AndNot, NotOr = OrNot, ltAND = And, ltOR = Or, ltNOTAND = AndNot, ltNOTOR = OrNot
         }
 
@@ -239,12 +239,7 @@ namespace Korzh.EasyQuery
             while (reader.MoveToNextAttribute())
                 LoadAttribute(reader.Name, reader.Value);
             reader.MoveToElement();
-            if (reader.IsEmptyElement)
-                return;
-            int depth = reader.Depth;
-            while (reader.Read() && reader.Depth > depth)
-                if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1)
-                    LoadNode(reader);
+            Utils.ReadChildren(reader, delegate { LoadNode(reader); });
         }
 
         protected virtual void LoadAttribute(string name, string value)

@@ -149,7 +149,7 @@ namespace Korzh.EasyQuery
         }
 
         /// <summary>Adds the standard operators and aggregate functions (those missing from the model).</summary>
-        protected void AddDefaultOperators()
+        public void AddDefaultOperators()
         {
             foreach (DefaultOperators.Definition def in DefaultOperators.All)
             {
