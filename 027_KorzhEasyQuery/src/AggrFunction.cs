@@ -8,8 +8,6 @@ namespace Korzh.EasyQuery
     /// </summary>
     public class AggrFunction
     {
-        public AggrFunction() { }
-
         public AggrFunction(string id, string caption, string sqlExpr)
         {
             ID = id;

@@ -176,8 +176,6 @@ namespace Korzh.EasyQuery
         private int updateCount;
         private bool changed;
 
-        public ColumnList() { }
-
         public ColumnList(Query query)
         {
             Query = query;
@@ -269,8 +267,6 @@ namespace Korzh.EasyQuery
     /// <summary>The columns of a query in the order of ORDER BY.</summary>
     public class SortedColumnList : ColumnList
     {
-        public SortedColumnList() { }
-
         public SortedColumnList(Query query) : base(query) { }
 
         protected override bool OwnsColumns { get { return false; } }

@@ -191,8 +191,6 @@ namespace Korzh.EasyQuery
     {
         private Entity owner;
 
-        public EntityList() { }
-
         internal EntityList(Entity owner) { this.owner = owner; }
 
         protected override void InsertItem(int index, Entity item)

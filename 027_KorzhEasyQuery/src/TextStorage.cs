@@ -17,10 +17,6 @@ namespace Korzh.Utils
         private readonly Dictionary<string, string> texts = new Dictionary<string, string>();
         private readonly ResourceManager nativeResources;
 
-        public TextStorage()
-        {
-        }
-
         /// <summary>Creates a storage holding the strings of the resources (none when null).</summary>
         public TextStorage(ResourceManager nativeResources)
         {
