@@ -121,7 +121,7 @@ namespace Korzh.EasyQuery
         /// <summary>
         /// The value of a special date that a condition may hold instead of a date: "${Today}",
         /// "${Yesterday}", "${Tomorrow}", "${Now}", "${HourStart}", "${Midnight}", "${Noon}" and the
-        /// first days of this, the previous and the next week, month and year ("${FirstDayOfPrevMonth}"...).
+        /// first days of this and the previous week, month and year ("${FirstDayOfPrevMonth}"...).
         /// </summary>
         public static DateTime GetSpecialDateValue(string value)
         {
@@ -139,13 +139,10 @@ namespace Korzh.EasyQuery
                 case "Noon": return today.AddHours(12);
                 case "FirstDayOfWeek": return week;
                 case "FirstDayOfPrevWeek": return week.AddDays(-7);
-                case "FirstDayOfNextWeek": return week.AddDays(7);
                 case "FirstDayOfMonth": return month;
                 case "FirstDayOfPrevMonth": return month.AddMonths(-1);
-                case "FirstDayOfNextMonth": return month.AddMonths(1);
                 case "FirstDayOfYear": return year;
                 case "FirstDayOfPrevYear": return year.AddYears(-1);
-                case "FirstDayOfNextYear": return year.AddYears(1);
             }
             throw new ArgumentException("Unknown special date: " + value);
         }
