@@ -279,12 +279,15 @@ namespace BackEnd.Tests.Query
             query.Formats.SupportPaging = true;
             AddColumn(query, "Customers.Name", "Customer Name", SortDirection.Ascending);
             AddCondition(query, query.Root, "Orders.OrderDate", "GreaterThan", "2024-02-01");
+            AddCondition(query, query.Root, "Orders.OrderDate", "NotEqual", "${Today}");
             var builder = new SqlQueryBuilder(query);
             builder.Result.Portion.Offset = 1;
             builder.Result.Portion.Limit = 2;
             builder.BuildSQL();
             string sql = builder.Result.SQL;
             Assert.Contains("Orders.OrderDate > '2024-02-01'", sql);
+            // A special date is written as the date it stands for.
+            Assert.Contains("Orders.OrderDate <> '" + DateTime.Today.ToString("yyyy-MM-dd") + "'", sql);
             Assert.Contains("Customers.Name AS \"Customer Name\"", sql);
             Assert.Contains("ORDER BY  Customers.Name LIMIT 2 OFFSET 1", sql);
             Assert.Equal(new[] { "Anna", "Carl" }, Rows(sql));
