@@ -54,7 +54,7 @@ namespace BackEnd.Tests.Editor
         {
             string output = Path.Combine(home, "driver-" + scenario + ".log");
             ProcessStartInfo info = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(Folder, "DataModelEditorApp.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+            { UseShellExecute = false, RedirectStandardError = true };
             info.EnvironmentVariables["DISPLAY"] = Display;
             info.EnvironmentVariables["HOME"] = home;
             info.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
