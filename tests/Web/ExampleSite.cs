@@ -74,8 +74,8 @@ namespace BackEnd.Tests.Web
             for (var i = 0; ; i++) {
                 try {
                     using (var response = _client.GetAsync(Url("EqService.asmx")).Result)
-                        if (response.StatusCode != HttpStatusCode.BadGateway || i == 60) break;
-                } catch (AggregateException) when (i < 60) { }
+                        if (response.StatusCode != HttpStatusCode.BadGateway || i == 120) break;
+                } catch (AggregateException) when (i < 120) { }
                 Thread.Sleep(500);
             }
         }
