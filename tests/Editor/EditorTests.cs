@@ -64,10 +64,11 @@ namespace BackEnd.Tests.Editor
                 info.EnvironmentVariables[pair.Key] = pair.Value;
             using (Process editor = Process.Start(info))
             {
-                string errors = editor.StandardError.ReadToEndAsync().Result;
-                if (!editor.WaitForExit(60000))
+                var errors = editor.StandardError.ReadToEndAsync();
+                // the driver gives up after 150 s; this only catches an editor that hangs before the driver starts
+                if (!editor.WaitForExit(180000))
                     editor.Kill();
-                Assert.True(editor.HasExited && editor.ExitCode == 0, "editor failed: " + errors + (File.Exists(output) ? File.ReadAllText(output) : ""));
+                Assert.True(editor.HasExited && editor.ExitCode == 0, "editor failed: " + (errors.Wait(5000) ? errors.Result : "") + (File.Exists(output) ? File.ReadAllText(output) : ""));
             }
             return File.Exists(output) ? File.ReadAllLines(output).ToList() : new List<string>();
         }
