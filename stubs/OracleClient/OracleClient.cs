@@ -20,15 +20,6 @@ namespace System.Data.OracleClient
 {
     public sealed class OracleConnection : SQLiteBackedConnection
     {
-        public OracleConnection()
-        {
-        }
-
-        public OracleConnection(string connectionString)
-        {
-            ConnectionString = connectionString;
-        }
-
         string Owner { get { return GetSetting("User Id").ToUpperInvariant(); } }
 
         public new OracleCommand CreateCommand()

@@ -13,15 +13,6 @@ namespace System.Data.SqlServerCe
 {
     public sealed class SqlCeConnection : SQLiteBackedConnection
     {
-        public SqlCeConnection()
-        {
-        }
-
-        public SqlCeConnection(string connectionString)
-        {
-            ConnectionString = connectionString;
-        }
-
         public new SqlCeCommand CreateCommand()
         {
             return new SqlCeCommand("", this);

@@ -91,14 +91,11 @@ namespace BackEnd.Tests.Gates
         protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
     }
 
-    public class OdpNetDbGateTests : FileGateTests
+    /// <summary>The same database as OracleGate's; ODP.NET gives other data types.</summary>
+    public class OdpNetDbGateTests : OracleGateTests
     {
-        protected override string[] Ddl { get { return new[] { "NUMBER(10)", "VARCHAR2(50)", "NUMBER(10,2)", "DATE" }; } }
         protected override DataType[] Types { get { return new[] { DataType.Decimal, DataType.Decimal, DataType.Date, DataType.String }; } }
         protected override DbGate NewGate() { return new OdpNetDbGate(); }
-        protected override FormatType Format { get { return FormatType.Oracle; } }
-        protected override bool DescribesQueries { get { return false; } }
-        protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
     }
 
     public class SqlCeGateTests : FileGateTests
