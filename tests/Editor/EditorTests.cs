@@ -84,7 +84,7 @@ namespace BackEnd.Tests.Editor
         }
     }
 
-    public class EditorTests : IClassFixture<EditorLayout>
+    public class EditorTests : IClassFixture<EditorLayout>, IDisposable
     {
         private readonly EditorLayout layout;
         private readonly string home = Path.Combine(Path.GetTempPath(), "eq-editor-home-" + Guid.NewGuid().ToString("N"));
@@ -94,6 +94,11 @@ namespace BackEnd.Tests.Editor
         {
             this.layout = layout;
             Directory.CreateDirectory(home);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(home, true);
         }
 
         /// <summary>An SQLite file with Customers, Orders (linked by CustomerID) and Products; the env the wizard scenarios read.</summary>
