@@ -79,8 +79,6 @@ namespace Korzh.EasyQuery
             NavPropNames = new Dictionary<Type, Dictionary<Type, string>>();
         }
 
-        public IEnumerable<Type> Vertices { get { return vertices; } }
-
         /// <summary>The root of the current spanning tree (set by LCA): the query's source type.</summary>
         public Type Root { get; set; }
 
@@ -119,7 +117,7 @@ namespace Korzh.EasyQuery
             if (!edges[from].Contains(to)) edges[from].Add(to);
         }
 
-        public IEnumerable<Type> GetAdjacent(Type type)
+        private IEnumerable<Type> GetAdjacent(Type type)
         {
             List<Type> list;
             return edges.TryGetValue(type, out list) ? list : Enumerable.Empty<Type>();

@@ -70,12 +70,13 @@ namespace BackEnd.Tests.Web
             serve.WaitForExit();
             foreach (var name in new[] { "fastcgi.pid", "nginx.pid" })
                 _pids.Add(int.Parse(File.ReadAllText(Path.Combine(Folder, "eq-example-" + _port, name)).Trim()));
-            // Wait until nginx listens and FastCGI answers it (502 before); the first request also starts the application.
+            // Wait until nginx listens and FastCGI answers it (502 before); the first request also starts the application,
+            // which on a slow machine may outlast nginx's 60 s FastCGI timeout (504: the application goes on starting).
             for (var i = 0; ; i++) {
                 try {
                     using (var response = _client.GetAsync(Url("EqService.asmx")).Result)
-                        if (response.StatusCode != HttpStatusCode.BadGateway || i == 120) break;
-                } catch (AggregateException) when (i < 120) { }
+                        if (response.StatusCode != HttpStatusCode.BadGateway && response.StatusCode != HttpStatusCode.GatewayTimeout || i == 240) break;
+                } catch (AggregateException) when (i < 240) { }
                 Thread.Sleep(500);
             }
         }
