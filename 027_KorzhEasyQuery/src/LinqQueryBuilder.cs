@@ -1414,7 +1414,7 @@ namespace Korzh.EasyQuery
             var selectMembers = new List<MemberBinding>();
             // Copies only those properties of the result type whose names also exist on the select
             // type: a merged type's "Order_Amount" as it is, an entity type's own "Amount" as
-            // "Order_Amount" (with no join the names would never match and every row came out empty).
+            // "Order_Amount".
             foreach (var property in ResultType.GetProperties().Mapped())
             {
                 var propName = property.Name; 
