@@ -169,7 +169,7 @@ namespace BackEnd.Tests.Editor
             Dictionary<string, string> env = Database();
             env["EDT_DLG_GATE"] = "SQLite";
             List<string> seen = Run("plugins", env);
-            Assert.Equal("gates Oracle Client (obsolete),Sql Server CE,MySQL,NpgSql (PostgreSQL),Oracle (ODP.NET),SQLite", seen[0]);
+            Assert.Equal("gates MySQL,NpgSql (PostgreSQL),Oracle (ODP.NET),Oracle Client (obsolete),SQLite,Sql Server CE", seen[0]);
             Assert.Equal(new[] { "attached SQLite", "rundialog SQLite", "tables Customers,Orders,Products" }, seen.Skip(1).Take(3));
         }
 
