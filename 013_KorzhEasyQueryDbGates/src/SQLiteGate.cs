@@ -188,6 +188,7 @@ namespace Korzh.EasyQuery.DbGates
             typeMap.Add("decimal", DataType.Money);
             typeMap.Add("smallmoney", DataType.Money);
             typeMap.Add("int", DataType.Int);
+            typeMap.Add("integer", DataType.Int);
             typeMap.Add("tinyint", DataType.Byte);
             typeMap.Add("money", DataType.Money);
             typeMap.Add("float", DataType.Float);

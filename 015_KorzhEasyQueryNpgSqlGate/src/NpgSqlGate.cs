@@ -156,7 +156,7 @@ namespace Korzh.EasyQuery.NpgSqlGate
                 if (item != null)
                 {
                     String v = item.ToString();
-                    // Only type names spelled exactly like the constants are mapped; matching is
+                    // Only the type names GetDataTypeByMySqlType lists are mapped; matching is
                     // case-sensitive and any other name becomes DataType.Unknown.
                     if (!v.Equals("")) info.FieldType = GetDataTypeByMySqlType(v);
                 }
@@ -248,7 +248,8 @@ namespace Korzh.EasyQuery.NpgSqlGate
 
         /// <summary>
         /// Maps a type name from the schema tables to a DataType; unsigned and fractional numeric
-        /// names all come out as Float or one of the integer kinds listed.
+        /// names all come out as Float or one of the integer kinds listed. PostgreSQL's own names
+        /// stand beside the MySQL names they mean.
         /// </summary>
         private DataType GetDataTypeByMySqlType(String mysqltype)
         {
@@ -257,7 +258,7 @@ namespace Korzh.EasyQuery.NpgSqlGate
                 // Both the one-byte and two-byte integer names map to SmallInt.
                 case TINYINT:    return DataType.SmallInt;
                 case SMALLINT: return DataType.SmallInt;
-                case INT: return DataType.Int;
+                case INT: case "integer": return DataType.Int;
                 case BIGINT: return DataType.Int64;
                 // This name maps to Int64, not Int.
                 case MEDIUMINT: return DataType.Int64;
@@ -266,7 +267,7 @@ namespace Korzh.EasyQuery.NpgSqlGate
                 case REAL: return DataType.Float;
                 case DECIMAL: return DataType.Float;
                 case NUMERIC: return DataType.Float;
-                case VARCHAR: return DataType.String;
+                case VARCHAR: case "character varying": case "character": return DataType.String;
                 case TINYTEXT: return DataType.String;
                 case TEXT: return DataType.String;
                 // Only the larger text kinds become Memo; varchar, tinytext and text stay String.
@@ -280,7 +281,7 @@ namespace Korzh.EasyQuery.NpgSqlGate
                 case TIME: return DataType.Time;
                 case DATETIME: return DataType.DateTime;
                 // Timestamp values are treated the same as datetime.
-                case TIMESTAMP: return DataType.DateTime;
+                case TIMESTAMP: case "timestamp without time zone": case "timestamp with time zone": return DataType.DateTime;
                 default: return DataType.Unknown;
             }
         }

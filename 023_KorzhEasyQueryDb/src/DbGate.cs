@@ -177,8 +177,9 @@ namespace Korzh.EasyQuery.Db
             DbConnection conn = GetConnection();
             try
             {
-                finalConnectionString = AssembleConnectionString();
-                conn.ConnectionString = finalConnectionString;
+                // A connection handed over with no connection string of the gate's own keeps its own.
+                if (!string.IsNullOrEmpty(ConnectionString))
+                    conn.ConnectionString = finalConnectionString = AssembleConnectionString();
                 conn.Open();
             }
             catch (Exception ex)

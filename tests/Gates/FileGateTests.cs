@@ -56,7 +56,7 @@ namespace BackEnd.Tests.Gates
 
     public class SQLiteGateTests : FileGateTests
     {
-        protected override string[] Ddl { get { return new[] { "int", "varchar(50)", "decimal(10,2)", "date" }; } }
+        protected override string[] Ddl { get { return new[] { "INTEGER", "varchar(50)", "decimal(10,2)", "date" }; } }
         protected override DataType[] Types { get { return new[] { DataType.Int, DataType.Money, DataType.Date, DataType.String }; } }
         protected override DbGate NewGate() { return new SQLiteGate(); }
         protected override string ConnectionString(string file) { return "Data Source=" + file + ";FailIfMissing=True"; }

@@ -95,6 +95,17 @@ namespace BackEnd.Tests.Gates
         }
 
         [Fact]
+        public void OpensConnectionHandedToIt()
+        {
+            DbGate source = CreateGate();
+            DbConnection conn = source.Connection;
+            conn.ConnectionString = source.ConnectionString;
+            DbGate gate = Track((DbGate)Activator.CreateInstance(source.GetType()));
+            gate.Connection = conn;
+            Assert.Contains("orders", gate.GetTables(conn.Database, "").Cast<DbTableInfo>().Select(t => t.Name.ToLowerInvariant()));
+        }
+
+        [Fact]
         public void FailedConnectionRaisesGateErrorWithProviderMessage()
         {
             DbGate gate = CreateBrokenGate();

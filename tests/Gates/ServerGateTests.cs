@@ -1,11 +1,13 @@
 using System;
 using System.Data.Common;
+using System.Linq;
 using Korzh.EasyQuery;
 using Korzh.EasyQuery.Db;
 using Korzh.EasyQuery.MySqlDataGate;
 using Korzh.EasyQuery.NpgSqlGate;
 using MySql.Data.MySqlClient;
 using Npgsql;
+using Xunit;
 
 namespace BackEnd.Tests.Gates
 {
@@ -96,20 +98,25 @@ namespace BackEnd.Tests.Gates
                 Password = password, Database = Setting(P, "DATABASE", "eqtest"), Pooling = false
             }.ConnectionString);
         }
-        // The gate maps type names as MySQL spells them; of PostgreSQL's, bigint, numeric, date and text match.
         protected override string Ddl
         {
             get
             {
-                return @"CREATE TABLE customers (customer_id bigint PRIMARY KEY, name text);
-                    CREATE TABLE orders (order_id bigint PRIMARY KEY, customer_id bigint REFERENCES customers (customer_id), total numeric(10,2), order_date date);";
+                return @"CREATE TABLE customers (customer_id integer PRIMARY KEY, name varchar(50));
+                    CREATE TABLE orders (order_id integer PRIMARY KEY, customer_id integer REFERENCES customers (customer_id), total numeric(10,2), order_date timestamp);";
             }
         }
-        protected override DataType[] Types { get { return new[] { DataType.Int64, DataType.Float, DataType.Date, DataType.String }; } }
-        protected override long NameSize { get { return 0; } }
+        protected override DataType[] Types { get { return new[] { DataType.Int, DataType.Float, DataType.DateTime, DataType.String }; } }
         protected override DbGate NewGate() { return new NpgSqlGate(); }
         // PostgreSQL quotes names as Oracle does.
         protected override FormatType Format { get { return FormatType.Oracle; } }
         protected override string ProviderError { get { return "password authentication failed"; } }
+
+        [Fact]
+        public void DescribesQueryColumnsOfPostgreSqlTypes()
+        {
+            var fields = CreateGate().GetFieldsBySQL("SELECT 1::integer, 'a'::varchar, 'a'::char, now()::timestamp, now()").Cast<DbFieldInfo>();
+            Assert.Equal(new[] { DataType.Int, DataType.String, DataType.String, DataType.DateTime, DataType.DateTime }, fields.Select(f => f.FieldType).ToArray());
+        }
     }
 }
