@@ -138,7 +138,9 @@ namespace Korzh.EasyQuery.ModelEditor
         private void OpenModel()
         {
             openFileDialog.InitialDirectory = workFolder;
-            openFileDialog.FileName = lastModelFile == null ? "" : Path.GetFileName(lastModelFile);
+            // The last file's name is proposed only where the work folder resolves it to that file.
+            string lastName = lastModelFile == null ? "" : Path.GetFileName(lastModelFile);
+            openFileDialog.FileName = Path.Combine(workFolder, lastName) == lastModelFile ? lastName : "";
             if (openFileDialog.ShowDialog(this) == DialogResult.OK)
             {
                 workFolder = Path.GetDirectoryName(openFileDialog.FileName);

@@ -180,14 +180,20 @@ namespace BackEnd.Tests.Editor
             Assert.Equal(new[] { "tables Customers,Orders,Products", "login editor/secret" }, seen);
         }
 
+        /// <summary>Open proposes the last file's name only where the work folder holds it.</summary>
         [Fact]
-        public void WorkFolderIsRememberedForTheNextRun()
+        public void WorkFolderAndLastFileAreRememberedForTheNextRun()
         {
+            Run("settings", new Dictionary<string, string> { { "EDT_RUN", "1" } }, modelFile);
+            Run("settings", new Dictionary<string, string> { { "EDT_RUN", "2" } });
+
             string folder = Directory.CreateDirectory(Path.Combine(home, "models")).FullName;
-            Run("settings", new Dictionary<string, string> { { "EDT_RUN", "1" } }, "-workdir:" + folder);
+            File.Copy(modelFile, Path.Combine(folder, "shop.xml"));
+            Run("settings", new Dictionary<string, string> { { "EDT_RUN", "1" } }, "-workdir:" + folder, "shop.xml");
             Assert.Contains("WorkFolder=" + folder, File.ReadAllLines(Path.Combine(home, ".config/KorzhDataModelEditor/settings.ini")));
             List<string> seen = Run("settings", new Dictionary<string, string> { { "EDT_RUN", "2" } });
-            Assert.Equal("initialdir " + folder, seen[0]);
+            // the driver's log holds both second runs
+            Assert.Equal(new[] { "initialdir ", "filename ", "initialdir " + folder, "filename shop.xml" }, seen);
         }
     }
 }
