@@ -102,7 +102,7 @@ namespace Korzh.Utils.Db
 
         public static StringBuilder ExportToCsv(DataView view, CsvFormats formats)
         {
-            return ExportToCsv(view.Table, formats);
+            return ExportToCsv(view.ToTable(), formats);
         }
 
         public static StringBuilder ExportToCsv(DataTable table, CsvFormats formats)

@@ -143,10 +143,10 @@ namespace Korzh.Utils.Db
                 // OpenConnection.
                 writer.WriteElementString("ConnectString", this.ConnectionString); 
                 writer.WriteEndElement(); 
-                writer.WriteElementString("SecurityType","rd", "DataBase");
+                writer.WriteElementString("SecurityType","http://schemas.microsoft.com/SQLServer/reporting/reportdesigner", "DataBase");
                 // A new GUID per build means two builds of the same query produce files that
                 // differ in this id.
-                writer.WriteElementString("DataSourceID","rd", Guid.NewGuid().ToString());
+                writer.WriteElementString("DataSourceID","http://schemas.microsoft.com/SQLServer/reporting/reportdesigner", Guid.NewGuid().ToString());
             writer.WriteEndElement();
             writer.WriteEndElement();
             writer.WriteElementString("Width", "6in");
@@ -172,7 +172,7 @@ namespace Korzh.Utils.Db
                     writer.WriteAttributeString("Name", null, strColumn.Replace(" ", "_"));
                     writer.WriteElementString("DataField", null, strColumn);                        
                     // strColumn is the column name, so the type written here is that of a string.
-                    writer.WriteElementString("TypeName", "rd", strColumn.GetType().ToString());
+                    writer.WriteElementString("TypeName", "http://schemas.microsoft.com/SQLServer/reporting/reportdesigner", strColumn.GetType().ToString());
                     writer.WriteEndElement();                    
                 }
                 writer.WriteEndElement(); 
@@ -195,8 +195,8 @@ namespace Korzh.Utils.Db
                 writer.WriteElementString("DataProvider", this.DataProvider);
                 writer.WriteElementString("ConnectString", this.ConnectionString);
                 writer.WriteEndElement();
-                writer.WriteElementString("SecurityType", "rd", "DataBase");
-                writer.WriteElementString("DataSourceID", "rd", Guid.NewGuid().ToString());
+                writer.WriteElementString("SecurityType", "http://schemas.microsoft.com/SQLServer/reporting/reportdesigner", "DataBase");
+                writer.WriteElementString("DataSourceID", "http://schemas.microsoft.com/SQLServer/reporting/reportdesigner", Guid.NewGuid().ToString());
             writer.WriteEndElement();
             writer.WriteEndElement();
             writer.WriteStartElement("DataSets");

@@ -103,9 +103,10 @@ namespace Korzh.EasyQuery.EF
                                   where p.PropertyType.IsGenericType && (p.PropertyType.GetGenericTypeDefinition() == typeof(System.Data.Entity.DbSet<>) || p.PropertyType.GetGenericTypeDefinition() == typeof(System.Data.Objects.ObjectSet<>) || p.PropertyType.Name == "ObjectSet`1" || p.PropertyType.GetGenericTypeDefinition() == typeof(System.Data.Entity.IDbSet<>)) 
                                   select p;
             foreach (var propertyInfo in dbSetProperties)
+                model.EntityGraph.AddVertex(propertyInfo.PropertyType.GetGenericArguments()[0]);
+            foreach (var propertyInfo in dbSetProperties)
             {
                 Type businessObjectType = propertyInfo.PropertyType.GetGenericArguments()[0];
-                model.EntityGraph.AddVertex(businessObjectType);
                 Entity mainEntity = model.CreateEntity();
                 mainEntity.ObjInfo.ObjType = businessObjectType;
                 mainEntity.Name = Utils.GetTypeDisplayName(businessObjectType);
@@ -341,17 +342,11 @@ namespace Korzh.EasyQuery.EF
 
                         PropertyInfo pi;
 
-                        if (propertyInfo.HasAttribute(typeof(ForeignKeyAttribute)))
-                        {
-                            ForeignKeyAttribute fkAttr = Attribute.GetCustomAttribute(propertyInfo, typeof(ForeignKeyAttribute)) as ForeignKeyAttribute;
-                            var navigationPropertyName = fkAttr.Name;
-                            var navigationProperty = propertyInfoCollection.FirstOrDefault(np => np.Name == navigationPropertyName);
-                            navigationProperties.Remove(navigationProperty);
-                        }
-                        else if (tableForType.Any(pKeyExists)) {
+                        if (tableForType.Any(pKeyExists)) {
 #warning WARNING - this might not work always as expected, especially when we have inheritance structures.
                             var pair = tableForType.First(pKeyExists);
-                            pi = navigationProperties.FirstOrDefault(pixx => pixx.PropertyType == pair.Key && pixx.DeclaringType == businessObjectType);
+                            var navs = navigationProperties.Where(pixx => pixx.PropertyType == pair.Key && pixx.DeclaringType == businessObjectType);
+                            pi = navs.FirstOrDefault(pixx => GetForeignKey(pixx) == GetColumnName(propertyInfo)) ?? navs.FirstOrDefault(pixx => GetForeignKey(pixx) == null);
                             navigationProperties.Remove(pi);
 
                             var table1 = tableForType[businessObjectType];
@@ -510,9 +505,15 @@ namespace Korzh.EasyQuery.EF
         private string GetForeignKey(PropertyInfo propertyInfo)
         {
             ForeignKeyAttribute fkAttr = Attribute.GetCustomAttribute(propertyInfo, typeof(ForeignKeyAttribute)) as ForeignKeyAttribute;
-            if (fkAttr == null)
-                return null;
-            return GetColumnName(propertyInfo.DeclaringType.GetProperty(fkAttr.Name));
+            if (fkAttr != null)
+                return GetColumnName(propertyInfo.DeclaringType.GetProperty(fkAttr.Name.Split(',')[0].Trim()));
+            // the key property that [ForeignKey] gives this navigation, else the one named after it
+            string key;
+            primaryKeyPropertyForType.TryGetValue(propertyInfo.PropertyType, out key);
+            var props = propertyInfo.DeclaringType.GetProperties().Where(p => !p.HasAttribute(typeof(NotMappedAttribute)));
+            var fkProp = props.FirstOrDefault(p => p.HasAttribute(typeof(ForeignKeyAttribute)) && ((ForeignKeyAttribute)Attribute.GetCustomAttribute(p, typeof(ForeignKeyAttribute))).Name == propertyInfo.Name)
+                ?? props.FirstOrDefault(p => Utils.IsSimpleType(p.PropertyType) && (p.Name.EqualsCaseInsensitive(propertyInfo.Name + "Id") || key != null && p.Name.EqualsCaseInsensitive(propertyInfo.Name + key)));
+            return fkProp != null ? GetColumnName(fkProp) : null;
         }
         #endregion
     }

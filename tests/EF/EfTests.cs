@@ -58,6 +58,33 @@ namespace BackEnd.Tests.EF
         public DbSet<Order> Orders { get; set; }
     }
 
+    public class Person
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>Three navigations to Person, two with keys named by [ForeignKey], declared before Person's.</summary>
+    public class Paper
+    {
+        public int Id { get; set; }
+        public int PersonId { get; set; }
+        [ForeignKey("Writer")]
+        public int WriterRef { get; set; }
+        [ForeignKey("Editor")]
+        public int EditorId { get; set; }
+        public Person Writer { get; set; }
+        public Person Editor { get; set; }
+        public Person Person { get; set; }
+    }
+
+    /// <summary>Read by reflection only; the dependent set comes first.</summary>
+    public class PaperContext : DbContext
+    {
+        public DbSet<Paper> Papers { get; set; }
+        public DbSet<Person> People { get; set; }
+    }
+
     public class ShopConfiguration : DbConfiguration
     {
         public ShopConfiguration() { SetManifestTokenResolver(new FixedTokenResolver()); }
@@ -170,6 +197,19 @@ namespace BackEnd.Tests.EF
             byReflection.LoadFromDBContext(typeof(ShopContext));
 #pragma warning restore 618
             Assert.Equal(new[] { "Customer", "Order" }, byReflection.EntityRoot.SubEntities.Select(e => e.Name).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void ModelFromContextTypeByReflection()
+        {
+#pragma warning disable 618
+            model.LoadFromDBContext(typeof(PaperContext));
+#pragma warning restore 618
+            // each navigation has its own key, none invented
+            Assert.Equal("EditorId=Id; PersonId=Id; WriterRef=Id", string.Join("; ", model.Links.Cast<TableLink>()
+                .SelectMany(l => l.Conditions.Cast<TableLink.Condition>()).Select(c => c.Expr1 + "=" + c.Expr2).OrderBy(s => s)));
+            // Papers comes before People, and still Paper's navigations are in the graph
+            Assert.Equal("Person", model.NavPropNames[typeof(Paper)][typeof(Person)]);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using Korzh.Utils.Db;
 using Xunit;
 
@@ -32,6 +33,16 @@ namespace BackEnd.Tests.Utils
                 "Name;Qty;Price;Day;Paid",
                 $"\"Smith; Ann\";3;{12.5m};2020-01-02;2020-01-02 10:30",
                 "Bob;;7;2021-03-04;2021-03-04 00:00", ""), csv);
+        }
+
+        [Fact]
+        public void CsvOfDataViewKeepsRowFilterAndSort()
+        {
+            var t = MakeTable();
+            t.Rows.Add("Cid", 1, 30m, new DateTime(2022, 5, 6), new DateTime(2022, 5, 6));
+            var view = new DataView(t) { RowFilter = "Price < 20", Sort = "Name" };
+            var csv = DbExport.ExportToCsv(view, new CsvFormats { Separator = "|" }).ToString();
+            Assert.Equal(new[] { "Name", "Bob", "Smith; Ann", "" }, csv.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Select(l => l.Split('|')[0]));
         }
 
         [Fact]
