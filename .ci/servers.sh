@@ -11,6 +11,7 @@ export EQ_PG_HOST=127.0.0.1 EQ_PG_PORT=${EQ_PG_PORT:-54321} EQ_PG_USER=$EQ_DB_US
 PG_BIN=/usr/lib/postgresql/15/bin
 
 servers_stop() {
+    local pid i
     [ -n "${EQ_MYSQL_PID:-}" ] && kill "$EQ_MYSQL_PID" 2>/dev/null
     [ -n "${EQ_PG_PID:-}" ] && kill -INT "$EQ_PG_PID" 2>/dev/null
     for pid in ${EQ_MYSQL_PID:-} ${EQ_PG_PID:-}; do
@@ -21,7 +22,7 @@ servers_stop() {
 }
 
 servers_wait() {  # servers_wait <what> <pid> <command...>: retries the command for up to 30 s while pid runs
-    local what=$1 pid=$2; shift 2
+    local what=$1 pid=$2 i; shift 2
     for i in $(seq 60); do
         "$@" >/dev/null 2>&1 && return 0
         kill -0 "$pid" 2>/dev/null || break
