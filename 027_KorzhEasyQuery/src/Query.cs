@@ -110,12 +110,12 @@ namespace Korzh.EasyQuery
                 ConditionsChanged(this, e);
         }
 
+        /// <summary>A change of a column's sorting (3) is a change of the sort order and of the column.</summary>
         internal void OnColumnChanged(Column column, int changeKind)
         {
             if (changeKind == 3)
                 SortOrderChanged?.Invoke(column, EventArgs.Empty);
-            else
-                ColumnsChanged?.Invoke(column, EventArgs.Empty);
+            ColumnsChanged?.Invoke(column, EventArgs.Empty);
         }
 
         internal void OnColumnListChanged(ColumnList list)
@@ -186,10 +186,10 @@ namespace Korzh.EasyQuery
                 ColumnsChanged(this, EventArgs.Empty);
         }
 
-        /// <summary>The root of the entities of the parent query that a sub-query may refer to.</summary>
+        /// <summary>The root of the entities of the parent query that a sub-query may refer to (empty for a query with none).</summary>
         public virtual Entity GetParentQueryRootEntity()
         {
-            return parent != null && parent.Model != null ? parent.Model.EntityRoot : null;
+            return parent != null && parent.Model != null ? parent.Model.EntityRoot : new Entity();
         }
 
         /// <summary>Drops columns, conditions and parameters. Runs from the constructor too.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Xml;
 
 namespace Korzh.EasyQuery
@@ -13,11 +14,11 @@ namespace Korzh.EasyQuery
         public static string STypeName = "SMPL";
 
         private Operator oper;
-        private readonly List<EqExpression> expressions = new List<EqExpression>();
+        private readonly ExpressionList expressions;
 
-        public SimpleCondition(DataModel model) : base(model) { }
+        public SimpleCondition(DataModel model) : base(model) { expressions = new ExpressionList(this); }
 
-        public SimpleCondition(Query query) : base(query) { }
+        public SimpleCondition(Query query) : base(query) { expressions = new ExpressionList(this); }
 
         public override string TypeName { get { return STypeName; } }
 
@@ -39,25 +40,45 @@ namespace Korzh.EasyQuery
             get { return new Operand { Kind = DataKind.Scalar, DataType = BaseExpr != null ? BaseExpr.DataType : DataType.Unknown }; }
         }
 
-        public List<EqExpression> Expressions { get { return expressions; } }
+        public ExpressionList Expressions { get { return expressions; } }
 
         public EntityAttr BaseAttr
         {
             get { return BaseExpr is EntityAttrExpr ? ((EntityAttrExpr)BaseExpr).Attribute : null; }
         }
 
+        /// <summary>Setting it, or a change of its content (another attribute), sets the condition up for it: the attribute's
+        /// first operator when there is none (as Query.AddSimpleCondition picks it) and the value expressions.</summary>
         public EqExpression BaseExpr
         {
             get { return expressions.Count > 0 ? expressions[0] : null; }
             set
             {
-                if (expressions.Count == 0)
-                    expressions.Add(value);
-                else
+                if (expressions.Count > 0)
                     expressions[0] = value;
-                RecreateValueExprs();
-                Changed();
+                else {
+                    expressions.Add(value);
+                    OnBaseExprChanged();
+                }
             }
+        }
+
+        internal void OnBaseExprChanged()
+        {
+            EntityAttr attr = BaseAttr;
+            if (oper == null && attr != null) {
+                OperatorList operators = attr.Operations.Count > 0 || Model == null ? attr.Operations : Model.Operators;
+                if (operators.Count > 0)
+                    oper = operators[0];
+            }
+            RecreateValueExprs();
+            Changed();
+        }
+
+        internal void ExprContentChange(object sender, EventArgs e)
+        {
+            if (sender == BaseExpr)
+                OnBaseExprChanged();
         }
 
         private void RecreateValueExprs()
@@ -70,12 +91,11 @@ namespace Korzh.EasyQuery
                 if (oldExpr != null && oldExpr.TypeName == newExpr.TypeName && oldExpr.Kind == newExpr.Kind && oldExpr.DataType == newExpr.DataType)
                     continue;
                 if (oldExpr != null)
-                    expressions[i + 1] = newExpr;
-                else
-                    expressions.Add(newExpr);
+                    expressions.RemoveAt(i + 1);
+                expressions.Insert(i + 1, newExpr);
             }
-            if (expressions.Count > oper.Operands.Count + 1)
-                expressions.RemoveRange(oper.Operands.Count + 1, expressions.Count - oper.Operands.Count - 1);
+            while (expressions.Count > oper.Operands.Count + 1)
+                expressions.RemoveAt(expressions.Count - 1);
         }
 
         protected override bool GetIsHaving()
@@ -145,6 +165,48 @@ namespace Korzh.EasyQuery
             expressions.Clear();
             foreach (IDictionary<string, object> exprDict in DictUtils.GetList(dict, "expressions"))
                 expressions.Add(EqExpression.Load(exprDict, Model));
+        }
+    }
+
+    /// <summary>The expressions of a simple condition. Setting one tells the query (the base expression, index 0, as BaseExpr
+    /// does); the condition follows the content of its base expression. Adding, inserting and removing raise nothing.</summary>
+    public class ExpressionList : Collection<EqExpression>
+    {
+        private readonly SimpleCondition owner;
+
+        public ExpressionList(SimpleCondition owner)
+        {
+            this.owner = owner;
+        }
+
+        protected override void InsertItem(int index, EqExpression item)
+        {
+            base.InsertItem(index, item);
+            item.ContentChange += owner.ExprContentChange;
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            this[index].ContentChange -= owner.ExprContentChange;
+            base.RemoveItem(index);
+        }
+
+        protected override void SetItem(int index, EqExpression item)
+        {
+            this[index].ContentChange -= owner.ExprContentChange;
+            base.SetItem(index, item);
+            item.ContentChange += owner.ExprContentChange;
+            if (index == 0)
+                owner.OnBaseExprChanged();
+            else
+                owner.Changed();
+        }
+
+        protected override void ClearItems()
+        {
+            foreach (EqExpression expr in this)
+                expr.ContentChange -= owner.ExprContentChange;
+            base.ClearItems();
         }
     }
 }

@@ -149,6 +149,13 @@ namespace Korzh.EasyQuery
 
         public string Mode { get; set; } = "";
 
+        /// <summary>What the WPF controls are given: their list element "List", which asks for the list by its name
+        /// (the model file keeps CUSTOMLIST).</summary>
+        public override string XmlDefinition
+        {
+            get { return base.XmlDefinition.Replace("<" + STypeName + " ", "<List "); }
+        }
+
         protected override void SaveAttributes(XmlWriter writer)
         {
             writer.WriteAttributeString("listName", ListName);

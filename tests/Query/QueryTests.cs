@@ -378,6 +378,65 @@ namespace BackEnd.Tests.Query
                 Assert.Throws<Korzh.EasyQuery.Query.Error>(() => query.LoadFromString(xml.Replace("Customers.City", "Customers.Nope"))).Message);
         }
 
+        /// <summary>The calls of the WPF QueryPanel and its condition rows: a new condition gets its attribute only, then the
+        /// attribute is switched through BaseExpr.Value and a value is replaced through Expressions[index].</summary>
+        [Fact]
+        public void ConditionFollowsThePanelsCalls()
+        {
+            DbQuery query = NewQuery();
+            var changed = new List<object>();
+            query.ConditionsChanged += (sender, e) => changed.Add(sender);
+            SimpleCondition cond = query.CreateSimpleCondition();
+            cond.BaseExpr = query.CreateEntityAttrExpr(model, Attr("Customers.Name"));
+            query.Root.Conditions.Add(cond);
+            // The attribute's first operator, with its value.
+            Assert.Equal("Equal", cond.Operator.ID);
+            Assert.Equal(DataType.String, cond.Expressions[1].DataType);
+
+            cond.Operator = model.Operators.FindByID("StartsWith");
+            cond.Expressions[1].Value = "A";
+            changed.Clear();
+            cond.BaseExpr.Value = "Orders.Amount";
+            Assert.Equal(new object[] { cond }, changed);
+            Assert.Equal(DataType.Float, cond.Expressions[1].DataType);
+            Assert.Equal("", cond.Expressions[1].Value);
+
+            changed.Clear();
+            cond.Expressions[1] = query.CreateEntityAttrExpr(model, cond.BaseAttr);
+            Assert.Equal(new object[] { cond }, changed);
+
+            // A plain query without a parent has an empty parent entity, as DbQuery has.
+            Assert.True(new Korzh.EasyQuery.Query(null) { Model = model }.GetParentQueryRootEntity().IsEmpty);
+        }
+
+        [Fact]
+        public void CustomListEditorGivesTheControlsAListElement()
+        {
+            EntityAttr city = Attr("Customers.City");
+            city.DefaultEditor = new CustomListValueEditor("Cities", "MENU") { ID = "CityList" };
+            model.Editors.Add(city.DefaultEditor);
+            var definition = new System.Xml.XmlDocument();
+            definition.LoadXml(city.GetValueEditor(model.Operators.FindByID("Equal"), 1).XmlDefinition);
+            // The element the WPF controls' XElement.Create makes a list of, which asks for the list by its name.
+            Assert.Equal("List", definition.DocumentElement.LocalName);
+            Assert.Equal("Cities", definition.DocumentElement.GetAttribute("listName"));
+            Assert.Contains("<CUSTOMLIST id=\"CityList\" listName=\"Cities\"", model.SaveToString());
+        }
+
+        [Fact]
+        public void ColumnSortingIsAColumnChange()
+        {
+            DbQuery query = NewQuery();
+            DbColumn column = AddColumn(query, "Customers.Name", "Name");
+            var columnsChanged = new List<object>();
+            var sortOrderChanged = new List<object>();
+            query.ColumnsChanged += (sender, e) => columnsChanged.Add(sender);
+            query.SortOrderChanged += (sender, e) => sortOrderChanged.Add(sender);
+            column.Sorting = SortDirection.Descending;
+            Assert.Contains(column, columnsChanged);
+            Assert.Contains(column, sortOrderChanged);
+        }
+
         [Fact]
         public void EntitySqlFromEdmxModel()
         {
