@@ -488,7 +488,9 @@ namespace Korzh.EasyQuery.Db {
                 var typeElement = tableElement.ElementLocal("Type");
                 var dbTable = new DbTable();
                 var tableName = tableElement.Attribute("Name").Value;
-                dbTable.Name = tableName;
+                var dotPos = tableName.LastIndexOf('.');
+                dbTable.SchemaName = tableName.Substring(0, Math.Max(dotPos, 0));
+                dbTable.Name = tableName.Substring(dotPos + 1);
                 Tables.Add(dbTable);
 
                 var entity = CreateEntity();
@@ -503,16 +505,17 @@ namespace Korzh.EasyQuery.Db {
                     var dbAttr = CreateEntityAttr() as DbEntityAttr;
                     var memberAttr = columnElement.Attribute("Member");
                     // Member, when present, is the property name. Otherwise the column Name is
-                    // used.
+                    // used. The expression is always the column Name.
                     var propertyName = (memberAttr == null ? columnElement.Attribute("Name").Value : memberAttr.Value );
                     dbAttr.ID = tableName + propertyName;
                     dbAttr.Caption = propertyName;
-                    dbAttr.Expr = propertyName;
+                    dbAttr.Expr = columnElement.Attribute("Name").Value;
                     // Type.GetType returns null for a type it cannot resolve. Any failure here
                     // leaves the DataType at its default instead of stopping the load.
                     try {
                         dbAttr.DataType = Utils.GetDataTypeBySystemType(Type.GetType(columnElement.Attribute("Type").Value));
                     } catch {}
+                    dbAttr.FillOperatorsWithDefaults(this);
                     
                     dbAttr.Tables.Add(dbTable);
 
@@ -536,7 +539,7 @@ namespace Korzh.EasyQuery.Db {
 
                         var link = new TableLink();
                         link.LnkType = TableLink.LinkType.Inner;
-                        link.Table1 = Tables.FindByName(tableElement.Attribute("Name").Value);
+                        link.Table1 = tableMap[tableElement.ElementLocal("Type").Attribute("Name").Value];
                         // Throws KeyNotFoundException if the other type is not a mapped table.
                         link.Table2 = tableMap[otherTypeName];
                         var thisKeyFields = thisKeyString.Split(',');
@@ -709,14 +712,15 @@ namespace Korzh.EasyQuery.Db {
                     var principals = principal.ElementsLocal("PropertyRef").ToArray();
                     var dependents = dependent.ElementsLocal("PropertyRef").ToArray();
 
-                    // Principal and dependent keys are paired by position. Principal becomes Expr1
-                    // and dependent becomes Expr2, whatever the End order.
+                    // Principal and dependent keys are paired by position. Expr1 always belongs to
+                    // Table1, so the sides are swapped when the principal is the second end.
+                    var principalFirst = principal.Attribute("Role").Value == firstRole;
                     for (int i = 0; i < principals.Length; i++)
                     {
                         var cond = new TableLink.Condition(link);
                         cond.Operator = "=";
-                        cond.Expr1 = principals[i].Attribute("Name").Value;
-                        cond.Expr2 = dependents[i].Attribute("Name").Value;
+                        cond.Expr1 = (principalFirst ? principals : dependents)[i].Attribute("Name").Value;
+                        cond.Expr2 = (principalFirst ? dependents : principals)[i].Attribute("Name").Value;
                         link.Conditions.Add(cond);
                     }
 

@@ -332,10 +332,6 @@ namespace Korzh.EasyQuery.Db
 
         }
 
-        /// <summary>
-        /// IdentQuote1 and IdentQuote2 are not written here, although LoadNode reads them; a save
-        /// and reload through XML keeps the identifier quotes from the preset.
-        /// </summary>
         protected override void SaveNodes(XmlWriter writer)
         {
             base.SaveNodes(writer);
@@ -345,6 +341,8 @@ namespace Korzh.EasyQuery.Db
             writer.WriteElementString("BracketJoins", bracketJoins.ToString());
             writer.WriteElementString("DefaultSchemaName", defaultSchemaName);
             writer.WriteElementString("GroupByCalcColumns", GroupByCalcColumns.ToString());
+            writer.WriteElementString("IdentQuote1", IdentQuote1.ToString());
+            writer.WriteElementString("IdentQuote2", IdentQuote2.ToString());
 
             writer.WriteElementString("LimitClauseTemplate", LimitClauseTemplate);
             writer.WriteElementString("ParameterPrefix", ParameterPrefix.ToString());

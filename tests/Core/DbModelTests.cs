@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Korzh.EasyQuery;
 using Korzh.EasyQuery.Db;
 using Xunit;
@@ -171,6 +172,16 @@ namespace BackEnd.Tests.Core
             var link = model.Links.Cast<TableLink>().Single();
             Assert.Equal(new[] { "Customer", "Order", "Id", "CustomerId" },
                 new[] { link.Table1.Alias, link.Table2.Alias, link.Conditions[0].Expr1, link.Conditions[0].Expr2 });
+
+            // The dependent end listed first: each table keeps its own column.
+            var doc = XDocument.Load(Data("shop.edmx"));
+            var firstEnd = doc.Descendants().First(e => e.Name.LocalName == "End");
+            firstEnd.Remove();
+            doc.Descendants().First(e => e.Name.LocalName == "End").AddAfterSelf(firstEnd);
+            model.LoadFromEdmx(doc);
+            link = model.Links.Cast<TableLink>().Single();
+            Assert.Equal(new[] { "Order", "Customer", "CustomerId", "Id" },
+                new[] { link.Table1.Alias, link.Table2.Alias, link.Conditions[0].Expr1, link.Conditions[0].Expr2 });
         }
 
         [Fact]
@@ -182,10 +193,12 @@ namespace BackEnd.Tests.Core
             var order = model.EntityRoot.SubEntities[1];
             Assert.Equal(new[] { "Id", "CustomerId", "OrderDate" }, order.Attributes.Select(a => a.Caption));
             Assert.Equal(N(new[] { DataType.Int32, DataType.Int32, DataType.DateTime }), N(order.Attributes.Select(a => a.DataType)));
-            Assert.Equal("Name", model.EntityRoot.SubEntities[0].Attributes[1].Expr);
+            var name = model.EntityRoot.SubEntities[0].Attributes[1];
+            Assert.Equal(new[] { "Name", "CompanyName" }, new[] { name.Caption, name.Expr });
+            Assert.Contains("StartsWith", name.Operations.Select(o => o.ID));
             var link = model.Links.Cast<TableLink>().Single();
-            Assert.Equal(new[] { "dbo.Customers", "dbo.Orders", "Id", "CustomerId" },
-                new[] { ((DbTable)link.Table1).Name, ((DbTable)link.Table2).Name, link.Conditions[0].Expr1, link.Conditions[0].Expr2 });
+            Assert.Equal(new[] { "dbo", "Customers", "Orders", "Id", "CustomerId" },
+                new[] { link.Table1.SchemaName, ((DbTable)link.Table1).Name, ((DbTable)link.Table2).Name, link.Conditions[0].Expr1, link.Conditions[0].Expr2 });
         }
     }
 }

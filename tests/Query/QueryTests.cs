@@ -130,12 +130,14 @@ namespace BackEnd.Tests.Query
         public void QueryFileRoundTrip()
         {
             DbQuery query = FullQuery();
+            query.Formats.FormatType = FormatType.MySql;
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
             try {
                 query.SaveToFile(file);
                 DbQuery loaded = NewQuery();
                 loaded.LoadFromFile(file);
                 Assert.Equal(query.SaveToString(), loaded.SaveToString());
+                Assert.Equal("``", "" + loaded.Formats.IdentQuote1 + loaded.Formats.IdentQuote2);
                 Assert.Equal(new[] { "Sum of orders", "Customer" }, loaded.SortedColumns.Select(c => c.Caption));
                 Assert.Equal("SUM", ((DbAggrFuncExpr)loaded.Columns[1].Expr).Function.ID);
                 Assert.Equal(Condition.LinkType.OrNot, ((Predicate)loaded.Root.Conditions[5]).Linking);
