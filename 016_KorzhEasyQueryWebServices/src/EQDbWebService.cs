@@ -156,7 +156,7 @@ namespace Korzh.EasyQuery.WebServices
             }
             catch (Exception e)
             {
-                FlushToResponse(EQWebService.JSONError("Error executing query: " + e.Message.Replace("\"", "\\\"")));
+                FlushToResponse(EQWebService.JSONError("Error executing query: " + e.Message));
                 return;
             }
             

@@ -45,7 +45,7 @@ namespace Korzh.EasyQuery.WebServices
 
         public static string JSONError(string msg)
         {
-            return "{\"error\": \"" + msg.Replace("\"", "\\\"") + "\"}";
+            return "{\"error\": " + new JavaScriptSerializer().Serialize(msg) + "}";
         }
 
         protected void FlushToResponse(string s)

@@ -17,7 +17,7 @@ namespace EqExample
         // The sample database, created at start when it is missing: two tables linked by Orders.CustomerId.
         const string DemoSql =
             "CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL, City TEXT);" +
-            "CREATE TABLE Orders (Id INTEGER PRIMARY KEY, CustomerId INTEGER NOT NULL REFERENCES Customers(Id), OrderDate DATETIME, Amount NUMERIC);" +
+            "CREATE TABLE Orders (Id INTEGER PRIMARY KEY, CustomerId INTEGER NOT NULL REFERENCES Customers(Id), OrderDate DATETIME, Amount REAL);" +
             "INSERT INTO Customers VALUES (1, 'Alfreds', 'Berlin'), (2, 'Bottom-Dollar', 'London'), (3, 'Chop-suey', 'Bern');" +
             "INSERT INTO Orders VALUES (1, 1, '2024-01-15', 100.5), (2, 1, '2024-02-20', 50), (3, 2, '2024-03-05', 75.25), (4, 3, '2024-03-28', 20);";
 

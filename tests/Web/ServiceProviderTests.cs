@@ -65,6 +65,22 @@ namespace BackEnd.Tests.Web
             Assert.Equal(2, _provider.Paging.PageCount);
         }
 
+        [Fact]
+        public void AnEmptyResultHasItsColumns()
+        {
+            var table = _provider.GetDataSetBySql("SELECT Id, Name FROM Customers WHERE Id > 9").Tables[0];
+            Assert.Equal(new[] { "Id", "Name" }, table.Columns.Cast<DataColumn>().Select(column => column.ColumnName));
+            Assert.Empty(_provider.ExecuteSql("SELECT Id, Name FROM Customers WHERE Id > 9", null));
+        }
+
+        [Fact]
+        public void ComputedAmountsKeepTheirFractions()
+        {
+            // Order 2 has the whole amount 50, order 3 has 75.25: the first row must not set the type of the column.
+            var table = _provider.GetDataSetBySql("SELECT Amount * 2 FROM Orders WHERE Id IN (2, 3) ORDER BY Id").Tables[0];
+            Assert.Equal(new[] { 100, 150.5 }, table.Rows.Cast<DataRow>().Select(row => Convert.ToDouble(row[0])));
+        }
+
         class Customer
         {
             public string Name { get; set; }

@@ -2,7 +2,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Runtime.Serialization.Json;
+using System.Text;
 using System.Web.Script.Serialization;
+using System.Xml;
+using System.Xml.Linq;
 using Xunit;
 
 namespace BackEnd.Tests.Web
@@ -103,6 +107,15 @@ namespace BackEnd.Tests.Web
             Assert.Equal(new[] { "Berlin", "Bern", "London" }, Names(Json.DeserializeObject(Ok(ws + "GetList", ("listName", "Cities"))), "text"));
             Assert.Equal(new[] { "Alfreds", "Bottom-Dollar", "Chop-suey" },
                 Names(Json.DeserializeObject(Ok(ws + "ExecuteSql", ("sql", "SELECT Id, Name FROM Customers ORDER BY Id"))), "text"));
+        }
+
+        [Fact]
+        public void WebServiceErrorsAreJson()
+        {
+            // SQLite's message has two lines and quotes. JSON's own reader, unlike JavaScriptSerializer, refuses a raw line break.
+            var body = Encoding.UTF8.GetBytes(Ok("EqService.asmx/ExecuteSql", ("sql", "SELEC 1")));
+            using (var reader = JsonReaderWriterFactory.CreateJsonReader(body, XmlDictionaryReaderQuotas.Max))
+                Assert.Equal("Error executing query: SQL logic error\nnear \"SELEC\": syntax error", XElement.Load(reader).Element("error").Value);
         }
 
         [Fact]

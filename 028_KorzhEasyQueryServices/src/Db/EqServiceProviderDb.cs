@@ -1126,72 +1126,68 @@ namespace Korzh.EasyQuery.Services.Db
                         toRow = fromRow + Paging.PageSize - 1;
                     }
 
+                    // Columns are built before the rows are read, so an empty result, or a page past the end, has them too.
+                    DataTable schemaTable = null;
+                    try
+                    {
+                        schemaTable = dataReader.GetSchemaTable();
+                    }
+                    catch
+                    { }
+                    //we do these things to protect against duplicate column names
+                    for (var i = 0; i < dataReader.FieldCount; i++)
+                    {
+                        var columnName = dataReader.GetName(i);
+                        // A column named like Formats.RecordCountAlias is not copied
+                        // into the table; its value is taken as the total record
+                        // count.
+                        if (Utils.TextEq(columnName, Formats.RecordCountAlias))
+                        {
+                            countExists = true;
+                        }
+                        else
+                        {
+                            // we have to create table columns with the proper type first
+                            var column = new DataColumn(columnName, dataReader.GetFieldType(i));
+                            // Duplicate names get a numeric suffix starting at 2: a
+                            // second "Name" becomes "Name2", a third "Name3".
+                            var j = 1;
+                            while (table.Columns.Contains(column.ColumnName))
+                            {
+                                j++;
+                                column.ColumnName = columnName + j;
+                            }
+
+                            // trying to find extended properties (as some providers can provide it, ex: SqlClient)
+                            if (schemaTable != null)
+                            {
+                                // Schema rows are taken in the reader's field order,
+                                // so schema row i describes field i.
+                                var schemaRow = schemaTable.Rows[i];
+                                for (var j1 = 0; j1 < schemaTable.Columns.Count; j1++)
+                                {
+                                    var fieldName = schemaTable.Columns[j1].ColumnName;
+                                    var fieldVal = schemaRow[j1];
+                                    if (fieldName == "BaseTableName")
+                                    {
+                                        column.ExtendedProperties.Add("table", fieldVal);
+                                    }
+                                    else if (fieldName == "BaseColumnName")
+                                    {
+                                        column.ExtendedProperties.Add("field", fieldVal);
+                                    }
+                                }
+                            }
+                            table.Columns.Add(column);
+                        }
+                    }
+
                     while (dataReader.Read())
                     {
                         // Rows outside the window are still read so that recordCount ends as the
                         // total row count, which becomes TotalRecords after the loop.
                         if (recordCount >= fromRow && recordCount <= toRow)
                         {
-                            // Columns are built lazily from the first row in the window, so an
-                            // empty result, or a page past the end, gives a table with no columns.
-                            if (table.Columns.Count == 0)
-                            {
-                                DataTable schemaTable = null;
-                                try
-                                {
-                                    schemaTable = dataReader.GetSchemaTable();
-                                }
-                                catch
-                                { }
-                                //we do these things to protect against duplicate column names
-                                for (var i = 0; i < dataReader.FieldCount; i++)
-                                {
-                                    var columnName = dataReader.GetName(i);
-                                    // A column named like Formats.RecordCountAlias is not copied
-                                    // into the table; its value is taken as the total record
-                                    // count.
-                                    if (Utils.TextEq(columnName, Formats.RecordCountAlias))
-                                    {
-                                        countExists = true;
-                                    }
-                                    else
-                                    {
-                                        // we have to create table columns with the proper type first
-                                        var column = new DataColumn(columnName, dataReader.GetFieldType(i));
-                                        // Duplicate names get a numeric suffix starting at 2: a
-                                        // second "Name" becomes "Name2", a third "Name3".
-                                        var j = 1;
-                                        while (table.Columns.Contains(column.ColumnName))
-                                        {
-                                            j++;
-                                            column.ColumnName = columnName + j;
-                                        }
-
-                                        // trying to find extended properties (as some providers can provide it, ex: SqlClient)
-                                        if (schemaTable != null)
-                                        {
-                                            // Schema rows are taken in the reader's field order,
-                                            // so schema row i describes field i.
-                                            var schemaRow = schemaTable.Rows[i];
-                                            for (var j1 = 0; j1 < schemaTable.Columns.Count; j1++)
-                                            {
-                                                var fieldName = schemaTable.Columns[j1].ColumnName;
-                                                var fieldVal = schemaRow[j1];
-                                                if (fieldName == "BaseTableName")
-                                                {
-                                                    column.ExtendedProperties.Add("table", fieldVal);
-                                                }
-                                                else if (fieldName == "BaseColumnName")
-                                                {
-                                                    column.ExtendedProperties.Add("field", fieldVal);
-                                                }
-                                            }
-                                        }
-                                        table.Columns.Add(column);
-                                    }
-                                }
-                            }
-
                             var row = table.NewRow();
                             // Values are copied by position up to the table's column count; this
                             // keeps reader fields and table columns aligned only while the count
