@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Collections.ObjectModel;
 
 namespace Korzh.EasyQuery.Db
@@ -234,6 +235,12 @@ namespace Korzh.EasyQuery.Db
                 if (cnd.Operator.CaseInsensitive) retExpr = _formats.LowerFuncName + "(" + retExpr + ")";
             }
             return retExpr;
+        }
+
+        /// <summary>A DataView filter has no ESCAPE clause: the value's own wildcards are bracketed ("[%]", "[*]").</summary>
+        protected override string EscapeWildSymbols(string value)
+        {
+            return Regex.Replace(value, "[%*]", "[$0]");
         }
 
         public event CondSqlGenEventHandler CondSqlGen;

@@ -61,18 +61,29 @@ namespace Korzh.EasyQuery
             }
         }
 
-        /// <summary>Adds the LIKE wildcards the operator asks for: "abc%" for StartsWith, "%abc" for EndsWith, "%abc%" for Contains.</summary>
+        /// <summary>Adds the LIKE wildcards the operator asks for: "abc%" for StartsWith, "%abc" for EndsWith, "%abc%" for Contains;
+        /// the value's own wildcards are escaped first (EscapeWildSymbols).</summary>
         protected string AddWildSymbols(Operator op, string value)
         {
             if (op == null || value == null)
                 return value;
             string id = op.ID.StartsWith("Not") ? op.ID.Substring(3) : op.ID;
             switch (id) {
-                case "StartsWith": return value + "%";
-                case "EndsWith": return "%" + value;
-                case "Contains": return "%" + value + "%";
+                case "StartsWith": return EscapeWildSymbols(value) + "%";
+                case "EndsWith": return "%" + EscapeWildSymbols(value);
+                case "Contains": return "%" + EscapeWildSymbols(value) + "%";
             }
             return value;
+        }
+
+        /// <summary>Makes the value's own LIKE wildcards plain characters: in SQL and Entity SQL they are escaped
+        /// with '!', and escapeDef gets the ESCAPE clause the builder appends to the condition.</summary>
+        protected virtual string EscapeWildSymbols(string value)
+        {
+            string escaped = Regex.Replace(value, "[!%_]", "!$0");
+            if (escaped != value)
+                escapeDef = " ESCAPE '!'";
+            return escaped;
         }
 
         /// <summary>Writes one value of a condition: as a parameter when parameters are asked for (UseParams or a

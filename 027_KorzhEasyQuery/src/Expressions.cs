@@ -260,14 +260,14 @@ namespace Korzh.EasyQuery
         protected override void SaveAttributes(XmlWriter writer)
         {
             writer.WriteAttributeString("kind", kind.ToString());
-            writer.WriteAttributeString("dtype", dataType.ToString());
+            writer.WriteAttributeString("dtype", Utils.EnumName(dataType));
             base.SaveAttributes(writer);
         }
 
         protected override void SaveToDictionaryCore(IDictionary<string, object> dict)
         {
             dict["kind"] = kind.ToString();
-            dict["dtype"] = dataType.ToString();
+            dict["dtype"] = Utils.EnumName(dataType);
             base.SaveToDictionaryCore(dict);
         }
     }

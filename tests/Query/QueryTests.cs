@@ -164,6 +164,9 @@ namespace BackEnd.Tests.Query
             DbQuery loadedJson = NewQuery();
             loadedJson.LoadFromDictionary(fromJson);
             Assert.Equal(query.SaveToString(), loadedJson.SaveToString());
+            // Data types by their first names, in the dictionary and the file alike.
+            Assert.Contains("\"dtype\":\"String\"", serializer.Serialize(query.SaveToDictionary()));
+            Assert.Contains("dtype=\"String\"", query.SaveToString());
         }
 
         [Fact]
@@ -352,17 +355,53 @@ namespace BackEnd.Tests.Query
             AddCondition(query, any, "Customers.City", "Equal", "Paris");
             AddCondition(query, any, "Customers.Name", "StartsWith", "A");
             AddCondition(query, query.Root, "Customers.Id", "NotEqual", "3");
+            Assert.Equal(new[] { "Alice", "Bob" }, FilterNames(query));
+        }
+
+        /// <summary>The names of the customers (with two more than the SQLite file) that the query's DataView filter selects.</summary>
+        private IEnumerable<string> FilterNames(DbQuery query)
+        {
             var builder = new FilterExpressionBuilder(query);
             Assert.True(builder.BuildFilter());
-
             var table = new DataTable();
             table.Columns.Add("Id", typeof(int));
             table.Columns.Add("Name", typeof(string));
             table.Columns.Add("City", typeof(string));
-            foreach (var row in new object[][] { new object[] { 1, "Alice", "Berlin" }, new object[] { 2, "Bob", "Paris" }, new object[] { 3, "Anna", "Berlin" }, new object[] { 4, "Carl", "Rome" } })
+            foreach (var row in new object[][] { new object[] { 1, "Alice", "Berlin" }, new object[] { 2, "Bob", "Paris" }, new object[] { 3, "Anna", "Berlin" }, new object[] { 4, "Carl", "Rome" },
+                                                 new object[] { 5, "Dan_", "Oslo" }, new object[] { 6, "Eve%", "Oslo" } })
                 table.Rows.Add(row);
             var view = new DataView(table) { RowFilter = builder.Result.FilterExpr, Sort = "Id" };
-            Assert.Equal(new[] { "Alice", "Bob" }, view.Cast<DataRowView>().Select(r => (string)r["Name"]));
+            return view.Cast<DataRowView>().Select(r => (string)r["Name"]).ToList();
+        }
+
+        [Fact]
+        public void LikeValuesMatchTheirOwnWildcardsLiterally()
+        {
+            Exec("INSERT INTO Customers VALUES (5, 'Dan_', 'Oslo'), (6, 'Eve%', 'Oslo');");
+            model.AddDefaultOperators();
+            DbQuery query = NewQuery();
+            AddColumn(query, "Customers.Name", "Name", SortDirection.Ascending);
+            SimpleCondition cond = AddCondition(query, query.Root, "Customers.Name", "Contains", "_");
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildSQL();
+            Assert.Contains("Customers.Name LIKE '%!_%' ESCAPE '!'", builder.Result.SQL);
+            Assert.Equal(new[] { "Dan_" }, Rows(builder.Result.SQL));
+            cond.Expressions[1].Value = "%";
+            builder.BuildParamSQL();
+            Assert.Equal(new[] { "Eve%" }, Rows(builder.Result.SQL, query.Params));
+            // A DataView filter brackets the wildcard instead.
+            Assert.Equal(new[] { "Eve%" }, FilterNames(query));
+        }
+
+        [Fact]
+        public void BetweenWorksInDataViewFilter()
+        {
+            model.AddDefaultOperators();
+            DbQuery query = NewQuery();
+            AddCondition(query, query.Root, "Customers.Id", "Between", "2", "3");
+            Assert.Equal(new[] { "Bob", "Anna" }, FilterNames(query));
+            ((SimpleCondition)query.Root.Conditions[0]).Operator = model.Operators.FindByID("NotBetween");
+            Assert.Equal(new[] { "Alice", "Carl", "Dan_", "Eve%" }, FilterNames(query));
         }
         [Fact]
         public void LoadingChecksTheNamesInTheFile()
@@ -406,6 +445,15 @@ namespace BackEnd.Tests.Query
             Assert.Contains("INNER JOIN ShopEntities.Orders AS Order ON (Customer.Id  = Order.CustomerId ))", sql);
             // Entity SQL writes a list as a set: "IN {...}".
             Assert.Contains("Order.Id in {1,2}", sql);
+
+            // A LIKE value's own wildcard is escaped.
+            SimpleCondition like = query.CreateSimpleCondition();
+            like.BaseExpr = query.CreateEntityAttrExpr(edmx, attr("Customer", "Name"));
+            like.Operator = edmx.Operators.FindByID("StartsWith");
+            like.Expressions[1].Value = "A_";
+            query.Root.Conditions.Add(like);
+            builder.BuildSQL();
+            Assert.Contains("Customer.Name LIKE 'A!_%' ESCAPE '!'", builder.Result.SQL);
         }
     }
 }
