@@ -67,11 +67,11 @@ namespace Korzh.EasyQuery
         /// </summary>
         private Type GetDynamicType(string name) => ModuleBuilder.Assembly.GetType(name);
 
-        private TypeBuilder CreateTypeBuilder(string typeName)
+        private TypeBuilder CreateTypeBuilder(string typeName, Type parent = null)
         {
             // A public parameterless constructor is required, because every projection uses
             // Expression.New(type.GetConstructor(Type.EmptyTypes)).
-            var builder = ModuleBuilder.DefineType(typeName, TypeAttributes.Public);
+            var builder = ModuleBuilder.DefineType(typeName, TypeAttributes.Public, parent);
                 builder.DefineDefaultConstructor(MethodAttributes.Public);
             return builder;
         }
@@ -285,22 +285,23 @@ namespace Korzh.EasyQuery
                 result = AddSelectStatement(result);                
                 ResultType = selectType;
             }
-            // Each sorted column adds its own OrderBy or OrderByDescending call, not a ThenBy.
+            // Distinct runs on whatever type the projection produced, before the sorting, which it
+            // would not keep (EF drops the order of a sorted input).
+            if(query.Options.SelectDistinct)
+            {
+                result = AddDistinctStatement(result);
+            }
+
+            // The first sorted column adds an OrderBy or OrderByDescending call, each later one a ThenBy.
             foreach (var column in query.SortedColumns)
             {
-                result = AddOrderByStatement(result, column);
+                result = AddOrderByStatement(result, column, column != query.SortedColumns[0]);
             }
 
             // Zero or negative values leave paging out. Skip is applied before Take, so rows are
             // skipped first and then the page is taken.
             if (Skip > 0) { result = AddSkipStatement(result); }
             if (Take > 0) { result = AddTakeStatement(result); }
-
-            // Distinct runs last, on whatever type the projection produced.
-            if(query.Options.SelectDistinct)
-            {
-                result = AddDistinctStatement(result);
-            }
 
             _result = result;
             var exprStr = result.Expression.ToString();
@@ -486,7 +487,9 @@ namespace Korzh.EasyQuery
                         var lambdaProp = GetExpForAttr(column.BaseAttr, lambdaParameter);
 
                         var lambda = Expression.Lambda(lambdaProp, lambdaParameter);
-                        selector = Expression.Call(typeof(Enumerable), linqFunc, new Type[] { whereType }, sourceParameter, lambda);
+                        // Min and Max take the source and the result type (so a date works too).
+                        var typeArgs = linqFunc == "Min" || linqFunc == "Max" ? new Type[] { whereType, lambdaProp.Type } : new Type[] { whereType };
+                        selector = Expression.Call(typeof(Enumerable), linqFunc, typeArgs, sourceParameter, lambda);
                     }
                 } else
                 {
@@ -494,7 +497,8 @@ namespace Korzh.EasyQuery
                     // same property names as the result type.
                     selector = Expression.Property(keyParameter, GetPropertyName(column, false));
                 }
-                var memberAssignment = Expression.Bind(prop, selector);
+                // An aggregate's result is converted to the property's Nullable type.
+                var memberAssignment = Expression.Bind(prop, column.IsAggregate ? Expression.Convert(selector, prop.PropertyType) : selector);
                 groupMembers.Add(memberAssignment);
             }
             var groupByLambda = Expression.Lambda(Expression.MemberInit(Expression.New(groupingType.GetConstructor(Type.EmptyTypes)), groupMembers), keyParameter, sourceParameter);
@@ -530,7 +534,7 @@ namespace Korzh.EasyQuery
             return result;
         }
 
-        private Type CreateTypeFromColumns(IEnumerable<Column> columns, int queryHash = 0)
+        private Type CreateTypeFromColumns(IEnumerable<Column> columns, int queryHash = 0, Type parent = null)
         {
             // The name holds only the column count and the query hash. Two column sets with the
             // same count and hash therefore share one type, and whichever set is built first fixes
@@ -538,7 +542,7 @@ namespace Korzh.EasyQuery
             var typeName = $"FromColumns{columns.Count()}{queryHash}";   // if we have the same count of columns then we should add something to generate a unique name
             var type = GetDynamicType(typeName);
             if (type != null) { return type; }
-            var typeBuilder = CreateTypeBuilder(typeName);
+            var typeBuilder = CreateTypeBuilder(typeName, parent);
             foreach (var column in columns)
             {
                 if (column.BaseAttr != null)
@@ -549,9 +553,11 @@ namespace Korzh.EasyQuery
                     {
                         var aggrExpr = column.Expr as AggrFuncExpr;
                         var aggrFuncName = aggrExpr.Function.ID;
-                        // COUNT aggregates are typed int. Other aggregates take the attribute's
-                        // data type. Both are wrapped in Nullable<> so an aggregate can hold null.
+                        // COUNT aggregates are typed int, AVG of an int or long double (as Average
+                        // gives it). Other aggregates take the attribute's data type. All are
+                        // wrapped in Nullable<> so an aggregate can hold null.
                         var ptype = aggrFuncName.StartsWith("COUNT") ? typeof(int) : Utils.GetSystemTypeByDataType(column.BaseAttr.DataType);
+                        if (aggrFuncName == "AVG" && (ptype == typeof(int) || ptype == typeof(long))) { ptype = typeof(double); }
                         var ntype = typeof(Nullable<>).MakeGenericType(ptype);
                         // The property name has to match what GetPropertyName and
                         // AddOrderByStatement produce. Example: SUM over "Order.Amount" gives
@@ -641,9 +647,26 @@ namespace Korzh.EasyQuery
             }
         }
 
+        /// <summary>
+        /// The base of the grouping key types: keys with equal properties are equal, so LINQ to
+        /// objects makes one group of them (EF groups by the key's columns anyway).
+        /// </summary>
+        public class GroupingKey
+        {
+            public override bool Equals(object obj)
+            {
+                return obj != null && obj.GetType() == GetType() && GetType().GetProperties().All(p => Equals(p.GetValue(this, null), p.GetValue(obj, null)));
+            }
+
+            public override int GetHashCode()
+            {
+                return GetType().GetProperties().Aggregate(0, (hash, p) => hash * 31 + (p.GetValue(this, null)?.GetHashCode() ?? 0));
+            }
+        }
+
         private Expression CreateGroupingKeySelector()
         {
-            keyType = CreateTypeFromColumns(query.Columns.Where(c => !c.IsAggregate), GetQueryHash(this.query));
+            keyType = CreateTypeFromColumns(query.Columns.Where(c => !c.IsAggregate), GetQueryHash(this.query), typeof(GroupingKey));
 
             var keyTypeParameter = Expression.Parameter(whereType, "source");
             var keyTypeMembers = new List<MemberBinding>();
@@ -666,10 +689,10 @@ namespace Korzh.EasyQuery
             return keyTypeLambda;
         }
 
-        private IQueryable AddOrderByStatement(IQueryable collection, Column column)
+        private IQueryable AddOrderByStatement(IQueryable collection, Column column, bool thenBy)
         {
             var sorting = column.Sorting;
-            var direction = sorting == SortDirection.Ascending ? "OrderBy" : "OrderByDescending";
+            var direction = (thenBy ? "ThenBy" : "OrderBy") + (sorting == SortDirection.Ascending ? "" : "Descending");
             var parameter = Expression.Parameter(ResultType, "d");
             // The name is built the same way as in GetPropertyName, so it must match a property of
             // the current result type.
@@ -912,10 +935,10 @@ namespace Korzh.EasyQuery
             {
                 if (eqExr.Kind == DataKind.List)
                 {
-                    // For enums, a list value keeps the text items as strings. A scalar value is
-                    // parsed as int and converted to the enum, so non-numeric text throws
-                    // FormatException.
-                    return Expression.Constant(eqExr.Text.Split(',').ToList());
+                    // For enums, a list value becomes a list of ints (InList converts the enum to
+                    // int). A scalar value is parsed as int and converted to the enum, so
+                    // non-numeric text throws FormatException.
+                    return EqListValueToLinqExpression(eqExr.Value.Split(','), typeof(int), leftType);
                 }
                 else
                 {
@@ -1292,7 +1315,7 @@ namespace Korzh.EasyQuery
             {
                 if (column.BaseAttr != null)
                 {
-                    collection = AddOrderByStatement(collection, GetLastPropertyName(column.BaseAttr.ObjInfo.PropInfo), column.Sorting);
+                    collection = AddOrderByStatement(collection, GetLastPropertyName(column.BaseAttr.ObjInfo.PropInfo), column.Sorting, column != query.SortedColumns[0]);
                 }
             }
 
@@ -1432,9 +1455,9 @@ namespace Korzh.EasyQuery
             return Expression.Call(typeof(Enumerable), "Select", new Type[] { ResultType, selectType }, source, selectLambda);
         }
 
-        private Expression AddOrderByStatement(Expression collection, string propertyName, SortDirection sorting)
+        private Expression AddOrderByStatement(Expression collection, string propertyName, SortDirection sorting, bool thenBy)
         {
-            var direction   = sorting == SortDirection.Ascending ? "OrderBy" : "OrderByDescending";
+            var direction   = (thenBy ? "ThenBy" : "OrderBy") + (sorting == SortDirection.Ascending ? "" : "Descending");
             var parameter   = Expression.Parameter(this.whereType, "d");
             var prop        = Expression.Property(parameter, propertyName);
             var lambda      = Expression.Lambda(prop, parameter);
@@ -1481,14 +1504,17 @@ namespace Korzh.EasyQuery
                         var lambdaParameter = Expression.Parameter(whereType, "p");
                         var lambdaProp = Expression.Property(lambdaParameter, propNameInCurrType); 
                         var lambda = Expression.Lambda(lambdaProp, lambdaParameter);
-                        selector = Expression.Call(typeof(Enumerable), linqFunc, new Type[] { whereType }, sourceParameter, lambda);
+                        // Min and Max take the source and the result type (so a date works too).
+                        var typeArgs = linqFunc == "Min" || linqFunc == "Max" ? new Type[] { whereType, lambdaProp.Type } : new Type[] { whereType };
+                        selector = Expression.Call(typeof(Enumerable), linqFunc, typeArgs, sourceParameter, lambda);
                     }
                 }
                 else
                 {
                     selector = Expression.Property(keyParameter, GetPropertyName(column, false));
                 }
-                var memberAssignment = Expression.Bind(prop, selector);
+                // An aggregate's result is converted to the property's Nullable type.
+                var memberAssignment = Expression.Bind(prop, column.IsAggregate ? Expression.Convert(selector, prop.PropertyType) : selector);
                 groupMembers.Add(memberAssignment);
             }
 

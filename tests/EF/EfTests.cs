@@ -30,6 +30,8 @@ namespace BackEnd.Tests.EF
         public string Display { get { return Name + " (" + Id + ")"; } set { } }
     }
 
+    public enum OrderState { New, Paid, Sent }
+
     public class Order
     {
         public int Id { get; set; }
@@ -38,6 +40,8 @@ namespace BackEnd.Tests.EF
         public decimal Amount { get; set; }
         public long Qty { get; set; }
         public string Note { get; set; }
+        public DateTime Placed { get; set; }
+        public OrderState State { get; set; }
     }
 
     /// <summary>
@@ -91,10 +95,10 @@ namespace BackEnd.Tests.EF
             return new ShopLists {
                 Customers = new List<Customer> { ann, bob, cid },
                 Orders = new List<Order> {
-                    new Order { Id = 1, CustomerId = 1, Customer = ann, Amount = 10.5m, Qty = 2, Note = "x" },
-                    new Order { Id = 2, CustomerId = 1, Customer = ann, Amount = 20m, Qty = 3 },
-                    new Order { Id = 3, CustomerId = 2, Customer = bob, Amount = 7m, Qty = 1 },
-                    new Order { Id = 4, CustomerId = 3, Customer = cid, Amount = 3m, Qty = 5, Note = "y" } }
+                    new Order { Id = 1, CustomerId = 1, Customer = ann, Amount = 10.5m, Qty = 2, Note = "x", Placed = new DateTime(2024, 1, 5), State = OrderState.Paid },
+                    new Order { Id = 2, CustomerId = 1, Customer = ann, Amount = 20m, Qty = 3, Placed = new DateTime(2024, 3, 1) },
+                    new Order { Id = 3, CustomerId = 2, Customer = bob, Amount = 7m, Qty = 1, Placed = new DateTime(2024, 2, 9), State = OrderState.Sent },
+                    new Order { Id = 4, CustomerId = 3, Customer = cid, Amount = 3m, Qty = 5, Note = "y", Placed = new DateTime(2024, 2, 2) } }
             };
         }
 
@@ -187,6 +191,54 @@ namespace BackEnd.Tests.EF
                 builder = new LinqQueryBuilder(query);
                 Assert.Equal(new[] { "Cid|3", "Ann|10.5" }, Rows(builder.Build(ctx)));
             }
+        }
+
+        [Fact]
+        public void LinqSortingAndDistinct()
+        {
+            // the second sort column orders within the first, over EF and in memory
+            var query = NewQuery();
+            AddColumn(query, "Customer.Name", SortDirection.Ascending);
+            AddColumn(query, "Order.Amount", SortDirection.Ascending);
+            var expected = new[] { "Ann|10.5", "Ann|20", "Bob|7", "Cid|3" };
+            Assert.Equal(expected, Rows(new LinqQueryBuilder(query).BuildIEnumerable(Lists())));
+            using (var ctx = EffortContext()) {
+                Assert.Equal(expected, Rows(new LinqQueryBuilder(query).Build(ctx)));
+
+                // DISTINCT keeps the order: the names of the orders (Ann twice), descending
+                var distinct = NewQuery();
+                AddColumn(distinct, "Customer.Name", SortDirection.Descending);
+                AddCondition(distinct, "Order.Amount", "GreaterThan", "0");
+                distinct.Options.SelectDistinct = true;
+                Assert.Equal(new[] { "Cid", "Bob", "Ann" }, Rows(new LinqQueryBuilder(distinct).Build(ctx)));
+            }
+        }
+
+        [Fact]
+        public void LinqAggregatesAndEnumList()
+        {
+            // AVG of an int, MAX and MIN of a date, by customer; only the orders whose state is in the list (Paid, Sent)
+            var query = NewQuery();
+            AddColumn(query, "Customer.Name", SortDirection.Ascending);
+            AddColumn(query, "Order.Id", SortDirection.None, "AVG");
+            AddColumn(query, "Order.Placed", SortDirection.None, "MAX");
+            var all = new[] { "Ann|1.5|03/01/2024 00:00:00", "Bob|3|02/09/2024 00:00:00", "Cid|4|02/02/2024 00:00:00" };
+            using (var ctx = EffortContext()) {
+                Assert.Equal(all, Rows(new LinqQueryBuilder(query).Build(ctx)));
+                AddCondition(query, "Order.State", "InList", "1,2");
+                Assert.Equal(new[] { "Ann|1|01/05/2024 00:00:00", "Bob|3|02/09/2024 00:00:00" }, Rows(new LinqQueryBuilder(query).Build(ctx)));
+            }
+
+            // grouping over in-memory data: BuildIEnumerable and Build over queryable lists
+            var sum = NewQuery();
+            AddColumn(sum, "Customer.Name", SortDirection.Ascending);
+            AddColumn(sum, "Order.Amount", SortDirection.None, "SUM");
+            AddColumn(sum, "Order.Id", SortDirection.None, "COUNT");
+            AddColumn(sum, "Order.Placed", SortDirection.None, "MIN");
+            var sums = new[] { "Ann|30.5|2|01/05/2024 00:00:00", "Bob|7|1|02/09/2024 00:00:00", "Cid|3|1|02/02/2024 00:00:00" };
+            Assert.Equal(sums, Rows(new LinqQueryBuilder(sum).BuildIEnumerable(Lists())));
+            var lists = Lists();
+            Assert.Equal(sums, Rows(new LinqQueryBuilder(sum).Build(new { Customers = lists.Customers.AsQueryable(), Orders = lists.Orders.AsQueryable() })));
         }
 
         [Fact]
