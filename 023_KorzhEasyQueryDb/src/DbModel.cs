@@ -483,6 +483,8 @@ namespace Korzh.EasyQuery.Db {
             var dbmlElement = document.Root;
 
             var tableMap = new Dictionary<string, DbTable>();
+            // Associations name their keys by member; this gives the column of "Type.Member".
+            var columnMap = new Dictionary<string, string>();
 
             foreach (var tableElement in dbmlElement.ElementsLocal("Table")) {
                 var typeElement = tableElement.ElementLocal("Type");
@@ -510,6 +512,7 @@ namespace Korzh.EasyQuery.Db {
                     dbAttr.ID = tableName + propertyName;
                     dbAttr.Caption = propertyName;
                     dbAttr.Expr = columnElement.Attribute("Name").Value;
+                    columnMap[entity.Name + "." + propertyName] = dbAttr.Expr;
                     // Type.GetType returns null for a type it cannot resolve. Any failure here
                     // leaves the DataType at its default instead of stopping the load.
                     try {
@@ -536,10 +539,11 @@ namespace Korzh.EasyQuery.Db {
                         var thisKeyString = assocElement.Attribute("ThisKey").Value;
                         var otherKeyString = assocElement.Attribute("OtherKey").Value;
                         var otherTypeName = assocElement.Attribute("Type").Value;
+                        var thisTypeName = tableElement.ElementLocal("Type").Attribute("Name").Value;
 
                         var link = new TableLink();
                         link.LnkType = TableLink.LinkType.Inner;
-                        link.Table1 = tableMap[tableElement.ElementLocal("Type").Attribute("Name").Value];
+                        link.Table1 = tableMap[thisTypeName];
                         // Throws KeyNotFoundException if the other type is not a mapped table.
                         link.Table2 = tableMap[otherTypeName];
                         var thisKeyFields = thisKeyString.Split(',');
@@ -549,8 +553,8 @@ namespace Korzh.EasyQuery.Db {
                         for (int i = 0; i < thisKeyFields.Length; i++) {
                             var condition = new TableLink.Condition(link);
                             condition.Operator = "=";
-                            condition.Expr1 = thisKeyFields[i];
-                            condition.Expr2 = otherKeyFields[i];
+                            condition.Expr1 = columnMap[thisTypeName + "." + thisKeyFields[i]];
+                            condition.Expr2 = columnMap[otherTypeName + "." + otherKeyFields[i]];
                             link.Conditions.Add(condition);
                         }
                         Links.Add(link);

@@ -197,7 +197,7 @@ namespace BackEnd.Tests.Core
             Assert.Equal(new[] { "Name", "CompanyName" }, new[] { name.Caption, name.Expr });
             Assert.Contains("StartsWith", name.Operations.Select(o => o.ID));
             var link = model.Links.Cast<TableLink>().Single();
-            Assert.Equal(new[] { "dbo", "Customers", "Orders", "Id", "CustomerId" },
+            Assert.Equal(new[] { "dbo", "Customers", "Orders", "Id", "CustId" },
                 new[] { link.Table1.SchemaName, ((DbTable)link.Table1).Name, ((DbTable)link.Table2).Name, link.Conditions[0].Expr1, link.Conditions[0].Expr2 });
         }
     }
