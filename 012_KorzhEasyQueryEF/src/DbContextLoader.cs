@@ -504,16 +504,8 @@ namespace Korzh.EasyQuery.EF
 
         private string GetForeignKey(PropertyInfo propertyInfo)
         {
-            ForeignKeyAttribute fkAttr = Attribute.GetCustomAttribute(propertyInfo, typeof(ForeignKeyAttribute)) as ForeignKeyAttribute;
-            if (fkAttr != null)
-                return GetColumnName(propertyInfo.DeclaringType.GetProperty(fkAttr.Name.Split(',')[0].Trim()));
-            // the key property that [ForeignKey] gives this navigation, else the one named after it
-            string key;
-            primaryKeyPropertyForType.TryGetValue(propertyInfo.PropertyType, out key);
-            var props = propertyInfo.DeclaringType.GetProperties().Where(p => !p.HasAttribute(typeof(NotMappedAttribute)));
-            var fkProp = props.FirstOrDefault(p => p.HasAttribute(typeof(ForeignKeyAttribute)) && ((ForeignKeyAttribute)Attribute.GetCustomAttribute(p, typeof(ForeignKeyAttribute))).Name == propertyInfo.Name)
-                ?? props.FirstOrDefault(p => Utils.IsSimpleType(p.PropertyType) && (p.Name.EqualsCaseInsensitive(propertyInfo.Name + "Id") || key != null && p.Name.EqualsCaseInsensitive(propertyInfo.Name + key)));
-            return fkProp != null ? GetColumnName(fkProp) : null;
+            string keyName = DataModel.GetForeignKey(propertyInfo.DeclaringType, propertyInfo);
+            return keyName != null ? GetColumnName(propertyInfo.DeclaringType.GetProperty(keyName)) : null;
         }
         #endregion
     }

@@ -187,7 +187,7 @@ namespace Korzh.EasyQuery
         /// The foreign key property of a navigation property: the one its [ForeignKey] names, the one whose
         /// [ForeignKey] names it, or by name (Customer + "Id", Customer + the key of the referenced type); else null.
         /// </summary>
-        private static string GetForeignKey(Type type, PropertyInfo navProp)
+        public static string GetForeignKey(Type type, PropertyInfo navProp)
         {
             var props = type.GetProperties().Mapped().ToList();
             var fkAttr = (ForeignKeyAttribute)Attribute.GetCustomAttribute(navProp, typeof(ForeignKeyAttribute));

@@ -487,9 +487,7 @@ namespace Korzh.EasyQuery
                         var lambdaProp = GetExpForAttr(column.BaseAttr, lambdaParameter);
 
                         var lambda = Expression.Lambda(lambdaProp, lambdaParameter);
-                        // Min and Max take the source and the result type (so a date works too).
-                        var typeArgs = linqFunc == "Min" || linqFunc == "Max" ? new Type[] { whereType, lambdaProp.Type } : new Type[] { whereType };
-                        selector = Expression.Call(typeof(Enumerable), linqFunc, typeArgs, sourceParameter, lambda);
+                        selector = CallAggregate(linqFunc, sourceParameter, lambda);
                     }
                 } else
                 {
@@ -662,6 +660,16 @@ namespace Korzh.EasyQuery
             {
                 return GetType().GetProperties().Aggregate(0, (hash, p) => hash * 31 + (p.GetValue(this, null)?.GetHashCode() ?? 0));
             }
+        }
+
+        /// <summary>
+        /// Calls the Enumerable aggregate linqFunc on a group; Min and Max take the source and the
+        /// result type (so a date works too).
+        /// </summary>
+        private Expression CallAggregate(string linqFunc, Expression source, LambdaExpression lambda)
+        {
+            var typeArgs = linqFunc == "Min" || linqFunc == "Max" ? new Type[] { whereType, lambda.Body.Type } : new Type[] { whereType };
+            return Expression.Call(typeof(Enumerable), linqFunc, typeArgs, source, lambda);
         }
 
         private Expression CreateGroupingKeySelector()
@@ -1311,11 +1319,13 @@ namespace Korzh.EasyQuery
 
             // Here sorting happens before grouping or projection, using the attribute's property
             // name on the where type (its name in the latest merged type, as the group-by path does).
+            var thenBy = false;
             foreach (var column in query.SortedColumns)
             {
                 if (column.BaseAttr != null)
                 {
-                    collection = AddOrderByStatement(collection, GetLastPropertyName(column.BaseAttr.ObjInfo.PropInfo), column.Sorting, column != query.SortedColumns[0]);
+                    collection = AddOrderByStatement(collection, GetLastPropertyName(column.BaseAttr.ObjInfo.PropInfo), column.Sorting, thenBy);
+                    thenBy = true;
                 }
             }
 
@@ -1504,9 +1514,7 @@ namespace Korzh.EasyQuery
                         var lambdaParameter = Expression.Parameter(whereType, "p");
                         var lambdaProp = Expression.Property(lambdaParameter, propNameInCurrType); 
                         var lambda = Expression.Lambda(lambdaProp, lambdaParameter);
-                        // Min and Max take the source and the result type (so a date works too).
-                        var typeArgs = linqFunc == "Min" || linqFunc == "Max" ? new Type[] { whereType, lambdaProp.Type } : new Type[] { whereType };
-                        selector = Expression.Call(typeof(Enumerable), linqFunc, typeArgs, sourceParameter, lambda);
+                        selector = CallAggregate(linqFunc, sourceParameter, lambda);
                     }
                 }
                 else
