@@ -221,7 +221,26 @@ namespace DataModelEditorApp
             try 
             {
                 Assembly asm = Assembly.LoadFrom(AssemblyPath);
-                Type[] types = asm.GetTypes();
+                Type[] types;
+                try
+                {
+                    types = asm.GetTypes();
+                }
+                catch (ReflectionTypeLoadException tle)
+                {
+                    // Types that did load are still processed; null entries are skipped by the
+                    // per-type catch below.
+                    types = tle.Types;
+                    string loadMsg = tle.Message;
+                    foreach (Exception le in tle.LoaderExceptions)
+                    {
+                        if (le != null)
+                        {
+                            loadMsg = loadMsg + "\n" + le.Message;
+                        }
+                    }
+                    MessageBox.Show(loadMsg);
+                }
                 foreach (Type type in types)
                 {
                     
@@ -253,10 +272,15 @@ namespace DataModelEditorApp
                     }
                 }
             }
-            catch (ReflectionTypeLoadException ex)
+            catch (Exception ex)
             {
-                Type[] loadedTypes = ex.Types;
-                Exception[] exceptions = ex.LoaderExceptions;
+                string strMsg = ex.Message;
+
+                if (ex.InnerException != null) 
+                { 
+                    strMsg = strMsg + "\n" + ex.InnerException.Message; 
+                }
+                MessageBox.Show(strMsg);
             }
         }
 

@@ -173,6 +173,29 @@ namespace BackEnd.Tests.Editor
             Assert.Equal(new[] { "attached SQLite", "rundialog SQLite", "tables Customers,Orders,Products" }, seen.Skip(1).Take(3));
         }
 
+        /// <summary>A file in connectiondlgs/ that is no assembly is reported, and the editor still starts.</summary>
+        [Fact]
+        public void UnloadableConnectionDialogFileIsReported()
+        {
+            // the driver, under the built-in dialogs' name beside the exe, is loaded before connectiondlgs/
+            string driver = Path.Combine(layout.Folder, "connectiondlgs", "EditorTestDriver.dll");
+            string builtIn = Path.Combine(layout.Folder, "Korzh.EasyQuery.ConnectionDialogs.dll");
+            string junk = Path.Combine(layout.Folder, "connectiondlgs", "junk.dll");
+            File.Move(driver, builtIn);
+            File.WriteAllText(junk, "no assembly");
+            try
+            {
+                List<string> seen = Run("missing", null);
+                Assert.StartsWith("message ", seen[0]);
+                Assert.Equal("tree ", seen[1]);
+            }
+            finally
+            {
+                File.Delete(junk);
+                File.Move(builtIn, driver);
+            }
+        }
+
         [Fact]
         public void LoginPromptPassesUserAndPasswordToGate()
         {
