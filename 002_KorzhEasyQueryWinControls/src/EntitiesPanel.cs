@@ -631,7 +631,7 @@ namespace Korzh.EasyQuery.WinControls {
 
         private void InternalGetSelectedAttrs(TreeNode node, EntityAttrList attrList) {
             if (node.Nodes.Count == 0) {
-                if (node.Checked) attrList.Add((EntityAttr)node.Tag);
+                if (node.Checked && node.Tag is EntityAttr) attrList.Add((EntityAttr)node.Tag);
             } else {
                 foreach (TreeNode childNode in node.Nodes) {
                     InternalGetSelectedAttrs(childNode, attrList);

@@ -146,6 +146,12 @@ namespace BackEnd.Tests.Editor
         }
 
         [Fact]
+        public void CheckedEntityWithoutAttributeNodesKeepsTheFilterWorking()
+        {
+            Assert.Equal(new[] { "tree Customers;Orders(Order ID;Customer ID;Order date)" }, Run("emptyentity", null, modelFile));
+        }
+
+        [Fact]
         public void NewModelWizardFillsModelThatSaveAsWritesAndOpenLoads()
         {
             Dictionary<string, string> env = Database();
