@@ -55,8 +55,7 @@ namespace Korzh.EasyQuery.DbGates
             typeMap.Add("BINARY_INTEGER", DataType.Integer);
             typeMap.Add("LONG", DataType.String);
             typeMap.Add("DATE", DataType.Date);
-            // Only the bare keyword matches, so a type reported with a precision suffix falls
-            // through to Unknown.
+            // A type reported with a precision suffix is looked up by the part before the suffix.
             typeMap.Add("TIMESTAMP", DataType.DateTime);
             // Both interval kinds map to Integer even though they hold spans rather than plain
             // numbers.
@@ -178,33 +177,35 @@ namespace Korzh.EasyQuery.DbGates
             }
             sql.Append(" order by OWNER, OBJECT_NAME");
 
-            var command = Connection.CreateCommand();
-            command.CommandText = sql.ToString();
-            if (OnlyUserTables)
+            using (var command = Connection.CreateCommand())
             {
-                command.Parameters.Add(new OracleParameter("owner", curUser));
-            }
-
-            // The reader is closed in finally so the connection is free for later schema calls
-            // even if adding a table throws.
-            OracleDataReader dbReader = command.ExecuteReader();
-            try
-            {
-                while (dbReader.Read())
+                command.CommandText = sql.ToString();
+                if (OnlyUserTables)
                 {
-                    string tableName = dbReader[0].ToString();
-                    // Both query forms return two columns, so the fallback to the current user
-                    // applies only if the reader has a single column.
-                    string ownerName = dbReader.FieldCount > 1 ? dbReader[1].ToString() : curUser;
-                    // Owners are matched case-sensitively against the upper-case names in
-                    // sysUsers.
-                    if (!IsSystemUser(ownerName))
-                        tables.Add(new DbTableInfo(dbName, ownerName, tableName));
+                    command.Parameters.Add(new OracleParameter("owner", curUser));
                 }
-            }
-            finally
-            {
-                dbReader.Close();
+
+                // The reader is closed in finally so the connection is free for later schema calls
+                // even if adding a table throws.
+                OracleDataReader dbReader = command.ExecuteReader();
+                try
+                {
+                    while (dbReader.Read())
+                    {
+                        string tableName = dbReader[0].ToString();
+                        // Both query forms return two columns, so the fallback to the current user
+                        // applies only if the reader has a single column.
+                        string ownerName = dbReader.FieldCount > 1 ? dbReader[1].ToString() : curUser;
+                        // Owners are matched case-sensitively against the upper-case names in
+                        // sysUsers.
+                        if (!IsSystemUser(ownerName))
+                            tables.Add(new DbTableInfo(dbName, ownerName, tableName));
+                    }
+                }
+                finally
+                {
+                    dbReader.Close();
+                }
             }
         }
 
@@ -218,33 +219,37 @@ namespace Korzh.EasyQuery.DbGates
                                 AND a.constraint_name = c.constraint_name
                             JOIN all_constraints c_pk ON c.r_owner = c_pk.owner
                                    AND c.r_constraint_name = c_pk.constraint_name
-                            join USER_CONS_COLUMNS uc on uc.constraint_name = c.r_constraint_name";
+                            join all_cons_columns uc on uc.owner = c_pk.owner
+                                AND uc.constraint_name = c_pk.constraint_name
+                                AND uc.position = a.position";
 
-            var command = Connection.CreateCommand();
-            command.CommandText = sql;
-
-            OracleDataReader dbReader = command.ExecuteReader();
-            try
+            using (var command = Connection.CreateCommand())
             {
-                while(dbReader.Read())
+                command.CommandText = sql;
+
+                OracleDataReader dbReader = command.ExecuteReader();
+                try
                 {
-                    string tableName = dbReader["table_name"].ToString();
-                    // The second column is the local column of the foreign-key constraint, not a
-                    // table name; it is passed as the field on the referencing side.
-                    string primaryTableName = dbReader["column_name"].ToString();
-                    string foreignTableName = dbReader["foreign_table_name"].ToString();
-                    string foreignFieldName = dbReader["foreign_column_name"].ToString();
+                    while(dbReader.Read())
+                    {
+                        string tableName = dbReader["table_name"].ToString();
+                        // The second column is the local column of the foreign-key constraint, not a
+                        // table name; it is passed as the field on the referencing side.
+                        string primaryTableName = dbReader["column_name"].ToString();
+                        string foreignTableName = dbReader["foreign_table_name"].ToString();
+                        string foreignFieldName = dbReader["foreign_column_name"].ToString();
 
-                    // Self-references are dropped, and only the first column pair per table pair
-                    // is kept, so a composite key yields one link built from whichever row the
-                    // reader returns first.
-                    if (tableName != foreignTableName && links.FindByTableNames(tableName, foreignTableName) == null)
-                        links.Add(new DbLinkInfo(tableName, foreignTableName, primaryTableName, foreignFieldName));
+                        // Self-references are dropped, and only the first column pair per table pair
+                        // is kept, so a composite key yields one link built from whichever row the
+                        // reader returns first.
+                        if (tableName != foreignTableName && links.FindByTableNames(tableName, foreignTableName) == null)
+                            links.Add(new DbLinkInfo(tableName, foreignTableName, primaryTableName, foreignFieldName));
+                    }
                 }
-            }
-            finally
-            {
-                dbReader.Close();
+                finally
+                {
+                    dbReader.Close();
+                }
             }
         }
 
@@ -307,9 +312,12 @@ namespace Korzh.EasyQuery.DbGates
 
         private DataType GetDataTypeByOracleType(string oraType)
         {
-            // The lookup is exact and case-sensitive, so a type name must match a key such as
-            // "VARCHAR2" letter for letter.
+            // The lookup is exact and case-sensitive, so a type name (apart from a precision
+            // suffix) must match a key such as "VARCHAR2" letter for letter.
             object t_obj = typeMap[oraType];
+            int parenPos = oraType.IndexOf('(');
+            if (t_obj == null && parenPos > 0)
+                t_obj = typeMap[oraType.Substring(0, parenPos).Trim()];
             if (t_obj == null)
                 return DataType.Unknown;
             return (DataType)t_obj;
