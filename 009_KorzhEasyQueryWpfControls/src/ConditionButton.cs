@@ -82,11 +82,12 @@ namespace Korzh.EasyQuery.WpfControls
             };
 
             // Shown only for nested predicates, and only if EditMode is All when the menu is
-            // built. The handler does not check the mode again.
+            // built. The handler checks the mode again when clicked.
             if (condition is Predicate && (condition != condition.Query.Root) && (EditMode == EditModeKind.All)) {
                 var miAddNewInto = new MenuItem();
                 miAddNewInto.Header = QueryPanel.Texts.Get("CmdAddConditionIntoPredicate");
                 miAddNewInto.Click += (o, e) => {
+                    if (EditMode != EditModeKind.All) return;
                     var pred = (Predicate)condition;
                     var attr = pred.Query.Model.GetDefaultUICAttribute();
                     pred.AddSimpleCondition(attr, attr.Operations[0]);
@@ -116,6 +117,7 @@ namespace Korzh.EasyQuery.WpfControls
                 button.ContextMenu.Items.Add(new Separator());
                 var miDuplicate = new MenuItem { Header = QueryPanel.Texts.Get("CmdDuplicate") };
                 miDuplicate.Click += (o, e) => {
+                    if (EditMode != EditModeKind.All) return;
                     condition.Duplicate();
                 };
                 button.ContextMenu.Items.Add(miDuplicate);
@@ -125,6 +127,7 @@ namespace Korzh.EasyQuery.WpfControls
                     button.ContextMenu.Items.Add(new Separator());
                     var miConvert = new MenuItem { Header = QueryPanel.Texts.Get("CmdConvertToSubCondition") };
                     miConvert.Click += (o, e) => {
+                        if (EditMode != EditModeKind.All) return;
                         condition.ConvertToPredicate();
                     };
                     button.ContextMenu.Items.Add(miConvert);
@@ -133,6 +136,7 @@ namespace Korzh.EasyQuery.WpfControls
                     if (condition.Parent != condQ.Root) {
                         var miMove = new MenuItem { Header = QueryPanel.Texts.Get("CmdMoveToHigherLevel") };
                         miMove.Click += (o, e) => {
+                            if (EditMode != EditModeKind.All && EditMode != EditModeKind.FixedConditions) return;
                             condition.MoveToHigherLevel();
                         };
                         button.ContextMenu.Items.Add(miMove);
