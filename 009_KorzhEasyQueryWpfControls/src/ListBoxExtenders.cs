@@ -8,6 +8,7 @@ namespace Korzh.EasyQuery.WpfControls
     /// </summary>
     public class ListBoxExtenders : DependencyObject {
         public static readonly DependencyProperty AutoScrollToLastItemProperty = DependencyProperty.RegisterAttached("AutoScrollToLastItem", typeof(bool), typeof(ListBoxExtenders), new UIPropertyMetadata(false, OnAutoScrollToLastItemChanged));
+        private static readonly DependencyProperty AutoScrollHandlerProperty = DependencyProperty.RegisterAttached("AutoScrollHandler", typeof(System.Collections.Specialized.NotifyCollectionChangedEventHandler), typeof(ListBoxExtenders), new UIPropertyMetadata(null));
         public static bool GetAutoScrollToLasttItem(DependencyObject obj) {
             return (bool)obj.GetValue(AutoScrollToLastItemProperty);
         }
@@ -30,10 +31,12 @@ namespace Korzh.EasyQuery.WpfControls
                             OnAutoScrollToLastItem(listBox, xRows);
                         }
                     };
+                    xRows.CollectionChanged -= (System.Collections.Specialized.NotifyCollectionChangedEventHandler)listBox.GetValue(AutoScrollHandlerProperty);
                     if (autoScrollToLastItem) {
+                        listBox.SetValue(AutoScrollHandlerProperty, handler);
                         xRows.CollectionChanged += handler;
                     } else {
-                        xRows.CollectionChanged -= handler;
+                        listBox.ClearValue(AutoScrollHandlerProperty);
                     }
                 }
             }
