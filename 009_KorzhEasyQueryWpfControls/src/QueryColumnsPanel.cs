@@ -69,7 +69,7 @@ namespace Korzh.EasyQuery.WpfControls
             {
                 _dragEnterHandler = (o, e) =>
                 {
-                    if (!(e.Data is CheckedEntity))
+                    if (!e.Data.GetDataPresent("myFormat"))
                     {
                         e.Effects = DragDropEffects.None;
                     }
@@ -164,10 +164,8 @@ namespace Korzh.EasyQuery.WpfControls
         {
             QueryColumnsPanel panel = o as QueryColumnsPanel;
 
-            if (panel == null || panel.Query == null)
+            if (panel == null)
                 return;
-
-            panel.RefreshMenuItems();
 
             Query oldQuery = e.OldValue as Query;
 
@@ -176,6 +174,11 @@ namespace Korzh.EasyQuery.WpfControls
                 oldQuery.ColumnsChanged -= panel._columnsChangedHandler;
                 oldQuery.ModelChanged -= panel._modelChangedHandler;
             }
+
+            if (panel.Query == null)
+                return;
+
+            panel.RefreshMenuItems();
 
             panel._columnsChangedHandler = (obj, args) =>
                 {
@@ -199,7 +202,7 @@ namespace Korzh.EasyQuery.WpfControls
 
         public void UpdateModelInfo()
         {
-            if (this.Query.Model == null || newRowTextBlock == null)
+            if (this.Query == null || this.Query.Model == null || newRowTextBlock == null)
                 return;
 
             newRowTextBlock.ContextMenu.Items.Clear();
@@ -209,7 +212,7 @@ namespace Korzh.EasyQuery.WpfControls
 
         private void RefreshMenuItems()
         {
-            if (newRowTextBlock == null || Query == null)
+            if (newRowTextBlock == null || Query == null || Query.Model == null)
                 return;
 
             newRowTextBlock.ContextMenu.Items.Clear();
