@@ -31,15 +31,14 @@ namespace Korzh.EasyQuery.Mvc
         public virtual ActionResult BuildQuery(string queryJson, string optionsJson) {
             CheckModel();
             Query query = CreateQuery();
+            if (query == null) {
+                return this.ErrorResult("Error getting query");
+            }
             query.Model = _model;
             try {
                 query.LoadFromDictionary(queryJson.ToString().ToDictionary());
             } catch (System.Exception ex) {
                 return this.ErrorResult("Error getting query:\n " + ex.Message);
-            }
-
-            if (query == null) {
-                return this.ErrorResult("Error getting query");
             }
 
             string statement;

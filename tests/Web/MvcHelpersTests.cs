@@ -1,4 +1,8 @@
+using System.IO;
 using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
 using Korzh.EasyQuery.Mvc;
 using Xunit;
 
@@ -28,6 +32,16 @@ namespace BackEnd.Tests.Web
             options = "{}".ToListViewOptions();
             Assert.Equal(1, options.PageIndex);
             Assert.Equal("", options.SortBy);
+        }
+
+        [Fact]
+        public void BuildQueryWithoutAQueryAnswersAnError()
+        {
+            var response = new HttpResponse(new StringWriter());
+            var controller = new EqMvcController();
+            controller.ControllerContext = new ControllerContext(new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/", ""), response)), new RouteData(), controller);
+            Assert.IsType<EmptyResult>(controller.BuildQuery("{}", "{}"));
+            Assert.Equal(400, response.StatusCode);
         }
     }
 }
