@@ -194,7 +194,7 @@ namespace Korzh.EasyQuery.DbGates
             typeMap.Add("float", DataType.Float);
             typeMap.Add("real", DataType.Float);
             typeMap.Add("date", DataType.Date);
-            typeMap.Add("datetimeoffset", DataType.Int);
+            typeMap.Add("datetimeoffset", DataType.DateTime);
             typeMap.Add("datetime", DataType.DateTime);
             typeMap.Add("datetime2", DataType.DateTime);
             typeMap.Add("smalldatetime", DataType.DateTime);

@@ -79,6 +79,18 @@ namespace BackEnd.Tests.Gates
             var error = Assert.Throws<DataModel.Error>(() => new DbModel().LoadFromConnection(new OdbcConnection(), FillModelOptions.Default));
             Assert.Contains("Can't find DbGate class", error.Message);
         }
+
+        [Fact]
+        public void DateTimeOffsetColumnIsADateTimeField()
+        {
+            DbGate gate = CreateGate();
+            using (var conn = new SQLiteConnection("Data Source=" + Path.Combine(Folder, "test.db")))
+            {
+                conn.Open();
+                new SQLiteCommand("CREATE TABLE visits (seen datetimeoffset)", conn).ExecuteNonQuery();
+            }
+            Assert.Equal(DataType.DateTime, gate.GetFields("", "", "visits").Cast<DbFieldInfo>().Single().FieldType);
+        }
     }
 
     public class OracleGateTests : FileGateTests
