@@ -195,7 +195,7 @@ namespace Korzh.EasyQuery.OracleDBGate
                                 AND a.constraint_name = c.constraint_name
                             JOIN all_constraints c_pk ON c.r_owner = c_pk.owner
                                    AND c.r_constraint_name = c_pk.constraint_name
-                            join USER_CONS_COLUMNS uc on uc.constraint_name = c.r_constraint_name";
+                            join ALL_CONS_COLUMNS uc on uc.owner = c.r_owner and uc.constraint_name = c.r_constraint_name and uc.position = a.position";
 
             OracleCommand cmd = Connection.CreateCommand();
             cmd.CommandText = sqlText;
@@ -243,10 +243,11 @@ namespace Korzh.EasyQuery.OracleDBGate
             }
             else
             {
-                // Restrictions are owner then table name; the owner is upper-cased above because
-                // Oracle stores unquoted identifiers in upper case, and the result holds only
-                // columns of tables owned by the connecting user.
-                string[] restrictionValues = { currentUser, tableName };
+                // Restrictions are owner then table name; the owner is the table's schema when
+                // given, otherwise the connecting user, upper-cased above because Oracle stores
+                // unquoted identifiers in upper case.
+                string owner = string.IsNullOrEmpty(schemaName) ? currentUser : schemaName;
+                string[] restrictionValues = { owner, tableName };
                 schemaTable = Connection.GetSchema("Columns", restrictionValues);
                 rows = schemaTable.Select();
             }
@@ -286,6 +287,9 @@ namespace Korzh.EasyQuery.OracleDBGate
         private DataType GetDataTypeByOracleType(string oraType)
         {
             object dataType = typeMap[oraType];
+            int parenPos = oraType.IndexOf('(');
+            if (dataType == null && parenPos > 0)
+                dataType = typeMap[oraType.Substring(0, parenPos).Trim()];
 
             return dataType == null ? DataType.Unknown : (DataType)dataType;
         }

@@ -87,6 +87,12 @@ namespace System.Data.OracleClient
                         if (declared.IndexOf(',') > 0)
                             scale = long.Parse(declared.Substring(declared.IndexOf(',') + 1).TrimEnd(')', ' '));
                     }
+                    else if (type == "TIMESTAMP")
+                    {
+                        // Oracle names a timestamp with its fractional-second precision, 6 unless given.
+                        type += "(" + (length is DBNull ? 6L : length) + ")";
+                        length = 11L;
+                    }
                     Execute("INSERT INTO SYS.ALL_TAB_COLUMNS VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)", owner, table, col[1],
                         type == "" ? null : type, length, precision, scale, (long)col[3] == 0 ? "Y" : "N", (long)col[0] + 1);
                     if ((long)col[4] > 0)

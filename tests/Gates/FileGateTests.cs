@@ -101,6 +101,17 @@ namespace BackEnd.Tests.Gates
         protected override FormatType Format { get { return FormatType.Oracle; } }
         protected override bool DescribesQueries { get { return false; } }
         protected override string ConnectionString(string file) { return "Data Source=" + file + ";User Id=scott;Password=tiger"; }
+
+        [Fact]
+        public void ReadsTimestampAndPairsCompositeKeyByPosition()
+        {
+            DbGate gate = CreateGate();
+            Run(@"CREATE TABLE bins (shelf NUMBER(5), aisle NUMBER(5), stocked TIMESTAMP(6), PRIMARY KEY (shelf, aisle));
+                CREATE TABLE items (item_id NUMBER(10) PRIMARY KEY, aisle NUMBER(5), shelf NUMBER(5), FOREIGN KEY (shelf, aisle) REFERENCES bins (shelf, aisle))");
+            Assert.Equal(DataType.DateTime, gate.GetFields("", "SCOTT", "bins").Cast<DbFieldInfo>().Single(f => f.Name == "stocked").FieldType);
+            DbLinkInfo link = gate.GetLinks("", "").Cast<DbLinkInfo>().Single(l => l.Table1Name == "items");
+            Assert.Equal(link.Field1Name, link.Field2Name);
+        }
     }
 
     /// <summary>The same database as OracleGate's; ODP.NET gives other data types.</summary>
