@@ -41,7 +41,7 @@ namespace Korzh.EasyQuery.SqlCEDBGate
             typeMap.Add("float", DataType.Float);
             typeMap.Add("real", DataType.Float);
             typeMap.Add("date", DataType.Date);
-            typeMap.Add("datetimeoffset", DataType.Integer);
+            typeMap.Add("datetimeoffset", DataType.DateTime);
             typeMap.Add("datetime", DataType.DateTime);
             typeMap.Add("datetime2", DataType.DateTime);
             typeMap.Add("smalldatetime", DataType.DateTime);
@@ -97,6 +97,7 @@ namespace Korzh.EasyQuery.SqlCEDBGate
                 string tableName = (string)dr[2];
                 tables.Add(new DbTableInfo("", schemaName, tableName));
             }
+            dr.Close();
         }
 
         protected override void CoreGetTables(string dbName, string schemaName, DbTableInfoList tables)
@@ -153,6 +154,7 @@ namespace Korzh.EasyQuery.SqlCEDBGate
                     fields.Add(field);
                 }
             }
+            dr.Close();
         }
 
         protected override void CoreGetFields(string dbName, string schemaName, string tableName, DbFieldInfoList fields)
@@ -169,10 +171,11 @@ namespace Korzh.EasyQuery.SqlCEDBGate
 
             StringBuilder strWhere = new StringBuilder();
             // The schema filter is added only for a non-empty schema name; the parameter is bound
-            // below under the same condition so the SQL and its parameters stay in step.
+            // below under the same condition so the SQL and its parameters stay in step. SQL CE
+            // leaves TABLE_SCHEMA empty (NULL), so such rows pass.
             if ((schemaName != null) && (schemaName != ""))
             {
-                strWhere.Append("sch.name = @schemaName");
+                strWhere.Append("(kcu1.TABLE_SCHEMA IS NULL OR kcu1.TABLE_SCHEMA = @schemaName)");
             }
 
 
@@ -259,18 +262,15 @@ namespace Korzh.EasyQuery.SqlCEDBGate
             // SchemaOnly returns column metadata without running the query for rows.
             SqlCeDataReader dr = cmd.ExecuteReader(CommandBehavior.SchemaOnly);
             DataTable schema = dr.GetSchemaTable();
-            String dataTypeProp = "DataType";
-            // Some providers expose the type as "DataType" and others as "DataTypeName"; whichever
-            // one exists is looked up in typeMap by its string form.
-            if (!schema.Columns.Contains(dataTypeProp)) dataTypeProp = "DataTypeName";
+            // The schema table's DataType holds CLR types, so the SQL type name the reader reports
+            // for each column is looked up in typeMap.
             foreach (DataRow row in schema.Rows)
             {
                 DbFieldInfo field = new DbFieldInfo();
                 field.Name = (string)row["ColumnName"];
                 // ColumnSize is cast straight to int, so a DBNull value here throws.
                 field.Size = (int)row["ColumnSize"];
-                Object typeObj = row[dataTypeProp];
-                field.FieldType = GetDataTypeBySqlType(typeObj.ToString());
+                field.FieldType = GetDataTypeBySqlType(dr.GetDataTypeName(Convert.ToInt32(row["ColumnOrdinal"])).ToLower());
                 fields.Add(field);
             }
             dr.Close();

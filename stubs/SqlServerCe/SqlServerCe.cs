@@ -114,6 +114,13 @@ namespace System.Data.SqlServerCe
             : base(inner)
         {
         }
+
+        /// <summary>The type name without its size, as SQL CE gives it ("nvarchar", not "nvarchar(50)").</summary>
+        public override string GetDataTypeName(int ordinal)
+        {
+            object size;
+            return SQLiteBackedConnection.SplitType(base.GetDataTypeName(ordinal), out size);
+        }
     }
 
     public sealed class SqlCeDataAdapter : DbDataAdapter

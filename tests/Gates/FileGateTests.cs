@@ -52,6 +52,16 @@ namespace BackEnd.Tests.Gates
         }
 
         protected override string ProviderError { get { return "unable to open database file"; } }
+
+        /// <summary>Runs SQL on the test database before the gate opens it.</summary>
+        protected void Run(string sql)
+        {
+            using (var conn = new SQLiteConnection("Data Source=" + Path.Combine(Folder, "test.db")))
+            {
+                conn.Open();
+                new SQLiteCommand(sql, conn).ExecuteNonQuery();
+            }
+        }
     }
 
     public class SQLiteGateTests : FileGateTests
@@ -128,5 +138,23 @@ namespace BackEnd.Tests.Gates
         protected override DbGate NewGate() { return new SqlCeGate(); }
         // SQL CE has no views.
         protected override bool ListsViews { get { return false; } }
+
+        [Fact]
+        public void TypesDateTimeOffsetAndQueryColumns()
+        {
+            DbGate gate = CreateGate();
+            Run("CREATE TABLE visits (visit_id int PRIMARY KEY, seen datetimeoffset)");
+            Assert.Equal(DataType.DateTime, gate.GetFields("", "", "visits").Cast<DbFieldInfo>().Single(f => f.Name == "seen").FieldType);
+            var described = gate.GetFieldsBySQL("SELECT o.total, c.name FROM orders o JOIN customers c ON c.customer_id = o.customer_id");
+            Assert.Equal(new[] { DataType.Currency, DataType.String }, described.Cast<DbFieldInfo>().Select(f => f.FieldType).ToArray());
+        }
+
+        [Fact]
+        public void ListsLinksUnderASchema()
+        {
+            DbGate gate = CreateGate();
+            DbLinkInfo link = Assert.Single(gate.GetLinks("", "dbo").Cast<DbLinkInfo>());
+            Assert.Equal("customers.customer_id", link.Table1Name + "." + link.Field1Name);
+        }
     }
 }
