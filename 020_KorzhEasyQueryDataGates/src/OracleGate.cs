@@ -102,7 +102,7 @@ namespace Korzh.EasyQuery.DataGates
                 string tblOwner = (string)row["OWNER"];
                 string tblName = (string)row["TABLE_NAME"];
                 if (String.Compare(tblOwner, id, true) == 0)
-                    tables.Add(new DbTableInfo("", UserID, tblName));
+                    tables.Add(new DbTableInfo("", tblOwner, tblName));
             }
             if (UseViews)
             {
@@ -112,7 +112,7 @@ namespace Korzh.EasyQuery.DataGates
                     string tblOwner = (string)row["OWNER"];
                     string tblName = (string)row["VIEW_NAME"];
                     if (String.Compare(tblOwner, id, true) == 0)
-                        tables.Add(new DbTableInfo("", UserID, tblName));
+                        tables.Add(new DbTableInfo("", tblOwner, tblName));
                 }
             }
         }
