@@ -279,16 +279,16 @@ namespace Korzh.EasyQuery.DataGates
 
             var fieldObjs = new List<DBModel>();
 
-            // Matches on the schema node's Name; if nothing matches, schemaobj is null and the
-            // next line throws.
+            // Matches on the schema node's Name; if nothing matches, schemaobj is null and no
+            // schema node is gathered.
             var schemaobj = Connection.Children.Where(k => k.Name.Equals(schemaName, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
 
 
-            if (schemaobj.Children.Count == 0)
+            if (schemaobj != null && schemaobj.Children.Count == 0)
             {
                 fieldObjs.Add(schemaobj);
             }
-            else
+            else if (schemaobj != null)
             {
                 if (schemaobj.Children[0].Children.Count == 0)
                 {
@@ -305,7 +305,7 @@ namespace Korzh.EasyQuery.DataGates
             }
 
 
-            DBModel tableobj = new DBModel();
+            DBModel tableobj = Connection.Children.Where(r => r.Name.ToUpper() == tableName.ToUpper()).FirstOrDefault();
 
             if (tableobj == null)
             {
@@ -321,7 +321,7 @@ namespace Korzh.EasyQuery.DataGates
 
 
 
-            // Here tableobj is a new, empty model, so the loop adds no fields.
+            // An unknown table name leaves tableobj as a new, empty model, so the loop adds no fields.
             var childcount = tableobj.Children.Count;
 
             dt = new DataSet();
