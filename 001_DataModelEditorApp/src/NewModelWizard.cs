@@ -94,8 +94,16 @@ namespace Korzh.EasyQuery.ModelEditor
             foreach (object item in tablesListBox.CheckedItems)
                 tables.Add((string)item);
             DbModel model = new DbModel();
-            // FillByDbGate swallows its errors: an empty model is the only sign that nothing could be loaded.
-            model.FillByDbGate(connectedGate, tables, FillModelOptions.Default);
+            // FillByDbGate passes its errors on; an empty model means none of the tables could be loaded.
+            try
+            {
+                model.FillByDbGate(connectedGate, tables, FillModelOptions.Default);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             if (model.Tables.Count == 0)
             {
                 MessageBox.Show(this, "Nothing could be loaded: check the tables and the connection.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);

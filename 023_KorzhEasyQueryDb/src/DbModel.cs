@@ -458,6 +458,10 @@ namespace Korzh.EasyQuery.Db {
                 LoadLinksFromXmlReader(reader);
                 return;
             }
+            if (Utils.TextEq(reader.Name, "EntityContainerName")) {
+                entityContainerName = Utils.GetElementContentAsString(reader);
+                return;
+            }
         }
 
         #region EQD Model save/load
@@ -1328,7 +1332,9 @@ namespace Korzh.EasyQuery.Db {
         /// The order matters: tables must come before links, because links are read by table alias.
         /// </summary>
         protected override void SaveNodes(XmlWriter writer, DataModel.RWOptions options) {
-            SaveDbParamsNode(writer);
+            if (StoreDbParams) {
+                SaveDbParamsNode(writer);
+            }
             SaveTablesNode(writer);
             SaveLinksNode(writer);
             base.SaveNodes(writer, options);
@@ -1341,6 +1347,7 @@ namespace Korzh.EasyQuery.Db {
             base.Clear();
             Tables.Clear();
             Links.Clear();
+            entityLinks.Clear();
         }
         #endregion
         #region fill model by DbGate
@@ -1422,6 +1429,7 @@ namespace Korzh.EasyQuery.Db {
             }
             catch (Exception e) {
                 string s = e.Message;
+                throw;
             }
         }
         /// <summary>
@@ -1662,7 +1670,7 @@ namespace Korzh.EasyQuery.Db {
 
         public virtual void AutoLinking(DbGate dbGate) {
             //максимальное количество итераций максимум - если каждая таблица свяжется со всеми остальными. 
-            int iterationMax = ((1 + Tables.Count)/2 * Tables.Count);
+            int iterationMax = (Tables.Count * (Tables.Count - 1) / 2);
 
             //текущее количество выполнений анализа полей таблиц - 
             //отличается от  iterationMax если связи уже есть.
@@ -1686,8 +1694,8 @@ namespace Korzh.EasyQuery.Db {
                         //событие
                         iterationCur++;
                         // Progress is iterationCur over iterationMax scaled to 0..100. For 4
-                        // tables there are 6 pairs against a budget of 8, so progress ends near
-                        // 75.
+                        // tables there are 6 pairs against a budget of 6, so progress ends at
+                        // 100.
                         SetProgress((int)((double)iterationCur / (double)iterationMax * 100d));
 
                         if ((Tables[j] is DbTable)) {

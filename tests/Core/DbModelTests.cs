@@ -156,7 +156,20 @@ namespace BackEnd.Tests.Core
             var inList = edmx.Operators.FindByID("InList");
             Assert.Equal("{expr1} in {{expr2}}", inList.Expr);
             Assert.Same(inList, edmx.EntityRoot.FindAttribute(EntityAttrProp.Caption, "Name").Operations.FindByID("InList"));
+            // Saved to XML and loaded again, it keeps its container name and so its IN LIST.
+            var copy = new DbModel();
+            copy.LoadFromString(edmx.SaveToString());
+            Assert.NotEmpty(copy.EntityContainerName);
+            Assert.Equal(edmx.EntityContainerName, copy.EntityContainerName);
+            Assert.Equal("{expr1} in {{expr2}}", copy.Operators.FindByID("InList").Expr);
             Assert.Equal("{expr1} IN ({expr2})", model.Operators.FindByID("InList").Expr);
+        }
+
+        [Fact]
+        public void FillByDbGateWithoutConnectionThrows()
+        {
+            var gate = new Korzh.EasyQuery.DbGates.SQLiteGate();
+            Assert.Throws<Exception>(() => new DbModel().FillByDbGate(gate, new List<string> { "Products" }, FillModelOptions.Default));
         }
 
         [Fact]
