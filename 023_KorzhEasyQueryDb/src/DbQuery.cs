@@ -533,7 +533,7 @@ namespace Korzh.EasyQuery.Db{
             foreach (EqExpression expr in Expressions) {
                 if (expr is DbEntityAttrExpr) {
                     DbEntityAttr attr = ((DbEntityAttrExpr)expr).Attribute;
-                    if (attr.IsAggregate)
+                    if (attr != null && attr.IsAggregate)
                         return true;
                 }
             }
