@@ -121,7 +121,7 @@ namespace Korzh.EasyQuery.Db
             sqlTypeMap.Add("float", DataType.Float);
             sqlTypeMap.Add("real", DataType.Float);
             sqlTypeMap.Add("date", DataType.Date);
-            sqlTypeMap.Add("datetimeoffset", DataType.LargeInt);
+            sqlTypeMap.Add("datetimeoffset", DataType.DateTime);
             sqlTypeMap.Add("datetime", DataType.DateTime);
             sqlTypeMap.Add("datetime2", DataType.DateTime);
             sqlTypeMap.Add("smalldatetime", DataType.DateTime);
@@ -270,9 +270,9 @@ namespace Korzh.EasyQuery.Db
                 case DataType.Time:
                     return DbType.Time;
                 case DataType.Word:
-                    // Word maps to an unsigned 16-bit type, while smallint and tinyint come in as
-                    // Word.
-                    return DbType.UInt16;
+                    // Word maps to a signed 16-bit type, which holds the values of smallint and
+                    // tinyint, both of which come in as Word.
+                    return DbType.Int16;
             }
 
             return DbType.String;
