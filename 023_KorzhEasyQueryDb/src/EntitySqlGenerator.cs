@@ -242,7 +242,10 @@ namespace Korzh.EasyQuery.Db
             {
                 if (useSQL92)
                 {
-                    result.Append(" ON " + link.GetSqlExpr(Formats));
+                    if (link.LnkType != TableLink.LinkType.Cross && link.LnkType != TableLink.LinkType.CrossApply)
+                    {
+                        result.Append(" ON " + link.GetSqlExpr(Formats));
+                    }
                     if (Formats.BracketJoins && leftBrackets != null)
                     {
                         leftBrackets.Append("(");
