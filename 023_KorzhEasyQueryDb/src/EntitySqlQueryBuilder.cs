@@ -32,7 +32,7 @@ namespace Korzh.EasyQuery.Db
             Formats.SqlSyntax = SqlSyntax.EntitySql;
             Formats.DateFormat = "\"DATETIME\"\\'yyyy-MM-dd\\'";
             Formats.DateTimeFormat = "\"DATETIME\"\\'yyyy-MM-dd HH:mm\\'";
-            Formats.TimeFormat = "\"DATETIME\"\\'HH:mm\\'";
+            Formats.TimeFormat = "\"TIME\"\\'HH:mm\\'";
             Formats.OrderByStyle = OrderByStyles.Compact;
             Formats.TrueValue = "true";
             Formats.FalseValue = "false";
@@ -355,7 +355,8 @@ namespace Korzh.EasyQuery.Db
                     ProcessMacros(sCnd, val, sCnd.DefaultOperand.DataType, options | ScalarExprOptions.UseFormatting);
 
                     var eventArgs = new CondSqlGenEventArgs(cnd, val.ToString());
-                    if (Query.OnCondSqlGen(eventArgs))
+                    OnCondSqlGen(eventArgs);
+                    if (Query.OnCondSqlGen(eventArgs) || eventArgs.SQL != val.ToString())
                     {
                         val.Length = 0;
                         val.Append(eventArgs.SQL);

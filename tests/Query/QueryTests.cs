@@ -516,5 +516,37 @@ namespace BackEnd.Tests.Query
             builder.BuildSQL();
             Assert.Contains("Customer.Name LIKE 'A!_%' ESCAPE '!'", builder.Result.SQL);
         }
+
+        [Fact]
+        public void EntitySqlLazyCrossJoinTimeAndBuilderEvent()
+        {
+            var edmx = new DbModel();
+            edmx.LoadFromEdmx(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "core", "shop.edmx"));
+            var customer = (DbEntity)edmx.EntityRoot.FindSubEntity("Customer");
+            customer.EntityLinks.First().LnkType = TableLink.LinkType.Cross;
+            // Order.Id stands for a time-of-day attribute.
+            EntityAttr time = edmx.EntityRoot.FindSubEntity("Order").FindAttribute(EntityAttrProp.Caption, "Id");
+            time.DataType = DataType.Time;
+            var query = new DbQuery { Model = edmx };
+            query.Options.LazyJoins = true;
+            Func<EntityAttr, string, SimpleCondition> add = (attr, value) => {
+                SimpleCondition cond = query.CreateSimpleCondition();
+                cond.BaseExpr = query.CreateEntityAttrExpr(edmx, attr);
+                cond.Operator = edmx.Operators.FindByID("Equal");
+                cond.Expressions[1].Value = value;
+                query.Root.Conditions.Add(cond);
+                return cond;
+            };
+            add(time, "10:30");
+            query.Root.Conditions.Add(query.CreatePredicate());
+            SimpleCondition name = add(customer.FindAttribute(EntityAttrProp.Caption, "Name"), "Alice");
+            var builder = new EntitySqlQueryBuilder(query);
+            builder.CondSqlGen += (sender, e) => { if (e.Condition == name) e.SQL = "Customer.Name = 'Anna'"; };
+            builder.BuildSQL();
+            string sql = builder.Result.SQL;
+            Assert.Contains("CROSS JOIN ShopEntities.Customers AS Customer)", sql);
+            Assert.DoesNotContain(" ON ", sql);
+            Assert.Equal("( Order.Id = TIME'10:30' AND Customer.Name = 'Anna' )", string.Join(" ", builder.Result.WhereClause.Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries)));
+        }
     }
 }
