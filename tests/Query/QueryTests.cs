@@ -349,6 +349,42 @@ namespace BackEnd.Tests.Query
         }
 
         [Fact]
+        public void LazyCrossJoinAndCustomLinkConditions()
+        {
+            // Two custom conditions joined by OR before the field condition of the link.
+            TableLink link = model.Links.FindByTables(model.Tables.FindByAlias("Customers"), model.Tables.FindByAlias("Orders"));
+            link.Conditions.Insert(0, new TableLink.Condition(link) { CondType = LinkCondType.CustomExpr, CustomExpr = "Orders.Amount > 200" });
+            link.Conditions.Insert(1, new TableLink.Condition(link) { CondType = LinkCondType.CustomExpr, CustomExpr = "Orders.Amount < 50", BoolOp = "OR" });
+            DbQuery query = NewQuery();
+            query.NoPathResolution = NoPathResolution.UseCrossJoin;
+            query.Formats.SqlSyntax = SqlSyntax.SQL2;
+            query.Options.LazyJoins = true;
+            AddColumn(query, "Customers.Name", "Name", SortDirection.Ascending);
+            AddColumn(query, "Orders.Amount", "Amount");
+            AddColumn(query, "Notes.Text", "Note");
+            var builder = new SqlQueryBuilder(query);
+            builder.BuildSQL();
+            Assert.Equal(new[] { "Alice|250|call back", "Anna|40|call back", "Carl|300|call back" }, Rows(builder.Result.SQL));
+        }
+
+        [Fact]
+        public void BuilderEventsAndEmptyGroups()
+        {
+            DbQuery query = NewQuery();
+            AddColumn(query, "Customers.Name", "Name", SortDirection.Ascending);
+            SimpleCondition city = AddCondition(query, query.Root, "Customers.City", "Equal", "Berlin");
+            AddPredicate(query, query.Root, Condition.LinkType.Or);
+            AddCondition(query, AddPredicate(query, query.Root, Condition.LinkType.And), "Customers.Id", "Equal", "1").Enabled = false;
+            AddCondition(query, query.Root, "Customers.Name", "NotEqual", "Alice");
+            CondSqlGenEventHandler toRome = (sender, e) => { if (e.Condition == city) e.SQL = e.SQL.Replace("Berlin", "Rome"); };
+            var builder = new SqlQueryBuilder(query);
+            builder.CondSqlGen += toRome;
+            builder.BuildSQL();
+            Assert.Equal(new[] { "Carl" }, Rows(builder.Result.SQL));
+            Assert.Equal(new[] { "Carl" }, FilterNames(query, toRome));
+        }
+
+        [Fact]
         public void FilterExpressionSelectsDataViewRows()
         {
             DbQuery query = NewQuery();
@@ -361,9 +397,10 @@ namespace BackEnd.Tests.Query
         }
 
         /// <summary>The names of the customers (with two more than the SQLite file) that the query's DataView filter selects.</summary>
-        private IEnumerable<string> FilterNames(DbQuery query)
+        private IEnumerable<string> FilterNames(DbQuery query, CondSqlGenEventHandler condSqlGen = null)
         {
             var builder = new FilterExpressionBuilder(query);
+            builder.CondSqlGen += condSqlGen;
             Assert.True(builder.BuildFilter());
             var table = new DataTable();
             table.Columns.Add("Id", typeof(int));
