@@ -222,7 +222,9 @@ namespace Korzh.EasyQuery.Db
 			
             if (link != null && Options.LazyJoins) {
                 if (useEntitySqlJoins) {
-                    builder.Append(" ON " + link.GetSqlExpr(Formats));
+                    if (link.LnkType != TableLink.LinkType.Cross) {
+                        builder.Append(" ON " + link.GetSqlExpr(Formats));
+                    }
                     if (Formats.BracketJoins && leftBrackets != null) {
                         leftBrackets.Append("(");
                         builder.Append(")");
