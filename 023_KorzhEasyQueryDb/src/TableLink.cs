@@ -32,6 +32,7 @@ namespace Korzh.EasyQuery.Db {
                 this.Expr1 = cond.Expr1;
                 this.Expr2 = cond.Expr2;
                 this.Operator = cond.Operator;
+                this.BoolOp = cond.BoolOp;
             }
 
             private Dictionary<string, object> info = new Dictionary<string, object>();
@@ -396,6 +397,11 @@ namespace Korzh.EasyQuery.Db {
             foreach (Condition cond in Conditions) {
                 
 
+                if (inbracket && cond.CondType != LinkCondType.CustomExpr) {
+                    sb.Append(" ) ");
+                    inbracket = false;
+                }
+
                 // The first condition inside a bracket gets its separator before the bracket
                 // opens, so AND is used there, not its BoolOp.
                 if (sb.Length > 0) {
@@ -410,10 +416,6 @@ namespace Korzh.EasyQuery.Db {
                         inbracket = true;
                         sb.Append("( ");
                     }
-                } else
-                if (inbracket) {
-                    sb.Append(" ) ");
-                    inbracket = false;
                 }
 
                 sb.Append(cond.GetSqlExpr(formats));
