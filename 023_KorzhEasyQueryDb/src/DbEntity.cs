@@ -365,7 +365,7 @@ namespace Korzh.EasyQuery.Db {
             else {
                 string result = Expr;
                 for (int i = 0; i < tables.Count; i++) {
-                    result = result.Replace("{table" + (i + 1) + "}", tables[i].GetSqlExpr(formats));
+                    result = result.Replace("{table" + (i + 1) + "}", tables[i].GetSqlName(formats));
                     ////////////////////////////////////////////////////////////////////////////////
                     // support for {table} tag 
                     // currently {table} = {table1} used for backward compatibility
