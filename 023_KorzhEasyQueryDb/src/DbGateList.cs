@@ -16,7 +16,12 @@ namespace Korzh.EasyQuery.Db
             get { return FindByName(dbGateName, ""); }
             set 
             { 
-                dbGate = FindByName(dbGateName, "");
+                dbGate = FindByName(dbGateName, null);
+                int index = IndexOf(dbGate);
+                if (index >= 0)
+                    this[index] = value;
+                else
+                    Add(value);
                 dbGate = value;
             }
         }

@@ -173,6 +173,16 @@ namespace BackEnd.Tests.Core
         }
 
         [Fact]
+        public void GateListNameIndexerPutsTheGateInTheList()
+        {
+            var list = new DbGateList();
+            var second = new Korzh.EasyQuery.DbGates.SQLiteGate();
+            list["SQLite"] = new Korzh.EasyQuery.DbGates.SQLiteGate();
+            list["SQLite"] = second;
+            Assert.Same(second, Assert.Single(list));
+        }
+
+        [Fact]
         public void LoadFromEdmxReadsEntitiesTablesAndLinks()
         {
             var model = new DbModel();
