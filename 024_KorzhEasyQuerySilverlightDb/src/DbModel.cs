@@ -826,11 +826,8 @@ namespace Korzh.EasyQuery.Silverlight.Db
                         continue;
                     }
                     var entityLink = new EntityLink();
-                    // The link is attached to both entities before its conditions exist. If
-                    // parsing fails below, the entities still hold a link that never reaches
-                    // EntityLinks.
-                    entity1.EntityLinks.Add(entityLink);
-                    entity2.EntityLinks.Add(entityLink);
+                    // The link is attached to both entities only once its conditions are built
+                    // and it is added to EntityLinks.
                     entityLink.Entity1 = entity1;
                     entityLink.Entity2 = entity2;
                     entityLink.LnkType = linkType;
@@ -867,6 +864,8 @@ namespace Korzh.EasyQuery.Silverlight.Db
                             entityLink.Conditions.Add(condition);
                         }
                         
+                        entity1.EntityLinks.Add(entityLink);
+                        entity2.EntityLinks.Add(entityLink);
                         this.EntityLinks.Add(entityLink);
                     }
                     else if (linkType == TableLink.LinkType.CrossApply)
@@ -893,6 +892,8 @@ namespace Korzh.EasyQuery.Silverlight.Db
                         condition.Expr2 = navigationProperty2;
                         entityLink.Conditions.Add(condition);
 
+                        entity1.EntityLinks.Add(entityLink);
+                        entity2.EntityLinks.Add(entityLink);
                         this.EntityLinks.Add(entityLink);
                     }
                     else
@@ -1595,11 +1596,16 @@ namespace Korzh.EasyQuery.Silverlight.Db
 
         protected override void SaveNodes(XmlWriter writer, RWOptions options)
         {
+            if (StoreDbParams && ((options & RWOptions.DbParams) == RWOptions.DbParams))
+            {
                 SaveDbParamsNode(writer);
-
+            }
+            if ((options & RWOptions.Tables) == RWOptions.Tables)
+            {
                 SaveTablesNode(writer);
          
                 SaveLinksNode(writer);
+            }
             base.SaveNodes(writer, options);
             if (!string.IsNullOrEmpty(entityContainerName))
             {
@@ -1614,6 +1620,7 @@ namespace Korzh.EasyQuery.Silverlight.Db
             base.Clear();
             Tables.Clear();
             Links.Clear();
+            entityLinks.Clear();
         }
 
         #region ============ Properties ============
@@ -1778,9 +1785,8 @@ namespace Korzh.EasyQuery.Silverlight.Db
         /// </summary>
         public virtual void AutoLinking(DbGate dbGate)
         {
-            // Integer division: 5 tables give 3*5=15, while the loop counts 10 pairs, so progress
-            // reaches about 66%. 4 tables give 2*4=8 against 6 pairs.
-            int max = ((Tables.Count + 1) / 2) * Tables.Count;
+            // The number of table pairs the loop counts: 5 tables give 10 pairs.
+            int max = (Tables.Count * (Tables.Count - 1)) / 2;
             int pos = 0;
 
             SetProgressMinMax(0, 100);
