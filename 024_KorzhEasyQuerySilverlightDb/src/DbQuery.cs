@@ -90,9 +90,9 @@ namespace Korzh.EasyQuery.Silverlight.Db
         {
             foreach (DbEntityAttr entAttr in parent.Attributes)
             {
-                // Walks the whole entity tree, so an attribute is added once for each used table
+                // Walks the whole entity tree; an attribute is added only for the first used table
                 // it maps to.
-                if (entAttr.UseInResult && entAttr.Tables.Contains(table))
+                if (entAttr.UseInResult && FirstUsedTable(entAttr) == table)
                 {
                     DbColumn c = new DbColumn();
                     c.Expr = new DbEntityAttrExpr(Model, entAttr);
@@ -104,6 +104,15 @@ namespace Korzh.EasyQuery.Silverlight.Db
             {
                 AddTableColumns(entity, table, result);
             }
+        }
+
+        private Table FirstUsedTable(DbEntityAttr attr)
+        {
+            foreach (Table t in attr.Tables)
+            {
+                if (usedTables.Contains(t)) return t;
+            }
+            return null;
         }
 
         protected override void CoreClear()
@@ -294,13 +303,13 @@ namespace Korzh.EasyQuery.Silverlight.Db
                         {
                             foreach (Table tbl in ea.Tables)
                             {
-                                // An attribute mapped to several used tables is copied once per
-                                // table.
+                                // An attribute mapped to several used tables is copied only once.
                                 if (parentUsedTables.Contains(tbl))
                                 {
                                     EntityAttr nea = entity.Model.CreateEntityAttr();
                                     nea.CopyFrom(ea);
                                     newEntity.Attributes.Add(nea);
+                                    break;
                                 }
                             }
                         }
