@@ -189,6 +189,8 @@ namespace Korzh.EasyQuery.Silverlight.Db {
       writer.WriteElementString("BracketJoins", bracketJoins.ToString());
       writer.WriteElementString("DefaultSchemaName", defaultSchemaName);
       writer.WriteElementString("GroupByCalcColumns", GroupByCalcColumns.ToString());
+      writer.WriteElementString("IdentQuote1", identQuote1.ToString());
+      writer.WriteElementString("IdentQuote2", identQuote2.ToString());
       writer.WriteElementString("LimitClauseTemplate", LimitClauseTemplate);
       writer.WriteElementString("ParameterPrefix", ParameterPrefix.ToString());
       writer.WriteElementString("PrefixUnicodeConsts", PrefixUnicodeConsts.ToString());
@@ -223,6 +225,9 @@ namespace Korzh.EasyQuery.Silverlight.Db {
       }
       else if (Utils.TextEq(nodeName, "ParameterPrefix")) {
         ParameterPrefix = nodeValue;
+      }
+      else if (Utils.TextEq(nodeName, "PrefixUnicodeConsts")) {
+        PrefixUnicodeConsts = bool.Parse(nodeValue);
       }
       else if (Utils.TextEq(nodeName, "IdentQuote1")) {
         // If the text is not exactly one character, TryParse fails and the quote becomes the '\0'
@@ -352,8 +357,7 @@ namespace Korzh.EasyQuery.Silverlight.Db {
     }
 
     /// <summary>
-    /// Combines the fields with XOR, so two equal flags cancel each other out; UseAsInFrom is XORed
-    /// twice, so it adds nothing to the result.
+    /// Combines the fields with XOR, so two equal flags cancel each other out.
     /// </summary>
     public override int GetHashCode() {
       int result = base.GetHashCode();
@@ -373,18 +377,34 @@ namespace Korzh.EasyQuery.Silverlight.Db {
              ^ useDbName.GetHashCode()
              ^ UseEntityContainerName.GetHashCode()
              ^ UseSchema.GetHashCode()
-             ^ UseAsInFrom.GetHashCode();
+             ^ UseTableAlias.GetHashCode();
       return result;
     }
 
     /// <summary>
-    /// Equality rests only on the hash codes, so formats that differ can still compare equal when
-    /// their hashes collide.
+    /// Equality compares the base settings and each dialect setting of this class.
     /// </summary>
     public override bool Equals(object obj) {
       var that = obj as DbQueryFormats;
       if (that == null) return false;
-      return this.GetHashCode() == that.GetHashCode();
+      return AddDirectJoins == that.AddDirectJoins
+          && bracketJoins == that.bracketJoins
+          && defaultSchemaName == that.defaultSchemaName
+          && ParameterPrefix == that.ParameterPrefix
+          && PrefixUnicodeConsts == that.PrefixUnicodeConsts
+          && GroupByCalcColumns == that.GroupByCalcColumns
+          && sqlQuote1 == that.sqlQuote1
+          && sqlQuote2 == that.sqlQuote2
+          && identQuote1 == that.identQuote1
+          && identQuote2 == that.identQuote2
+          && sqlSyntax == that.sqlSyntax
+          && LimitClauseTemplate == that.LimitClauseTemplate
+          && RecordCountTemplate == that.RecordCountTemplate
+          && UseAsInFrom == that.UseAsInFrom
+          && UseTableAlias == that.UseTableAlias
+          && useDbName == that.useDbName
+          && UseEntityContainerName == that.UseEntityContainerName
+          && UseSchema == that.UseSchema;
     }
 
     public string LimitClauseTemplate { get; set; }
