@@ -103,7 +103,7 @@ namespace Korzh.EasyQuery.Silverlight.Db {
             sqlTypeMap["float"] = DataType.Float;
             sqlTypeMap["real"] = DataType.Float;
             sqlTypeMap["date"] = DataType.Date;
-            sqlTypeMap["datetimeoffset"] = DataType.Int32;
+            sqlTypeMap["datetimeoffset"] = DataType.DateTime;
             sqlTypeMap["datetime"] = DataType.DateTime;
             sqlTypeMap["datetime2"] = DataType.DateTime;
             sqlTypeMap["smalldatetime"] = DataType.DateTime;
