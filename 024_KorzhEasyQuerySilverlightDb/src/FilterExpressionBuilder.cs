@@ -90,7 +90,7 @@ namespace Korzh.EasyQuery.Silverlight.Db {
       }
       bool start = false;
       foreach (Condition cond in predicate.Conditions) {
-        if (cond.Enabled) {
+        if (cond.Enabled && !(cond is DbPredicate && !HasEnabledConditions((DbPredicate)cond))) {
           // The link goes only between enabled conditions, so disabled ones leave no dangling AND
           // or OR.
           if (start) result.AddToWhereClause(link);
@@ -141,6 +141,13 @@ namespace Korzh.EasyQuery.Silverlight.Db {
       // The closing bracket is added only when an opening one was written, which keeps the
       // brackets balanced.
       if (start) result.AddToWhereClause(" )");
+    }
+
+    private static bool HasEnabledConditions(Predicate predicate) {
+      foreach (Condition c in predicate.Conditions) {
+        if (c.Enabled && (!(c is DbPredicate) || HasEnabledConditions((DbPredicate)c))) return true;
+      }
+      return false;
     }
 
     private string CalcOneExpr(DbSimpleCondition cnd, int expIndex) {
