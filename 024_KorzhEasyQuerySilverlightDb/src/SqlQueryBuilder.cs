@@ -236,12 +236,13 @@ namespace Korzh.EasyQuery.Silverlight.Db
                 else
                 {
                     // A string literal token clears the buffer, so quoted text is not joined to
-                    // the text before it to form a table name.
-                    if (tkn.LastBreak == StringTokenizer.TokenType.String)
+                    // the text before it to form a table name. A word not after a dot starts a
+                    // new name.
+                    if (tkn.LastBreak == StringTokenizer.TokenType.String || !str.ToString().EndsWith("."))
                     {
                         str.Length = 0;
                     }
-                    else
+                    if (tkn.LastBreak != StringTokenizer.TokenType.String)
                     {
                         str.Append(token);
                     }
