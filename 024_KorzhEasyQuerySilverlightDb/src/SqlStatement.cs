@@ -250,7 +250,10 @@ namespace Korzh.EasyQuery.Silverlight.Db
             {
                 if(isANSI) 
                 {
-                    b.Append(" ON " + link.GetSqlExpr(Formats));
+                    if (link.LnkType != TableLink.LinkType.Cross)
+                    {
+                        b.Append(" ON " + link.GetSqlExpr(Formats));
+                    }
 
                     if (Formats.BracketJoins && leftBrackets != null)
                     {
