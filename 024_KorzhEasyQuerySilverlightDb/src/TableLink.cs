@@ -113,13 +113,14 @@ namespace Korzh.EasyQuery.Silverlight.Db
             }
             
             /// <summary>
-            /// Copies the comparison data but not the tables, BoolOp or Info, so the copy uses the
+            /// Copies the comparison data and BoolOp but not the tables or Info, so the copy uses the
             /// new link's tables.
             /// </summary>
             public Condition(TableLink link, Condition cond)
                 : this(link)
             {
                 CondType = cond.CondType;
+                BoolOp = cond.BoolOp;
                 CustomExpr = cond.CustomExpr;
                 Expr1 = cond.Expr1;
                 Expr2 = cond.Expr2;
@@ -399,6 +400,12 @@ namespace Korzh.EasyQuery.Silverlight.Db
             bool inAdditionalOps = false;
             foreach(var cond in this.Conditions)
             { 
+                if (cond.CondType != LinkCondType.CustomExpr && inAdditionalOps)
+                {
+                    sb.Append(" ) ");
+                    inAdditionalOps = false;
+                }
+
                 if (sb.Length > 0)
                 {
                     if (inAdditionalOps)
@@ -416,12 +423,6 @@ namespace Korzh.EasyQuery.Silverlight.Db
                         inAdditionalOps = true;
                         sb.Append("( ");
                     }
-                }
-                else
-                if (inAdditionalOps)
-                {
-                    sb.Append(" ) ");
-                    inAdditionalOps = false;
                 }
                 
                 sb.Append(cond.GetSqlExpr(formats));
