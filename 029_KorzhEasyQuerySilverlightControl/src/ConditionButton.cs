@@ -130,12 +130,17 @@ namespace Korzh.EasyQuery.SilverlightControls
                 panel.Children.Add(addConditionItem);
 
                 // This item is added only when the menu is built, and only in Regular mode; its
-                // click does not check the mode again and does not close the popup.
+                // click checks the mode again and, in Regular mode, does not close the popup.
                 if (condition is Predicate && condition != condition.Query.Root && EditMode == QueryPanel.EditModeKind.Regular)
                 {
                     var addPredicateCondItem = new MenuItem { Text = LocResources.Texts.Get("CmdAddConditionIntoPredicate") };
                     addPredicateCondItem.MouseLeftButtonDown += (o, e) =>
                     {
+                        if (EditMode != QueryPanel.EditModeKind.Regular)
+                        {
+                            popup.Close();
+                            return;
+                        }
                         Predicate p = condition as Predicate;
                         var expr = condition.Query.CreateSimpleCondition();
                         expr.BaseExpr = condition.Query.CreateEntityAttrExpr(condition.Model, condition.BaseAttr);
