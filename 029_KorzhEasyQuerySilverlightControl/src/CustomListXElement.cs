@@ -40,6 +40,7 @@ namespace Korzh.EasyQuery.SilverlightControls
         public CustomListXElement()
         {
             DefaultStyleKey = typeof(CustomListXElement);
+            Items = new ValueItemList();
         }
 
         private void RequestItems()
@@ -254,6 +255,7 @@ namespace Korzh.EasyQuery.SilverlightControls
             AddProgressBar();
             // Items is cleared and the busy bar shown before the handler is attached, so clearing
             // here does not hide the bar at once; the first change after this point hides it.
+            Items.CollectionChanged -= Items_CollectionChanged;
             Items.Clear();
             ShowProgressBar();
 
