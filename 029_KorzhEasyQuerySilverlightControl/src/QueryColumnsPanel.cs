@@ -34,6 +34,8 @@ namespace Korzh.EasyQuery.SilverlightControls {
     private TextBlock textBlock;
     private int selectedIndex = -1;
     private XSortOrder sortEntities;
+    private ColumnsChangedEventHandler queryColumnsChangedHandler;
+    private ColumnsChangedEventHandler layoutColumnsChangedHandler;
 
     // A dependency property as the backing store for the Query property
     public static readonly DependencyProperty QueryProperty =
@@ -52,8 +54,17 @@ namespace Korzh.EasyQuery.SilverlightControls {
       QueryColumnsPanel panel = o as QueryColumnsPanel;
 
       if (panel != null) {
+        Query oldQuery = e.OldValue as Query;
+        if (oldQuery != null) {
+          oldQuery.ColumnsChanged -= panel.queryColumnsChangedHandler;
+          oldQuery.ColumnsChanged -= panel.layoutColumnsChangedHandler;
+        }
+        if (panel.Query == null)
+          return;
         panel.RefreshMenuItems();
-        panel.Query.ColumnsChanged += (obj, args) => panel.Refresh();
+        if (panel.queryColumnsChangedHandler == null)
+          panel.queryColumnsChangedHandler = (obj, args) => panel.Refresh();
+        panel.Query.ColumnsChanged += panel.queryColumnsChangedHandler;
       }
     }
 
@@ -265,7 +276,8 @@ namespace Korzh.EasyQuery.SilverlightControls {
           if (listBox != null && Query != null) {
             // Only subscribed if Query is already set when the template is applied. It repeats the
             // sizing rule of UpdatePanelLayout.
-            Query.ColumnsChanged += new ColumnsChangedEventHandler(
+            Query.ColumnsChanged -= layoutColumnsChangedHandler;
+            layoutColumnsChangedHandler = new ColumnsChangedEventHandler(
               delegate(object o, ColumnsChangeEventArgs e) {
                 if (!IsAddRowVisible) {
                   return;
@@ -280,6 +292,7 @@ namespace Korzh.EasyQuery.SilverlightControls {
                 UpdateLayout();
               }
             );
+            Query.ColumnsChanged += layoutColumnsChangedHandler;
             // handledEventsToo is true because ListBox marks mouse button events as handled, and
             // normal handlers would not run.
             listBox.AddHandler(ListBox.MouseLeftButtonDownEvent, new MouseButtonEventHandler(ListBoxMouseDown), true);
@@ -311,12 +324,27 @@ namespace Korzh.EasyQuery.SilverlightControls {
 
         ColumnsStore list = Query.Columns;
         // Drops past the last column are ignored, so the column stays where it was.
-        if (list.Count > destPos) {
-          list.Move(this.selectedIndex, destPos);
+        int sourceColumn = ColumnIndexOfRow(this.selectedIndex);
+        int destColumn = ColumnIndexOfRow(destPos);
+        if (sourceColumn != -1 && destColumn != -1) {
+          list.Move(sourceColumn, destColumn);
         }
 
         this.selectedIndex = -1;
       }
+    }
+
+    private int ColumnIndexOfRow(int rowIndex) {
+      int index = 0;
+      foreach (Column column in Query.Columns) {
+        if (!column.IsJustSorting) {
+          if (rowIndex == 0)
+            return index;
+          rowIndex--;
+        }
+        index++;
+      }
+      return -1;
     }
 
     private void Apply() {
@@ -434,12 +462,11 @@ namespace Korzh.EasyQuery.SilverlightControls {
     public Query Query {
       get { return (Query)GetValue(QueryProperty); }
       set {
-        // Only the first non-null assignment through this setter subscribes to ColumnsChanged and
-        // fills the rows here. Later assignments just store the value.
+        // Only the first non-null assignment through this setter fills the rows here. Later
+        // assignments just store the value.
         if (this.Query == null && value != null) {
           // Set the underlying dependency property
           SetValue(QueryProperty, value);
-          Query.ColumnsChanged += (o,e) => Refresh();
           Refresh();
         }
         else {
