@@ -46,6 +46,7 @@ namespace Korzh.EasyQuery.SilverlightControls
         TextBox textBox;
         ValueItemList items;
         TextBlock textBlock;
+        ConditionsChangedEventHandler layoutConditionsChangedHandler;
         internal static Popup xElementPopup = new Popup();
 
         static QueryPanel()
@@ -131,17 +132,30 @@ namespace Korzh.EasyQuery.SilverlightControls
             QueryPanel panel = o as QueryPanel;
             if (panel == null)
                 return;
+            Query oldQuery = e.OldValue as Query;
+            if (oldQuery != null)
+            {
+                oldQuery.ConditionsChanged -= panel.OnQueryConditionsChanged;
+                oldQuery.ColumnsChanged -= panel.OnQueryColumnsChanged;
+                oldQuery.ConditionsChanged -= panel.layoutConditionsChangedHandler;
+            }
+            if (panel.Query == null)
+                return;
             panel.RefreshMenuItems();
 
-            panel.Query.ConditionsChanged += delegate(System.Object obj, ConditionsChangeEventArgs args)
-            {
-                panel.Refresh();
-            };
-            panel.Query.ColumnsChanged += delegate(System.Object obj, ColumnsChangeEventArgs args)
-            {
-                panel.Refresh();
-            };
+            panel.Query.ConditionsChanged += panel.OnQueryConditionsChanged;
+            panel.Query.ColumnsChanged += panel.OnQueryColumnsChanged;
             panel.Refresh();
+        }
+
+        private void OnQueryConditionsChanged(System.Object obj, ConditionsChangeEventArgs args)
+        {
+            Refresh();
+        }
+
+        private void OnQueryColumnsChanged(System.Object obj, ColumnsChangeEventArgs args)
+        {
+            Refresh();
         }
 
         private void RefreshMenuItems()
@@ -378,7 +392,8 @@ namespace Korzh.EasyQuery.SilverlightControls
                         // when the template is applied.
                         if (listBox != null && Query != null)
                         {
-                            Query.ConditionsChanged += (o, e) =>
+                            Query.ConditionsChanged -= layoutConditionsChangedHandler;
+                            layoutConditionsChangedHandler = (o, e) =>
                             {
                                 if (IsAddRowVisible == false)
                                 {
@@ -400,6 +415,7 @@ namespace Korzh.EasyQuery.SilverlightControls
 
                                 UpdateLayout();
                             };
+                            Query.ConditionsChanged += layoutConditionsChangedHandler;
                         }
                     }
                 }
@@ -561,14 +577,11 @@ namespace Korzh.EasyQuery.SilverlightControls
             }
             set
             {
-                // A ConditionsChanged handler is attached here only on the first non-null
-                // assignment. QueryChanged also attaches handlers each time the property changes,
-                // so one change can trigger several refreshes. Handlers on a replaced query are
-                // not removed.
+                // QueryChanged attaches the handlers each time the property changes and removes
+                // those on a replaced query.
                 if (Query == null && value != null)
                 {   
                     SetValue(QueryProperty, value);
-                    Query.ConditionsChanged += (o, e) => { Refresh(); };
                     Refresh();
                 }
                 else
