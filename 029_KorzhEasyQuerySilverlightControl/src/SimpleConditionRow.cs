@@ -167,7 +167,7 @@ namespace Korzh.EasyQuery.SilverlightControls
                             xElement.Text = expr.Text == null || expr.Text.Trim().Length == 0 ? LocResources.Texts.Get("StrClickHere") : expr.Text;
                             xElement.Value = expr.Value;
                         }
-                        if (!(xElement is SubQueryXElement) && QueryPanel.AllowSwitchExpressionType)
+                        if (!(xElement is SubQueryXElement) && !(expr is EntityAttrExpr) && QueryPanel.AllowSwitchExpressionType)
                         {
                             // attach popup menu
                             ToolTipService.SetToolTip(xElement, LocResources.Texts.Get("CmdSwitchConditionType"));
@@ -417,10 +417,10 @@ namespace Korzh.EasyQuery.SilverlightControls
                         Condition.Changed();
                         return;
                     }
-                    // This writes to the second expression, whichever operand the edit box was
-                    // made for.
-                    Condition.Expressions[1].Value = newValue;
-                    Condition.Expressions[1].Text = newText;
+                    // This writes to the expression that the edit box was made for.
+                    var exprIndex = GetExpressionIndex(xElement);
+                    Condition.Expressions[exprIndex].Value = newValue;
+                    Condition.Expressions[exprIndex].Text = newText;
                 };
             }
             return xElement;
@@ -487,8 +487,10 @@ namespace Korzh.EasyQuery.SilverlightControls
         {
             // Filling is deferred to the row's Loaded event. The ParentPanel lookup below runs
             // only then.
-            this.Loaded += (o, e) =>
+            RoutedEventHandler fill = null;
+            fill = (o, e) =>
             {
+                this.Loaded -= fill;
                 //fill commonQuery list with global lists
                 if (listName == "BooleanValues")
                 {
@@ -525,6 +527,7 @@ namespace Korzh.EasyQuery.SilverlightControls
                     panel.RequestList("", listName, element.Items);
                 }
             };
+            this.Loaded += fill;
         }
         #endregion
     }
