@@ -51,7 +51,7 @@ namespace Korzh.EasyQuery.SilverlightControls
 		private static void QueryChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
 		{
 			var panel = o as SortColumnsPanel;
-			if (panel != null)
+			if (panel != null && panel.Query != null)
 			{
 				panel.RefreshMenuItems();
 				panel.Query.ConditionsChanged += (obj, args) => panel.Refresh();
@@ -224,7 +224,8 @@ namespace Korzh.EasyQuery.SilverlightControls
 							if (string.IsNullOrEmpty(textBox.Text))
 							{
 								treeView.ItemsSource = items;
-								textBlock.Visibility = Visibility.Collapsed;
+								if (textBlock != null)
+									textBlock.Visibility = Visibility.Collapsed;
 								treeView.Visibility = Visibility.Visible;
 								return;
 							}
@@ -233,12 +234,14 @@ namespace Korzh.EasyQuery.SilverlightControls
 							if (result.Count == 0)
 							{
 								treeView.Visibility = Visibility.Collapsed;
-								textBlock.Visibility = Visibility.Visible;
+								if (textBlock != null)
+									textBlock.Visibility = Visibility.Visible;
 							}
 							else
 							{
 								treeView.Visibility = Visibility.Visible;
-								textBlock.Visibility = Visibility.Collapsed;
+								if (textBlock != null)
+									textBlock.Visibility = Visibility.Collapsed;
 							}
 
 							treeView.ItemsSource = result;
@@ -303,13 +306,13 @@ namespace Korzh.EasyQuery.SilverlightControls
 			{
 				listBox.Cursor = Cursors.Arrow;
 
-				var position = e.GetPosition(listBox);
 				var item = (XRow)listBox.Items[selectedIndex];
-				// Row pitch is the row height plus 6 pixels of spacing, so the drop index is Y
-				// divided by pitch. For example, 30-pixel rows give a pitch of 36, and a drop at
-				// Y=80 lands at index 2.
+				var position = e.GetPosition(item);
+				// Row pitch is the row height plus 6 pixels of spacing, so the drop index is the
+				// pressed row's index plus its Y offset from that row divided by pitch. For example,
+				// 30-pixel rows give a pitch of 36, and a drop 80 pixels below row 0 lands at index 2.
 				var height = item.ActualHeight + 6;
-				var index = (int)(position.Y / height);
+				var index = Math.Max(0, selectedIndex + (int)Math.Floor(position.Y / height));
 
 				var columns = Query.SortedColumns;
 
@@ -416,9 +419,9 @@ namespace Korzh.EasyQuery.SilverlightControls
 			set
 			{
 				sortEntities = value;
-				// Setting this rebuilds the tree items at once, so Query and its Model must
-				// already be set.
-				RefreshMenuItems();
+				// Setting this rebuilds the tree items at once when Query is already set.
+				if (Query != null)
+					RefreshMenuItems();
 			}
 		}
 
