@@ -34,7 +34,7 @@ namespace Korzh.EasyQuery.SilverlightControls {
                         int key = 0;
                         XmlReader subReader = reader.ReadSubtree();
                         subReader.ReadStartElement();
-                        while (subReader.Read()) {
+                        while (!subReader.EOF) {
                             if (subReader.NodeType == XmlNodeType.Element) {
                                 key++;
                                 if (key == 1) {
@@ -43,10 +43,15 @@ namespace Korzh.EasyQuery.SilverlightControls {
                                     // element.
                                     itemText = value;
                                 }
-                                if (key == 2) {
+                                else if (key == 2) {
                                     itemText = subReader.ReadElementContentAsString();
                                 }
-                            } 
+                                else {
+                                    subReader.Read();
+                                }
+                            } else {
+                                subReader.Read();
+                            }
                         }
                         // Runs once per TABLE element, after its subtree has been read.
                         Add(itemText, value);
