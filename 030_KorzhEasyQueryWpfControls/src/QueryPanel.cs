@@ -64,7 +64,7 @@ namespace Korzh.EasyQuery.WpfControls {
             }
             set {
                 SetValue(TableProperty, value);
-                this.Query.TableName = value;
+                if(this.Query != null) this.Query.TableName = value;
             }
         }
 
@@ -117,28 +117,22 @@ namespace Korzh.EasyQuery.WpfControls {
         private static void QueryChanged(DependencyObject o, DependencyPropertyChangedEventArgs e) {
             // This callback is wired to both Query and TableName. A change to either one rebuilds
             // the menu, hooks the query's change events and attaches drag/drop handling.
-            if(!(o is QueryPanel panel)) return;
+            if(!(o is QueryPanel panel) || panel.Query == null) return;
             panel.RefreshMenuItems();
-            panel.Query.ConditionsChanged += (obj, args) => {
+            ConditionsChangedEventHandler onConditionsChanged = (obj, args) => {
                 panel.RefreshMenuItems();
                 panel.Refresh();
                 panel.UpdatePanelLayout();
             };
-            panel.ConditionChangedEventHandlerList.Add((obj, args) => {
-                panel.RefreshMenuItems();
-                panel.Refresh();
-                panel.UpdatePanelLayout();
-            });
-            panel.Query.ModelChanged += (obj, args) => {
+            panel.Query.ConditionsChanged += onConditionsChanged;
+            panel.ConditionChangedEventHandlerList.Add(onConditionsChanged);
+            System.EventHandler onModelChanged = (obj, args) => {
                 panel.RefreshMenuItems();
                 panel.Refresh();
                 panel.UpdatePanelLayout();
             };
-            panel.ModelChangedEventHandlerList.Add((obj, args) => {
-                panel.RefreshMenuItems();
-                panel.Refresh();
-                panel.UpdatePanelLayout();
-            });
+            panel.Query.ModelChanged += onModelChanged;
+            panel.ModelChangedEventHandlerList.Add(onModelChanged);
             panel.HandleDragDrop();
         }
 
@@ -146,19 +140,24 @@ namespace Korzh.EasyQuery.WpfControls {
             // Without the template grid nothing is hooked and the drag lists stay empty, which
             // Dispose relies on before touching grid.
             if(grid == null) return;
-            grid.DragEnter += (o, e) => {
-                // Any drag whose data object is not a CheckedEntity is refused by setting the
+            foreach(var v in DragEventHandlerList) {
+                grid.DragEnter -= v;
+            }
+            DragEventHandlerList.Clear();
+            foreach(var v in DropEventHandlerList) {
+                grid.Drop -= v;
+            }
+            DropEventHandlerList.Clear();
+            DragEventHandler onDragEnter = (o, e) => {
+                // Any drag whose data does not hold a CheckedEntity is refused by setting the
                 // effect to None.
-                if(!(e.Data is CheckedEntity)) {
+                if(!(e.Data.GetData("myFormat") is CheckedEntity)) {
                     e.Effects = DragDropEffects.None;
                 }
             };
-            DragEventHandlerList.Add((o, e) => {
-                if(!(e.Data is CheckedEntity)) {
-                    e.Effects = DragDropEffects.None;
-                }
-            });
-            grid.Drop += (o, e) => {
+            grid.DragEnter += onDragEnter;
+            DragEventHandlerList.Add(onDragEnter);
+            DragEventHandler onDrop = (o, e) => {
                 // Drops only change the query in EditModeKind.All; other modes ignore them.
                 if(EditMode != EditModeKind.All) return;
 
@@ -166,7 +165,7 @@ namespace Korzh.EasyQuery.WpfControls {
                 if(ent == null) return;
                 // Drops are ignored unless the entity's tag matches DataSourceName. Both sides are
                 // upper-cased, so "orders" and "ORDERS" count as the same source.
-                if(ent.Tag.ToString().ToUpper() != DataSourceName.ToString().ToUpper()) return;
+                if(DataSourceName == null || ent.Tag.ToString().ToUpper() != DataSourceName.ToString().ToUpper()) return;
                 if(ent.Data is DataModel.Entity) {
                     // Adds for every usable attribute of a dropped entity happen between one
                     // BeginUpdate/EndUpdate pair on the root. The finally block makes sure
@@ -190,30 +189,8 @@ namespace Korzh.EasyQuery.WpfControls {
                     });
                 }
             };
-            DropEventHandlerList.Add((o, e) => {
-                if(EditMode != EditModeKind.All) return;
-
-                CheckedEntity ent = e.Data.GetData("myFormat") as CheckedEntity;
-                if(ent == null) return;
-                if(ent.Data is DataModel.Entity) {
-                    Query.Root.BeginUpdate();
-                    try {
-                        foreach(CheckedEntity child in ent.Children) {
-                            if(child.Data is DataModel.EntityAttr attr && attr.UseInConditions) {
-                                Query.Root.Conditions.Add(new Query.SimpleCondition(Query.Model) {
-                                    BaseExpr = new EntityAttrExpr(Query.Model, attr, null)
-                                });
-                            }
-                        }
-                    } finally {
-                        Query.Root.EndUpdate();
-                    }
-                } else if(ent.Data is DataModel.EntityAttr attr) {
-                    Query.Root.Conditions.Add(new Query.SimpleCondition(Query.Model) {
-                        BaseExpr = new EntityAttrExpr(Query.Model, attr, null)
-                    });
-                }
-            });
+            grid.Drop += onDrop;
+            DropEventHandlerList.Add(onDrop);
         }
 
         public static TextStorage Texts {
@@ -311,12 +288,11 @@ namespace Korzh.EasyQuery.WpfControls {
                 if(grid != null) {
                     listBox = GetTemplateChild("PART_ListBox") as ListBox;
                     if(listBox != null && Query != null) {
-                        Query.ConditionsChanged += (o, e) => {
+                        ConditionsChangedEventHandler onConditionsChanged = (o, e) => {
                             UpdatePanelLayout();
                         };
-                        ConditionChangedEventHandlerList.Add((o, e) => {
-                            UpdatePanelLayout();
-                        });
+                        Query.ConditionsChanged += onConditionsChanged;
+                        ConditionChangedEventHandlerList.Add(onConditionsChanged);
                     }
                 }
             }
@@ -421,27 +397,31 @@ namespace Korzh.EasyQuery.WpfControls {
             get { return (Query)GetValue(QueryProperty); }
             set {
                 if(Query != null) {
-                    Query.ConditionsChanged -= (o, e) => {
-                        Refresh();
-                    };
-                    Query.ColumnsChanged -= (o, e) => {
-                        Refresh();
-                    };
+                    foreach(var v in ConditionChangedEventHandlerList) {
+                        Query.ConditionsChanged -= v;
+                    }
+                    ConditionChangedEventHandlerList.Clear();
+                    foreach(var v in ColumnsChangedEventHandlerList) {
+                        Query.ColumnsChanged -= v;
+                    }
+                    ColumnsChangedEventHandlerList.Clear();
+                    foreach(var v in ModelChangedEventHandlerList) {
+                        Query.ModelChanged -= v;
+                    }
+                    ModelChangedEventHandlerList.Clear();
                 }
                 SetValue(QueryProperty, value);
                 if(value != null) {
-                    Query.ConditionsChanged += (o, e) => {
+                    ConditionsChangedEventHandler onConditionsChanged = (o, e) => {
                         Refresh();
                     };
-                    ConditionChangedEventHandlerList.Add((o, e) => {
-                        Refresh();
-                    });
-                    Query.ColumnsChanged += (o, e) => {
+                    Query.ConditionsChanged += onConditionsChanged;
+                    ConditionChangedEventHandlerList.Add(onConditionsChanged);
+                    ColumnsChangedEventHandler onColumnsChanged = (o, e) => {
                         Refresh();
                     };
-                    ColumnsChangedEventHandlerList.Add((o, e) => {
-                        Refresh();
-                    });
+                    Query.ColumnsChanged += onColumnsChanged;
+                    ColumnsChangedEventHandlerList.Add(onColumnsChanged);
                     Refresh();
                 }
             }
