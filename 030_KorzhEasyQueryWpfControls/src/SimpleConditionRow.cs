@@ -161,6 +161,7 @@ namespace Korzh.EasyQuery.WpfControls
                         // cannot be switched from here.
                         if (!(xe is SubQueryXElement)) {
                             xe.ToolTip = QueryPanel.Texts.Get("CmdSwitchConditionType");
+                            xe.MouseUp -= xElementClickedHoldingCtrl;
                             xe.MouseUp += xElementClickedHoldingCtrl;
                         }
                         
@@ -274,8 +275,8 @@ namespace Korzh.EasyQuery.WpfControls
                                 else
                                     if (xe.Text == null)
                                     {
-                                        xe.Text = "1";
-                                        xe.Value = "1";
+                                        xe.Text = expr.Text;
+                                        xe.Value = expr.Value;
                                     }
                             }
                             else
@@ -304,6 +305,7 @@ namespace Korzh.EasyQuery.WpfControls
                         if (!(xe is SubQueryXElement))
                         {
                             xe.ToolTip = QueryPanel.Texts.Get("CmdSwitchConditionType");
+                            xe.MouseUp -= xElementClickedHoldingCtrl;
                             xe.MouseUp += xElementClickedHoldingCtrl;
                         }
 
@@ -333,7 +335,7 @@ namespace Korzh.EasyQuery.WpfControls
         private void xElementClickedHoldingCtrl(object sender, MouseButtonEventArgs args)
         {
             // A read-only row offers no way to switch the expression kind.
-            if (EditMode == EditModeKind.None)
+            if (EditMode == EditModeKind.None || (Keyboard.Modifiers & ModifierKeys.Control) == 0)
             {
                 return;
             }
@@ -436,7 +438,7 @@ namespace Korzh.EasyQuery.WpfControls
             // touches a used table.
             return Condition.Model.EntityRoot.SubEntities.Where(entity => entity.UseInConditions)
                           .FirstOrDefault()
-                          .Attributes.Where(a => IsAnyTableUsedByAttr(a))
+                          ?.Attributes.Where(a => IsAnyTableUsedByAttr(a))
                           .FirstOrDefault();
         }
         private void FillElementByEntityTree(ListXElement element)
