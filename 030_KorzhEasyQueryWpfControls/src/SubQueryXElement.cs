@@ -65,10 +65,11 @@ namespace Korzh.EasyQuery.WpfControls {
 
         private void AttachToVisualTree() {
             hyperlink = GetTemplateChild("PART_Hyperlink") as Hyperlink;
-            // Called before the null check that follows, so a template without PART_Hyperlink
-            // throws here.
-            hyperlink.Inlines.Clear();
-            hyperlink.Inlines.Add(QueryPanel.Texts.Get("SubQueryEditCaption"));
+            // Skipped when the template has no PART_Hyperlink.
+            if (hyperlink != null) {
+                hyperlink.Inlines.Clear();
+                hyperlink.Inlines.Add(QueryPanel.Texts.Get("SubQueryEditCaption"));
+            }
             popup = GetTemplateChild("PART_Popup") as Popup;
             if (hyperlink != null && popup != null) {
                 hyperlink.Click += (o, e) => {
