@@ -6,7 +6,7 @@ namespace Korzh.EasyQuery.WpfControls
     public class ImageLoader 
     {
         private static BitmapImage GetImage(string name) {
-            return new BitmapImage(new Uri(string.Format("pack://application:,,,/{0};component/Resources/{1}.png", typeof(ImageLoader).Assembly.FullName, name), UriKind.Absolute));
+            return new BitmapImage(new Uri(string.Format("pack://application:,,,/{0};component/Resources/{1}.png", typeof(ImageLoader).Assembly.GetName().Name, name), UriKind.Absolute));
         }
 
         /// <summary>
