@@ -20,6 +20,12 @@ namespace Korzh.EasyQuery.WpfControls
                 typeof(ListBoxExtenders),
                 new UIPropertyMetadata(false, OnAutoScrollToLastItemChanged));
 
+        private static readonly DependencyProperty AutoScrollHandlerProperty =
+           DependencyProperty.RegisterAttached("AutoScrollHandler",
+                typeof(NotifyCollectionChangedEventHandler),
+                typeof(ListBoxExtenders),
+                new PropertyMetadata(null));
+
         public static bool GetAutoScrollToLasttItem(DependencyObject obj)
         {
             return (bool)obj.GetValue(AutoScrollToLastItemProperty);
@@ -74,10 +80,16 @@ namespace Korzh.EasyQuery.WpfControls
             if (on)
             {
                 xRows.CollectionChanged += handler;
+                listBox.SetValue(AutoScrollHandlerProperty, handler);
             }
             else
             {
-                xRows.CollectionChanged -= handler;
+                var hooked = (NotifyCollectionChangedEventHandler)listBox.GetValue(AutoScrollHandlerProperty);
+                if (hooked != null)
+                {
+                    xRows.CollectionChanged -= hooked;
+                    listBox.ClearValue(AutoScrollHandlerProperty);
+                }
             }
         }
 
