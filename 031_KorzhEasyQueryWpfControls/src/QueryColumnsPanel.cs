@@ -32,6 +32,10 @@ namespace Korzh.EasyQuery.WpfControls
 
         private EventHandler _modelChangedHandler;
 
+        private ColumnsChangedEventHandler _layoutColumnsChangedHandler;
+
+        private ColumnsChangedEventHandler _queryRefreshHandler;
+
         public enum EditModeKind
         {
             All,
@@ -170,7 +174,7 @@ namespace Korzh.EasyQuery.WpfControls
         private static void QueryChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             var panel = o as QueryColumnsPanel;
-            if (panel == null || panel.Query == null)
+            if (panel == null)
                 return;
 
             panel.RefreshMenuItems();
@@ -181,7 +185,13 @@ namespace Korzh.EasyQuery.WpfControls
             {
                 oldQuery.ColumnsChanged -= panel._columnsChangedHandler;
                 oldQuery.ModelChanged -= panel._modelChangedHandler;
+                oldQuery.ColumnsChanged -= panel._layoutColumnsChangedHandler;
             }
+
+            if (panel.Query == null)
+                return;
+
+            panel.Query.ColumnsChanged += panel._layoutColumnsChangedHandler;
 
             panel._columnsChangedHandler = (O, args) =>
                 {
@@ -202,7 +212,7 @@ namespace Korzh.EasyQuery.WpfControls
 
         public void UpdateModelInfo()
         {
-            if (Query.Model == null || newRowTextBlock == null)
+            if (Query == null || Query.Model == null || newRowTextBlock == null)
                 return;
             newRowTextBlock.ContextMenu.Items.Clear();
             FillEntityContextMenuItems(newRowTextBlock.ContextMenu.Items, Query.Model.EntityRoot);
@@ -211,7 +221,7 @@ namespace Korzh.EasyQuery.WpfControls
 
         private void RefreshMenuItems()
         {
-            if (newRowTextBlock == null || Query == null) return;
+            if (newRowTextBlock == null || Query == null || Query.Model == null) return;
 
             newRowTextBlock.ContextMenu.Items.Clear();
             FillEntityContextMenuItems(newRowTextBlock.ContextMenu.Items, Query.Model.EntityRoot);
@@ -282,11 +292,14 @@ namespace Korzh.EasyQuery.WpfControls
                 {
                     this.listBox = GetTemplateChild("PART_ListBox") as ListBox;
 
+                    if (Query != null)
+                        Query.ColumnsChanged -= _layoutColumnsChangedHandler;
+
                     if ((listBox != null) && (Query != null))
                     {
                         var query = Query;
 
-                        query.ColumnsChanged += (o, e) =>
+                        _layoutColumnsChangedHandler = (o, e) =>
                         {
                             if ((listBox.DesiredSize.Height + newRowTextBlock.ActualHeight) >= grid.ActualHeight)
                             {
@@ -299,6 +312,7 @@ namespace Korzh.EasyQuery.WpfControls
 
                             this.UpdateLayout();
                         };
+                        query.ColumnsChanged += _layoutColumnsChangedHandler;
                     }
                 }
             }
@@ -431,17 +445,15 @@ namespace Korzh.EasyQuery.WpfControls
             set
             {
                 if (this.Query != null)
-                    this.Query.ColumnsChanged -= (o, e) =>
-                        {
-                            Refresh();
-                        };
+                    this.Query.ColumnsChanged -= _queryRefreshHandler;
                 this.SetValue(QueryProperty, value);
                 if (value != null)
                 {
-                    this.Query.ColumnsChanged += (o, e) =>
+                    _queryRefreshHandler = (o, e) =>
                         {
                             Refresh();
                         };
+                    this.Query.ColumnsChanged += _queryRefreshHandler;
                     Refresh();
                 }
             }
