@@ -80,7 +80,7 @@ namespace Korzh.EasyQuery.WpfControls
             {
                 _dragEnterHandler = new DragEventHandler((o, e) =>
                 {
-                    if (!(e.Data is CheckedEntity))
+                    if (!e.Data.GetDataPresent("myFormat"))
                         e.Effects = DragDropEffects.None;
                 });
                 grid.DragEnter += _dragEnterHandler;
@@ -136,12 +136,13 @@ namespace Korzh.EasyQuery.WpfControls
 
         private ConditionsChangedEventHandler _conditionsChangedHandler;
         private EventHandler _modelChangedHandler;
+        private ConditionsChangedEventHandler _layoutChangedHandler;
 
         static void QueryPropChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             QueryPanel panel = o as QueryPanel;
 
-            if (panel == null || panel.Query == null)
+            if (panel == null)
                 return;
 
             panel.RefreshMenuItems();
@@ -151,7 +152,11 @@ namespace Korzh.EasyQuery.WpfControls
             {
                 oldQuery.ConditionsChanged -= panel._conditionsChangedHandler;
                 oldQuery.ModelChanged -= panel._modelChangedHandler;
+                oldQuery.ConditionsChanged -= panel._layoutChangedHandler;
             }
+
+            if (panel.Query == null)
+                return;
 
             panel._conditionsChangedHandler = new ConditionsChangedEventHandler(
                  (obj, args) =>
@@ -162,6 +167,8 @@ namespace Korzh.EasyQuery.WpfControls
                  });
 
             panel.Query.ConditionsChanged += panel._conditionsChangedHandler;
+            if (panel._layoutChangedHandler != null)
+                panel.Query.ConditionsChanged += panel._layoutChangedHandler;
 
 
             panel._modelChangedHandler = new EventHandler((obj, args) =>
@@ -308,7 +315,9 @@ namespace Korzh.EasyQuery.WpfControls
                 {
                     listBox = GetTemplateChild("PART_ListBox") as ListBox;
                     if (listBox != null && this.Query != null) {
-                        Query.ConditionsChanged += new ConditionsChangedEventHandler(
+                        if (_layoutChangedHandler != null)
+                            Query.ConditionsChanged -= _layoutChangedHandler;
+                        _layoutChangedHandler = new ConditionsChangedEventHandler(
                             (o, e) => {
                                 if (listBox.DesiredSize.Height + newRowTextBlock.ActualHeight >= grid.ActualHeight) {
                                     grid.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star);
@@ -319,6 +328,7 @@ namespace Korzh.EasyQuery.WpfControls
                                 this.UpdateLayout();
                             }
                         );
+                        Query.ConditionsChanged += _layoutChangedHandler;
     
                     }
 
@@ -501,32 +511,27 @@ namespace Korzh.EasyQuery.WpfControls
             }
             set
             {
-                if (this.Query == null && value != null)
+                if (this.Query != null)
                 {
-                    this.SetValue(QueryProperty, value);
+                    this.Query.ConditionsChanged -= OnQueryContentChanged;
+                    this.Query.ColumnsChanged -= OnQueryContentChanged;
+                }
+                this.SetValue(QueryProperty, value);
+                if (value != null)
+                {
+                    this.Query.ConditionsChanged += new ConditionsChangedEventHandler(OnQueryContentChanged);
 
-                    this.Query.ConditionsChanged += new ConditionsChangedEventHandler(
-                       (o, e) =>
-                       {
-                           this.Refresh();
-                       }
-                   );
-
-                    this.Query.ColumnsChanged += new ColumnsChangedEventHandler(
-                       (o, e) =>
-                       {
-                           this.Refresh();
-                       }
-                   );
+                    this.Query.ColumnsChanged += new ColumnsChangedEventHandler(OnQueryContentChanged);
 
                     Refresh();
                 }
-                else
-                {
-                    this.SetValue(QueryProperty, value);
-                }
 
             }
+        }
+
+        void OnQueryContentChanged(object sender, EventArgs e)
+        {
+            this.Refresh();
         }
 
         /// <summary>
