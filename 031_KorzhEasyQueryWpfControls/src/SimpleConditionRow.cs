@@ -169,8 +169,8 @@ namespace Korzh.EasyQuery.WpfControls
 
         private void xElementClickedHoldingCtrl(object sender, MouseButtonEventArgs args)
         {
-            // In None mode the menu is not shown at all.
-            if (EditMode == EditModeKind.None) return;
+            // In None and ValuesOnly modes the menu is not shown at all.
+            if (EditMode == EditModeKind.None || EditMode == EditModeKind.ValuesOnly) return;
 
             var contextMenu = new ContextMenu();
             var constantValue = new MenuItem()
