@@ -27,6 +27,7 @@ namespace Korzh.EasyQuery.WpfControls
         private ColumnsChangedEventHandler _columnsChangedHandler;
         private SortOrderChangedEventHandler _sortOrderChangedHandler;
         private EventHandler _modelChangedHandler;
+        private ColumnsChangedEventHandler _layoutColumnsChangedHandler;
 
         static SortColumnsPanel()
         {
@@ -65,7 +66,7 @@ namespace Korzh.EasyQuery.WpfControls
             {
                 _dragEnterHandler = new DragEventHandler((object o, DragEventArgs e) =>
                 {
-                    if (!(e.Data is CheckedEntity))
+                    if (!(e.Data.GetData("myFormat") is CheckedEntity))
                     {
                         e.Effects = DragDropEffects.None;
                     }
@@ -180,9 +181,10 @@ namespace Korzh.EasyQuery.WpfControls
             Query oldValue = e.OldValue as Query;
             if (oldValue != null) 
             {
-                panel.Query.ColumnsChanged -= panel._columnsChangedHandler;
-                panel.Query.SortOrderChanged -= panel._sortOrderChangedHandler;
-                panel.Query.ModelChanged -= panel._modelChangedHandler;
+                oldValue.ColumnsChanged -= panel._columnsChangedHandler;
+                oldValue.SortOrderChanged -= panel._sortOrderChangedHandler;
+                oldValue.ModelChanged -= panel._modelChangedHandler;
+                oldValue.ColumnsChanged -= panel._layoutColumnsChangedHandler;
             }
 
             panel._columnsChangedHandler = new ColumnsChangedEventHandler((obj, args) =>
@@ -304,8 +306,10 @@ namespace Korzh.EasyQuery.WpfControls
                     {
                         // This handler is attached only if a query is already set when the
                         // template is applied, and it captures the parts found now.
+                        if (Query != null && _layoutColumnsChangedHandler != null)
+                            Query.ColumnsChanged -= _layoutColumnsChangedHandler;
                         if (Query != null)
-                            Query.ColumnsChanged += new ColumnsChangedEventHandler((o, e) =>
+                            Query.ColumnsChanged += _layoutColumnsChangedHandler = new ColumnsChangedEventHandler((o, e) =>
                             {
                                 if (listBox.DesiredSize.Height + newRowTextBlock.ActualHeight >= grid.ActualHeight)
                                 {
@@ -325,12 +329,12 @@ namespace Korzh.EasyQuery.WpfControls
 
         private void RefreshMenuItems() 
         {
-            if (newRowTextBlock == null || newRowHyperlink == null || Query == null)
+            if (newRowTextBlock == null || newRowHyperlink == null || Query == null || Query.Model == null)
                 return;
 
                 newRowTextBlock.ContextMenu.Items.Clear();
 
-                // Unlike UpdateModelInfo, this assumes Query.Model is set.
+                // Like UpdateModelInfo, this does nothing until Query.Model is set.
                 AddExpressionContextMenuItems(newRowTextBlock.ContextMenu.Items, Query.Model.EntityRoot);
         }
 
