@@ -110,6 +110,14 @@ namespace Korzh.EasyQuery.WpfControls
                 buttonCancel.Content = QueryPanel.Texts.Get("ButtonTextCancel");
                 buttonCancel.Click += delegate(object sender, RoutedEventArgs e)
                 {
+                    if (!string.IsNullOrEmpty(Value)) {
+                        query.LoadFromString(Value);
+                    }
+                    else {
+                        query.Clear();
+                        query.QueryName = QueryPanel.Texts.Get("SubQueryDefaultName");
+                    }
+                    textBoxQueryName.Text = query.QueryName;
                     this.popup.IsOpen = false;
                 };
             }
