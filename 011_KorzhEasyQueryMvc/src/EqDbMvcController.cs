@@ -126,12 +126,11 @@ namespace Korzh.EasyQuery.Mvc
         protected string GetSqlByQueryJson(string queryJson) {
             CheckModel();
             Query query = CreateQuery();
-            query.Model = _model;
-            query.LoadFromDictionary(queryJson.ToDictionary());
-
             if (query == null) {
                 throw new System.Exception("Error getting query");
             }
+            query.Model = _model;
+            query.LoadFromDictionary(queryJson.ToDictionary());
 
             string statement = GenerateQueryStatement(query);
             return statement;
