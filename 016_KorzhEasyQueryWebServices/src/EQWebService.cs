@@ -64,6 +64,11 @@ namespace Korzh.EasyQuery.WebServices
             CheckModel();
 
             Query query = CreateQuery();
+            if (query == null)
+            {
+                FlushToResponse(JSONError("Error getting query"));
+                return;
+            }
             query.Model = _model;
 
             try
@@ -71,12 +76,6 @@ namespace Korzh.EasyQuery.WebServices
                 query.LoadFromDictionary(queryJson.ToDictionary());
             }
             catch
-            {
-                FlushToResponse(JSONError("Error getting query"));
-                return;
-            }
-
-            if (query == null)
             {
                 FlushToResponse(JSONError("Error getting query"));
                 return;
