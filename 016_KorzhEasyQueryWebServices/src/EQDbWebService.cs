@@ -81,6 +81,11 @@ namespace Korzh.EasyQuery.WebServices
             CheckModel();
 
             Query query = CreateQuery();
+            if (query == null)
+            {
+                FlushToResponse(EQWebService.JSONError("Error getting query"));
+                return;
+            }
             query.Model = _model;
 
             try
@@ -88,12 +93,6 @@ namespace Korzh.EasyQuery.WebServices
                 query.LoadFromDictionary(queryJson.ToDictionary());
             }
             catch
-            {
-                FlushToResponse(EQWebService.JSONError("Error getting query"));
-                return;
-            }
-
-            if (query == null)
             {
                 FlushToResponse(EQWebService.JSONError("Error getting query"));
                 return;
