@@ -75,6 +75,11 @@ namespace Korzh.EasyQuery.WebServices
             CheckModel();
 
             Query query = this.CreateQuery();
+            if (query == null)
+            {
+                FlushToResponse(JSONError("Error getting query"));
+                return;
+            }
             query.Model = _model;
 
             try
@@ -82,12 +87,6 @@ namespace Korzh.EasyQuery.WebServices
                 query.LoadFromDictionary(queryJson.ToDictionary());
             }
             catch
-            {
-                FlushToResponse(JSONError("Error getting query"));
-                return;
-            }
-
-            if (query == null)
             {
                 FlushToResponse(JSONError("Error getting query"));
                 return;
