@@ -521,7 +521,7 @@ namespace Korzh.EasyQuery.Silverlight.Db
             TableList list;
 
             foreach (Condition condition in predicate.Conditions)
-                if (condition.Enabled && !(processHavingRows ^ condition.IsHaving))
+                if (condition.Enabled && !(condition is DbPredicate && ((DbPredicate)condition).IsEmpty) && !(processHavingRows ^ condition.IsHaving))
                 {
                     if (condition.IsHaving)
                         result.needGroupBy = true;
