@@ -176,7 +176,9 @@ namespace Korzh.EasyQuery.Db
 
                         ProcessMacros(dbCond, textExpr, dbCond.DefaultOperand.DataType, options);
 
-                        result.AddCondition(ident + textExpr.ToString());
+                        var eventArgs = new CondSqlGenEventArgs(condition, textExpr.ToString());
+                        OnCondSqlGen(eventArgs);
+                        result.AddCondition(ident + eventArgs.SQL);
                     }
                 }
             }

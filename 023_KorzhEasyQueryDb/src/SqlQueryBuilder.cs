@@ -548,7 +548,8 @@ namespace Korzh.EasyQuery.Db
 
 							var eventArgs = new CondSqlGenEventArgs(cond, sb.ToString());
 							//prepos for the event
-							if (Query.OnCondSqlGen(eventArgs)) {
+							OnCondSqlGen(eventArgs);
+							if (Query.OnCondSqlGen(eventArgs) || eventArgs.SQL != sb.ToString()) {
 								sb.Length = 0; //resetting SQL buffer to build SQL anew
 								sb.Append(eventArgs.SQL);
 							}

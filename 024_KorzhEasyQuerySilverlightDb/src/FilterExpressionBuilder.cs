@@ -133,7 +133,9 @@ namespace Korzh.EasyQuery.Silverlight.Db {
             ScalarExprOptions options = ScalarExprOptions.filterMode;
             if (cond.IsParameterized) options |= ScalarExprOptions.parameterized;
             ProcessMacros(simpleCond, sqlCond, simpleCond.DefaultOperand.DataType, options);
-            result.AddCondition(ident + sqlCond.ToString());
+            CondSqlGenEventArgs args = new CondSqlGenEventArgs(cond, sqlCond.ToString());
+            OnCondSqlGen(args);
+            result.AddCondition(ident + args.SQL);
           }
         }
       }

@@ -615,9 +615,10 @@ namespace Korzh.EasyQuery.Silverlight.Db
                         
                         CondSqlGenEventArgs args = new CondSqlGenEventArgs(cond, condBuilder.ToString());
                         
-                        // A handler that returns true replaces the generated text completely with
-                        // args.SQL.
-                        if (Query.OnCondSqlGen(args))
+                        OnCondSqlGen(args);
+                        // A handler of the query, or one of the builder that changed args.SQL,
+                        // replaces the generated text completely with args.SQL.
+                        if (Query.OnCondSqlGen(args) || args.SQL != condBuilder.ToString())
                         {
                             condBuilder.Length = 0;
                             condBuilder.Append(args.SQL);
