@@ -184,7 +184,10 @@ namespace Korzh.EasyQuery.Db
             {
                 if (isSql2)
                 {
-                    result.Append(" ON " + link.GetSqlExpr(Formats));
+                    if (link.Type != Link.LinkType.Cross)
+                    {
+                        result.Append(" ON " + link.GetSqlExpr(Formats));
+                    }
             
                     if((Formats.BracketJoins) && (leftBrackets != null))
                     {
