@@ -339,7 +339,7 @@ namespace Korzh.EasyQuery.WpfControls
 
         private void RefreshMenuItems()
         {
-            if (newRowTextBlock == null || Query == null)
+            if (newRowTextBlock == null || Query == null || Query.Model == null)
                 return;
 
             newRowTextBlock.ContextMenu.Items.Clear();
@@ -540,7 +540,7 @@ namespace Korzh.EasyQuery.WpfControls
         /// </summary>
         public void UpdateModelInfo()
         {
-            if (Query.Model == null || newRowTextBlock == null)
+            if (Query == null || Query.Model == null || newRowTextBlock == null)
                 return;
 
             newRowTextBlock.ContextMenu.Items.Clear();
