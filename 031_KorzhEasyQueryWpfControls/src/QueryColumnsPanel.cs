@@ -68,7 +68,7 @@ namespace Korzh.EasyQuery.WpfControls
                 new DragEventHandler(
                     (o, e) =>
                     {
-                        if (!(e.Data is CheckedEntity))
+                        if (!e.Data.GetDataPresent("myFormat"))
                         {
                             e.Effects = DragDropEffects.None;
                         }
