@@ -36,6 +36,7 @@ namespace Korzh.EasyQuery.WpfControls
         DragEventHandler _dropEventHandler = null;
         ColumnsChangedEventHandler _columnsChangedHandler = null;
         EventHandler _modelChangedHandler = null;
+        ColumnsChangedEventHandler _layoutChangedHandler = null;
 
         EditModeKind editMode;
         XSortOrder sortEntities;
@@ -173,10 +174,13 @@ namespace Korzh.EasyQuery.WpfControls
             {
                 oldQuery.ColumnsChanged -= panel._columnsChangedHandler;
                 oldQuery.ModelChanged -= panel._modelChangedHandler;
+                oldQuery.ColumnsChanged -= panel._layoutChangedHandler;
             }
 
             if (panel.Query == null)
                 return;
+
+            panel.Query.ColumnsChanged += panel._layoutChangedHandler;
 
             panel.RefreshMenuItems();
 
@@ -293,7 +297,8 @@ namespace Korzh.EasyQuery.WpfControls
                     {
                         if (this.Query != null)
                         {
-                            this.Query.ColumnsChanged += (o,e) =>
+                            this.Query.ColumnsChanged -= _layoutChangedHandler;
+                            _layoutChangedHandler = (o,e) =>
                                 {
                                     if (listBox.DesiredSize.Height + newRowTextBlock.ActualHeight >= grid.ActualHeight)
                                     {
@@ -305,6 +310,7 @@ namespace Korzh.EasyQuery.WpfControls
                                     }
                                     this.UpdateLayout();
                                 };
+                            this.Query.ColumnsChanged += _layoutChangedHandler;
                         }
                     }
                 }
