@@ -487,7 +487,7 @@ namespace Korzh.EasyQuery.WpfControls {
         }
 
         public void UpdateModelInfo() {
-            if(Query.Model == null || newRowTextBlock == null) return;
+            if(Query == null || Query.Model == null || newRowTextBlock == null) return;
             newRowTextBlock.ContextMenu.Items.Clear();
             AddExpressionContextMenuItems(newRowTextBlock.ContextMenu.Items, Query.Model.EntityRoot);
             Refresh();
