@@ -268,7 +268,6 @@ namespace Korzh.EasyQuery.WpfControls
             }
 
             hyperlink = this.GetTemplateChild("PART_Hyperlink") as System.Windows.Documents.Hyperlink;
-            hyperlink.Inlines.Clear();
 
             var queryName = query.QueryName;
             // When the loaded query has no name, the link shows the edit caption while the query
@@ -278,7 +277,11 @@ namespace Korzh.EasyQuery.WpfControls
                 queryName = QueryPanel.Texts.Get("SubQueryEditCaption");
                 query.QueryName = QueryPanel.Texts.Get("SubQueryDefaultName");
             }
-            hyperlink.Inlines.Add(queryName);
+            if (hyperlink != null)
+            {
+                hyperlink.Inlines.Clear();
+                hyperlink.Inlines.Add(queryName);
+            }
 
             popup = this.GetTemplateChild("PART_Popup") as System.Windows.Controls.Primitives.Popup;
 

@@ -47,14 +47,17 @@ namespace Korzh.EasyQuery.WpfControls
 
             //hyperlink
             hyperlink = GetTemplateChild("PART_Hyperlink") as Hyperlink;
-            hyperlink.Inlines.Clear();
             string header = query.QueryName;
             if (string.IsNullOrEmpty(header))
             {
                 header = QueryPanel.Texts.Get("SubQueryEditCaption");
                 query.QueryName = QueryPanel.Texts.Get("SubQueryDefaultName");
             }
-            hyperlink.Inlines.Add(header);
+            if (hyperlink != null)
+            {
+                hyperlink.Inlines.Clear();
+                hyperlink.Inlines.Add(header);
+            }
             popup = GetTemplateChild("PART_Popup") as Popup;
             if (hyperlink != null && popup != null) {
                 hyperlink.Click += delegate(object o, RoutedEventArgs e) {
