@@ -335,6 +335,16 @@ namespace Korzh.EasyQuery.WpfControls
                 buttonCancel.Content = QueryPanel.Texts.Get("ButtonTextCancel");
                 buttonCancel.Click += (o, e) =>
                 {
+                    if (!string.IsNullOrEmpty(Value))
+                    {
+                        query.LoadFromString(Value);
+                    }
+                    else
+                    {
+                        query.Clear();
+                        query.QueryName = QueryPanel.Texts.Get("SubQueryDefaultName");
+                    }
+                    textBoxQueryName.Text = query.QueryName;
                     popup.IsOpen = false;
                 };
             }

@@ -105,8 +105,7 @@ namespace Korzh.EasyQuery.WpfControls {
             if (buttonOK != null) {
                 buttonOK.Content = QueryPanel.Texts.Get("ButtonTextOk");
                 buttonOK.Click += (o, e) => {
-                    // Only OK stores the query; Cancel closes without saving, but edits made to
-                    // the inner query stay in it.
+                    // Only OK stores the query; Cancel puts the inner query back to the stored one.
                     this.Value = query.SaveToString();
                     popup.IsOpen = false;
                 };
@@ -116,6 +115,12 @@ namespace Korzh.EasyQuery.WpfControls {
             if (buttonCancel != null) {
                 buttonCancel.Content = QueryPanel.Texts.Get("ButtonTextCancel");
                 buttonCancel.Click += (o, e) => {
+                    if (!string.IsNullOrEmpty(Value)) {
+                        query.LoadFromString(Value);
+                    }
+                    else {
+                        query.Clear();
+                    }
                     popup.IsOpen = false;
                 };
             }
