@@ -334,8 +334,8 @@ namespace Korzh.EasyQuery.WpfControls
         /// <param name="args"></param>
         private void xElementClickedHoldingCtrl(object sender, MouseButtonEventArgs args)
         {
-            // A read-only row offers no way to switch the expression kind.
-            if (EditMode == EditModeKind.None || (Keyboard.Modifiers & ModifierKeys.Control) == 0)
+            // A read-only or values-only row offers no way to switch the expression kind.
+            if (EditMode == EditModeKind.None || EditMode == EditModeKind.ValuesOnly || (Keyboard.Modifiers & ModifierKeys.Control) == 0)
             {
                 return;
             }
