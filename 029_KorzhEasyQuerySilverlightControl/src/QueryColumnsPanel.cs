@@ -314,13 +314,13 @@ namespace Korzh.EasyQuery.SilverlightControls {
     private void ListBoxMouseUp(object sender, MouseButtonEventArgs e) {
       if (this.selectedIndex != -1) {
         listBox.Cursor = System.Windows.Input.Cursors.Arrow;
-        Point pt = e.GetPosition(listBox);
 
         XRow row = (XRow)listBox.Items[this.selectedIndex];
-        // Each row is taken to occupy its height plus 6 px. With a 24 px row the step is 30, so a
-        // drop at Y 95 targets index 3.
+        Point pt = e.GetPosition(row);
+        // Each row is taken to occupy its height plus 6 px, counted from the pressed row. With a
+        // 24 px row the step is 30, so a drop 95 px below row 0 targets index 3.
         double aveHeight = row.ActualHeight + 6;
-        int destPos = (int)(pt.Y / aveHeight);
+        int destPos = Math.Max(0, this.selectedIndex + (int)Math.Floor(pt.Y / aveHeight));
 
         ColumnsStore list = Query.Columns;
         // Drops past the last column are ignored, so the column stays where it was.
