@@ -242,7 +242,8 @@ namespace Korzh.EasyQuery.SilverlightControls {
                 }
                 else if (String.IsNullOrEmpty(textBox.Text)) {
                   treeView.ItemsSource = items;
-                  textBlock.Visibility = Visibility.Collapsed;
+                  if (textBlock != null)
+                    textBlock.Visibility = Visibility.Collapsed;
                   treeView.Visibility = Visibility.Visible;
                 }
                 else {
@@ -250,11 +251,13 @@ namespace Korzh.EasyQuery.SilverlightControls {
 
                   if (el.Count == 0) {
                     treeView.Visibility = Visibility.Collapsed;
-                    textBlock.Visibility = Visibility.Visible;
+                    if (textBlock != null)
+                      textBlock.Visibility = Visibility.Visible;
                   }
                   else {
                     treeView.Visibility = Visibility.Visible;
-                    textBlock.Visibility = Visibility.Collapsed;
+                    if (textBlock != null)
+                      textBlock.Visibility = Visibility.Collapsed;
                   }
                   treeView.ItemsSource = el;
                   // Generates the item containers now, so ContainerFromIndex can return the first

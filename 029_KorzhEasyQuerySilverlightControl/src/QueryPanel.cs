@@ -352,7 +352,8 @@ namespace Korzh.EasyQuery.SilverlightControls
                             if (string.IsNullOrEmpty(textBox.Text))
                             {
                                 treeView.ItemsSource = items;
-                                textBlock.Visibility = Visibility.Collapsed;
+                                if (textBlock != null)
+                                    textBlock.Visibility = Visibility.Collapsed;
                                 treeView.Visibility = Visibility.Visible;
                             }
                             else
@@ -361,12 +362,14 @@ namespace Korzh.EasyQuery.SilverlightControls
                                 if (list.Count == 0)
                                 {
                                     treeView.Visibility = Visibility.Collapsed;
-                                    textBlock.Visibility = Visibility.Visible;
+                                    if (textBlock != null)
+                                        textBlock.Visibility = Visibility.Visible;
                                 }
                                 else
                                 {
                                     treeView.Visibility = Visibility.Visible;
-                                    textBlock.Visibility = Visibility.Collapsed;
+                                    if (textBlock != null)
+                                        textBlock.Visibility = Visibility.Collapsed;
                                 }
                                 treeView.ItemsSource = list;
 
