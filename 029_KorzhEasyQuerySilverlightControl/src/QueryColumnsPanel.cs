@@ -449,9 +449,8 @@ namespace Korzh.EasyQuery.SilverlightControls {
 
     public XSortOrder SortEntities {
         get { return sortEntities; }
-        // Rebuilds the popup items in the new order. Query must be set, since AddItems reads
-        // Query.Model.
-        set {  sortEntities = value; RefreshMenuItems() ;}
+        // Rebuilds the popup items in the new order when Query is already set.
+        set {  sortEntities = value; if (Query != null) RefreshMenuItems() ;}
     }
 
     private void OnNewRowMenuItemClick(object sender, RoutedEventArgs e) {

@@ -608,10 +608,12 @@ namespace Korzh.EasyQuery.SilverlightControls
             {
                 return sortEntities;
             }
-            // Rebuilds the tree immediately, so the new order shows the next time the popup opens.
+            // Rebuilds the tree immediately when Query is set, so the new order shows the next
+            // time the popup opens.
             set {                
                 sortEntities = value;
-                RefreshMenuItems();
+                if (Query != null)
+                    RefreshMenuItems();
             }
         }
 
