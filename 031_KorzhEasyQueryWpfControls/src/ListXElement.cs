@@ -130,8 +130,10 @@ namespace Korzh.EasyQuery.WpfControls
             // the value and text attributes are not read, because the method returns here.
             if (!String.IsNullOrEmpty(sql))
             {
-                Loaded += delegate(object o, RoutedEventArgs e)
+                RoutedEventHandler request = null;
+                request = delegate(object o, RoutedEventArgs e)
                 {
+                    Loaded -= request;
                     ListRequestEventArgs args = new ListRequestEventArgs("SQL", sql, Items, ListXElement.ListRequestEvent);
                     RaiseEvent(args);
 
@@ -143,6 +145,7 @@ namespace Korzh.EasyQuery.WpfControls
                         RaiseEvent(argsSql);
                     }
                 };
+                Loaded += request;
                 return;
             }
 
@@ -378,11 +381,14 @@ namespace Korzh.EasyQuery.WpfControls
                 Items.Add(new ValueItem("${Noon}", QueryPanel.Texts.Get("Noon")));
                 return;
             }
-            Loaded += delegate(object o, RoutedEventArgs ev)
+            RoutedEventHandler request = null;
+            request = delegate(object o, RoutedEventArgs ev)
             {
+                Loaded -= request;
                 ListRequestEventArgs args = new ListRequestEventArgs(listName, "", Items, ListRequestEvent); 
                 RaiseEvent(args);
             };
+            Loaded += request;
 
         }
 

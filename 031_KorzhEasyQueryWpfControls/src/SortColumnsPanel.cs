@@ -471,18 +471,13 @@ namespace Korzh.EasyQuery.WpfControls
                 return (Query)GetValue(QueryProperty); 
             }
             // Bindings, styles and XAML set QueryProperty through SetValue directly and skip this
-            // setter, so the extra Refresh handlers below are only added when Query is assigned
-            // from code.
+            // setter, so the rows are only filled here when Query is assigned from code.
             set 
             {
                 if (this.Query == null && value != null)
                 {
-                    // SetValue also runs QueryChanged, which subscribes its own handlers, so after
-                    // the first assignment both sets react to the same query events.
+                    // SetValue also runs QueryChanged, which subscribes the handlers.
                     this.SetValue(QueryProperty, value);
-
-                    this.Query.SortOrderChanged += new SortOrderChangedEventHandler((o, e) => { Refresh(); });
-                    this.Query.ColumnsChanged += new ColumnsChangedEventHandler((o, e) => { Refresh(); });
                     Refresh();
                 }
                 else
