@@ -266,6 +266,9 @@ namespace Korzh.EasyQuery.OracleDBGate
         private DataType GetDataTypeByOracleType(string oraType)
         {
             object foundType = typeMap[oraType];
+            int parenPos = oraType.IndexOf('(');
+            if (foundType == null && parenPos > 0)
+                foundType = typeMap[oraType.Substring(0, parenPos).Trim()];
             if (foundType == null)
                 return DataType.Unknown;
 
