@@ -181,6 +181,9 @@ namespace Korzh.EasyQuery.DataGates
         private DataType GetDataTypeByOracleType(string oraType)
         {
             object ret = typeMap[oraType];
+            int parenPos = oraType.IndexOf('(');
+            if (ret == null && parenPos > 0)
+                ret = typeMap[oraType.Substring(0, parenPos).Trim()];
             if (ret == null)
                 return DataType.Unknown;
             return (DataType)ret;
