@@ -775,8 +775,6 @@ namespace Korzh.EasyQuery.Db {
                     }
 
                     var link = new EntityLink();
-                    firstEntity.EntityLinks.Add(link);
-                    lastEntity.EntityLinks.Add(link);
                     link.Entity1 = firstEntity;
                     link.Entity2 = lastEntity;
                     link.LnkType = linkType;
@@ -809,6 +807,8 @@ namespace Korzh.EasyQuery.Db {
                             }
                             link.Conditions.Add(cond);
                         }
+                        firstEntity.EntityLinks.Add(link);
+                        lastEntity.EntityLinks.Add(link);
                         EntityLinks.Add(link);
                     }
                     else if (linkType == TableLink.LinkType.CrossApply)
@@ -826,6 +826,8 @@ namespace Korzh.EasyQuery.Db {
                         cond.Expr2 = linkPropertyName;
 
                         link.Conditions.Add(cond);
+                        firstEntity.EntityLinks.Add(link);
+                        lastEntity.EntityLinks.Add(link);
                         EntityLinks.Add(link);
                     }
                     else
