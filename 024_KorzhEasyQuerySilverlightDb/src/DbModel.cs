@@ -489,6 +489,10 @@ namespace Korzh.EasyQuery.Silverlight.Db
             {
                 LoadLinksFromXmlReader(reader);
             }
+            else if (Utils.TextEq(reader.Name, "EntityContainerName"))
+            {
+                this.entityContainerName = Utils.GetElementContentAsString(reader);
+            }
 
         }
 
