@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Security;
 using System.Security.Permissions;
@@ -164,13 +165,13 @@ namespace Korzh.EasyQuery.Db{
         /// <summary>
         /// Walks the entity tree depth-first and adds one column per attribute that is marked
         /// UseInResult and maps to the given table. An attribute bound to several used tables gets
-        /// one column for each of them.
+        /// one column, for the first of them.
         /// </summary>
         private void AddTableColumns(Entity parent, Table table, ICollection<Column> result) {
             DbColumn clmn = new DbColumn();
             DbColumn column;
             foreach (DbEntityAttr attr in parent.Attributes) {
-                if (attr.UseInResult && attr.Tables.Contains(table)) {
+                if (attr.UseInResult && attr.Tables.FirstOrDefault(t => usedTables.Contains(t)) == table) {
                     column = new DbColumn();
                     column.Expr = new DbEntityAttrExpr(Model, attr);
                     result.Add(column);
@@ -357,13 +358,14 @@ namespace Korzh.EasyQuery.Db{
                     ent.Name = subEntity.Name;
                     foreach (DbEntityAttr attr in subEntity.Attributes) {
                         if (attr.Kind != EntAttrKind.Folder) {
-                            // An attribute is copied once for each of its tables found among the
-                            // parent's tables, so an attribute on two such tables is added twice.
+                            // An attribute is copied once, for the first of its tables found
+                            // among the parent's tables.
                             foreach (Table table in attr.Tables) {
                                 if (parentTabs.Contains(table)) {
                                     attrCopy = subEntity.Model.CreateEntityAttr();
                                     attrCopy.CopyFrom(attr);
                                     ent.Attributes.Add(attrCopy);
+                                    break;
                                 }
                             }
                         }
