@@ -377,6 +377,8 @@ namespace Korzh.EasyQuery.Db
                 GroupByCalcColumns = Boolean.Parse(nodeValue);
             else if (Utils.TextEq(nodeName, "ParameterPrefix"))
                 ParameterPrefix = nodeValue;
+            else if (Utils.TextEq(nodeName, "PrefixUnicodeConsts"))
+                PrefixUnicodeConsts = bool.Parse(nodeValue);
             else if (Utils.TextEq(nodeName, "IdentQuote1"))
                 IdentQuote1 = char.Parse(nodeValue);
             else if (Utils.TextEq(nodeName, "IdentQuote2"))
@@ -487,9 +489,8 @@ namespace Korzh.EasyQuery.Db
         }
 
         /// <summary>
-        /// XOR of fields: equal bools cancel out, and UseAsInFrom appears twice and so drops out of
-        /// the hash. Identifier quotes, UseTableAlias, FormatType and RecordCountAlias are left
-        /// out. A null string field throws here.
+        /// XOR of fields: equal bools cancel out. Identifier quotes, FormatType and RecordCountAlias
+        /// are left out. A null string field throws here.
         /// </summary>
         public override int GetHashCode()
         {
@@ -501,7 +502,7 @@ namespace Korzh.EasyQuery.Db
                    sqlSyntax.GetHashCode() ^
                    LimitClauseTemplate.GetHashCode() ^ RecordCountTemplate.GetHashCode() ^ UseAsInFrom.GetHashCode() ^
                    useDbName.GetHashCode() ^ UseEntityContainerName.GetHashCode() ^ UseSchema.GetHashCode() ^
-                   UseAsInFrom.GetHashCode();
+                   UseTableAlias.GetHashCode();
         }
 
         /// <summary>
