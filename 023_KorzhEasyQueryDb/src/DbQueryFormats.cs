@@ -494,9 +494,7 @@ namespace Korzh.EasyQuery.Db
         /// </summary>
         public override int GetHashCode()
         {
-            int result = base.GetHashCode();
-
-            return result ^ AddDirectJoins.GetHashCode() ^ bracketJoins.GetHashCode() ^ defaultSchemaName.GetHashCode() ^
+            return AddDirectJoins.GetHashCode() ^ bracketJoins.GetHashCode() ^ defaultSchemaName.GetHashCode() ^
                    ParameterPrefix.GetHashCode() ^ PrefixUnicodeConsts.GetHashCode() ^
                    GroupByCalcColumns.GetHashCode() ^ sqlQuote1.GetHashCode() ^ sqlQuote2.GetHashCode() ^
                    sqlSyntax.GetHashCode() ^
@@ -506,17 +504,23 @@ namespace Korzh.EasyQuery.Db
         }
 
         /// <summary>
-        /// Equality is decided by hash alone, so two different settings whose hashes collide
-        /// compare as equal.
+        /// Equality compares each dialect setting of this class.
         /// </summary>
         public override bool Equals(object obj)
         {
-            DbQueryFormats dbQueryFormats = obj as DbQueryFormats;
+            DbQueryFormats that = obj as DbQueryFormats;
 
-            if (dbQueryFormats == null)
+            if (that == null)
                 return false;
 
-            return this.GetHashCode() == dbQueryFormats.GetHashCode();
+            return AddDirectJoins == that.AddDirectJoins && bracketJoins == that.bracketJoins &&
+                   defaultSchemaName == that.defaultSchemaName && ParameterPrefix == that.ParameterPrefix &&
+                   PrefixUnicodeConsts == that.PrefixUnicodeConsts && GroupByCalcColumns == that.GroupByCalcColumns &&
+                   sqlQuote1 == that.sqlQuote1 && sqlQuote2 == that.sqlQuote2 &&
+                   identQuote1 == that.identQuote1 && identQuote2 == that.identQuote2 && sqlSyntax == that.sqlSyntax &&
+                   LimitClauseTemplate == that.LimitClauseTemplate && RecordCountTemplate == that.RecordCountTemplate &&
+                   UseAsInFrom == that.UseAsInFrom && UseTableAlias == that.UseTableAlias && useDbName == that.useDbName &&
+                   UseEntityContainerName == that.UseEntityContainerName && UseSchema == that.UseSchema;
         }
 
         //-------------------------------------
