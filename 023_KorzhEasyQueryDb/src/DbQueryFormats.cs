@@ -228,7 +228,7 @@ namespace Korzh.EasyQuery.Db
                 // wrap literal text, so 2024-05-01 renders as DATETIME'2024-05-01'.
                 DateFormat = @"""DATETIME""\'yyyy-MM-dd\'";
                 DateTimeFormat = @"""DATETIME""\'yyyy-MM-dd HH:mm\'";
-                TimeFormat = @"""DATETIME""\'HH:mm\'";
+                TimeFormat = @"""TIME""\'HH:mm\'";
                 OrderByStyle = OrderByStyles.WithDirection;
 
                 TrueValue  = @"true";

@@ -130,7 +130,7 @@ namespace Korzh.EasyQuery.Silverlight.Db {
         SqlSyntax = Silverlight.Db.SqlSyntax.EntitySQL;
         DateFormat = "\"DATETIME\"\\\'yyyy-MM-dd\\\'";
         DateTimeFormat = "\"DATETIME\"\\\'yyyy-MM-dd HH:mm\\\'";
-        TimeFormat = "\"DATETIME\"\\\'HH:mm\\\'";
+        TimeFormat = "\"TIME\"\\\'HH:mm\\\'";
         OrderByStyle = OrderByStyles.AllExpr;
         TrueValue = "true";
         FalseValue = "false";
