@@ -131,6 +131,7 @@ namespace BackEnd.Tests.Query
         {
             DbQuery query = FullQuery();
             query.Formats.FormatType = FormatType.MySql;
+            query.Formats.PrefixUnicodeConsts = false;
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
             try {
                 query.SaveToFile(file);
@@ -138,6 +139,10 @@ namespace BackEnd.Tests.Query
                 loaded.LoadFromFile(file);
                 Assert.Equal(query.SaveToString(), loaded.SaveToString());
                 Assert.Equal("``", "" + loaded.Formats.IdentQuote1 + loaded.Formats.IdentQuote2);
+                Assert.False(loaded.Formats.PrefixUnicodeConsts);
+                Assert.Equal(query.Formats, loaded.Formats);
+                loaded.Formats.IdentQuote1 = '[';
+                Assert.NotEqual(query.Formats, loaded.Formats);
                 Assert.Equal(new[] { "Sum of orders", "Customer" }, loaded.SortedColumns.Select(c => c.Caption));
                 Assert.Equal("SUM", ((DbAggrFuncExpr)loaded.Columns[1].Expr).Function.ID);
                 Assert.Equal(Condition.LinkType.OrNot, ((Predicate)loaded.Root.Conditions[5]).Linking);
