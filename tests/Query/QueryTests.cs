@@ -177,6 +177,17 @@ namespace BackEnd.Tests.Query
         }
 
         [Fact]
+        public void ResultColumnsListAnAttributeOfTwoUsedTablesOnce()
+        {
+            var amount = (DbEntityAttr)Attr("Orders.Amount");
+            amount.Tables.Add(model.Tables.FindByAlias("Customers"));
+            DbQuery query = NewQuery();
+            AddCondition(query, query.Root, "Customers.City", "Equal", "Berlin");
+            AddCondition(query, query.Root, "Orders.Amount", "GreaterThan", "50");
+            Assert.Single(query.ResultColumns.Where(c => ((EntityAttrExpr)c.Expr).Attribute == amount));
+        }
+
+        [Fact]
         public void SqlSelectsJoinedRowsWithLiteralValues()
         {
             DbQuery query = NewQuery();
