@@ -1,4 +1,4 @@
-// Stand-in for System.EnterpriseServices.Internal.Publish (System.EnterpriseServices.dll), for BrateLin (019).
+// Stand-in for System.EnterpriseServices.Internal.Publish (System.EnterpriseServices.dll), for BrateLin.
 // Mono's Publish throws NotImplementedException even in its constructor; this one hands the work on to Mono's
 // gacutil. If the environment variable BRATELIN_GAC_ROOT names a folder, gacutil uses it as the GAC root (-root)
 // instead of the system GAC.

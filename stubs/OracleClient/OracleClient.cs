@@ -1,5 +1,5 @@
-// Stands in for the Oracle client: System.Data.OracleClient (for OracleGate, 014) and, compiled again from
-// this source with ODP defined, Oracle.ManagedDataAccess.Client (for OdpNetDbGate, 005). Neither runs here
+// Stands in for the Oracle client: System.Data.OracleClient (for OracleGate) and, compiled again from
+// this source with ODP defined, Oracle.ManagedDataAccess.Client (for OdpNetDbGate). Neither runs here
 // (Mono's needs Oracle's native libclntsh; ODP.NET is not served for net48). Only the members those gates
 // call. Every call goes to System.Data.SQLite on the SQLite file that "Data Source" names. At Open the
 // data dictionary the gates read (SYS.ALL_OBJECTS, USER_OBJECTS, ALL_TAB_COLUMNS, ALL_CONSTRAINTS,

@@ -1,5 +1,5 @@
 // Stands in for SQL Server Compact (System.Data.SqlServerCe), which is Windows-native and not served here,
-// for SqlCeGate (017). Only the members that gate calls. Every call goes to System.Data.SQLite on the SQLite
+// for SqlCeGate. Only the members that gate calls. Every call goes to System.Data.SQLite on the SQLite
 // file that "Data Source" names. At Open the INFORMATION_SCHEMA tables the gate reads (TABLES, COLUMNS in
 // SQL CE's column order, KEY_COLUMN_USAGE, REFERENTIAL_CONSTRAINTS) are built in an attached schema
 // INFORMATION_SCHEMA from the file's own catalogue. SQL CE has no views, so only tables are listed.

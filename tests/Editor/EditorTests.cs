@@ -24,7 +24,7 @@ namespace BackEnd.Tests.Editor
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
             string config = Path.GetFileName(Path.GetDirectoryName(baseDir));
-            string editorOut = Path.GetFullPath(Path.Combine(baseDir, "../../../../001_DataModelEditorApp/bin", config, "net48"));
+            string editorOut = Path.GetFullPath(Path.Combine(baseDir, "../../../../DataModelEditorApp/bin", config, "net48"));
             Copy(editorOut, Folder);
             string dlgs = Directory.CreateDirectory(Path.Combine(Folder, "connectiondlgs")).FullName;
             CompilerParameters options = new CompilerParameters(new[] { "System.dll", "System.Core.dll", "System.Data.dll", "System.Windows.Forms.dll",
