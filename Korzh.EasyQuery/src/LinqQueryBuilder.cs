@@ -408,21 +408,21 @@ namespace Korzh.EasyQuery
             // Stack enumeration yields the types from the root side first, which is the order the
             // navigation properties must be applied in.
             var pathToRoot = GetPathToRoot(type).ToList();
-            var t = param;
-            var t2 = query.Model.EntityGraph.Root;
-            foreach (var t1 in pathToRoot)
+            var exp = param;
+            var fromType = query.Model.EntityGraph.Root;
+            foreach (var toType in pathToRoot)
             {
-                var propName = query.Model.NavPropNames[t2][t1];
-                t2 = t1;
-                t = Expression.Property(t, propName);
+                var propName = query.Model.NavPropNames[fromType][toType];
+                fromType = toType;
+                exp = Expression.Property(exp, propName);
             }
 
             var parts = attr.ID.Split('.');
             foreach (var part in parts.Skip(1))
             {
-                t = Expression.Property(t, part);
+                exp = Expression.Property(exp, part);
             }
-            return t;
+            return exp;
         }
 
          private IQueryable AddSelectStatement(IQueryable source)
