@@ -45,7 +45,7 @@ namespace BackEnd.Tests.EF
     }
 
     /// <summary>
-    /// Code-first context: on SQL Server (never reached: the manifest token is fixed, notes §4) for the model, and on
+    /// Code-first context: on SQL Server (never reached: the manifest token is fixed) for the model, and on
     /// Effort's in-memory EF6 provider (registered in the test App.config, pure managed: x64 and Arm) for the queries.
     /// </summary>
     public class ShopContext : DbContext
