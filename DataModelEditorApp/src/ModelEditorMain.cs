@@ -119,8 +119,7 @@ namespace DataModelEditorApp
                 String fileName = Path.GetFileName(s);
                 if (fileName.StartsWith("Korzh.EasyQuery.DataGates"))
                 {
-                    string dlgDir = s;
-                    return dlgDir;
+                    return s;
                 }
             }
             return null;
@@ -133,8 +132,7 @@ namespace DataModelEditorApp
                 String fileName = Path.GetFileName(s);
                 if (fileName.StartsWith("Korzh.EasyQuery.ConnectionDialogs")) 
                 {
-                    string dlgDir = s;
-                    return dlgDir;
+                    return s;
                 }
             }
             return null;
