@@ -643,8 +643,7 @@ namespace Korzh.EasyQuery.Db {
                 // References through the alias are rewritten to the full namespace, so they match
                 // the TypeName values in EntityTypeMapping.
                 string entitySetFullType = entitySet.Attribute("EntityType").Value.Replace(conceptualSchemaAlias + ".", conceptualSchemaNamespace + ".");
-                var temp = entitySetFullType;
-                var entitySetType = temp.Split('.').Last();
+                var entitySetType = entitySetFullType.Split('.').Last();
                 var entitySetName = entitySet.Attribute("Name").Value;
                 
                 entity.Name = entitySetType;
