@@ -289,7 +289,7 @@ namespace Korzh.EasyQuery.Db
             foreach (Condition cnd in predicate.Conditions)
             {
             
-                if (!cnd.Enabled || (cnd is Predicate && ((Predicate)cnd).IsEmpty) || (processHavingRows ^ cnd.IsHaving)) continue;
+                if (!cnd.HasEnabledContent || (processHavingRows ^ cnd.IsHaving)) continue;
 
                 if (cnd.IsHaving) result.needGroupBy = true;
 

@@ -110,7 +110,7 @@ namespace Korzh.EasyQuery.Db
             bool started = false;
             foreach (Condition condition in predicate.Conditions)
             {
-                if (condition.Enabled && !(condition is Predicate && ((Predicate)condition).IsEmpty))
+                if (condition.HasEnabledContent)
                 {
 
                     if (started) result.AddToWhereClause(pred);

@@ -467,7 +467,7 @@ namespace Korzh.EasyQuery.Db
 			var tablesUsed = new TableList();
 			var localtOpen = false;
 			foreach(Condition cond in predicate.Conditions) {
-				if (cond.Enabled && !(cond is Predicate && ((Predicate)cond).IsEmpty)) {
+				if (cond.HasEnabledContent) {
 					if (processHavingRows == cond.IsHaving) {
 
 						if (cond.IsHaving) {

@@ -137,6 +137,9 @@ namespace Korzh.EasyQuery
         /// <summary>True when the condition goes to HAVING (it tests an aggregate).</summary>
         public bool IsHaving { get { return GetIsHaving(); } }
 
+        /// <summary>True when the condition is enabled and, for a group, holds an enabled condition with content.</summary>
+        public bool HasEnabledContent { get { return Enabled && !(this is Predicate && ((Predicate)this).IsEmpty); } }
+
         protected abstract bool GetIsHaving();
 
         /// <summary>True when the condition is written into the ON part of a join and not into WHERE.</summary>

@@ -45,7 +45,7 @@ namespace Korzh.EasyQuery
             get
             {
                 foreach (Condition cond in conditions)
-                    if (cond.Enabled && !(cond is Predicate && ((Predicate)cond).IsEmpty))
+                    if (cond.HasEnabledContent)
                         return false;
                 return true;
             }
