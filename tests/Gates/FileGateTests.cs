@@ -94,11 +94,7 @@ namespace BackEnd.Tests.Gates
         public void DateTimeOffsetColumnIsADateTimeField()
         {
             DbGate gate = CreateGate();
-            using (var conn = new SQLiteConnection("Data Source=" + Path.Combine(Folder, "test.db")))
-            {
-                conn.Open();
-                new SQLiteCommand("CREATE TABLE visits (seen datetimeoffset)", conn).ExecuteNonQuery();
-            }
+            Run("CREATE TABLE visits (seen datetimeoffset)");
             Assert.Equal(DataType.DateTime, gate.GetFields("", "", "visits").Cast<DbFieldInfo>().Single().FieldType);
         }
     }
