@@ -66,7 +66,7 @@ namespace Korzh.EasyQuery.WpfControls
             {
                 _dragEnterHandler = new DragEventHandler((object o, DragEventArgs e) =>
                 {
-                    if (!(e.Data.GetData("myFormat") is CheckedEntity))
+                    if (!e.Data.GetDataPresent("myFormat"))
                     {
                         e.Effects = DragDropEffects.None;
                     }
