@@ -34,8 +34,6 @@ namespace Korzh.EasyQuery.WpfControls
 
         private ColumnsChangedEventHandler _layoutColumnsChangedHandler;
 
-        private ColumnsChangedEventHandler _queryRefreshHandler;
-
         public enum EditModeKind
         {
             All,
@@ -444,16 +442,10 @@ namespace Korzh.EasyQuery.WpfControls
             }
             set
             {
-                if (this.Query != null)
-                    this.Query.ColumnsChanged -= _queryRefreshHandler;
+                // SetValue also runs QueryChanged, which subscribes the handlers.
                 this.SetValue(QueryProperty, value);
                 if (value != null)
                 {
-                    _queryRefreshHandler = (o, e) =>
-                        {
-                            Refresh();
-                        };
-                    this.Query.ColumnsChanged += _queryRefreshHandler;
                     Refresh();
                 }
             }
