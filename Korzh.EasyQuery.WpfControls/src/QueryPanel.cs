@@ -512,15 +512,11 @@ namespace Korzh.EasyQuery.WpfControls
             set
             {
                 if (this.Query != null)
-                {
-                    this.Query.ConditionsChanged -= OnQueryContentChanged;
                     this.Query.ColumnsChanged -= OnQueryContentChanged;
-                }
+                // SetValue also runs QueryPropChanged, which subscribes the ConditionsChanged handlers.
                 this.SetValue(QueryProperty, value);
                 if (value != null)
                 {
-                    this.Query.ConditionsChanged += new ConditionsChangedEventHandler(OnQueryContentChanged);
-
                     this.Query.ColumnsChanged += new ColumnsChangedEventHandler(OnQueryContentChanged);
 
                     Refresh();
