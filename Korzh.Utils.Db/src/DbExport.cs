@@ -16,9 +16,7 @@ namespace Korzh.Utils.Db
 
         #region protected stuff
 
-        private static IDictionary<string, string> _columnFormats = new Dictionary<string, string>();
-
-        protected static string GetFormattedValue(object val, DataColumn col, CsvFormats formats)
+        protected static string GetFormattedValue(object val, DataColumn col, CsvFormats formats, IDictionary<string, string> columnFormats)
         {
             
 
@@ -29,7 +27,7 @@ namespace Korzh.Utils.Db
                 string format = null;
                 DateTime date = (DateTime)val;
 
-                if (!_columnFormats.TryGetValue(col.ColumnName, out format))
+                if (!columnFormats.TryGetValue(col.ColumnName, out format))
                 {
                     
                     //If time is 0 then use only the date formatting.
@@ -47,7 +45,7 @@ namespace Korzh.Utils.Db
                     else
                         format = formats.DateFormat + " " + formats.TimeFormat;
                     
-                    _columnFormats.Add(col.ColumnName, format);
+                    columnFormats.Add(col.ColumnName, format);
                 }
 
                 result = ((DateTime)val).ToString(format);
@@ -119,7 +117,7 @@ namespace Korzh.Utils.Db
         {
             if (table == null)  return false;
 
-            _columnFormats.Clear();
+            var columnFormats = new Dictionary<string, string>();
 
             DataColumnCollection columns = table.Columns;
 
@@ -134,7 +132,7 @@ namespace Korzh.Utils.Db
                     if (i > 0)
                         headRow.Append(formats.Separator);
 
-                    headRow.Append(GetFormattedValue(val, columns[i], formats));
+                    headRow.Append(GetFormattedValue(val, columns[i], formats, columnFormats));
 
                 }
                 writer.WriteLine(headRow.ToString());
@@ -152,7 +150,7 @@ namespace Korzh.Utils.Db
                     if (i > 0)
                         dataRow.Append(formats.Separator);
 
-                    dataRow.Append(GetFormattedValue(val, column, formats));
+                    dataRow.Append(GetFormattedValue(val, column, formats, columnFormats));
 
                     i++;
                 }
@@ -200,7 +198,7 @@ namespace Korzh.Utils.Db
         {
             if (table == null)  return false;
 
-            _columnFormats.Clear();
+            var columnFormats = new Dictionary<string, string>();
 
             writer.WriteLine("<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.0 Transitional//EN\">");
             writer.WriteLine("<html>");
@@ -246,7 +244,7 @@ namespace Korzh.Utils.Db
                 writer.WriteLine("</thead>");
             }
 
-            ClearDataFormats();
+            ClearDataFormats(columnFormats);
 
             writer.WriteLine("<tbody>");
             // Write out data
@@ -256,7 +254,7 @@ namespace Korzh.Utils.Db
                 writer.WriteLine("<tr>");
                 for (int colIdx = 0; colIdx < columns.Count; colIdx++)
                 {
-                    var val = GetFormattedValue(row[colIdx], columns[colIdx], formats);
+                    var val = GetFormattedValue(row[colIdx], columns[colIdx], formats, columnFormats);
                     if (formats.FixHtmlTags)
                     {
                         val = FixHtmlTags(val);
@@ -290,19 +288,19 @@ namespace Korzh.Utils.Db
             return "";
         }
 
-        private static void ClearDataFormats()
+        private static void ClearDataFormats(IDictionary<string, string> columnFormats)
         {
-            _columnFormats.Clear();
+            columnFormats.Clear();
         }
 
-        private static string GetFormattedValue(object val, DataColumn col, HtmlFormats formats)
+        private static string GetFormattedValue(object val, DataColumn col, HtmlFormats formats, IDictionary<string, string> columnFormats)
         {
             if (val is DateTime)
             {
                 string format = null;
                 DateTime date = (DateTime)val;
 
-                if (!_columnFormats.TryGetValue(col.ColumnName, out format))
+                if (!columnFormats.TryGetValue(col.ColumnName, out format))
                 {
                     //If time is 0 then use only the date formatting.
                     if (formats.DetectDateTimeFormat)
@@ -315,7 +313,7 @@ namespace Korzh.Utils.Db
                     else
                         format = formats.DateFormat + " " + formats.TimeFormat;
 
-                    _columnFormats.Add(col.ColumnName, format);
+                    columnFormats.Add(col.ColumnName, format);
                 }
                 return ((DateTime)val).ToString(format);
             }

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Korzh.Utils.Db;
 using Xunit;
 
@@ -33,6 +34,13 @@ namespace BackEnd.Tests.Utils
                 "Name;Qty;Price;Day;Paid",
                 $"\"Smith; Ann\";3;{12.5m};2020-01-02;2020-01-02 10:30",
                 "Bob;;7;2021-03-04;2021-03-04 00:00", ""), csv);
+
+            // Exports running at once (as web requests do) each keep their own column formats.
+            var days = new DataTable();
+            days.Columns.Add("Day", typeof(DateTime));
+            for (int r = 0; r < 2000; r++) days.Rows.Add(new DateTime(2020, 1, 2, 10, 30, 0));
+            Parallel.For(0, 8, i => Assert.Equal(string.Concat(Enumerable.Repeat($"{i} {i}" + Environment.NewLine, 2000)),
+                DbExport.ExportToCsv(days, new CsvFormats { ShowColumnNames = false, DateFormat = $"'{i}'", TimeFormat = $"'{i}'" }).ToString()));
         }
 
         [Fact]
