@@ -45,7 +45,9 @@ namespace Korzh.Utils.Db
                     else
                         format = formats.DateFormat + " " + formats.TimeFormat;
                     
-                    columnFormats.Add(col.ColumnName, format);
+                    // A date-only format is not kept for the column: a later value with a time still shows it.
+                    if (format != formats.DateFormat)
+                        columnFormats.Add(col.ColumnName, format);
                 }
 
                 result = ((DateTime)val).ToString(format);
@@ -313,7 +315,9 @@ namespace Korzh.Utils.Db
                     else
                         format = formats.DateFormat + " " + formats.TimeFormat;
 
-                    columnFormats.Add(col.ColumnName, format);
+                    // A date-only format is not kept for the column: a later value with a time still shows it.
+                    if (format != formats.DateFormat)
+                        columnFormats.Add(col.ColumnName, format);
                 }
                 return ((DateTime)val).ToString(format);
             }

@@ -10,8 +10,9 @@ namespace BackEnd.Tests.Utils
 {
     public class DbExportTests
     {
-        // Date and DateTime columns: each column's format is fixed by its first value, so the
-        // midnight value in "Paid" keeps the time part.
+        // Date and DateTime columns: a column shows dates with their time from its first value with a
+        // time on, so the later midnight value in "Paid" keeps the time part, and "Day" shows the time
+        // of its third value although its first is at midnight.
         static DataTable MakeTable()
         {
             var t = new DataTable("Orders");
@@ -22,6 +23,7 @@ namespace BackEnd.Tests.Utils
             t.Columns.Add("Paid", typeof(DateTime));
             t.Rows.Add("Smith; Ann", 3, 12.5m, new DateTime(2020, 1, 2), new DateTime(2020, 1, 2, 10, 30, 0));
             t.Rows.Add("Bob", DBNull.Value, 7m, new DateTime(2021, 3, 4), new DateTime(2021, 3, 4));
+            t.Rows.Add("Cy", 2, 25m, new DateTime(2022, 5, 6, 8, 15, 0), new DateTime(2022, 5, 6));
             return t;
         }
 
@@ -33,7 +35,8 @@ namespace BackEnd.Tests.Utils
             Assert.Equal(string.Join(Environment.NewLine,
                 "Name;Qty;Price;Day;Paid",
                 $"\"Smith; Ann\";3;{12.5m};2020-01-02;2020-01-02 10:30",
-                "Bob;;7;2021-03-04;2021-03-04 00:00", ""), csv);
+                "Bob;;7;2021-03-04;2021-03-04 00:00",
+                "Cy;2;25;2022-05-06 08:15;2022-05-06 00:00", ""), csv);
 
             // Exports running at once (as web requests do) each keep their own column formats.
             var days = new DataTable();
@@ -67,6 +70,7 @@ namespace BackEnd.Tests.Utils
                 "<tbody>",
                 "<tr>", td + "Smith; Ann</td>", "<td>3</td>", $"<td>{12.5m}</td>", "<td>02.01.2020</td>", "<td>02.01.2020 10:30</td>", "</tr>",
                 "<tr>", td + "Bob</td>", "<td></td>", "<td>7</td>", "<td>04.03.2021</td>", "<td>04.03.2021 00:00</td>", "</tr>",
+                "<tr>", td + "Cy</td>", "<td>2</td>", "<td>25</td>", "<td>06.05.2022 08:15</td>", "<td>06.05.2022 00:00</td>", "</tr>",
                 "</tbody>", "</table>", "</body>", "</html>", ""), html);
         }
 
