@@ -57,10 +57,11 @@ namespace Korzh.Utils.Db
                 result = val != null ? val.ToString() : "";
             }
 
-            bool quote = formats.QuoteAlways || result.Contains(formats.Separator);
+            bool quote = formats.QuoteAlways || result.Contains(formats.Separator)
+                || result.IndexOfAny((formats.Separator.Trim(' ') + "\"\r\n").ToCharArray()) >= 0;
 
             if (quote)
-                return "\"" + (result.Replace("\"", "\\\"")) + "\"";
+                return "\"" + (result.Replace("\"", "\"\"")) + "\"";
             else 
                 return result;
 

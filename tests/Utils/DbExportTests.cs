@@ -38,6 +38,13 @@ namespace BackEnd.Tests.Utils
                 "Bob;;7;2021-03-04;2021-03-04 00:00",
                 "Cy;2;25;2022-05-06 08:15;2022-05-06 00:00", ""), csv);
 
+            // A value holding the separator's comma, a quote or a line break is quoted, its quotes doubled.
+            var names = new DataTable();
+            names.Columns.Add("Name", typeof(string));
+            names.Rows.Add("1,5"); names.Rows.Add("say \"hi\""); names.Rows.Add("a\nb");
+            Assert.Equal(string.Join(Environment.NewLine, "\"1,5\"", "\"say \"\"hi\"\"\"", "\"a\nb\"", ""),
+                DbExport.ExportToCsv(names, new CsvFormats { ShowColumnNames = false }).ToString());
+
             // Exports running at once (as web requests do) each keep their own column formats.
             var days = new DataTable();
             days.Columns.Add("Day", typeof(DateTime));
