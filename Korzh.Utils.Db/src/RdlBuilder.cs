@@ -209,8 +209,8 @@ namespace Korzh.Utils.Db
                 writer.WriteEndElement();
                 writer.WriteStartElement("Fields");
                 // Field types are assigned by position: the first column is typed as text and the
-                // second as Int32, the value that the charts Sum. This fits the two-column queries
-                // the chart layouts read.
+                // second as Int32, the value that the charts Sum; any further column, which the
+                // chart layouts do not read, is typed as text.
                 string[] type = new string[2] { "System.String", "System.Int32" };
                 int j = 0;
                 foreach (string strColumn in _columns)
@@ -219,7 +219,7 @@ namespace Korzh.Utils.Db
                     writer.WriteAttributeString("Name", null, strColumn.Replace(" ", "_"));
                     writer.WriteElementString("DataField", null, strColumn);
                     // Written raw so the rd prefix declared on the Report root is used as is.
-                    writer.WriteRaw("<rd:TypeName>" + type[j].ToString() + "</rd:TypeName>");
+                    writer.WriteRaw("<rd:TypeName>" + (j < type.Length ? type[j] : "System.String") + "</rd:TypeName>");
                     writer.WriteEndElement();
                     j++;
                 }
