@@ -256,7 +256,7 @@ namespace Korzh.Utils.Db
             writer.WriteElementString("Height", ".5in");
             // The table width is the column count times the 1.5in given to each TableColumn below.
             // For example, 4 columns give "6in". Keep both figures in step.
-            writer.WriteElementString("Width", "" + _columns.Count*1.5 + "in");
+            writer.WriteElementString("Width", (_columns.Count*1.5).ToString(System.Globalization.CultureInfo.InvariantCulture) + "in");
             writer.WriteStartElement("TableColumns");
             for (int i = 0; i < _columns.Count; i++)
             {
