@@ -119,15 +119,18 @@ namespace Korzh.EasyQuery.MySqlDataGate
                 }
             }
 
-            // Views are appended after the tables into the same list and are given the same empty
-            // schema part.
+            // Views are appended after the tables into the same list, filtered by dbName in the
+            // same way, and are given the same empty schema part.
             table = Connection.GetSchema("Views", restrictions);
             String viewName;
             foreach (DataRow row in table.Rows)
             {
                 db = (String)row["TABLE_SCHEMA"];
-                viewName = (String)row["TABLE_NAME"];
-                tables.Add(new DbTableInfo(db, "", viewName));
+                if (String.IsNullOrEmpty(dbName) || Utils.TextEq(db, dbName))
+                {
+                    viewName = (String)row["TABLE_NAME"];
+                    tables.Add(new DbTableInfo(db, "", viewName));
+                }
             }
         }
         #endregion

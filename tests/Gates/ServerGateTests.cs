@@ -84,6 +84,13 @@ namespace BackEnd.Tests.Gates
         protected override DbGate NewGate() { return new MySqlGate(); }
         protected override FormatType Format { get { return FormatType.MySql; } }
         protected override string ProviderError { get { return "Access denied for user"; } }
+
+        [Fact]
+        public void ListsOnlyTheViewsOfTheDatabaseAsked()
+        {
+            var tables = CreateGate().GetTables("information_schema", "").Cast<DbTableInfo>();
+            Assert.DoesNotContain("big_orders", tables.Select(t => t.Name));
+        }
     }
 
     public class NpgSqlGateTests : ServerGateTests
