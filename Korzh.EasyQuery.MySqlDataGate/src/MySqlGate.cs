@@ -197,37 +197,44 @@ namespace Korzh.EasyQuery.MySqlDataGate
             // SchemaOnly returns column metadata without fetching any rows, so the query is
             // described but no data is read.
             MySqlDataReader rdr = cmd.ExecuteReader(CommandBehavior.SchemaOnly);
-            DataTable schemaTable = rdr.GetSchemaTable();
-
-            Object obj;
-            String lfld;
-            DbFieldInfo fieldInfo;
-
-            foreach (DataRow schemaRow in schemaTable.Rows)
+            // The finally block closes the reader even when the schema rows fail to read, so the
+            // connection is not left busy with an open reader.
+            try
             {
-                fieldInfo = new DbFieldInfo();
+                DataTable schemaTable = rdr.GetSchemaTable();
 
-                fieldInfo.Name = (String)schemaRow["ColumnName"];
-                obj = schemaRow["ColumnSize"];
-                if (obj != null)
+                Object obj;
+                String lfld;
+                DbFieldInfo fieldInfo;
+
+                foreach (DataRow schemaRow in schemaTable.Rows)
                 {
-                    lfld = obj.ToString();
-                    if (lfld != "") fieldInfo.Size = (Int64)Int32.Parse(lfld);
-                    if (fieldInfo.Size > 65535) fieldInfo.Size = 0;
-                }
+                    fieldInfo = new DbFieldInfo();
 
-                obj = rdr.GetDataTypeName(schemaTable.Rows.IndexOf(schemaRow)).ToLower();
-                if (obj != null)
-                {
-                    lfld = obj.ToString();
-                    if (lfld != "")
-                        fieldInfo.FieldType = GetDataTypeByMySqlType(lfld);
-                }
+                    fieldInfo.Name = (String)schemaRow["ColumnName"];
+                    obj = schemaRow["ColumnSize"];
+                    if (obj != null)
+                    {
+                        lfld = obj.ToString();
+                        if (lfld != "") fieldInfo.Size = (Int64)Int32.Parse(lfld);
+                        if (fieldInfo.Size > 65535) fieldInfo.Size = 0;
+                    }
 
-                fields.Add(fieldInfo);
+                    obj = rdr.GetDataTypeName(schemaTable.Rows.IndexOf(schemaRow)).ToLower();
+                    if (obj != null)
+                    {
+                        lfld = obj.ToString();
+                        if (lfld != "")
+                            fieldInfo.FieldType = GetDataTypeByMySqlType(lfld);
+                    }
+
+                    fields.Add(fieldInfo);
+                }
             }
-
-            rdr.Close();
+            finally
+            {
+                rdr.Close();
+            }
         }
 
         #endregion

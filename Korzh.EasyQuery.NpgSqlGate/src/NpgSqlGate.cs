@@ -174,31 +174,36 @@ namespace Korzh.EasyQuery.NpgSqlGate
             // SchemaOnly asks only for column metadata, so the statement is described without
             // returning data rows.
             NpgsqlDataReader reader = command.ExecuteReader(CommandBehavior.SchemaOnly);
-            DataTable table = reader.GetSchemaTable();
-            foreach (DataRow row in table.Rows)
+            try
             {
-                DbFieldInfo info = new DbFieldInfo();
-                info.Name = (string)row["ColumnName"];
-                object item;
-                item = row["ColumnSize"];
-                if (item != null)
+                DataTable table = reader.GetSchemaTable();
+                foreach (DataRow row in table.Rows)
                 {
-                    String v = item.ToString();
-                    if (!v.Equals("")) info.Size = int.Parse(v);
-                    if (info.Size > 65535) info.Size = 0;
+                    DbFieldInfo info = new DbFieldInfo();
+                    info.Name = (string)row["ColumnName"];
+                    object item;
+                    item = row["ColumnSize"];
+                    if (item != null)
+                    {
+                        String v = item.ToString();
+                        if (!v.Equals("")) info.Size = int.Parse(v);
+                        if (info.Size > 65535) info.Size = 0;
+                    }
+                    item = row["DataTypeName"];
+                    if (item != null)
+                    {
+                        String v = item.ToString();
+                        if (!v.Equals("")) info.FieldType = GetDataTypeByMySqlType(v);
+                    }
+                    fields.Add(info);
                 }
-                item = row["DataTypeName"];
-                if (item != null)
-                {
-                    String v = item.ToString();
-                    if (!v.Equals("")) info.FieldType = GetDataTypeByMySqlType(v);
-                }
-                fields.Add(info);
             }
-
-            // The reader is closed only after the loop finishes; an exception in the loop leaves
-            // it open.
-            reader.Close();
+            finally
+            {
+                // Closing in finally frees the connection for the next command even when the
+                // schema rows fail to read.
+                reader.Close();
+            }
         }
 
         protected override void CoreGetLinks(string dbName, string schemaName, DbLinkInfoList links)

@@ -92,6 +92,9 @@ namespace BackEnd.Tests.Gates
 
             var described = gate.GetFieldsBySQL("SELECT o.total, c.name FROM orders o JOIN customers c ON c.customer_id = o.customer_id").Cast<DbFieldInfo>();
             Assert.Equal(DescribesQueries ? new[] { "total", "name" } : new string[0], described.Select(f => f.Name.ToLowerInvariant()));
+            // A statement without a result set, described or not, leaves the connection free for the next call.
+            Record.Exception(() => gate.GetFieldsBySQL("UPDATE orders SET total = total WHERE order_id = 0"));
+            Assert.Equal(tables.Count, gate.GetTables(gate.Connection.Database, "").Count);
         }
 
         [Fact]
