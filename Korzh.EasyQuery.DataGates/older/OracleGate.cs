@@ -80,13 +80,9 @@ namespace Korzh.EasyQuery.DataGates
         {
             databases.Clear();
             CheckConnection();
-            DataTable schemaTable = connection.GetSchema("databases");
-            foreach (DataRow row in schemaTable.Rows)
-            {
-                object txt = row["DATABASE_NAME"];
-                if (txt != null)
-                    databases.Add(new DbInfo(txt.ToString()));
-            }
+            // The Oracle provider has no "Databases" collection: a connection reaches the one
+            // database that its data source names.
+            databases.Add(new DbInfo(connection.DataSource));
         }
 
         protected override void CoreGetTables(string dbName, string schemaName, DbTableInfoList tables)

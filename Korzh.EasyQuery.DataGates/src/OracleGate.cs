@@ -108,17 +108,9 @@ namespace Korzh.EasyQuery.OracleDBGate
             databases.Clear();
 
             CheckConnection();
-            DataTable dbTable = Connection.GetSchema("Databases");
-            foreach (DataRow row in dbTable.Rows)
-            {
-                object dbTableName = row["DATABASE_NAME"];
-                // The column indexer returns DBNull, not null, for missing values, so such rows
-                // add a DbInfo with an empty name.
-                if (dbTableName != null)
-                {
-                    databases.Add(new DbInfo(dbTableName.ToString()));
-                }
-            }
+            // The Oracle provider has no "Databases" collection: a connection reaches the one
+            // database that its data source names.
+            databases.Add(new DbInfo(Connection.DataSource));
         }
 
         private bool IsSystemUser(string userName)

@@ -128,15 +128,9 @@ namespace Korzh.EasyQuery.DbGates
         {
             databases.Clear();
             CheckConnection();
-            // A row whose DATABASE_NAME is DBNull still passes the null test and adds an entry
-            // with an empty name.
-            DataTable dbs = Connection.GetSchema("Databases");
-            foreach (DataRow row in dbs.Rows)
-            {
-                object nameObj = row["DATABASE_NAME"];
-                if (nameObj != null)
-                    databases.Add(new DbInfo(nameObj.ToString()));
-            }
+            // The Oracle provider has no "Databases" collection: a connection reaches the one
+            // database that its data source names.
+            databases.Add(new DbInfo(Connection.DataSource));
 
         }
 

@@ -118,23 +118,16 @@ namespace Korzh.EasyQuery.OracleDBGate
         }
 
         /// <summary>
-        /// Retrieves list of databases (exists in SQL server and access to which user has)
+        /// Retrieves the database the connection reaches: the one its data source names
         /// </summary>
         /// <param name="databases"></param>
         protected override void CoreGetDatabases(DbInfoList databases)
         {
             databases.Clear();
             CheckConnection();
-            DataTable schemaTable = connection.GetSchema("Databases");
-
-            foreach (DataRow row in schemaTable.Rows)
-            {
-                object dbName = row["DATABASE_NAME"];
-                if (dbName != null)
-                {
-                    databases.Add(new DbInfo(dbName.ToString()));
-                }
-            }
+            // The Oracle provider has no "Databases" collection: a connection reaches the one
+            // database that its data source names.
+            databases.Add(new DbInfo(connection.DataSource));
         }
 
         protected override void CoreGetTables(string dbName, string schemaName, DbTableInfoList tables)

@@ -118,6 +118,14 @@ namespace BackEnd.Tests.Gates
             DbLinkInfo link = gate.GetLinks("", "").Cast<DbLinkInfo>().Single(l => l.Table1Name == "items");
             Assert.Equal(link.Field1Name, link.Field2Name);
         }
+
+        [Fact]
+        public void ListsTheDatabaseItsDataSourceNames()
+        {
+            DbGate gate = CreateGate();
+            var names = gate.GetDatabases().Cast<DbInfo>().Select(d => d.Name).ToList();
+            Assert.Equal(new[] { gate.Connection.DataSource }, names);
+        }
     }
 
     /// <summary>The same database as OracleGate's; ODP.NET gives other data types.</summary>
