@@ -211,8 +211,9 @@ namespace Korzh.EasyQuery.NpgSqlGate
             links.Clear();
             CheckConnection();
 
-            // Constraints are joined by name alone, without schema, and the query does not filter
-            // on dbName or schemaName, so every foreign key visible to the connection is read.
+            // A constraint name is unique only within its table, so the key columns are joined by
+            // schema, table and name; the query does not filter on dbName or schemaName, so every
+            // foreign key visible to the connection is read.
             string SQLCommand = @"SELECT
                     tc.table_name, kcu.column_name, 
                     ccu.table_name AS foreign_table_name,
@@ -220,6 +221,7 @@ namespace Korzh.EasyQuery.NpgSqlGate
                 FROM 
                     information_schema.table_constraints AS tc 
                     JOIN information_schema.key_column_usage AS kcu ON tc.constraint_name = kcu.constraint_name
+                        AND tc.table_schema = kcu.table_schema AND tc.table_name = kcu.table_name
                     JOIN information_schema.constraint_column_usage AS ccu ON ccu.constraint_name = tc.constraint_name
                 WHERE constraint_type = 'FOREIGN KEY'";
 

@@ -125,5 +125,20 @@ namespace BackEnd.Tests.Gates
             var fields = CreateGate().GetFieldsBySQL("SELECT 1::integer, 'a'::varchar, 'a'::char, now()::timestamp, now()").Cast<DbFieldInfo>();
             Assert.Equal(new[] { DataType.Int, DataType.String, DataType.String, DataType.DateTime, DataType.DateTime }, fields.Select(f => f.FieldType).ToArray());
         }
+
+        [Fact]
+        public void LinksEachTableByItsOwnColumnWhenForeignKeysShareAName()
+        {
+            DbGate gate = CreateGate();
+            gate.GetTables("", "");
+            DbCommand cmd = gate.Connection.CreateCommand();
+            cmd.CommandText = @"CREATE TABLE invoices (invoice_id integer PRIMARY KEY, buyer_id integer CONSTRAINT fk_customer REFERENCES customers (customer_id));
+                CREATE TABLE payments (payment_id integer PRIMARY KEY, payer_id integer CONSTRAINT fk_customer REFERENCES customers (customer_id));";
+            cmd.ExecuteNonQuery();
+            var links = gate.GetLinks("", "").Cast<DbLinkInfo>().Where(l => l.Table1Name != "orders").ToList();
+            cmd.CommandText = "DROP TABLE invoices; DROP TABLE payments;";
+            cmd.ExecuteNonQuery();
+            Assert.Equal(new[] { "invoices.buyer_id", "payments.payer_id" }, links.Select(l => l.Table1Name + "." + l.Field1Name).OrderBy(s => s));
+        }
     }
 }
