@@ -1127,11 +1127,11 @@ namespace Korzh.EasyQuery
                 case "NotBetween":
                     {
                         var right2 = expressions.Count() > 1 ? expressions.ElementAt(1) : null;
-                        // NotBetween is below the first value, or at or above the second value.
+                        // NotBetween is below the first value, or above the second value.
                         var l = Expression.LessThan(left, right);
                         if (right2 != null)
                         {
-                            var g = Expression.GreaterThanOrEqual(left, right2);
+                            var g = Expression.GreaterThan(left, right2);
                             return Expression.OrElse(l, g);
                         }
                         return l;

@@ -288,6 +288,11 @@ namespace BackEnd.Tests.EF
             AddCondition(query, "Order.Qty", "LessOrEqual", "2");
             var where = new LinqQueryBuilder(query).Build<Order>().WhereExpression.Compile();
             Assert.Equal(new[] { 1, 3 }, Lists().Orders.Where(where).Select(o => o.Id));
+            // NOT BETWEEN 1 AND 2 leaves out both ends (quantities 2, 3, 1, 5)
+            query.Root.Conditions.Clear();
+            AddCondition(query, "Order.Qty", "NotBetween", "1", "2");
+            where = new LinqQueryBuilder(query).Build<Order>().WhereExpression.Compile();
+            Assert.Equal(new[] { 2, 4 }, Lists().Orders.Where(where).Select(o => o.Id));
         }
 
         [Fact]
