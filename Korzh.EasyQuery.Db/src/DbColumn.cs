@@ -215,20 +215,22 @@ namespace Korzh.EasyQuery.Db
             string baseAlias = RemoveSuspiciousSymbols(base.Caption);
             alias = string.Empty;
             string newAlias = baseAlias;
+            // A MaxIdentLen of 0 or less means no length limit.
+            if (formats.MaxIdentLen > 0 && newAlias.Length > formats.MaxIdentLen)
+                newAlias = newAlias.Substring(0, formats.MaxIdentLen);
             // A suffix is added only after a clash and starts at 2: "Total", then "Total2", then
-            // "Total3".
+            // "Total3". The caption is cut so that the suffix stays within MaxIdentLen.
             int counter = 1;
             if (base.Parent != null)
             {
                 while (((ColumnList)base.Parent).FindByAlias(newAlias) != null)
                 {
                     counter++;
-                    newAlias = baseAlias + counter.ToString();
+                    string suffix = counter.ToString();
+                    newAlias = (formats.MaxIdentLen > 0 && baseAlias.Length + suffix.Length > formats.MaxIdentLen
+                        ? baseAlias.Substring(0, Math.Max(0, formats.MaxIdentLen - suffix.Length)) : baseAlias) + suffix;
                 }
             }
-            // A MaxIdentLen of 0 or less means no length limit.
-            if (formats.MaxIdentLen > 0 && newAlias.Length > formats.MaxIdentLen)
-                newAlias = newAlias.Substring(0, formats.MaxIdentLen);
             alias = newAlias;
         }
 

@@ -312,6 +312,13 @@ namespace BackEnd.Tests.Query
             Assert.Contains("Customers.Name AS \"Customer Name\"", sql);
             Assert.Contains("ORDER BY  Customers.Name LIMIT 2 OFFSET 1", sql);
             Assert.Equal(new[] { "Anna", "Carl" }, Rows(sql));
+
+            // Two columns with one caption longer than MaxIdentLen keep different aliases.
+            query.Formats.MaxIdentLen = 10;
+            AddColumn(query, "Customers.City", "Customer City");
+            AddColumn(query, "Orders.Amount", "Customer City");
+            builder.BuildSQL();
+            Assert.Contains("Customers.City AS \"Customer C\", Orders.Amount AS \"Customer 2\"", builder.Result.SQL);
         }
 
         [Fact]
