@@ -137,15 +137,19 @@ namespace Korzh.EasyQuery.Db
 
         
         /// <summary>
-        /// Loads one dialect preset over the current values. Each branch sets only some properties,
-        /// so any property a branch skips keeps its earlier value (for example ParameterPrefix
-        /// stays ":" after Oracle is followed by MySql). An unmatched type changes nothing but the
-        /// stored type.
+        /// Loads one dialect preset over the current values. The parameter prefix, identifier cap
+        /// and money suffix, which only some presets set, first go back to their defaults (so
+        /// ParameterPrefix is "@" again after Oracle is followed by MySql); any other property a
+        /// branch skips keeps its earlier value. An unmatched type changes only these three and
+        /// the stored type.
         /// </summary>
         public void SetDefaultFormats(FormatType formatType)
         {
           
             _formatType = formatType;
+            ParameterPrefix = "@";
+            MaxIdentLen = 0;
+            MoneySuffix = "";
 
             if (formatType == FormatType.AccessJet)
             {
@@ -291,8 +295,8 @@ namespace Korzh.EasyQuery.Db
                 UseAsInFrom = false;
 
                 GroupByCalcColumns = true;
-                // Caps generated identifier length for this dialect; other presets leave it
-                // unchanged.
+                // Caps generated identifier length for this dialect; the other presets have no
+                // cap.
                 MaxIdentLen = 28;
                 SupportPaging = false;
                 // Oracle bind variables are written with ':' and not '@'.

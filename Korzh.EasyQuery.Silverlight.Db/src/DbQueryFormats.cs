@@ -80,11 +80,13 @@ namespace Korzh.EasyQuery.Silverlight.Db {
     }
 
     /// <summary>
-    /// Sets only the values each dialect names, so anything left out keeps its earlier value from
-    /// the previous format.
+    /// Sets the values each dialect names; the parameter prefix, identifier cap and money suffix,
+    /// which only some dialects set, first go back to their defaults, and anything else left out
+    /// keeps its earlier value from the previous format.
     /// </summary>
     public void SetDefaultFormats(FormatType formatType) {
       _formatType = formatType;
+      ParameterPrefix = "@"; MaxIdentLen = 0; MoneySuffix = "";
 
       if (formatType == FormatType.MsAccess) {
         SqlSyntax = Silverlight.Db.SqlSyntax.ANSI;

@@ -216,6 +216,9 @@ namespace BackEnd.Tests.Query
             AddColumn(query, "Orders.Amount", "Amount", SortDirection.Ascending);
             AddCondition(query, query.Root, "Orders.Amount", "GreaterThan", "90");
             AddCondition(query, query.Root, "Customers.Name", "InList", "Alice,Carl");
+            // Oracle's ':' prefix does not stay once the format is SQL Server again.
+            query.Formats.FormatType = FormatType.Oracle;
+            query.Formats.FormatType = FormatType.MsSqlServer;
             var builder = new SqlQueryBuilder(query);
             builder.BuildParamSQL();
             string sql = builder.Result.SQL;
