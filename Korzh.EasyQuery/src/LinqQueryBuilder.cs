@@ -23,7 +23,11 @@ namespace Korzh.EasyQuery
         private IQueryable _result;
         private string expressionStr;
 
-        private ModuleBuilder moduleBuilder;
+        private static ModuleBuilder moduleBuilder;
+        private static readonly object moduleLock = new object();
+        // Each builder names its types in its own namespace of the shared module, so the type
+        // cache still holds only what this builder built for its query.
+        private readonly string typeNamespace = "Eq" + Guid.NewGuid().ToString("N");
 
         [Obsolete("This constructor will be removed in future. Use constructor with 1 Query parameter and pass the instance of context to Build(object context)")]
         public LinqQueryBuilder(Query query, object context, MergeTypesStrategy strategy = MergeTypesStrategy.UsedProperties)
@@ -43,8 +47,9 @@ namespace Korzh.EasyQuery
         private MergeTypesStrategy MergeStrategy { get; set; }
 
         /// <summary>
-        /// Created lazily, once per builder instance. Every instance defines its own run-only
-        /// dynamic assembly, so generated types are never shared between instances.
+        /// Created lazily, once per process, and shared by all builders, which use it only under
+        /// moduleLock. Each builder's types sit in its own namespace, so generated types are never
+        /// shared between instances.
         /// </summary>
         private ModuleBuilder ModuleBuilder
         {
@@ -62,16 +67,16 @@ namespace Korzh.EasyQuery
         }
 
         /// <summary>
-        /// Returns null when no type of that name has been created in this module yet; callers
+        /// Returns null when this builder has not created a type of that name yet; callers
         /// treat that as "build it now".
         /// </summary>
-        private Type GetDynamicType(string name) => ModuleBuilder.Assembly.GetType(name);
+        private Type GetDynamicType(string name) => ModuleBuilder.Assembly.GetType(typeNamespace + "." + name);
 
         private TypeBuilder CreateTypeBuilder(string typeName, Type parent = null)
         {
             // A public parameterless constructor is required, because every projection uses
             // Expression.New(type.GetConstructor(Type.EmptyTypes)).
-            var builder = ModuleBuilder.DefineType(typeName, TypeAttributes.Public, parent);
+            var builder = ModuleBuilder.DefineType(typeNamespace + "." + typeName, TypeAttributes.Public, parent);
                 builder.DefineDefaultConstructor(MethodAttributes.Public);
             return builder;
         }
@@ -195,21 +200,24 @@ namespace Korzh.EasyQuery
         private Type MergeTypes(Type type1, Type type2, int queryHash = 0)
         {
             var name = $"{type1.Name}_{type2.Name}{queryHash}";
-            var t = GetDynamicType(name);
-            if (t != null) { return t; }
-
-            var typeBuilder = CreateTypeBuilder(name);
-            var props = type1.GetProperties().Mapped().Concat(type2.GetProperties().Mapped());
-            // Only simple-typed mapped properties are copied into the merged type. Each one is
-            // renamed "DeclaringType_Property" and recorded in the property chain, so later joins
-            // can find where an original property now lives.
-            foreach (var p in props.Where(pi => Utils.IsSimpleType(pi.PropertyType)))
+            lock (moduleLock)
             {
-                var propName = CreatePropertyName(p);
-                AddPropertyLink(p.DeclaringType.Name, p.Name, name, propName);
-                CreateAutoImplementedProperty(typeBuilder, propName, p.PropertyType);
+                var t = GetDynamicType(name);
+                if (t != null) { return t; }
+
+                var typeBuilder = CreateTypeBuilder(name);
+                var props = type1.GetProperties().Mapped().Concat(type2.GetProperties().Mapped());
+                // Only simple-typed mapped properties are copied into the merged type. Each one is
+                // renamed "DeclaringType_Property" and recorded in the property chain, so later joins
+                // can find where an original property now lives.
+                foreach (var p in props.Where(pi => Utils.IsSimpleType(pi.PropertyType)))
+                {
+                    var propName = CreatePropertyName(p);
+                    AddPropertyLink(p.DeclaringType.Name, p.Name, name, propName);
+                    CreateAutoImplementedProperty(typeBuilder, propName, p.PropertyType);
+                }
+                return typeBuilder.CreateType();
             }
-            return typeBuilder.CreateType();
         }
 
         private void Clear()
@@ -538,38 +546,41 @@ namespace Korzh.EasyQuery
             // same count and hash therefore share one type, and whichever set is built first fixes
             // its properties.
             var typeName = $"FromColumns{columns.Count()}{queryHash}";   // if we have the same count of columns then we should add something to generate a unique name
-            var type = GetDynamicType(typeName);
-            if (type != null) { return type; }
-            var typeBuilder = CreateTypeBuilder(typeName, parent);
-            foreach (var column in columns)
+            lock (moduleLock)
             {
-                if (column.BaseAttr != null)
+                var type = GetDynamicType(typeName);
+                if (type != null) { return type; }
+                var typeBuilder = CreateTypeBuilder(typeName, parent);
+                foreach (var column in columns)
                 {
-                    var prop = column.BaseAttr.ObjInfo.PropInfo;
-                    var propName = column.BaseAttr.ID.Replace('.', '_');
-                    if (column.IsAggregate)
+                    if (column.BaseAttr != null)
                     {
-                        var aggrExpr = column.Expr as AggrFuncExpr;
-                        var aggrFuncName = aggrExpr.Function.ID;
-                        // COUNT aggregates are typed int, AVG of an int or long double (as Average
-                        // gives it). Other aggregates take the attribute's data type. All are
-                        // wrapped in Nullable<> so an aggregate can hold null.
-                        var ptype = aggrFuncName.StartsWith("COUNT") ? typeof(int) : Utils.GetSystemTypeByDataType(column.BaseAttr.DataType);
-                        if (aggrFuncName == "AVG" && (ptype == typeof(int) || ptype == typeof(long))) { ptype = typeof(double); }
-                        var ntype = typeof(Nullable<>).MakeGenericType(ptype);
-                        // The property name has to match what GetPropertyName and
-                        // AddOrderByStatement produce. Example: SUM over "Order.Amount" gives
-                        // "SUM_Order_Amount".
-                        propName = $"{aggrFuncName}_{propName}";
-                        CreateAutoImplementedProperty(typeBuilder, propName, ntype);
-                    }
-                    else
-                    {
-                        CreateAutoImplementedProperty(typeBuilder, propName, prop.PropertyType);
-                    }
-                }               
+                        var prop = column.BaseAttr.ObjInfo.PropInfo;
+                        var propName = column.BaseAttr.ID.Replace('.', '_');
+                        if (column.IsAggregate)
+                        {
+                            var aggrExpr = column.Expr as AggrFuncExpr;
+                            var aggrFuncName = aggrExpr.Function.ID;
+                            // COUNT aggregates are typed int, AVG of an int or long double (as Average
+                            // gives it). Other aggregates take the attribute's data type. All are
+                            // wrapped in Nullable<> so an aggregate can hold null.
+                            var ptype = aggrFuncName.StartsWith("COUNT") ? typeof(int) : Utils.GetSystemTypeByDataType(column.BaseAttr.DataType);
+                            if (aggrFuncName == "AVG" && (ptype == typeof(int) || ptype == typeof(long))) { ptype = typeof(double); }
+                            var ntype = typeof(Nullable<>).MakeGenericType(ptype);
+                            // The property name has to match what GetPropertyName and
+                            // AddOrderByStatement produce. Example: SUM over "Order.Amount" gives
+                            // "SUM_Order_Amount".
+                            propName = $"{aggrFuncName}_{propName}";
+                            CreateAutoImplementedProperty(typeBuilder, propName, ntype);
+                        }
+                        else
+                        {
+                            CreateAutoImplementedProperty(typeBuilder, propName, prop.PropertyType);
+                        }
+                    }               
+                }
+                return typeBuilder.CreateType();
             }
-            return typeBuilder.CreateType();
         }
 
         private void AddUsedAttributes()

@@ -252,6 +252,8 @@ namespace BackEnd.Tests.EF
                 distinct.Options.SelectDistinct = true;
                 Assert.Equal(new[] { "Cid", "Bob", "Ann" }, Rows(new LinqQueryBuilder(distinct).Build(ctx)));
             }
+            // the builders share one dynamic assembly
+            Assert.Single(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "EqAssembly");
         }
 
         [Fact]
