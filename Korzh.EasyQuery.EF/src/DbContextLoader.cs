@@ -246,7 +246,7 @@ namespace Korzh.EasyQuery.EF
                             var condition = new TableLink.Condition(link);
                             condition.CondType = LinkCondType.FieldField;
 
-                            string expr1 = keys[0];
+                            string expr1 = GetForeignKey(propertyInfo);
                             if (expr1 == null)
                             {
                                 expr1 = propertyInfo.Name + "_Id";
@@ -267,7 +267,7 @@ namespace Korzh.EasyQuery.EF
                                 condition.CondType = LinkCondType.FieldField;
 
                                 var tk2Key = compositeKeyForTable[t2][i];
-                                condition.Expr1 = keys[i];
+                                condition.Expr1 = GetColumnName(propertyInfo.DeclaringType.GetProperty(keys[i].Trim()));
                                 condition.Expr2 = tk2Key.ColumnName;
 
                                 condition.Operator = "=";

@@ -68,7 +68,10 @@ namespace BackEnd.Tests.EF
         public string Name { get; set; }
     }
 
-    /// <summary>Three navigations to Person, two with keys named by [ForeignKey], declared before Person's.</summary>
+    /// <summary>
+    /// Four navigations to Person, three with keys named by [ForeignKey] (Reviewer's on the navigation, its key in a
+    /// column of another name), declared before Person's.
+    /// </summary>
     public class Paper
     {
         public int Id { get; set; }
@@ -77,8 +80,12 @@ namespace BackEnd.Tests.EF
         public int WriterRef { get; set; }
         [ForeignKey("Editor")]
         public int EditorId { get; set; }
+        [Column("reviewer_ref")]
+        public int ReviewerRef { get; set; }
         public Person Writer { get; set; }
         public Person Editor { get; set; }
+        [ForeignKey("ReviewerRef")]
+        public Person Reviewer { get; set; }
         public Person Person { get; set; }
     }
 
@@ -210,7 +217,7 @@ namespace BackEnd.Tests.EF
             model.LoadFromDBContext(typeof(PaperContext));
 #pragma warning restore 618
             // each navigation has its own key, none invented
-            Assert.Equal("EditorId=Id; PersonId=Id; WriterRef=Id", string.Join("; ", model.Links.Cast<TableLink>()
+            Assert.Equal("EditorId=Id; PersonId=Id; reviewer_ref=Id; WriterRef=Id", string.Join("; ", model.Links.Cast<TableLink>()
                 .SelectMany(l => l.Conditions.Cast<TableLink.Condition>()).Select(c => c.Expr1 + "=" + c.Expr2).OrderBy(s => s)));
             // Papers comes before People, and still Paper's navigations are in the graph
             Assert.Equal("Person", model.NavPropNames[typeof(Paper)][typeof(Person)]);
