@@ -457,7 +457,7 @@ namespace Korzh.EasyQuery.EF
                         entityAttr.Caption = Utils.GetPropertyDisplayName(pi);
                     }
 
-                    string colName = pi.HasAttribute(typeof(ColumnAttribute)) ? GetColumnName(pi) : businessObjectProperty.Name + "_" + pi.Name;
+                    string colName = pi.HasAttribute(typeof(ColumnAttribute)) ? GetColumnName(pi) : compositePropertyName.Substring(compositePropertyName.IndexOf('.') + 1).Replace('.', '_') + "_" + pi.Name;
                     entityAttr.Expr = colName;
 
                     entityAttr.FillOperatorsWithDefaults(model);

@@ -87,6 +87,15 @@ namespace BackEnd.Tests.EF
         [ForeignKey("ReviewerRef")]
         public Person Reviewer { get; set; }
         public Person Person { get; set; }
+        public Filing Filing { get; set; }
+    }
+
+    /// <summary>A complex type holding another.</summary>
+    [ComplexType]
+    public class Filing
+    {
+        public string Shelf { get; set; }
+        public Address Address { get; set; }
     }
 
     /// <summary>Read by reflection only; the dependent set comes first.</summary>
@@ -221,6 +230,8 @@ namespace BackEnd.Tests.EF
                 .SelectMany(l => l.Conditions.Cast<TableLink.Condition>()).Select(c => c.Expr1 + "=" + c.Expr2).OrderBy(s => s)));
             // Papers comes before People, and still Paper's navigations are in the graph
             Assert.Equal("Person", model.NavPropNames[typeof(Paper)][typeof(Person)]);
+            // a nested complex type's column has the whole property path, as EF6 names it
+            Assert.Equal("Filing_Address_City", model.EntityRoot.FindAttribute(EntityAttrProp.Caption, "City").Expr);
         }
 
         [Fact]
