@@ -457,7 +457,7 @@ namespace Korzh.EasyQuery.EF
                         entityAttr.Caption = Utils.GetPropertyDisplayName(pi);
                     }
 
-                    string colName = pi.HasAttribute(typeof(ColumnAttribute)) ? GetColumnName(pi) : compositePropertyName.Substring(compositePropertyName.IndexOf('.') + 1).Replace('.', '_') + "_" + pi.Name;
+                    string colName = (Attribute.GetCustomAttribute(pi, typeof(ColumnAttribute)) as ColumnAttribute)?.Name != null ? GetColumnName(pi) : compositePropertyName.Substring(compositePropertyName.IndexOf('.') + 1).Replace('.', '_') + "_" + pi.Name;
                     entityAttr.Expr = colName;
 
                     entityAttr.FillOperatorsWithDefaults(model);
@@ -495,7 +495,7 @@ namespace Korzh.EasyQuery.EF
         private static string GetColumnName(PropertyInfo propertyInfo)
         {
             ColumnAttribute columnAttr = Attribute.GetCustomAttribute(propertyInfo, typeof(ColumnAttribute)) as ColumnAttribute;
-            if (columnAttr != null)
+            if (columnAttr != null && columnAttr.Name != null)
             {
                 return columnAttr.Name;
             }

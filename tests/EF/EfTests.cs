@@ -88,12 +88,27 @@ namespace BackEnd.Tests.EF
         public Person Reviewer { get; set; }
         public Person Person { get; set; }
         public Filing Filing { get; set; }
+        [Column("room_ref")]
+        public int RoomRef { get; set; }
+        public int RowRef { get; set; }
+        [ForeignKey("RoomRef, RowRef")]
+        public Shelf Shelf { get; set; }
+    }
+
+    /// <summary>A key of two columns, named by their properties ([Column] gives only the order).</summary>
+    public class Shelf
+    {
+        [System.ComponentModel.DataAnnotations.Key, Column(Order = 0)]
+        public int Room { get; set; }
+        [System.ComponentModel.DataAnnotations.Key, Column(Order = 1)]
+        public int Row { get; set; }
     }
 
     /// <summary>A complex type holding another.</summary>
     [ComplexType]
     public class Filing
     {
+        [Column(TypeName = "nvarchar")]
         public string Shelf { get; set; }
         public Address Address { get; set; }
     }
@@ -103,6 +118,7 @@ namespace BackEnd.Tests.EF
     {
         public DbSet<Paper> Papers { get; set; }
         public DbSet<Person> People { get; set; }
+        public DbSet<Shelf> Shelves { get; set; }
     }
 
     public class ShopConfiguration : DbConfiguration
@@ -226,12 +242,14 @@ namespace BackEnd.Tests.EF
             model.LoadFromDBContext(typeof(PaperContext));
 #pragma warning restore 618
             // each navigation has its own key, none invented
-            Assert.Equal("EditorId=Id; PersonId=Id; reviewer_ref=Id; WriterRef=Id", string.Join("; ", model.Links.Cast<TableLink>()
+            Assert.Equal("EditorId=Id; PersonId=Id; reviewer_ref=Id; room_ref=Room; RowRef=Row; WriterRef=Id", string.Join("; ", model.Links.Cast<TableLink>()
                 .SelectMany(l => l.Conditions.Cast<TableLink.Condition>()).Select(c => c.Expr1 + "=" + c.Expr2).OrderBy(s => s)));
             // Papers comes before People, and still Paper's navigations are in the graph
             Assert.Equal("Person", model.NavPropNames[typeof(Paper)][typeof(Person)]);
             // a nested complex type's column has the whole property path, as EF6 names it
             Assert.Equal("Filing_Address_City", model.EntityRoot.FindAttribute(EntityAttrProp.Caption, "City").Expr);
+            // a [Column] without a name keeps the column EF6 gives it
+            Assert.Equal("Filing_Shelf", model.EntityRoot.FindAttribute(EntityAttrProp.Caption, "Shelf").Expr);
         }
 
         [Fact]
