@@ -249,7 +249,7 @@ namespace Korzh.EasyQuery.EF
                             string expr1 = GetForeignKey(propertyInfo);
                             if (expr1 == null)
                             {
-                                expr1 = propertyInfo.Name + "_Id";
+                                expr1 = propertyInfo.Name + "_" + primaryKeyPropertyForType[propertyInfo.PropertyType];
                                 condition.Info["navprop"] = true;
                             }
                             condition.Expr1 = expr1;
@@ -286,7 +286,7 @@ namespace Korzh.EasyQuery.EF
                             string expr1 = GetForeignKey(propertyInfo);
                             if (expr1 == null)
                             {
-                                expr1 = propertyInfo.Name + "_Id";
+                                expr1 = propertyInfo.Name + "_" + primaryKeyPropertyForType[propertyInfo.PropertyType];
                                 condition.Info["navprop"] = true;
                             }
                             condition.Expr1 = expr1;
@@ -305,7 +305,7 @@ namespace Korzh.EasyQuery.EF
                                 condition.CondType = LinkCondType.FieldField;
 
                                 var tk2Key = compositeKeyForTable[t2][i];
-                                condition.Expr1 = string.Format("{0}_{1}", propertyInfo.PropertyType.Name, tk2Key.PropertyName);
+                                condition.Expr1 = string.Format("{0}_{1}", propertyInfo.Name, tk2Key.PropertyName);
                                 condition.Expr2 = tk2Key.ColumnName;
 
                                 condition.Operator = "=";

@@ -93,6 +93,8 @@ namespace BackEnd.Tests.EF
         public int RowRef { get; set; }
         [ForeignKey("RoomRef, RowRef")]
         public Shelf Shelf { get; set; }
+        public Shelf Spare { get; set; }
+        public Tag Label { get; set; }
     }
 
     /// <summary>A key of two columns, named by their properties ([Column] gives only the order).</summary>
@@ -102,6 +104,12 @@ namespace BackEnd.Tests.EF
         public int Room { get; set; }
         [System.ComponentModel.DataAnnotations.Key, Column(Order = 1)]
         public int Row { get; set; }
+    }
+
+    public class Tag
+    {
+        [System.ComponentModel.DataAnnotations.Key]
+        public string Code { get; set; }
     }
 
     /// <summary>A complex type holding another.</summary>
@@ -119,6 +127,7 @@ namespace BackEnd.Tests.EF
         public DbSet<Paper> Papers { get; set; }
         public DbSet<Person> People { get; set; }
         public DbSet<Shelf> Shelves { get; set; }
+        public DbSet<Tag> Tags { get; set; }
     }
 
     public class ShopConfiguration : DbConfiguration
@@ -241,8 +250,8 @@ namespace BackEnd.Tests.EF
 #pragma warning disable 618
             model.LoadFromDBContext(typeof(PaperContext));
 #pragma warning restore 618
-            // each navigation has its own key, none invented
-            Assert.Equal("EditorId=Id; PersonId=Id; reviewer_ref=Id; room_ref=Room; RowRef=Row; WriterRef=Id", string.Join("; ", model.Links.Cast<TableLink>()
+            // each navigation has its own key, none invented; one without a key property has EF6's <navigation>_<key> columns
+            Assert.Equal("EditorId=Id; Label_Code=Code; PersonId=Id; reviewer_ref=Id; room_ref=Room; RowRef=Row; Spare_Room=Room; Spare_Row=Row; WriterRef=Id", string.Join("; ", model.Links.Cast<TableLink>()
                 .SelectMany(l => l.Conditions.Cast<TableLink.Condition>()).Select(c => c.Expr1 + "=" + c.Expr2).OrderBy(s => s)));
             // Papers comes before People, and still Paper's navigations are in the graph
             Assert.Equal("Person", model.NavPropNames[typeof(Paper)][typeof(Person)]);
