@@ -129,6 +129,9 @@ namespace Korzh.EasyQuery.Mvc
         {
             CheckModel();
 
+            if (_model.Editors.FindBySql(sql) == null)
+                return Json("{\"error\": \"Error executing query: it is not the SQL of a list of the model\"}");
+
             Dictionary<string, object> res;
             try
             {

@@ -143,10 +143,13 @@ namespace Korzh.EasyQuery.Mvc
         /// <summary>
         /// Returns Items for the List
         /// </summary>
-        /// <param name="options">Query options and SQL if listName parameter is SQL</param>
+        /// <param name="options">Query options and SQL if listName parameter is SQL (run only when it is the SQL of one of the model's SQL lists)</param>
         /// <returns></returns>
         protected override List<ListItem> CoreGetList(ListRequestOptions options) {
             if (options.listName == "SQL") {
+                CheckModel();
+                if (_model.Editors.FindBySql(options.sql) == null)
+                    return null;
                 DataSet dataSet = GetDataSetBySql(options.sql);
                 if (dataSet.Tables.Count == 0)
                     return null;
@@ -218,6 +221,9 @@ namespace Korzh.EasyQuery.Mvc
         [HttpPost]
         public ActionResult ExecuteSql(string sql, string optionsJson) {
             CheckModel();
+            if (_model.Editors.FindBySql(sql) == null) {
+                return this.ErrorResult("Error executing SQL: it is not the SQL of a list of the model");
+            }
 
             EqRequestOptions requestOptions = new EqRequestOptions();
             requestOptions.LoadFromDictionary(optionsJson.ToDictionary());

@@ -140,12 +140,18 @@ namespace Korzh.EasyQuery.WebServices
         }
 
         /// <summary>
-        /// WebMethod for executing a generated or given by user SQL statement
+        /// WebMethod for executing the SQL statement of one of the model's SQL lists
         /// </summary>
         [WebMethod]
         public void ExecuteSql(string sql)
         {
             CheckModel();
+
+            if (_model.Editors.FindBySql(sql) == null)
+            {
+                FlushToResponse(EQWebService.JSONError("Error executing query: it is not the SQL of a list of the model"));
+                return;
+            }
 
             Dictionary<String, object> dataSetDict;
 
@@ -193,8 +199,11 @@ namespace Korzh.EasyQuery.WebServices
 
         protected override List<ListItem> CoreGetList(ListRequestOptions options)
         {
-            if (options.listName == "SQL")  //special listName for getting list's values from SQL
+            if (options.listName == "SQL")  //special listName for getting list's values from SQL (the SQL of one of the model's SQL lists)
             {
+                CheckModel();
+                if (_model.Editors.FindBySql(options.sql) == null)
+                    return null;
                 var dataSet = GetDataSetBySql(options.sql);
                 if (dataSet.Tables.Count == 0)
                     return null;

@@ -93,6 +93,14 @@ namespace Korzh.EasyQuery
                 if (ed.ID == id) return ed;
             return null;
         }
+
+        /// <summary>The SQL list editor whose statement is sql, or null: a request's SQL runs only when it is one of these.</summary>
+        public SqlListValueEditor FindBySql(string sql)
+        {
+            foreach (ValueEditor ed in this)
+                if (ed is SqlListValueEditor sqlEd && sqlEd.SQL == sql) return sqlEd;
+            return null;
+        }
     }
 
     /// <summary>A list of values read with an SQL statement.</summary>

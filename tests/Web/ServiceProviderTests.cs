@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using EqExample;
+using Korzh.EasyQuery;
 using Korzh.EasyQuery.Services;
 using Korzh.EasyQuery.Services.Db;
 using Xunit;
@@ -70,6 +71,7 @@ namespace BackEnd.Tests.Web
         {
             var table = _provider.GetDataSetBySql("SELECT Id, Name FROM Customers WHERE Id > 9").Tables[0];
             Assert.Equal(new[] { "Id", "Name" }, table.Columns.Cast<DataColumn>().Select(column => column.ColumnName));
+            _provider.GetModel(MvcApplication.ModelId).Editors.Add(new SqlListValueEditor { ID = "None", SQL = "SELECT Id, Name FROM Customers WHERE Id > 9" });
             Assert.Empty(_provider.ExecuteSql("SELECT Id, Name FROM Customers WHERE Id > 9", null));
         }
 
@@ -97,8 +99,11 @@ namespace BackEnd.Tests.Web
             var lookup = _provider.GetList(new ListRequestOptions { modelId = MvcApplication.ModelId, listName = "LOOKUP:Customers.City" }, customers.AsQueryable());
             Assert.Equal(new[] { "Lyon", "Paris" }, lookup.Select(item => item.id));
 
+            // ExecuteSql runs only the SQL of a list of the model.
+            _provider.GetModel(MvcApplication.ModelId).Editors.Add(new SqlListValueEditor { ID = "Names", SQL = "SELECT Id, Name FROM Customers ORDER BY Id" });
             var pairs = _provider.ExecuteSql("SELECT Id, Name FROM Customers ORDER BY Id", null);
             Assert.Equal(new[] { "1:Alfreds", "2:Bottom-Dollar", "3:Chop-suey" }, pairs.Select(pair => pair["id"] + ":" + pair["text"]));
+            Assert.Throws<EqServiceProviderError>(() => _provider.ExecuteSql("SELECT Name, City FROM Customers", null));
         }
     }
 }

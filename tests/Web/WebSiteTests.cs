@@ -1,5 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization.Json;
@@ -34,6 +36,22 @@ namespace BackEnd.Tests.Web
 
         // The saved query Orders: customer name and order amount of the orders over 30, sorted by amount.
         string OrdersJson(string service) => Ok(service + "GetQuery", ("queryName", "Orders"));
+
+        // The SQL of the model's list Cities: the only SQL that GetList and ExecuteSql run. Other SQL is refused.
+        const string CitiesSql = "SELECT DISTINCT City, City FROM Customers ORDER BY City";
+        const string OtherSql = "SELECT Id, Name FROM Customers ORDER BY Id";
+
+        // Changes the site's database (the test undoes it).
+        void Db(string sql)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(_site.Folder, "App_Data", "demo.db"))) {
+                connection.Open();
+                using (var command = connection.CreateCommand()) {
+                    command.CommandText = sql;
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
 
         [Fact]
         public void ControllerGetModelReturnsTheModelAsJson()
@@ -72,20 +90,27 @@ namespace BackEnd.Tests.Web
             Assert.Equal(Json.DeserializeObject(queryJson), Json.DeserializeObject(Ok("EasyQuery/GetQuery", ("queryName", "Saved"))));
 
             Assert.Equal(new[] { "Berlin", "Bern", "London" }, Names(Json.DeserializeObject(Ok("EasyQuery/GetList", ("listName", "Cities"))), "text"));
-            Assert.Equal(new[] { "Alfreds", "Bottom-Dollar", "Chop-suey" },
-                Names(Json.DeserializeObject(Ok("EasyQuery/GetList", ("listName", "SQL"), ("sql", "SELECT Id, Name FROM Customers ORDER BY Id"))), "text"));
-            var pairs = Json.DeserializeObject(Ok("EasyQuery/ExecuteSql", ("sql", "SELECT Id, Name FROM Customers ORDER BY Id"), ("optionsJson", "{}")));
-            Assert.Equal(new[] { "1", "2", "3" }, Names(pairs, "id"));
-            Assert.Equal(new[] { "Alfreds", "Bottom-Dollar", "Chop-suey" }, Names(pairs, "text"));
+            Assert.Equal(new[] { "Berlin", "Bern", "London" },
+                Names(Json.DeserializeObject(Ok("EasyQuery/GetList", ("listName", "SQL"), ("sql", CitiesSql))), "text"));
+            var pairs = Json.DeserializeObject(Ok("EasyQuery/ExecuteSql", ("sql", CitiesSql), ("optionsJson", "{}")));
+            Assert.Equal(new[] { "Berlin", "Bern", "London" }, Names(pairs, "id"));
+            Assert.Equal(new[] { "Berlin", "Bern", "London" }, Names(pairs, "text"));
+            Assert.Equal("", Ok("EasyQuery/GetList", ("listName", "SQL"), ("sql", OtherSql)));
+            Assert.Equal((HttpStatusCode.BadRequest, "Error executing SQL: it is not the SQL of a list of the model"),
+                _site.Post("EasyQuery/ExecuteSql", ("sql", OtherSql), ("optionsJson", "{}")));
         }
 
         [Fact]
         public void ControllerReturnsResultsLargerThanTheSerializerDefault()
         {
-            // 100 000 items make about 4 MB of JSON, over the 2 MB that JsonResult allows unless MaxJsonLength is raised.
-            var body = Ok("EasyQuery/GetList", ("listName", "SQL"),
-                ("sql", "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 100000) SELECT i, 'item number ' || i FROM n"));
-            Assert.EndsWith("{\"id\":\"100000\",\"text\":\"item number 100000\"}]", body);
+            // 100 000 cities make about 5 MB of JSON, over the 2 MB that JsonResult allows unless MaxJsonLength is raised.
+            Db("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 100000) INSERT INTO Customers (Name, City) SELECT 'c', 'item number ' || i FROM n");
+            try {
+                var body = Ok("EasyQuery/GetList", ("listName", "SQL"), ("sql", CitiesSql));
+                Assert.EndsWith("{\"id\":\"item number 99999\",\"text\":\"item number 99999\"}]", body);
+            } finally {
+                Db("DELETE FROM Customers WHERE Id > 3");
+            }
         }
 
         [Fact]
@@ -105,17 +130,26 @@ namespace BackEnd.Tests.Web
             Assert.Equal("OK", Ok(ws + "SaveQuery", ("queryJson", queryJson), ("queryName", "SavedWs")));
             Assert.Equal(Json.DeserializeObject(queryJson), Json.DeserializeObject(Ok(ws + "GetQuery", ("queryName", "SavedWs"))));
             Assert.Equal(new[] { "Berlin", "Bern", "London" }, Names(Json.DeserializeObject(Ok(ws + "GetList", ("listName", "Cities"))), "text"));
-            Assert.Equal(new[] { "Alfreds", "Bottom-Dollar", "Chop-suey" },
-                Names(Json.DeserializeObject(Ok(ws + "ExecuteSql", ("sql", "SELECT Id, Name FROM Customers ORDER BY Id"))), "text"));
+            Assert.Equal(new[] { "Berlin", "Bern", "London" }, Names(Json.DeserializeObject(Ok(ws + "GetList", ("listName", "SQL"), ("sql", CitiesSql))), "text"));
+            Assert.Equal(new[] { "Berlin", "Bern", "London" }, Names(Json.DeserializeObject(Ok(ws + "ExecuteSql", ("sql", CitiesSql))), "text"));
+            Assert.Equal("null", Ok(ws + "GetList", ("listName", "SQL"), ("sql", OtherSql)));
+            Assert.Equal("Error executing query: it is not the SQL of a list of the model", Json.Deserialize<Dictionary<string, object>>(Ok(ws + "ExecuteSql", ("sql", OtherSql)))["error"]);
         }
 
         [Fact]
         public void WebServiceErrorsAreJson()
         {
-            // SQLite's message has two lines and quotes. JSON's own reader, unlike JavaScriptSerializer, refuses a raw line break.
-            var body = Encoding.UTF8.GetBytes(Ok("EqService.asmx/ExecuteSql", ("sql", "SELEC 1")));
+            // SQLite's message has two lines (the list's column is renamed for the call). JSON's own reader, unlike
+            // JavaScriptSerializer, refuses a raw line break.
+            Db("ALTER TABLE Customers RENAME COLUMN City TO Town");
+            byte[] body;
+            try {
+                body = Encoding.UTF8.GetBytes(Ok("EqService.asmx/ExecuteSql", ("sql", CitiesSql)));
+            } finally {
+                Db("ALTER TABLE Customers RENAME COLUMN Town TO City");
+            }
             using (var reader = JsonReaderWriterFactory.CreateJsonReader(body, XmlDictionaryReaderQuotas.Max))
-                Assert.Equal("Error executing query: SQL logic error\nnear \"SELEC\": syntax error", XElement.Load(reader).Element("error").Value);
+                Assert.Equal("Error executing query: SQL logic error\nno such column: City", XElement.Load(reader).Element("error").Value);
         }
 
         [Fact]

@@ -1048,6 +1048,10 @@ namespace Korzh.EasyQuery.Services.Db
 
         public List<Dictionary<string, object>> ExecuteSql(string sql, IDictionary<string, object> optionsDict)
         {
+            // Only the SQL of one of the model's SQL lists is run.
+            if ((_lastModel ?? GetModel(DefaultModelId)).Editors.FindBySql(sql) == null)
+                throw new EqServiceProviderError("Not the SQL of a list of the model");
+
             var ds = GetDictionaryBySql(sql, optionsDict);
 
             var captions = (List<JsObj>)ds["cols"];
