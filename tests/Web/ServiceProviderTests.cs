@@ -7,6 +7,7 @@ using EqExample;
 using Korzh.EasyQuery;
 using Korzh.EasyQuery.Services;
 using Korzh.EasyQuery.Services.Db;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace BackEnd.Tests.Web
@@ -104,6 +105,15 @@ namespace BackEnd.Tests.Web
             var pairs = _provider.ExecuteSql("SELECT Id, Name FROM Customers ORDER BY Id", null);
             Assert.Equal(new[] { "1:Alfreds", "2:Bottom-Dollar", "3:Chop-suey" }, pairs.Select(pair => pair["id"] + ":" + pair["text"]));
             Assert.Throws<EqServiceProviderError>(() => _provider.ExecuteSql("SELECT Name, City FROM Customers", null));
+
+            // On a MySQL connection (.ci/servers.sh) a reader left open would refuse the next command.
+            string Env(string name, string value) => Environment.GetEnvironmentVariable("EQ_MYSQL_" + name) ?? value;
+            var server = new EqServiceProviderDb { StoreModelInSession = false, ModelLoader = (model, id) => model.Editors.Add(new SqlListValueEditor { ID = "One", SQL = "SELECT 1, 'one'" }) };
+            using (server.Connection = new MySqlConnection($"Server={Env("HOST", "localhost")};Port={Env("PORT", "3306")};User Id={Env("USER", "eqtest")};" +
+                $"Password={Env("PASSWORD", "eqtest-pw")};Database={Env("DATABASE", "eqtest")};SslMode=Disabled")) {
+                Assert.Equal("one", server.GetList(new ListRequestOptions { editorId = "One" }).Single().text);
+                Assert.Equal(1, server.GetDataSetBySql("SELECT 2").Tables[0].Rows.Count);
+            }
         }
     }
 }

@@ -915,15 +915,13 @@ namespace Korzh.EasyQuery.Services.Db
                 
             CheckConnection();
 
-            var listCommand = Connection.CreateCommand();
+            using var listCommand = Connection.CreateCommand();
             listCommand.CommandText = sql;
             listCommand.CommandType = CommandType.Text;
 
             if (SqlCommandPreExecute != null) SqlCommandPreExecute(listCommand);
 
-            // The reader is not disposed here, so it is still open on the shared connection when
-            // the method returns.
-            var dataReader = listCommand.ExecuteReader(CommandBehavior.SequentialAccess);
+            using var dataReader = listCommand.ExecuteReader(CommandBehavior.SequentialAccess);
             while (dataReader.Read())
             {
                 // The first field is the value and the second, if present, the label; a single
