@@ -38,7 +38,7 @@ namespace Korzh.EasyQuery.WebServices
                 var rowList = new List<string>();
                 for (int j = 0; j < colCount; j++)
                 {
-                    if (sourceTable.Columns[j].DataType == typeof(DateTime))
+                    if (sourceTable.Rows[i][j] is DateTime)
                     {
                         var dt = (DateTime)sourceTable.Rows[i][j];
                         rowList.Add(dt.ToString("yyyy-MM-dd HH:mm:ss"));

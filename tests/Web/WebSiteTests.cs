@@ -134,6 +134,16 @@ namespace BackEnd.Tests.Web
             Assert.Equal(new[] { "Berlin", "Bern", "London" }, Names(Json.DeserializeObject(Ok(ws + "ExecuteSql", ("sql", CitiesSql))), "text"));
             Assert.Equal("null", Ok(ws + "GetList", ("listName", "SQL"), ("sql", OtherSql)));
             Assert.Equal("Error executing query: it is not the SQL of a list of the model", Json.Deserialize<Dictionary<string, object>>(Ok(ws + "ExecuteSql", ("sql", OtherSql)))["error"]);
+
+            // An order without a date: its cell is empty.
+            Db("INSERT INTO Orders VALUES (5, 1, NULL, 40)");
+            try {
+                result = Json.Deserialize<Dictionary<string, object>>(Ok(ws + "ExecuteQuery", ("queryJson", queryJson.Replace("Customers.Name", "Orders.OrderDate")), ("optionsJson", "{}")));
+                table = (Dictionary<string, object>)((Dictionary<string, object>)result["resultSet"])["table"];
+                Assert.Equal(new[] { "", "2024-02-20 00:00:00", "2024-03-05 00:00:00", "2024-01-15 00:00:00" }, ((IEnumerable)table["rows"]).Cast<IEnumerable>().Select(row => row.Cast<string>().First()));
+            } finally {
+                Db("DELETE FROM Orders WHERE Id = 5");
+            }
         }
 
         [Fact]
