@@ -89,7 +89,7 @@ namespace Korzh.EasyQuery.Mvc
                         }
                         vExp = "Date("+dateJsString+")";
                     }
-                    else if ((string)colList[i]["type"] == "timeofday") {
+                    else if ((string)colList[i]["type"] == "timeofday" && v is System.TimeSpan) {
                         var timeValue = (System.TimeSpan)v;
                         var timeList = new System.Collections.ArrayList();
                         timeList.Add(timeValue.Hours);

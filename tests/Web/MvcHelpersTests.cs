@@ -1,3 +1,7 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -42,6 +46,25 @@ namespace BackEnd.Tests.Web
             controller.ControllerContext = new ControllerContext(new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/", ""), response)), new RouteData(), controller);
             Assert.IsType<EmptyResult>(controller.BuildQuery("{}", "{}"));
             Assert.Equal(400, response.StatusCode);
+        }
+
+        class ResultController : EqDbMvcController
+        {
+            public Dictionary<string, object> Result(DataSet dataSet) => DataSetToDictionary(dataSet, null);
+        }
+
+        [Fact]
+        public void ATimeColumnWithANullValueIsConverted()
+        {
+            var dataSet = new DataSet();
+            var table = dataSet.Tables.Add();
+            table.Columns.Add("Start", typeof(TimeSpan));
+            table.Rows.Add(new TimeSpan(0, 1, 2, 3, 4));
+            table.Rows.Add(DBNull.Value);
+
+            var cells = ((List<JsObj>)new ResultController().Result(dataSet)["rows"]).Select(row => ((List<JsObj>)row["c"])[0]["v"]).ToList();
+            Assert.Equal(new[] { 1, 2, 3, 4 }, ((ArrayList)cells[0]).Cast<int>());
+            Assert.Equal(DBNull.Value, cells[1]);
         }
     }
 }
