@@ -96,9 +96,9 @@ namespace BackEnd.Tests.Web
             var cities = _provider.GetList(new ListRequestOptions { modelId = MvcApplication.ModelId, editorId = "Cities" });
             Assert.Equal(new[] { "Berlin", "Bern", "London" }, cities.Select(item => item.text));
 
-            var customers = new[] { new Customer { Name = "A", City = "Paris" }, new Customer { Name = "B", City = "Lyon" }, new Customer { Name = "C", City = "Paris" } };
+            var customers = new[] { new Customer { Name = "A", City = "Paris" }, new Customer { Name = "B", City = "Lyon" }, new Customer { Name = "C", City = "Paris" }, new Customer { Name = "D" } };
             var lookup = _provider.GetList(new ListRequestOptions { modelId = MvcApplication.ModelId, listName = "LOOKUP:Customers.City" }, customers.AsQueryable());
-            Assert.Equal(new[] { "Lyon", "Paris" }, lookup.Select(item => item.id));
+            Assert.Equal(new[] { "", "Lyon", "Paris" }, lookup.Select(item => item.id));
 
             // ExecuteSql runs only the SQL of a list of the model.
             _provider.GetModel(MvcApplication.ModelId).Editors.Add(new SqlListValueEditor { ID = "Names", SQL = "SELECT Id, Name FROM Customers ORDER BY Id" });

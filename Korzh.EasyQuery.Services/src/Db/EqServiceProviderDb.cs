@@ -1029,7 +1029,8 @@ namespace Korzh.EasyQuery.Services.Db
                 
                 foreach (var item in resultSet)
                 {
-                    itemList.Add(new ListItem(item.ToString()));
+                    // A null value becomes an empty string, as in GetListBySql.
+                    itemList.Add(new ListItem(item?.ToString() ?? ""));
                 }
 
                 // Duplicate values are removed before sorting, so each distinct value appears
