@@ -65,6 +65,12 @@ namespace BackEnd.Tests.Web
             Assert.Equal(new[] { "Chop-suey" }, table.Rows.Cast<DataRow>().Select(row => (string)row["Name"]));
             Assert.Equal(3, _provider.Paging.TotalRecords);
             Assert.Equal(2, _provider.Paging.PageCount);
+
+            // With paging in the SQL, the total is counted from the last query: none yet, then one that cannot be built.
+            _provider.Formats.SupportPaging = true;
+            Assert.Equal(3, _provider.GetDataSetBySql("SELECT Id, Name FROM Customers").Tables[0].Rows.Count);
+            _provider.GetDefaultQuery(MvcApplication.ModelId);
+            Assert.Equal(3, _provider.GetDataSetBySql("SELECT Id, Name FROM Customers").Tables[0].Rows.Count);
         }
 
         [Fact]

@@ -1271,8 +1271,9 @@ namespace Korzh.EasyQuery.Services.Db
         /// </summary>        
         public long GetRecordCount(Query query)
         {
-            var builder = GetQueryBuilder(query);
-            if (builder.ResultObject is SqlStatement)
+            // Without a query, or with one that cannot be built, there is nothing to count.
+            var builder = query != null ? GetQueryBuilder(query) : null;
+            if (builder?.ResultObject is SqlStatement)
             {
                 var sqlStat = (SqlStatement)builder.ResultObject;
                 sqlStat.Portion.Limit = 0;
