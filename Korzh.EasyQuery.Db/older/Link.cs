@@ -31,7 +31,7 @@ namespace Korzh.EasyQuery.Db
                     case "FE" : return LinkCondType.FieldExpr;
                     case "EF" : return LinkCondType.ExprField;
                     case "EE" : return LinkCondType.ExprExpr;
-                    case "UE" : return LinkCondType.UserExpr;
+                    case "UE" : return LinkCondType.CustomExpr;
                     default   : return LinkCondType.FieldField;
                 }
             }
@@ -43,7 +43,7 @@ namespace Korzh.EasyQuery.Db
                     case LinkCondType.FieldExpr : return "FE";
                     case LinkCondType.ExprField : return "EF";
                     case LinkCondType.ExprExpr  : return "EE";
-                    case LinkCondType.UserExpr  : return "UE";
+                    case LinkCondType.CustomExpr : return "UE";
                     default                     : return "FF";
                 }
             }
